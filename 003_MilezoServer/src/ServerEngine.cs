@@ -1,0 +1,306 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Design;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Milezo.Core.Box;
+using Milezo.Core.Diag;
+using Milezo.Core.Dbf;
+using Milezo.Core.Journal;
+using Milezo.Core.Trees;
+using Milezo.Shared;
+
+namespace Milezo.Server;
+
+/// <summary>
+/// Starts the bookkeeping server, serves named pipes, keeps the status file current for health
+/// checks, and trims memory once.
+/// </summary>
+internal static class ServerEngine
+{
+    /// <summary>
+    /// Called once, from the mem-trim step in the status callback.
+    /// </summary>
+    [System.Runtime.InteropServices.DllImport("psapi.dll", EntryPoint = "EmptyWorkingSet")]
+    private static extern bool EmptyWorkingSet(IntPtr hProcess);  // вытряхнуть страницы процесса из РАМ
+    // Раз в этот интервал сервер рапортует о состоянии в файл статуса (`StatusFile` в Core),
+    // формат — одна строка «ключ=значение» на строку.
+    private const long StatusPeriodMs = 10_000;
+    // Во время перестроения итогов статус пишется чаще (2 раза/с), чтобы "-probe" следил за прогрессом
+    // длительной операции
+    private const long RebuildStatusPeriodMs = 500;
+
+    // первые ~8 с после запроса статус пишется чаще
+    private const long ActivityStatusPeriodMs = 700;
+    /// <summary>
+    /// If the last request is less than 8000 ms old, the status period drops from 10000 to 700 ms.
+    /// </summary>
+    private const long ActivityWindowMs = 8000;
+
+    /// <summary>
+    /// Returns the main pipe. Opt.RunMs &lt;= 0 means the loop runs with no time limit.
+    /// </summary>
+    public static IDisposable Start(ServerOptions opt)
+    {
+        string state = "starting";
+        DateTime startMoment = DateTime.Now;
+        var uptimeWatch = Stopwatch.StartNew();
+        RightsTable? rights = null;
+        AccountTree? accounts = null;
+        SimpleDirectives? directives = null;
+        CasTree? casTree = null;
+        // Хартбит сервера: тик движется только в рабочем цикле; -probe по застою тика определяет зависание сервера
+        long loopTick = 0; int pendingRequests = 0;
+        var statusPath = StatusFile.PathFor(opt.ExeDir);
+        var statusLock = new object();
+        // момент последнего запроса — только в памяти, в файл статуса не пишется
+        var lastRequestUtc = DateTime.UtcNow;
+        bool timerStopped = false;
+        TimeSpan? loopFreeze = null;            // тестовый хук: однократная пауза рабочего цикла
+        TimeSpan? memTrimAfter = opt.MemTrimAfter;
+        Timer? statusTimer = null;
+        BoxProcessor? processor = null;
+        // Runs on the timer thread under the status lock, and once on the main thread. IO and
+        // access errors are swallowed, so a locked status file never stops the timer.
+        void WriteStatus(SimpleDirectives? d, RightsTable? r, AccountTree? a, CasTree? c)
+        {
+            var st = new Dictionary<string, string>();
+            st["server_time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            st["state"] = state;
+            st["start_time"] = startMoment.ToString("yyyy-MM-dd HH:mm:ss");
+            st["uptime_sec"] = ((long)uptimeWatch.Elapsed.TotalSeconds).ToString();
+            st["memory_mb"] = (Process.GetCurrentProcess().WorkingSet64 / (1024 * 1024)).ToString();
+            st["datadir"] = opt.DataDir;
+            st["boxdir"] = opt.BoxDir;
+            st["loop_tick"] = Interlocked.Read(ref loopTick).ToString();
+            st["pending_requests"] = pendingRequests.ToString();
+            st["license"] = opt.License.Mode == LicenseMode.Full ? "full" : "demo";
+            st["version"] = "\"Финансы без проблем\" Cs V01.03 Иван Сидоров";
+            if (opt.DemoLimit is { } lim)
+            {
+                // For example, a 1800 s limit at 1790 s uptime gives 10. After the limit it stays
+                // at 0.
+                long left = (long)(lim - uptimeWatch.Elapsed).TotalSeconds;
+                st["demo_left_sec"] = Math.Max(0, left).ToString();
+            }
+            if (d != null && d.RebuildActive)
+            {
+                st["rebuilding"] = "1";
+                st["rebuild_month"] = d.RebuildMonth.ToString();
+                st["rebuild_pct"] = d.RebuildPercent.ToString();
+            }
+            if (d != null && d.RebuildPhase == 1) st["rebuild_phase"] = "prepare";
+            if (d != null && d.LastRebuildTime != null)
+            {
+                st["last_rebuild_time"] = d.LastRebuildTime.Value.ToString("yyyy-MM-dd HH:mm:ss");
+                st["last_rebuild_start_month"] = d.LastRebuildStartMonth.ToString();
+                st["last_rebuild_ms"] = d.LastRebuildMs.ToString();
+            }
+            // The dirty-balance flag is hidden while any rebuild phase is nonzero.
+            if (d != null && d.BalanceDirty && d.RebuildPhase == 0) st["balance_dirty"] = "1";
+            if (d != null && r != null)
+            {
+                long reqTotal = 0;
+                // Statistics is indexed by user index, so it needs at least r.Users.Count entries.
+                for (int k = 0; k < r.Users.Count; k++) reqTotal += d.Statistics[k].TotalCount;
+                st["requests_total"] = reqTotal.ToString();
+                st["users"] = r.Users.Count.ToString();
+            }
+            if (a != null) st["accounts"] = a.Count.ToString();
+            if (c != null) st["cas_records"] = c.RecordCount.ToString();
+            if (d != null)
+            {
+                st["label"] = d.ServerLabel;
+                st["ops"] = string.Join(',', d.GetMonthOpsCounts());
+                st["facts_flags"] = string.Concat(d.GetStoreFactsFlags().Select(f => f ? '1' : '0'));
+                if (d.SavingAccounts) st["saving"] = "1";    // индикация «сохранение данных» по флагу движка
+                if (d.NeedSaveAcnt) st["acnt_dirty"] = "1";  // отложенное сохранение ACNT.cfg
+                // по каждому юзеру: счётчики запросов и свежие команды — суффикс «age_ms|команда»
+                if (r != null)
+                {
+                    long now = d.Statistics.NowMs;
+                    for (int k = 0; k < r.Users.Count; k++)
+                    {
+                        var us = d.Statistics[k];
+                        st["uc" + k] = string.Join(',', us.Count);
+                        // Each user has 7 last-command slots. A negative LastMs marks an empty
+                        // slot. With now=10000 and ms=7500, slot 3 of user 0 gives
+                        // "la0.3=2500|cmd".
+                        for (int o = 0; o < 7; o++)
+                        {
+                            long ms = us.LastMs[o];
+                            if (ms < 0) continue;
+                            long age = now - ms;
+                            if (age > 4000) continue;   // шлём только свежее
+                            // CR and LF are replaced because the status format is one key=value
+                            // per line.
+                            string line = us.LastCommand[o].Replace('\r', ' ').Replace('\n', ' ');
+                            st[$"la{k}.{o}"] = $"{age}|{line}";
+                        }
+                    }
+                }
+            }
+            try { StatusFile.Write(statusPath, st); } catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { }
+        }
+        SimpleDirectives CreateDirectives(RightsTable r, AccountTree a, CasTree c) =>
+            new SimpleDirectives(opt.DataDir, r, opt.HdBios, opt.ServerName, a.Count,
+                casPage: true, mixedDataBuffer: false, writeThroughCas: false, opt.Clock, c,
+                storeFactsFlags: opt.StoreFactsFlags, accounts: a);
+        BoxProcessor CreateProcessor(RightsTable r, SimpleDirectives d)
+        {
+            var box = new BoxProcessor(r, d);
+            box.RequestLog = (user, command, ms, error, received, opCode) =>
+            {
+                lastRequestUtc = DateTime.UtcNow;   // момент последнего запроса — только в памяти, НЕ в файл
+                // console: метка времени запроса (момент получения), код пользователя, длительность, команда, ошибка и код операции если есть
+                string head = $"{received:HH:mm:ss} {user} | {ms,7} | {command}";
+                Console.WriteLine("\u0001" + head + (error == null ? "" : " | " + error) + (opCode == null ? "" : " | " + opCode));
+            };
+            box.TransportLog = msg => { Console.WriteLine(msg); };
+            // учёт запросов в очереди — для pending_requests в статусе
+            box.PendingCountChanged = n =>
+            {
+                pendingRequests = n;
+                // тестовая пауза: вешаем обработчик, пока запросы ещё в ожидании
+                if (n > 0 && loopFreeze != null)
+                {
+                    // The hook is cleared before sleeping, so it fires only once.
+                    var freeze = loopFreeze.Value; loopFreeze = null;   // один раз
+                    Console.WriteLine($"Тестовая пауза рабочего цикла {freeze.TotalSeconds:0.##} с (запросов ждёт: {n}) — имитация зависания.");
+                    Thread.Sleep(freeze);
+                }
+            };
+            return box;
+        }
+        // The timer is one-shot and re-armed at the end of each call, so callbacks never overlap.
+        WaitCallback statusCallback = _ =>
+        {
+            lock (statusLock)
+            {
+                // Checked under the lock, so no write happens after the stop sequence sets the
+                // flag.
+                if (timerStopped) return;
+                try { WriteStatus(directives, rights, accounts, casTree); }
+                catch { }
+                // mem-trim: один раз после заданной задержки от старта
+                if (memTrimAfter != null && state == "serving" && uptimeWatch.Elapsed >= memTrimAfter.Value)
+                {
+                    memTrimAfter = null;
+                    try
+                    {
+                        var p = Process.GetCurrentProcess();
+                        long ws = p.WorkingSet64, priv = p.PrivateMemorySize64;
+                        // A compacting collection runs first, so freed heap pages can then be
+                        // dropped from the working set.
+                        GC.Collect(2, GCCollectionMode.Forced, blocking: true, compacting: true);
+                        EmptyWorkingSet(p.Handle);
+                        // Process memory values are cached until Refresh, so without it the
+                        // "after" figures would repeat the "before" ones.
+                        p.Refresh();
+                        Console.WriteLine($"mem-trim: WorkingSet {ws / (1024 * 1024)} → {p.WorkingSet64 / (1024 * 1024)} МБ, " +
+                            $"PrivateBytes {priv / (1024 * 1024)} → {p.PrivateMemorySize64 / (1024 * 1024)} МБ");
+                    }
+                    catch (Exception e) { Console.WriteLine("mem-trim: сбой (" + e.Message + ")"); }
+                }
+            }
+            // при перестроении запись ~2×/с, после недавнего запроса — чаще обычного
+            try
+            {
+                long period = StatusPeriodMs;
+                // The period is 500 ms during a rebuild, 700 ms after recent activity, and 10000
+                // ms otherwise.
+                if (directives.RebuildActive || directives.RebuildPhase != 0) period = RebuildStatusPeriodMs;
+                else { long la = directives.Statistics.LastActivityMs;
+                       if (la >= 0 && directives.Statistics.NowMs - la < ActivityWindowMs) period = ActivityStatusPeriodMs; }
+                // Disposal during stop raises ObjectDisposedException here, which ends the
+                // rescheduling.
+                statusTimer?.Change(period, Timeout.Infinite);
+            }
+            catch (ObjectDisposedException) { }   // таймер уже закрыт: не обновляется
+        };
+
+        state = "starting";
+        startMoment = DateTime.Now;
+        uptimeWatch = Stopwatch.StartNew();
+
+        rights = RightsTable.Load(opt.BoxDir);
+        accounts = new AccountTree(opt.DataDir);
+        directives = CreateDirectives(rights, accounts, casTree);
+        processor = CreateProcessor(rights, directives);
+        // Automatic timer commands and ProcessTimers run only with a full license.
+        bool timersAllowed = opt.License.Mode == LicenseMode.Full;
+        if (timersAllowed) directives.StartAutomaticTimerCommands(opt.BoxDir);
+        // периодическая запись файла статуса
+        statusTimer = new Timer(statusCallback, null, 200, Timeout.Infinite);
+
+        // Break requests are processed before serving starts and again while stopping.
+        processor.ProcessBreakRequests(opt.BoxDir);
+
+        state = "serving";
+        WriteStatus(directives, rights, accounts, casTree); // сразу «сервер работает» — -probe не ждёт первого хартбита (10 с)
+        var serverChannel = new NamedPipeServerStream(ServerOptions.ServiceChannel,
+            PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
+            ProtocolConcurrency.BoxBytes, ProtocolConcurrency.BoxBytes);
+        Console.WriteLine($"Жёсткий диск: {opt.HdBios}");
+        Console.WriteLine($"Сервер работает: основной канал {ServerOptions.ServiceChannel} (истинный BOX.DAT); обменный канал {ServerOptions.ServiceChannel}. Остановка — -end.");
+        if (opt.HostMode)
+            Console.WriteLine("Режим диагностики: сервер исполняется в этом процессе.");
+        if (ServerOptions.FullLogMode)
+            Console.WriteLine($"Режим полного лога {ServerOptions.FullLogName}: до {ServerOptions.FullLogLimitMb} МБ — в статусе 'log_full' и в журнале/консоли.");
+        if (opt.TestMode)
+        {
+            // Users start at index 1. Index 0 gets no categories and no channel of its own.
+            for (int u = 1; u < rights.Users.Count; u++) accounts.AddCategories(rights.Users[u].RId);
+            ServerOptions.TripMemoryCeiling();
+        }
+
+        // Each pipe instance handles one client. Exceptions from ProcessClient are swallowed so
+        // that Disconnect and Dispose always run.
+        void Serve(NamedPipeServerStream chan, BoxProcessor box)
+        {
+            var ct = System.Threading.CancellationToken.None;
+            chan.WaitForConnectionAsync(ct).ContinueWith(_ =>
+            {
+                if (chan.IsConnected) { try { box.ProcessClient(chan); } catch { } }
+                try { chan.Disconnect(); } catch { }
+                try { chan.Dispose(); } catch { }
+            }, System.Threading.CancellationToken.None, TaskContinuationOptions.None, System.Threading.Tasks.TaskScheduler.Default);
+        }
+
+        Serve(serverChannel, processor);
+        // один канал на юзера
+        for (int k = 1; k < rights.Users.Count; k++)
+        { var s = new NamedPipeServerStream(ServerOptions.UserPath(k),
+            PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
+            opt.ReceiveBuffer, opt.SendBuffer);
+          Serve(s, processor); Console.WriteLine($"Пользователь {rights.UserNames[(byte)k]}: канал {ServerOptions.UserPath(k)}"); }
+
+        bool serving = true;
+        while (serving && (opt.RunMs <= 0 || uptimeWatch.ElapsedMilliseconds < opt.RunMs))
+        {
+            Interlocked.Increment(ref loopTick);
+            // The 1 s timeout keeps the tick moving while idle, so a stalled tick in the status
+            // file means the loop is stuck. Timers are processed only after a box was handled.
+            int? idx = processor!.ProcessNextBox(timeout: TimeSpan.FromMilliseconds(1000));
+            if (idx == null) continue;
+            if (timersAllowed) directives.ProcessTimers(false);
+        }
+        serving = false;                             // останавливаем цикл
+        // The flag is set under the lock before Dispose, so a callback in progress finishes its
+        // write first.
+        lock (statusLock) { timerStopped = true; }   // таймер статуса больше не обновляет статус-файл
+        statusTimer.Dispose();
+        state = "stopping";
+        processor!.ProcessBreakRequests(opt.BoxDir);
+
+
+        Console.WriteLine("Сервер панчу.");
+        return serverChannel;
+    }
+}

@@ -1,0 +1,10 @@
+using System.Buffers;
+using System.Buffers.Binary;
+using Milezo.Core.Journal;
+
+namespace Milezo.Core.Diag;
+
+/// <summary>
+/// RefuseReason and Client are nullable and are filled only when they apply.
+/// </summary>
+public sealed record LicenseCheckResult(LicenseMode Mode, string? Client, string? RefuseReason);

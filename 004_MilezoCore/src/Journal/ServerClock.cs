@@ -1,0 +1,60 @@
+namespace Milezo.Core.Journal;
+
+/// <summary>
+/// Wat Milezo beschouwt als "vandaag": de systeemklok, of een vaste datum i.v.m. testen.
+/// </summary>
+public sealed class ServerClock
+{
+    /// <summary>
+    /// Also the fallback for a date file that cannot be read or parsed, so it must be set whenever
+    /// _dateFile is.
+    /// </summary>
+    private readonly DateOnly? _fixedDate;
+    private readonly string? _dateFile;
+    private DateOnly? _lastFileDate;
+
+    private ServerClock(DateOnly? fixedDate, string? dateFile = null)
+    {
+        _fixedDate = fixedDate;
+        _dateFile = dateFile;
+    }
+
+    public DateOnly Today => _dateFile is null
+        ? _fixedDate ?? DateOnly.FromDateTime(DateTime.Now)
+        : ReadDateFile();
+
+    /// <summary>
+    /// A fixed or file clock always reports midnight, so stamps made under test do not depend on
+    /// the wall clock.
+    /// </summary>
+    public TimeOnly Now => _fixedDate is null ? TimeOnly.FromDateTime(DateTime.Now) : new TimeOnly(0, 0);
+
+    public static ServerClock System { get; } = new(null);
+
+
+    public static ServerClock Fixed(int year, int month, int day) => new(new DateOnly(year, month, day));
+
+    /// <summary>"Date-file-uren": de datum komt uit een tekst-file, die kan het systeem aan de rand zetten.</summary>
+    public static ServerClock FromFile(string path) => new(new DateOnly(2000, 1, 1), path);
+
+    /// <summary>
+    /// An unparsable or unreadable file keeps the last good date; before any good read this is the
+    /// fixed start date.
+    /// </summary>
+    private DateOnly ReadDateFile()
+    {
+        try
+        {
+            if (DateOnly.TryParseExact(File.ReadAllText(_dateFile!).Trim(), "yyyy-MM-dd", out DateOnly date))
+            {
+                _lastFileDate = date;
+                return date;
+            }
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // Koppeling kwijt: laatste datum, of desnoods de vaste begindatum.
+        }
+        return _lastFileDate ?? _fixedDate!.Value;
+    }
+}
