@@ -199,7 +199,7 @@ internal sealed class Program
                                         $"Код компьютера: {ServerLicense.MachineCode() ?? "не определён"}");
                 return 4;
             }
-            if (license.Mode == LicenseMode.DemoRead)
+            if (license.Mode == LicenseMode.Demo)
                 Console.WriteLine(
                     $"Ознакомительный режим: сервер будет остановлен через {demoMinutes:0.##} минут. " +
                     $"Для полноценной работы запросите лицензию у поставщика, код компьютера: " +

@@ -10,7 +10,7 @@ internal sealed record ServerOptions(string DataDir, string BoxDir, long HdBios,
     double DemoMinutes)
 {
     /// <summary>Лимит работы в ознакомительном режиме; null — без ограничения.</summary>
-    public TimeSpan? DemoLimit => License.Mode == LicenseMode.DemoRead
+    public TimeSpan? DemoLimit => License.Mode == LicenseMode.Demo
         ? TimeSpan.FromMinutes(DemoMinutes) : null;
 
     // Необязательные параметры; без них — null/false.

@@ -44,7 +44,7 @@ public readonly struct SearchElem
     public int V { get; }
     public string S { get; }
     public double D { get; }
-    public (char, char) Var { get; }
+    public (char Vc, char Idx) Var { get; }
     public bool IsStr { get; }
 
     public SearchElem(int v, string s, double d, (char, char) var)

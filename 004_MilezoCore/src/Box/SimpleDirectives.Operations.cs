@@ -24,7 +24,7 @@ public sealed partial class SimpleDirectives
 
 		var modifier = EnsureModifier();
 		int mo = _trueMonth;
-		DocRecord dbuf = new(new byte[DocRecord.Length]);
+		DocRecord dbuf = new(new byte[DocRecord.Size]);
 		dbuf.Day = (sbyte)_date.TrueDay;
 		bool hasMC = false, hasDC = false, hasKeyButNoKey = false, foundNotKey = false;
 		string key = "";
@@ -358,7 +358,7 @@ public sealed partial class SimpleDirectives
 			return;
 		}
 
-		DocRecord d0 = modifier.ReadDoc0OrNull(moForYear, pos) ?? new DocRecord(new byte[DocRecord.Length]);
+		DocRecord d0 = modifier.ReadDoc0OrNull(moForYear, pos) ?? new DocRecord(new byte[DocRecord.Size]);
 
 		if (UnikeyStamp.SelectUniKey_(d0.Comment, out _) != keyWithoutMonth)
 		{
@@ -774,7 +774,7 @@ public sealed partial class SimpleDirectives
 		}
 
 		int minDay = 31;
-		DocRecord d0 = new(new byte[DocRecord.Length]);
+		DocRecord d0 = new(new byte[DocRecord.Size]);
 		for (int i = 0; i < keys.Count; i++)
 		{
 			var dd = modifier.ReadDoc0OrNull(mo, positions[i]);
@@ -1504,7 +1504,7 @@ public sealed partial class SimpleDirectives
 				return;
 			}
 
-			DocRecord d0 = modifier.ReadDoc0OrNull(mo, pos) ?? new DocRecord(new byte[DocRecord.Length]);
+			DocRecord d0 = modifier.ReadDoc0OrNull(mo, pos) ?? new DocRecord(new byte[DocRecord.Size]);
 			if (UnikeyStamp.SelectUniKey_(d0.Comment, out _) != keyWithoutMonth)
 			{
 				result.Write(E25NoOp + (char)(mo + 64) + keyWithoutMonth);

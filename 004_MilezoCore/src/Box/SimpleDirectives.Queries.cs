@@ -1,6 +1,7 @@
 using Milezo.Core.Accounting;
 using Milezo.Core.CompUnit;
 using Milezo.Core.Forms;
+using Milezo.Core.Trees;
 
 namespace Milezo.Core.Box;
 

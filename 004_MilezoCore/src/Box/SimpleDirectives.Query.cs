@@ -280,10 +280,10 @@ public sealed partial class SimpleDirectives
 			_formRunner ??= new FormRunner(_workDirName, _accounts, BoxDirPath);
 			_formRunner.Accounting = _balance?.Runtime;
 			_formRunner.EnsureDepends(_formBody!);
-			result.AddRange(FormBody.OutBody(_formBody!, fn => UserRightR(entry, fn), AllComm: true));
+			result.AddRange(FormBody.OutBody(_formBody!, fn => UserRightR(entry, fn), withDepends: true));
 		}
 		else
-			result.AddRange(FormBody.OutBody(_formBody!, fn => UserRightR(entry, fn), AllComm: false));
+			result.AddRange(FormBody.OutBody(_formBody!, fn => UserRightR(entry, fn), withDepends: false));
 	}
 
 	void EnsureFormBody()

@@ -556,7 +556,7 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 				{
 					// Собственная программа вида операции запоминается отдельно от связанной.
 					var own = FormCompiler.CompileFile(_workDirName + FormBody.RptExt(name),
-						_accounts, embedOwnFile: false, libraryFileNumber: 0, facts);
+						_accounts, tolerant: false, firstOffset: 0, facts);
 					_progOwnPrograms[(name, document)] = own.Commands;
 					return document ? FormRunner.LinkWithFirst(own.Commands, firstProgram, libraryProgram)
 					                : FormRunner.LinkWithLibrary(own.Commands, libraryProgram);

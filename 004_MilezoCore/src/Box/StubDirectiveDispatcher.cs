@@ -1,4 +1,4 @@
-using Milezo.Core.Diagnostics;
+using Milezo.Core.Diag;
 
 namespace Milezo.Core.Box;
 

@@ -865,7 +865,7 @@ public sealed class Computer
 
 	// ── Fst — форматированный вывод числа ──────────
 	private string Fst(double r, int n1, int n2) =>
-		FstFormat.Fst(r, n1, n2, regCost: true, commaMode: CommaNumbersMode);
+		FstFormat.Fst(r, n1, n2, fullAccuracy: true, commaNumbers: CommaNumbersMode);
 
 	public bool CommaNumbersMode { get; set; } = false;
 	public bool FullAccuracyMode { get; set; } = false;
@@ -2262,7 +2262,7 @@ public sealed class Computer
 				case "OPEN":
 					if (_tables.ContainsKey(name)) throw new TableFunctionException("Таблица с таким именем уже открыта");
 					_tables.Add(name, new ActiveTable(
-						new TableRenderer(args.Length == 3 ? TableRenderer.ParseStyle(TableString(args[2], "стиль рамки")) : TableBorderStyle.Thin),
+						new TableRenderer(args.Length == 3 ? TableRenderer.ParseStyle(TableString(args[2], "стиль рамки")) : TableBorderStyle.Single),
 						cc));
 					break;
 				case "COLUMN":

@@ -1,7 +1,5 @@
 namespace Milezo.Core.CompUnit;
 
-public enum TableBorderStyle { None, Single, Double }
-public enum TableColumnAlignment { Left, Right, Center }
 internal sealed class TableFunctionException(string message) : Exception(message);
 internal readonly record struct TableCell(string Text, double Number, bool IsNumeric);
 

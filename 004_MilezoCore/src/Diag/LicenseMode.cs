@@ -6,5 +6,5 @@ namespace Milezo.Core.Diag;
 public enum LicenseMode {
     Full = 0,
     Demo = 1,
-    Refused = 2,
+    Refuse = 2,
 }
