@@ -384,7 +384,7 @@ public static class ArchiveRunner
                 // A bare mask such as "*.DAT" has no directory part. It is matched against file
                 // names across the whole base, including subfolders, while a mask with a directory
                 // searches only that folder.
-                if (string.IsNullOrEmpty(dir)) // маска без каталога — ищем по всей базе
+                if (string.IsNullOrEmpty(Path.GetDirectoryName(raw))) // маска без каталога — ищем по всей базе
                 {
                     foreach (string f in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
                         if (MatchMask(Path.GetFileName(f), mask))

@@ -13,6 +13,10 @@ public sealed class BaseEntry
     public string BoxDir { get; set; } = "";
     /// <summary>Суффикс имени сервиса у этого экземпляра («NA», «SB»...).</summary>
     public string ServiceSuffix { get; set; } = "";
+    /// <summary>Имя сервера из списка серверов (MilezoManager.servers.json), назначенного базе.</summary>
+    public string Server { get; set; } = "";
+    /// <summary>Исполняемый файл назначенного сервера (полный путь).</summary>
+    public string ServerExe { get; set; } = "";
 
     /// <summary>Архивирование этого экземпляра (вкладка «Архивирование»). Null, если ещё не настраивалось.</summary>
     public ArchiveOptions? Archive { get; set; }

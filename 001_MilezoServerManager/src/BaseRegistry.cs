@@ -44,12 +44,19 @@ public static class BaseRegistry
     /// .BAK (предыдущая версия) → .TMP становится реестром. Защиты от гонки процессов нет.
     /// </summary>
     public static void Save(string path, List<BaseEntry> entries)
+        => WriteSafely(path, JsonSerializer.Serialize(entries, JsonOptions));
+
+    /// <summary>
+    /// Запись файла списка: содержимое во временный .TMP → прежний файл становится .BAK →
+    /// .TMP становится файлом. Так же сохраняется и список серверов.
+    /// </summary>
+    public static void WriteSafely(string path, string content)
     {
         string tmp = path + ".TMP";
         string bak = path + ".BAK";
         // The full new content is written before the current file is touched, so a failed write
         // leaves the registry as it was.
-        File.WriteAllText(tmp, JsonSerializer.Serialize(entries, JsonOptions));
+        File.WriteAllText(tmp, content);
         if (File.Exists(bak)) File.Delete(bak);
         // Between this move and the next one no registry file exists; Load would then report an
         // empty list.

@@ -123,7 +123,7 @@ internal sealed class BaseStatus
                     st.UserCounts[n] = counts;
                     continue;
                 }
-                if (key.Length > 2 && key[0] == 'l' && key[1] == 'a')
+                if (key.Length > 2 && key[0] == 'l' && key[1] == 'a' && char.IsDigit(key[2]))
                 {
                     // la<usrPos>.<usrId>=<at>|<activity>
                     int dot = key.IndexOf('.', 2);
@@ -166,6 +166,7 @@ internal sealed class BaseStatus
                         st.FactsFlags = val.Select(ch => ch == '1').ToArray();
                         break;
                     case "saving": st.Saving = val == "1"; break;
+                    case "acnt_dirty": st.AcntDirty = val == "1"; break;
                     case "license": st.License = val; break;
                     case "version": st.Version = val; break;
                     case "demo_left_sec": if (long.TryParse(val, out var v11)) st.DemoLeftSec = v11; break;

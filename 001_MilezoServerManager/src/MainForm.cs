@@ -10,7 +10,6 @@ using System.ServiceProcess;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Milezo.Core.Config;
 using Milezo.Core.Diag;
 
 namespace Milezo.Server.Manager;

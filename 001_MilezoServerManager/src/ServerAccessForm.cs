@@ -422,7 +422,7 @@ internal static class ServerAccessPaths
         }
         // The trailing separator stops sibling prefixes from matching. D:\Data2 is not under
         // D:\Data, but D:\Data\2 is. A root such as D:\ already ends with one.
-        var prefix = f.EndsWith('\\') ? f : f + '\\';
+        var prefix = f.EndsWith(Path.DirectorySeparatorChar) ? f : f + Path.DirectorySeparatorChar;
         return p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -581,8 +581,8 @@ internal static class ServerAccessPaths
         }
         // Cuts the folder and its separator off. D:\B with D:\B\X\2024 gives X, so the result is
         // D:\B\X.
-        var sub = p[(f.EndsWith('\\') ? f.Length : f.Length + 1)..];
-        var key = sub.IndexOf('\\');
+        var sub = p[(f.EndsWith(Path.DirectorySeparatorChar) ? f.Length : f.Length + 1)..];
+        var key = sub.IndexOf(Path.DirectorySeparatorChar);
         return Path.Combine(f, key < 0 ? sub : sub[..key]);
     }
 

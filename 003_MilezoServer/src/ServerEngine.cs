@@ -9,10 +9,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Milezo.Core.Box;
 using Milezo.Core.Diag;
-using Milezo.Core.Dbf;
 using Milezo.Core.Journal;
 using Milezo.Core.Trees;
-using Milezo.Shared;
 
 namespace Milezo.Server;
 
@@ -42,11 +40,12 @@ internal static class ServerEngine
     private const long ActivityWindowMs = 8000;
 
     /// <summary>
-    /// Returns the main pipe. Opt.RunMs &lt;= 0 means the loop runs with no time limit.
+    /// Serves until the stop token, W DOWN, --once, the idle limit or the demo limit and returns the
+    /// exit code. Opt.RunMs &lt;= 0 means the loop runs with no time limit.
     /// </summary>
-    public static IDisposable Start(ServerOptions opt)
+    public static int Run(ServerOptions opt, CancellationToken token)
     {
-        string state = "starting";
+        string state = "loading";
         DateTime startMoment = DateTime.Now;
         var uptimeWatch = Stopwatch.StartNew();
         RightsTable? rights = null;
@@ -55,12 +54,12 @@ internal static class ServerEngine
         CasTree? casTree = null;
         // Хартбит сервера: тик движется только в рабочем цикле; -probe по застою тика определяет зависание сервера
         long loopTick = 0; int pendingRequests = 0;
-        var statusPath = StatusFile.PathFor(opt.ExeDir);
+        var statusPath = StatusFile.PathFor(opt.DataDir);
         var statusLock = new object();
         // момент последнего запроса — только в памяти, в файл статуса не пишется
         var lastRequestUtc = DateTime.UtcNow;
         bool timerStopped = false;
-        TimeSpan? loopFreeze = null;            // тестовый хук: однократная пауза рабочего цикла
+        TimeSpan? loopFreeze = opt.LoopFreeze;  // тестовый хук: однократная пауза рабочего цикла
         TimeSpan? memTrimAfter = opt.MemTrimAfter;
         Timer? statusTimer = null;
         BoxProcessor? processor = null;
@@ -148,8 +147,8 @@ internal static class ServerEngine
         }
         SimpleDirectives CreateDirectives(RightsTable r, AccountTree a, CasTree c) =>
             new SimpleDirectives(opt.DataDir, r, opt.HdBios, opt.ServerName, a.Count,
-                casPage: true, mixedDataBuffer: false, writeThroughCas: false, opt.Clock, c,
-                storeFactsFlags: opt.StoreFactsFlags, accounts: a);
+                compressionMode: true, newIndexMode: false, dualMode: false, opt.Clock, c,
+                storeFactsFlags: opt.StoreFactsFlags, accounts: a) { BoxDirPath = opt.BoxDir };
         BoxProcessor CreateProcessor(RightsTable r, SimpleDirectives d)
         {
             var box = new BoxProcessor(r, d);
@@ -177,7 +176,7 @@ internal static class ServerEngine
             return box;
         }
         // The timer is one-shot and re-armed at the end of each call, so callbacks never overlap.
-        WaitCallback statusCallback = _ =>
+        TimerCallback statusCallback = _ =>
         {
             lock (statusLock)
             {
@@ -223,26 +222,54 @@ internal static class ServerEngine
             catch (ObjectDisposedException) { }   // таймер уже закрыт: не обновляется
         };
 
-        state = "starting";
+        state = "loading";
         startMoment = DateTime.Now;
         uptimeWatch = Stopwatch.StartNew();
-
-        rights = RightsTable.Load(opt.BoxDir);
-        accounts = new AccountTree(opt.DataDir);
-        directives = CreateDirectives(rights, accounts, casTree);
-        processor = CreateProcessor(rights, directives);
+        // Запись статуса с главного потока — под тем же замком, что и запись по таймеру.
+        void SetState(string s) { lock (statusLock) { state = s; WriteStatus(directives, rights, accounts, casTree); } }
+        SetState("loading");
         // Automatic timer commands and ProcessTimers run only with a full license.
         bool timersAllowed = opt.License.Mode == LicenseMode.Full;
+        NamedPipeServerStream? serverChannel = null;
+        bool standby = false;
+        try
+        {
+        // W OFF: база перечитывается заново, каналы и статус остаются прежними.
+        while (true)
+        {
+        TxaDirectories.Ensure(opt.DataDir, Console.WriteLine);
+        rights = RightsTable.Load(Path.Combine(opt.DataDir, "_RIGHTS_.MILEZO"), ServerDateContext.Detect(opt.DataDir, opt.Clock).TrueMonth);
+        accounts = AccountTreeLoader.Load(Path.Combine(opt.DataDir, "ACNT.A3P"));
+        casTree = CasTreeLoader.Load(Path.Combine(opt.DataDir, "CAS.RUL"));
+        directives = CreateDirectives(rights, accounts, casTree);
+        var previous = processor;
+        processor = CreateProcessor(rights, directives);
         if (timersAllowed) directives.StartAutomaticTimerCommands(opt.BoxDir);
         // периодическая запись файла статуса
-        statusTimer = new Timer(statusCallback, null, 200, Timeout.Infinite);
+        statusTimer ??= new Timer(statusCallback, null, 200, Timeout.Infinite);
 
-        // Break requests are processed before serving starts and again while stopping.
-        processor.ProcessBreakRequests(opt.BoxDir);
+        // Образ базы: без --no-base-image читается на старте (и пишется при остановке); негодный образ удаляется.
+        string imageInfo = "";
+        if (!opt.NoBaseImage && directives.TryRestoreBaseImage(out imageInfo))
+            Console.WriteLine("Образ базы прочитан: " + imageInfo);
+        else
+        {
+            if (!opt.NoBaseImage && File.Exists(Path.Combine(opt.DataDir, "_BASEIMG_.MILEZO")))
+                Console.WriteLine("Образ базы не использован" + (imageInfo.Length > 0 ? ": " + imageInfo : "") + directives.DiscardBaseImage());
+            directives.RebuildBalance();
+        }
+        directives.BuildFormBodyAtStartup();
 
-        state = "serving";
-        WriteStatus(directives, rights, accounts, casTree); // сразу «сервер работает» — -probe не ждёт первого хартбита (10 с)
-        var serverChannel = new NamedPipeServerStream(ServerOptions.ServiceChannel,
+        // Break requests are processed before serving starts and again while stopping; --once
+        // answers the requests already in the box, so it skips both.
+        if (previous != null) processor.ContinueBox(previous);
+        else if (!opt.Once) processor.ProcessBreakRequests(opt.BoxDir);
+
+        SetState("serving"); // сразу «сервер работает» — -probe не ждёт первого хартбита (10 с)
+        lastRequestUtc = DateTime.UtcNow;
+        if (serverChannel == null)
+        {
+        serverChannel = new NamedPipeServerStream(ServerOptions.ServiceChannel,
             PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
             ProtocolConcurrency.BoxBytes, ProtocolConcurrency.BoxBytes);
@@ -260,47 +287,101 @@ internal static class ServerEngine
         }
 
         // Each pipe instance handles one client. Exceptions from ProcessClient are swallowed so
-        // that Disconnect and Dispose always run.
-        void Serve(NamedPipeServerStream chan, BoxProcessor box)
+        // that Disconnect and Dispose always run. The processor is read at connection time, so a
+        // reloaded base (W OFF) serves the pipes too.
+        void Serve(NamedPipeServerStream chan)
         {
             var ct = System.Threading.CancellationToken.None;
             chan.WaitForConnectionAsync(ct).ContinueWith(_ =>
             {
-                if (chan.IsConnected) { try { box.ProcessClient(chan); } catch { } }
+                if (chan.IsConnected) { try { processor!.ProcessClient(chan); } catch { } }
                 try { chan.Disconnect(); } catch { }
                 try { chan.Dispose(); } catch { }
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.None, System.Threading.Tasks.TaskScheduler.Default);
         }
 
-        Serve(serverChannel, processor);
+        Serve(serverChannel);
         // один канал на юзера
         for (int k = 1; k < rights.Users.Count; k++)
         { var s = new NamedPipeServerStream(ServerOptions.UserPath(k),
             PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
             opt.ReceiveBuffer, opt.SendBuffer);
-          Serve(s, processor); Console.WriteLine($"Пользователь {rights.UserNames[(byte)k]}: канал {ServerOptions.UserPath(k)}"); }
+          Serve(s); Console.WriteLine($"Пользователь {rights.UserNames[(byte)k]}: канал {ServerOptions.UserPath(k)}"); }
+        }
 
         bool serving = true;
         while (serving && (opt.RunMs <= 0 || uptimeWatch.ElapsedMilliseconds < opt.RunMs))
         {
             Interlocked.Increment(ref loopTick);
+            if (token.IsCancellationRequested || directives.DownRequested || directives.RebootRequested) break;
+            // Архивная пауза: сохранить то, что держим, и не обслуживать запросы, пока флаг действует.
+            if (ArchivePause.IsRequested(opt.DataDir, DateTime.UtcNow, out _))
+            {
+                directives.SaveAccountsIfNeeded();
+                SetState(ArchivePause.StateName);
+                Console.WriteLine($"Архивная пауза: запросы не обслуживаются, пока есть {ArchivePause.FileName}.");
+                while (!token.IsCancellationRequested && ArchivePause.IsRequested(opt.DataDir, DateTime.UtcNow, out _))
+                {
+                    Interlocked.Increment(ref loopTick);
+                    token.WaitHandle.WaitOne(500);
+                }
+                Console.WriteLine("Архивная пауза снята.");
+                SetState("serving");
+                lastRequestUtc = DateTime.UtcNow;
+                continue;
+            }
+            // --once: один проход по каталогу обмена.
+            if (opt.Once) { processor.ProcessBox(opt.BoxDir); break; }
             // The 1 s timeout keeps the tick moving while idle, so a stalled tick in the status
             // file means the loop is stuck. Timers are processed only after a box was handled.
             int? idx = processor!.ProcessNextBox(timeout: TimeSpan.FromMilliseconds(1000));
-            if (idx == null) continue;
+            if (idx == null)
+            {
+                // без запросов: пересчёт итогов, затем проверка простоя (--idle-exit-min)
+                directives.RebuildIfDirty();
+                if (opt.IdleExitMinutes is { } idle && DateTime.UtcNow - lastRequestUtc >= TimeSpan.FromMinutes(idle))
+                {
+                    Console.WriteLine($"Нет запросов {idle:0.##} мин — сервер засыпает (standby).");
+                    standby = true;
+                    break;
+                }
+                continue;
+            }
             if (timersAllowed) directives.ProcessTimers(false);
         }
         serving = false;                             // останавливаем цикл
+        if (!directives.RebootRequested) break;
+        // W OFF: сохранить план счетов и перечитать базу.
+        Console.WriteLine("W OFF: перезагрузка базы.");
+        directives.SaveAccountsIfNeeded();
+        SetState("loading");
+        }
+        }
+        catch
+        {
+            // Аварийный выход: несохранённый план счетов — в ACNT.EMG.
+            directives?.TrySaveAccountsEmergency();
+            throw;
+        }
+        if (opt.RunMs > 0 && uptimeWatch.ElapsedMilliseconds >= opt.RunMs)
+            Console.WriteLine("Ознакомительный режим: время работы истекло, сервер остановлен.");
         // The flag is set under the lock before Dispose, so a callback in progress finishes its
         // write first.
         lock (statusLock) { timerStopped = true; }   // таймер статуса больше не обновляет статус-файл
-        statusTimer.Dispose();
-        state = "stopping";
-        processor!.ProcessBreakRequests(opt.BoxDir);
-
+        statusTimer?.Dispose();
+        SetState("stopping");
+        if (opt.Once) directives.SaveAccountsIfNeeded();
+        else processor!.ProcessBreakRequests(opt.BoxDir);
+        if (!opt.NoBaseImage)
+        {
+            directives.RebuildIfDirty();
+            Console.WriteLine(directives.SaveBaseImage(out var savedInfo) ? "Образ базы записан: " + savedInfo : "Образ базы не записан.");
+        }
+        SetState(standby ? "standby" : "down");
 
         Console.WriteLine("Сервер панчу.");
-        return serverChannel;
+        serverChannel?.Dispose();
+        return 0;
     }
 }

@@ -28,9 +28,12 @@ internal static class PasTextFile
         return line.Length > limit ? line[..limit] : line;
     }
 
-    public static List<string> ReadLines(string path)
+    public static List<string> ReadLines(string path) => ReadLines(System.IO.File.ReadAllBytes(path));
+
+    /// <summary>The same reading of a file's bytes already in memory (a decrypted form).</summary>
+    public static List<string> ReadLines(byte[] data)
     {
-        var text = MilezoEncoding.Cp866.GetString(System.IO.File.ReadAllBytes(path));
+        var text = MilezoEncoding.Cp866.GetString(data);
         int eof = text.IndexOf('\u001A');
         // Everything from the first 0x1A onward is ignored, including later line breaks.
         if (eof >= 0) text = text[..eof];         // Turbo Pascal EOF byte

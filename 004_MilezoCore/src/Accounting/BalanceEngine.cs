@@ -516,7 +516,7 @@ public sealed class BalanceEngine
         if (_journal.Unikeys.Find(hash) == intTime)   /* already current */
             return;
         _journal.Unikeys.Add(hash, intTime);          /* push new or update */
-        string baseDir = _journal.WorkDirName + "TXA\\" + MonthDirs[month - 1] + "\\" + ukey;
+        string baseDir = Path.Combine(_journal.WorkDirName, "TXA", MonthDirs[month - 1], ukey);
         string fileDes = ReadFirstLine20(baseDir + ".DES");
         // The .DES first line is compared as well, so a document whose files already carry this
         // time is left alone even when the Unikeys entry was missing.

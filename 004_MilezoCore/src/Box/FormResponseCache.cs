@@ -22,7 +22,7 @@ internal sealed class FormResponseCache
     public FormResponseCache(string workDirName)
     {
         _workDirName = workDirName;
-        _mode = CreateMode(workDirName + "CACHE\\CONFIG.TXT", out _configWords);
+        _mode = CreateMode(Path.Combine(workDirName, "CACHE", "CONFIG.TXT"), out _configWords);
     }
 
     public bool Allowed(string formName) => _mode switch
@@ -40,7 +40,7 @@ internal sealed class FormResponseCache
         if (entry is not {Actual: 1})
             return false;
 
-        var path = _workDirName + "CACHE\\" + entry.FileName;
+        var path = Path.Combine(_workDirName, "CACHE", entry.FileName);
         byte[] text;
         try
         {
@@ -87,7 +87,7 @@ internal sealed class FormResponseCache
         entry.Lines = answer.Lines.Count + (answer.TrailingFragment is null ? 0 : 1);
         entry.Actual = 1;
 
-        var path = _workDirName + "CACHE\\" + entry.FileName;
+        var path = Path.Combine(_workDirName, "CACHE", entry.FileName);
         try
         {
             using FileStream stream = File.Create(path);

@@ -36,6 +36,9 @@ public sealed class RightsEntry
     /// <summary>Разрешённые месяцы периода; <c>null</c> — не заданы.</summary>
     public bool[]? PeriodMonths { get; set; }
 
+    /// <summary>Номер пользователя в файле прав (с 1), как его возвращает Authenticate.</summary>
+    public int RId { get; internal set; }
+
     /// <summary>Исходные строки записи.</summary>
     public List<string> RawLines { get; } = new();
 

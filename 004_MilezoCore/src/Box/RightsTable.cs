@@ -21,6 +21,9 @@ public sealed partial class RightsTable
 
     public List<RightsEntry> Users { get; } = new();
 
+    /// <summary>Имена пользователей в порядке файла прав.</summary>
+    public IReadOnlyList<string> UserNames => Users.ConvertAll(u => u.User);
+
     /// <summary>
     /// 0, если пара имя/пароль не найдена, иначе номер пользователя в таблице (с 1).
     /// </summary>
@@ -110,6 +113,7 @@ public sealed partial class RightsTable
             }
             RightsEntry entry = ParseUser(s, table, cur);
             table.Users.Add(entry);
+            entry.RId = table.Users.Count;
 
             s = cur.NextSignificant();
             if (s == null)

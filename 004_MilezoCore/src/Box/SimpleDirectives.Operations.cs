@@ -940,7 +940,7 @@ public sealed partial class SimpleDirectives
 		char ch = MilezoAscii.UpCase(fullKey[0]);
 		if (ch < 'A' || ch > 'L')
 			return;
-		string monthDir = _workDirName + "TXA\\" + TxaDirectories.MonthDirs[ch - 65] + "\\";
+		string monthDir = Path.Combine(_workDirName, "TXA", TxaDirectories.MonthDirs[ch - 65]) + Path.DirectorySeparatorChar;
 		TryDeleteFile(monthDir + fullKey + ".TXA");
 		TryDeleteFile(monthDir + fullKey + ".DES");
 	}
@@ -1307,7 +1307,7 @@ public sealed partial class SimpleDirectives
 	public string? BoxDirPath
 	{
 		get => _boxDirPath;
-		set => _boxDirPath = value == null || value.EndsWith('\\') ? value : value + "\\";
+		set => _boxDirPath = value == null || Path.EndsInDirectorySeparator(value) ? value : value + Path.DirectorySeparatorChar;
 	}
 
 	void DirectiveP(string s, RequestHeader header, DispatchResult result)
@@ -1546,7 +1546,7 @@ public sealed partial class SimpleDirectives
 	{
 		if (BoxDirPath == null)
 			return;
-		string root = BoxDirPath.EndsWith('\\') ? BoxDirPath : BoxDirPath + "\\";
+		string root = Path.EndsInDirectorySeparator(BoxDirPath) ? BoxDirPath : BoxDirPath + Path.DirectorySeparatorChar;
 		string stamp = JournalModifier.TimeStampOf(_clock);
 		var start = _stats.StartTime;
 		string startL = (start.Hour * 1000000 + start.Minute * 10000 + start.Second * 100 + start.Millisecond / 10).ToString();
@@ -1559,7 +1559,7 @@ public sealed partial class SimpleDirectives
 		try
 		{
 			foreach (string sub in Directory.EnumerateDirectories(dir))
-				UpdateUptiDir(sub + "\\", stamp, startL);
+				UpdateUptiDir(sub + Path.DirectorySeparatorChar, stamp, startL);
 		}
 		catch (IOException)
 		{

@@ -49,6 +49,7 @@ public sealed partial class SimpleDirectives
 		_formRunner ??= new FormRunner(_workDirName, _accounts, BoxDirPath);
 		_formRunner.Accounting = _balance?.Runtime;
 		_formRunner.UsersToExtrd = OutRightsToExtrd;
+		_formRunner.RulesToExtrd = mode => OutRulesToExtrd(mode, entry);
 		_formRunner.JournalQuery = qs => JournalQueryForForms(qs, header, entry);
 		var ctx = BuildRequestContext(header);
 		var runResult = _formRunner.Run(form, _formBody!, answers, header.ForMF, header.ForML, header.ForDF, header.ForDL,
@@ -109,12 +110,34 @@ public sealed partial class SimpleDirectives
 		_formRunner ??= new FormRunner(_workDirName, _accounts, BoxDirPath);
 		_formRunner.Accounting = _balance?.Runtime;
 		_formRunner.UsersToExtrd = OutRightsToExtrd;
+		_formRunner.RulesToExtrd = mode => OutRulesToExtrd(mode, entry);
 		_formRunner.JournalQuery = qs => JournalQueryForForms(qs, header, entry);
 		var ctxG = BuildRequestContext(header);
 		var runResult = _formRunner.RunFromFile(file, answers, header.ForMF, header.ForML, header.ForDF, header.ForDL,
 			header.CommaNumbersMode, header.FullAccuracyMode, _trueMonth, _date.TrueDay, _date.Year, _clock, header.User, ctxG, header.ServerFilter1, header.ServerFilter2);
 		lines.AddRange(runResult.Lines);
 		result.TrailingFragment = runResult.Trailing;
+	}
+
+	/// <summary>
+	/// [TF]: строки дерева видов операций (как T) в поля tf.1…tf.N, их баллоны в tfb.*;
+	/// '+' — всё дерево без фильтра ветвей. Возвращает число строк.
+	/// </summary>
+	double OutRulesToExtrd(string mode, RightsEntry entry)
+	{
+		var extrd = _balance?.Runtime?.Extrd;
+		if (extrd == null)
+			return 0;
+		EnsureTreeCompiled();
+		ClearRulesInExtrd(extrd);
+		var rows = RulesOutliner.OutRulesToExtrd(_casTree!, entry.Branches, all: mode == "+");
+		for (int i = 1; i <= rows.Count; i++)
+		{
+			extrd.Set("tf." + i, rows[i - 1].Line, RafineRfz);
+			extrd.Set("tfb." + i, rows[i - 1].Balloon ?? "", RafineRfz);
+		}
+		extrd.Set("tf.N", "", rows.Count);
+		return rows.Count;
 	}
 
 	static void ParseRawAnswers(RequestHeader header, List<string> answers)

@@ -135,7 +135,7 @@ public sealed partial class SimpleDirectives
 			return;
 		}
 
-		string path = _workDirName + "TXA\\" + TxaDirectories.MonthDirs[key[0] - 65] + "\\" + key + ".TXA";
+		string path = Path.Combine(_workDirName, "TXA", TxaDirectories.MonthDirs[key[0] - 65], key + ".TXA");
 		if (!File.Exists(path))
 		{
 			result.Write(reportMissing ? E71NoTxa + key + ".TXA" : key + " ");

@@ -258,7 +258,7 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 		bool compressionMode = false, bool newIndexMode = false, bool dualMode = false, ServerClock? clock = null,
 		CasTree? casTree = null, JournalDatabase? journal = null, bool[]? storeFactsFlags = null, AccountTree? accounts = null)
 	{
-		_workDirName = dataDir.EndsWith('\\') ? dataDir : dataDir + "\\";
+		_workDirName = Path.EndsInDirectorySeparator(dataDir) ? dataDir : dataDir + Path.DirectorySeparatorChar;
 		_rights = rights;
 		_serverLabel = serverLabel != null ? serverLabel + " " : DetectLabel(_workDirName);
 		_accountCount = accountCount;
@@ -408,7 +408,7 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 			}
 		}
 
-		string path = UpCaseAscii(_workDirName) + "HELP\\" + topic + ".HLP";
+		string path = Path.Combine(_workDirName, "HELP", topic + ".HLP");
 		if (!File.Exists(path))
 		{
 			result.Add(NoSuchFile + path);

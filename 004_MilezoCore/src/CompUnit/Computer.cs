@@ -51,6 +51,7 @@ public sealed class Computer
 	public IReadOnlyDictionary<string, string>? RequestContext { get; set; }
 	public Func<string, string>? JournalQuery { get; set; }
 	public Func<string, double>? UsersToExtrd { get; set; }
+	public Func<string, double>? RulesToExtrd { get; set; }
 	public bool InputAllowed { get; set; } = true;
 	public string ServerFilter1 { get; set; } = "";
 	public string ServerFilter2 { get; set; } = "";
@@ -219,8 +220,6 @@ public sealed class Computer
 					break;
 				case 'P':
 					PrintVar(cc, err.Report);
-					if (err.error != null)
-						err.error = cc.SrcLine + ":" + cc.SrcPos + " " + err.error;
 					break;
 				case 'g':
 				{
@@ -1999,8 +1998,13 @@ public sealed class Computer
 					stack[top] = new StackElem(3.14159265358e+27, JournalQuery?.Invoke(key) ?? "I/O error");
 					return true;
 				}
-			case 97:
-				computerErr.Invoke(" [TF] — выгрузка дерева видов операций в EXTRD не перенесена", cc);
+			case 97:  // [TF] — дерево видов операций в поля tf.*
+				if (!SuperValue.Is(stack[top].R))
+				{
+					computerErr.Invoke(NonString, cc);
+					return true;
+				}
+				stack[top] = new StackElem(RulesToExtrd?.Invoke(stack[top].St) ?? 0, "");
 				return true;
 			case 69:  // наличие фактов в диапазоне месяцев
 				{

@@ -663,9 +663,10 @@ public class ExprCompiler
                 MF(ref ch0);
                 return;
             }
-            case "DT": case "HZ":
+            // DT, HZ, PW and RE have no case in Computer: they fall to the default branch as not
+            // ported.
             case "PS": case "TA":
-            case "SF": case "PW": case "HC":
+            case "SF": case "HC":
             {
                 NextCh();
                 Expression();
@@ -963,7 +964,7 @@ public class ExprCompiler
                 NextCh();
                 PushFun(ch0);
                 return;
-            case "TM": case "CO": case "RE": case "F1": case "F2": case "HA":
+            case "TM": case "CO": case "F1": case "F2": case "HA":
             {
                 NextCh();
                 if (_ch != ']')

@@ -126,13 +126,18 @@ public sealed class FormCompiler : ExprCompiler
         List<string> lines;
         try
         {
-            lines = PasTextFile.ReadLines(path);
+            var raw = File.ReadAllBytes(path);
+            if (EncryptedForms.IsEncrypted(raw)) raw = EncryptedForms.Decrypt(raw);
+            lines = PasTextFile.ReadLines(raw);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             CompilerError("Нет файла " + path);
             return;
         }
+        catch (InvalidDataException ex) { CompilerError(ex.Message); return; }
+        // Без ресурса ключа расшифровщик не загружается: ответом служит его собственный текст ошибки.
+        catch (TypeInitializationException ex) { CompilerError(ex.InnerException?.Message ?? ex.Message); return; }
         _srcFile = 2;
         _lineNum = 0;
         ConstFlagClear();

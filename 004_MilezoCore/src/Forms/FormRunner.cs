@@ -40,6 +40,7 @@ public sealed class FormRunner
 
     public AccountingRuntime? Accounting { get; set; }
     public Func<string, double>? UsersToExtrd { get; set; }
+    public Func<string, double>? RulesToExtrd { get; set; }
     public Func<string, string>? JournalQuery { get; set; }
 
     /// <summary>Run the form named <paramref name="formName"/> using the supplied answers.</summary>
@@ -134,6 +135,7 @@ public sealed class FormRunner
             Accounts = _accounts,
             Accounting = Accounting,
             UsersToExtrd = UsersToExtrd,
+            RulesToExtrd = RulesToExtrd,
             JournalQuery = JournalQuery,
             WorkDirName = _workDirName,
             BoxName = _boxName,
@@ -318,13 +320,15 @@ public sealed class FormRunner
         List<string> paths = new List<string> { path };
         // All *.lib files in the work directory are compiled together with LIBRARY.RPT as one
         // program.
-        paths.AddRange(Directory.GetFiles(workDirName, "*.lib"));
+        paths.AddRange(Directory.GetFiles(workDirName, "*.lib", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }));
         FormProgram program = FormCompiler.CompileFiles(paths, accounts, false, 18000, factsProto);
         if (program.Error is not null) return program;
         // The leading 'x' keeps execution that reaches the end of the preceding code from falling
         // into the library.
         List<CmdNode> cmds = new List<CmdNode> { new CmdNode { Cmd = 'x' } };
         cmds.AddRange(program.Commands);
+        // The profiler books time spent in these commands to the library (ServerProfiler.Charge).
+        foreach (CmdNode cmd in cmds) cmd.ProfileIsLibrary = true;
         return new FormProgram { Commands = cmds };
     }
 }

@@ -192,7 +192,18 @@ public sealed class JournalDatabase
         if (File.Exists(inflatio)) File.Delete(inflatio);
     }
 
-    private FileStream OpenMonth(int month) =>
-        File.OpenRead(Path.Combine(_workDirName, Sym(_year, month)));
+    /// <summary>Путь к месячному файлу года; 1-based month 1..12.</summary>
+    public string MonthPath(int month) => Path.Combine(_workDirName, Sym(_year, month));
+
+    /// <summary>
+    /// Заносит ключ операции в индекс с 1-based номером записи и учитывает его в <see cref="MaxUnikey"/>.
+    /// </summary>
+    public void NoteUnikey(string unikey, long recordNumber)
+    {
+        Unikeys.Add(unikey, recordNumber);
+        if (string.CompareOrdinal(unikey, MaxUnikey) > 0) MaxUnikey = unikey;
+    }
+
+    private FileStream OpenMonth(int month) => File.OpenRead(MonthPath(month));
 
 }

@@ -40,6 +40,16 @@ public sealed class AccountTree
         return _byName.TryGetValue(name, out var node) ? node : null;
     }
 
+    /// <summary>
+    /// Test mode: the category account of user <paramref name="rid"/> ("K" + number) under the root,
+    /// created once.
+    /// </summary>
+    public void AddCategories(int rid)
+    {
+        string name = "K" + rid;
+        if (Find(name) == null) AccountTreeEdit.MakeAcnt(this, Root, name, "Категория пользователя " + rid, 1);
+    }
+
     /// <summary>Discards the cached name index after structural edits.</summary>
     public void InvalidateNameIndex() => _byName = null;
 

@@ -1,0 +1,194 @@
+using Milezo.Core;
+using Milezo.Core.Box;
+using Milezo.Core.Journal;
+using Milezo.Core.Trees;
+using Xunit;
+
+namespace Milezo.Tests;
+
+/// <summary>
+/// Директивы журнала O, D, P, L, J через SimpleDirectives, как их вызывает сервер, на копии базы-примера
+/// (сегодня 15 марта 2025: март — текущий месяц).
+/// </summary>
+public sealed class JournalDirectivesTests : IDisposable
+{
+	readonly string _dir = Path.Combine(Path.GetTempPath(), "h5-journal-" + Guid.NewGuid().ToString("N"));
+	SimpleDirectives _sd;
+
+	public JournalDirectivesTests()
+	{
+		string src = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "example", "base");
+		if (!Directory.Exists(src))
+			src = Path.Combine(FindRoot(), "example", "base");
+		foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
+		{
+			string to = Path.Combine(_dir, Path.GetRelativePath(src, f));
+			Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+			File.Copy(f, to);
+		}
+
+		TxaDirectories.Ensure(_dir);
+		AddGroupKinds(Path.Combine(_dir, "CAS.RUL"));
+		_sd = Start();
+	}
+
+	/// <summary>Виды операций { и } верхнего уровня (записи CAS.RUL по 321 байту), если их нет в примере.</summary>
+	static void AddGroupKinds(string rul)
+	{
+		var root = CasTreeLoader.Load(rul).Root;
+		if (root.Children.Any(c => c.Node.Name == "{"))
+			return;
+		var bytes = File.ReadAllBytes(rul).ToList();
+		for (int k = 0; k < 2; k++)
+		{
+			bytes[261 + 4 * (root.Children.Count + k)] = 1;            // ссылка List корня
+			var rec = new byte[321];
+			rec[5] = 1;                                                // имя — Паскаль-строка длины 1
+			rec[6] = (byte)"{}"[k];
+			bytes.AddRange(rec);
+		}
+
+		File.WriteAllBytes(rul, bytes.ToArray());
+	}
+
+	static string FindRoot()
+	{
+		var d = new DirectoryInfo(AppContext.BaseDirectory);
+		while (d != null && !File.Exists(Path.Combine(d.FullName, "Milezo.sln")))
+			d = d.Parent;
+		return d?.FullName ?? "/work/main";
+	}
+
+	SimpleDirectives Start()
+	{
+		var clock = ServerClock.Fixed(2025, 3, 15);
+		return new SimpleDirectives(_dir, RightsTable.Load(Path.Combine(_dir, "_RIGHTS_.MILEZO"), 3), clock: clock,
+			casTree: CasTreeLoader.Load(Path.Combine(_dir, "CAS.RUL")), accounts: AccountTreeLoader.Load(Path.Combine(_dir, "ACNT.A3P")));
+	}
+
+	public void Dispose() => Directory.Delete(_dir, true);
+
+	string Ask(string directive, string user = "IVANOV", string pswd = "1111", string desire = "")
+	{
+		var line = MilezoEncoding.Cp866.GetBytes(user + "·" + pswd + "·" + desire + "·" + directive);
+		var r = _sd.Dispatch(RequestHeader.Parse(line));
+		return string.Join("\n", r.Lines) + r.TrailingFragment;
+	}
+
+	const string Cash = " ·Касса·50 51·";
+	const string Buyers = " ·Покупатели·51 62·";
+
+	[Fact]
+	public void O_EntersInTwoMonths_AndARestartFindsThem()
+	{
+		Assert.Equal("CAAA-001 ", Ask("O 100" + Cash + "··сегодня·"));
+		Assert.Equal("BAAA-002 ", Ask("O MC=2 DC=5 200" + Cash));
+		Assert.True(File.Exists(Path.Combine(_dir, "202502.F3P")) && File.Exists(Path.Combine(_dir, "202503.F3P")));
+
+		_sd = Start();
+		string j = Ask("J");
+		Assert.Contains("BAAA-002 05.02 200 IVANOV ·Касса·50 51·", j);
+		Assert.Contains("CAAA-001 15.03 100 IVANOV ·Касса·50 51···сегодня·", j);
+		Assert.Equal("CAAA-003 ", Ask("O 1" + Cash));
+	}
+
+	[Fact]
+	public void O_Key_ChangesTheOperation()
+	{
+		Ask("O MC=2 DC=5 200" + Cash);
+		Assert.Equal("BAAA-001", Ask("O KEY=BAAA-001 350" + Buyers));
+		Assert.StartsWith("BAAA-001 05.02 350 IVANOV ·Покупатели·51 62·", Ask("J BAAA-001"));
+		Assert.True(_sd.BalanceDirty);
+	}
+
+	[Fact]
+	public void D_DeletesOneAndAGroup()
+	{
+		Ask("O 100" + Cash);
+		Ask("O 0 ·{·");
+		Ask("O 5" + Cash);
+		Ask("O 0 ·}·");
+		Assert.Equal("удалено", Ask("D CAAA-001"));
+		Assert.Equal("E-45: нельзя удалять { или }", Ask("D CAAA-002"));
+		Assert.Equal("удалено", Ask("D { CAAA-002 CAAA-004 }"));
+		Assert.Equal("", Ask("J"));
+		Assert.Equal("E-25: нет опеpации с ключом CAAA-003", Ask("O KEY=CAAA-003 1" + Cash));
+		Assert.Equal(0, JournalDatabase.Scan(_dir, 2025).OpsQns(3));
+	}
+
+	[Fact]
+	public void O_DateAndRightRules()
+	{
+		Assert.Equal("E-70: нельзя вводить опеpации в будущий месяц", Ask("O MC=4 1" + Cash));
+		Assert.Equal("E-70: номеp дня больше гpаницы месяца", Ask("O MC=2 DC=30 1" + Cash));
+		Assert.Equal("E-03: нет пpава на вмешательство в февpаль", Ask("O MC=2 DC=5 1" + Cash, "PETROV", "2222"));
+		Assert.StartsWith("E-03: нет пpава на использование ветви Капитал", Ask("O 1 ·Капитал·51 80·", "PETROV", "2222"));
+		Ask("O 0 ·{·");
+		Assert.Equal("E-45: нельзя изменять опеpации { или }", Ask("O KEY=CAAA-001 1" + Cash));
+		Ask("O 1" + Cash);
+		Assert.Equal("E-03: нет пpава на модификацию опеpаций пользователя IVANOV", Ask("O KEY=CAAA-002 1" + Buyers, "PETROV", "2222"));
+	}
+
+	[Fact]
+	public void O_EarlierDay_IsInsertedBeforeLaterDays()
+	{
+		Ask("O DC=10 1" + Cash);
+		Ask("O DC=12 2" + Cash);
+		Assert.Equal("CAAA-003 ", Ask("O DC=3 3" + Cash));
+		var lines = Ask("J").Split('\n');
+		Assert.Equal(new[] { "CAAA-003", "CAAA-001", "CAAA-002" }, lines.Select(l => l[..8]));
+		Assert.StartsWith("CAAA-002 12.03 2", Ask("J CAAA-002"));
+		var db = JournalDatabase.Scan(_dir, 2025);
+		Assert.Equal(new long[] { 0, 1, 2 }, new[] { db.DayAddr(3, 3), db.DayAddr(3, 10), db.DayAddr(3, 12) });
+		Assert.False(File.Exists(Path.Combine(_dir, "202503.F3P.BAK")));
+	}
+
+	[Fact]
+	public void J_ListsOnlyWhatTheUserMaySee_WithinTheDesiredMonths()
+	{
+		Ask("O MC=2 DC=5 1" + Cash);
+		Ask("O 2" + Buyers, "PETROV", "2222");
+		Assert.Equal(2, Ask("J").Split('\n').Length);
+		Assert.StartsWith("CAAA-002 15.03 2 PETROV", Ask("J", "PETROV", "2222"));
+		Assert.Equal("E-03: нет пpава на пpосмотp опеpаций пользователя IVANOV", Ask("J BAAA-001", "PETROV", "2222"));
+		Assert.StartsWith("CAAA-002", Ask("J", desire: "   C C"));
+		Assert.StartsWith("BAAA-001", Ask("J", desire: "        IVANOV"));
+	}
+
+	[Fact]
+	public void L_ReturnsTheDocumentText()
+	{
+		Ask("O 100" + Cash);
+		File.WriteAllLines(Path.Combine(_dir, "TXA", "C-MAR", "CAAA-001.TXA"), new[] { "Приходный ордер", "100" }, MilezoEncoding.Cp866);
+		Assert.Equal("Приходный ордер\n100", Ask("L CAAA-001"));
+		Assert.Equal("E-25: нет опеpации CAAA-009", Ask("L CAAA-009"));
+	}
+
+	[Fact]
+	public void P_Key_MarksTheBalanceDirtyFromThatMonth()
+	{
+		Ask("O MC=2 DC=5 1" + Cash);
+		_sd = Start();
+		_sd.RebuildBalance();
+		Assert.False(_sd.BalanceDirty);
+		Assert.Equal("Пересчет включен", Ask("P KEY=BAAA-001"));
+		Assert.True(_sd.BalanceDirty);
+		_sd.RebuildIfDirty();
+		Assert.Equal(2, _sd.LastRebuildStartMonth);
+		Assert.Equal("Пересчет включенE-25: нет опеpации с ключом BAAA-007", Ask("P KEY=BAAA-007"));
+	}
+
+	[Fact]
+	public void Stamp_IsReadBackByTheSelectorsScanAndTheBalanceUse()
+	{
+		var m = new JournalModifier(JournalDatabase.Scan(_dir, 2025), ServerClock.Fixed(2025, 3, 15));
+		string c = m.ReStamp("оплата", "CAAA-001", "PETROV");
+		Assert.Equal(56, c.Length);
+		Assert.Equal("AAA-001", UnikeyStamp.SelectUniKey_(c, out string ms));
+		Assert.Equal("C", ms);
+		Assert.Equal("PETROV", UnikeyStamp.SelectUserFromComment(c));
+		Assert.Equal("1503000000", UnikeyStamp.SelectTimeFromComment(c));
+		Assert.Equal("оплата", UnikeyStamp.SelectCommentFromComment(c).TrimEnd());
+		Assert.Equal(c, m.ReStamp(c, "CAAA-001", "PETROV"));
+	}
+}
