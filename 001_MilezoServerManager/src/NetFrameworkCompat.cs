@@ -4,11 +4,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
-namespace Milezo.Core.Journal
-{
-    // LicenseCheckResult.cs (ядро) подключает это пространство имён; журнал в менеджер не входит.
-}
-
 namespace System.Runtime.CompilerServices
 {
     // Срез массива a[i..j]: компилятор вызывает RuntimeHelpers.GetSubArray, которого в net48 нет.

@@ -47,7 +47,6 @@ public sealed class ExprLanguageTests : IDisposable
 		Assert.Equal("0:3 Деление на 0", Eval("1/0"));
 		Assert.Equal("|run 1:7 Сложение стpоки с числом", Run("X='a'+1"));
 		Assert.Equal(" Неизвестная функция", Eval("[QQ 1]"));
-		Assert.StartsWith(" Не перенесена грамматика функции [PW", Eval("[PW 2,3]"));
 	}
 
 	[Fact]

@@ -663,10 +663,9 @@ public class ExprCompiler
                 MF(ref ch0);
                 return;
             }
-            // DT, HZ, PW and RE have no case in Computer: they fall to the default branch as not
-            // ported.
+            case "DT": case "HZ":
             case "PS": case "TA":
-            case "SF": case "HC":
+            case "SF": case "PW": case "HC":
             {
                 NextCh();
                 Expression();
@@ -964,7 +963,7 @@ public class ExprCompiler
                 NextCh();
                 PushFun(ch0);
                 return;
-            case "TM": case "CO": case "F1": case "F2": case "HA":
+            case "TM": case "CO": case "RE": case "F1": case "F2": case "HA":
             {
                 NextCh();
                 if (_ch != ']')

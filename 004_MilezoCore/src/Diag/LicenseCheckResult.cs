@@ -1,7 +1,3 @@
-using System.Buffers;
-using System.Buffers.Binary;
-using Milezo.Core.Journal;
-
 namespace Milezo.Core.Diag;
 
 /// <summary>
