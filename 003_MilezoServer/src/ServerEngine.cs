@@ -230,7 +230,9 @@ internal static class ServerEngine
         SetState("loading");
         // Automatic timer commands and ProcessTimers run only with a full license.
         bool timersAllowed = opt.License.Mode == LicenseMode.Full;
-        NamedPipeServerStream? serverChannel = null;
+        // Каналы открываются один раз и закрываются при остановке (отмена ожидания подключения).
+        var pipesStop = new CancellationTokenSource();
+        bool pipesOpen = false;
         bool standby = false;
         try
         {
@@ -242,8 +244,8 @@ internal static class ServerEngine
         accounts = AccountTreeLoader.Load(Path.Combine(opt.DataDir, "ACNT.A3P"));
         casTree = CasTreeLoader.Load(Path.Combine(opt.DataDir, "CAS.RUL"));
         directives = CreateDirectives(rights, accounts, casTree);
-        var previous = processor;
-        processor = CreateProcessor(rights, directives);
+        // Клиенты каналов получают новый обработчик только после загрузки (до того — прежний, в ожидании W ON).
+        var next = CreateProcessor(rights, directives);
         if (timersAllowed) directives.StartAutomaticTimerCommands(opt.BoxDir);
         // периодическая запись файла статуса
         statusTimer ??= new Timer(statusCallback, null, 200, Timeout.Infinite);
@@ -262,17 +264,15 @@ internal static class ServerEngine
 
         // Break requests are processed before serving starts and again while stopping; --once
         // answers the requests already in the box, so it skips both.
-        if (previous != null) processor.ContinueBox(previous);
-        else if (!opt.Once) processor.ProcessBreakRequests(opt.BoxDir);
+        if (processor != null) next.ContinueBox(processor);
+        else if (!opt.Once) next.ProcessBreakRequests(opt.BoxDir);
+        processor = next;
 
         SetState("serving"); // сразу «сервер работает» — -probe не ждёт первого хартбита (10 с)
         lastRequestUtc = DateTime.UtcNow;
-        if (serverChannel == null)
+        if (!pipesOpen)
         {
-        serverChannel = new NamedPipeServerStream(ServerOptions.ServiceChannel,
-            PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-            PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
-            ProtocolConcurrency.BoxBytes, ProtocolConcurrency.BoxBytes);
+        pipesOpen = true;
         Console.WriteLine($"Жёсткий диск: {opt.HdBios}");
         Console.WriteLine($"Сервер работает: основной канал {ServerOptions.ServiceChannel} (истинный BOX.DAT); обменный канал {ServerOptions.ServiceChannel}. Остановка — -end.");
         if (opt.HostMode)
@@ -286,28 +286,38 @@ internal static class ServerEngine
             ServerOptions.TripMemoryCeiling();
         }
 
-        // Each pipe instance handles one client. Exceptions from ProcessClient are swallowed so
+        // Each pipe instance handles one client; once it is connected, a new instance of the same
+        // channel waits for the next client. Exceptions from ProcessClient are swallowed so
         // that Disconnect and Dispose always run. The processor is read at connection time, so a
         // reloaded base (W OFF) serves the pipes too.
-        void Serve(NamedPipeServerStream chan)
+        void Serve(Func<NamedPipeServerStream> open)
         {
-            var ct = System.Threading.CancellationToken.None;
-            chan.WaitForConnectionAsync(ct).ContinueWith(_ =>
+            var chan = open();
+            chan.WaitForConnectionAsync(pipesStop.Token).ContinueWith(_ =>
             {
-                if (chan.IsConnected) { try { processor!.ProcessClient(chan); } catch { } }
+                if (chan.IsConnected)
+                {
+                    try { if (!pipesStop.IsCancellationRequested) Serve(open); }
+                    catch (Exception e) { Console.WriteLine("Канал не открыт заново: " + e.Message); }
+                    try { processor!.ProcessClient(chan); } catch { }
+                }
                 try { chan.Disconnect(); } catch { }
                 try { chan.Dispose(); } catch { }
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.None, System.Threading.Tasks.TaskScheduler.Default);
         }
 
-        Serve(serverChannel);
-        // один канал на юзера
-        for (int k = 1; k < rights.Users.Count; k++)
-        { var s = new NamedPipeServerStream(ServerOptions.UserPath(k),
+        Serve(() => new NamedPipeServerStream(ServerOptions.ServiceChannel,
             PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
-            opt.ReceiveBuffer, opt.SendBuffer);
-          Serve(s); Console.WriteLine($"Пользователь {rights.UserNames[(byte)k]}: канал {ServerOptions.UserPath(k)}"); }
+            ProtocolConcurrency.BoxBytes, ProtocolConcurrency.BoxBytes));
+        // один канал на юзера
+        for (int k = 1; k < rights.Users.Count; k++)
+        { int user = k;
+          Serve(() => new NamedPipeServerStream(ServerOptions.UserPath(user),
+            PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
+            opt.ReceiveBuffer, opt.SendBuffer));
+          Console.WriteLine($"Пользователь {rights.UserNames[(byte)k]}: канал {ServerOptions.UserPath(k)}"); }
         }
 
         bool serving = true;
@@ -316,8 +326,11 @@ internal static class ServerEngine
             Interlocked.Increment(ref loopTick);
             if (token.IsCancellationRequested || directives.DownRequested || directives.RebootRequested) break;
             // Архивная пауза: сохранить то, что держим, и не обслуживать запросы, пока флаг действует.
+            // Пауза держит замок запросов, так что и клиенты каналов ждут её конца.
             if (ArchivePause.IsRequested(opt.DataDir, DateTime.UtcNow, out _))
             {
+                processor!.RunExclusive(() =>
+                {
                 directives.SaveAccountsIfNeeded();
                 SetState(ArchivePause.StateName);
                 Console.WriteLine($"Архивная пауза: запросы не обслуживаются, пока есть {ArchivePause.FileName}.");
@@ -326,6 +339,7 @@ internal static class ServerEngine
                     Interlocked.Increment(ref loopTick);
                     token.WaitHandle.WaitOne(500);
                 }
+                });
                 Console.WriteLine("Архивная пауза снята.");
                 SetState("serving");
                 lastRequestUtc = DateTime.UtcNow;
@@ -339,7 +353,7 @@ internal static class ServerEngine
             if (idx == null)
             {
                 // без запросов: пересчёт итогов, затем проверка простоя (--idle-exit-min)
-                directives.RebuildIfDirty();
+                processor.RunExclusive(directives.RebuildIfDirty);
                 if (opt.IdleExitMinutes is { } idle && DateTime.UtcNow - lastRequestUtc >= TimeSpan.FromMinutes(idle))
                 {
                     Console.WriteLine($"Нет запросов {idle:0.##} мин — сервер засыпает (standby).");
@@ -354,7 +368,7 @@ internal static class ServerEngine
         if (!directives.RebootRequested) break;
         // W OFF: сохранить план счетов и перечитать базу.
         Console.WriteLine("W OFF: перезагрузка базы.");
-        directives.SaveAccountsIfNeeded();
+        processor.RunExclusive(directives.SaveAccountsIfNeeded);
         SetState("loading");
         }
         }
@@ -371,17 +385,18 @@ internal static class ServerEngine
         lock (statusLock) { timerStopped = true; }   // таймер статуса больше не обновляет статус-файл
         statusTimer?.Dispose();
         SetState("stopping");
-        if (opt.Once) directives.SaveAccountsIfNeeded();
+        if (opt.Once) processor!.RunExclusive(directives.SaveAccountsIfNeeded);
         else processor!.ProcessBreakRequests(opt.BoxDir);
         if (!opt.NoBaseImage)
+            processor.RunExclusive(() =>
         {
             directives.RebuildIfDirty();
             Console.WriteLine(directives.SaveBaseImage(out var savedInfo) ? "Образ базы записан: " + savedInfo : "Образ базы не записан.");
-        }
+        });
         SetState(standby ? "standby" : "down");
 
         Console.WriteLine("Сервер панчу.");
-        serverChannel?.Dispose();
+        pipesStop.Cancel();
         return 0;
     }
 }

@@ -58,9 +58,22 @@ public sealed class FormDirectivesTests : IDisposable
 		string before = Ask("R ACCOUNTS");
 		Assert.StartsWith("Счета и остатки\n50 Касса                          10000.00", before);
 		Assert.Contains("   ООО Ромашка", before);
-		Ask("O 100 ·Капитал·51 80·");
+		Ask("O 100 ·Капитал·Взнос в уставный капитал·");
 		Assert.Contains("51 Расчетный счет                 50100.00", Ask("R ACCOUNTS"));
 		Assert.Equal("E-03: нет пpава на запуск фоpмы TABLE", Ask("R TABLE", "PETROV", "2222"));
+	}
+
+	[Fact]
+	public void R_AnswersFromTheCache_UntilTheDataChange()
+	{
+		Directory.CreateDirectory(Path.Combine(_dir, "CACHE"));
+		File.WriteAllText(Path.Combine(_dir, "CACHE", "CONFIG.TXT"), "THESE+\r\nACCOUNTS\r\n");
+		Ask("R ACCOUNTS");
+		File.WriteAllText(Path.Combine(_dir, "CACHE", "10000001"), "из кэша\r\n", MilezoEncoding.Cp866);
+		Assert.Equal("из кэша", Ask("R ACCOUNTS"));
+		Assert.StartsWith("Таблица", Ask("R TABLE"));
+		Ask("O 100 ·Капитал·Взнос в уставный капитал·");
+		Assert.Contains("51 Расчетный счет                 50100.00", Ask("R ACCOUNTS"));
 	}
 
 	[Fact]
@@ -126,7 +139,7 @@ public sealed class FormDirectivesTests : IDisposable
 	[Fact]
 	public void BaseImage_WritesAndReadsBackTheCompiledForms()
 	{
-		Ask("O 100 ·Капитал·51 80·");
+		Ask("O 100 ·Капитал·Взнос в уставный капитал·");
 		string expected = Ask("R ACCOUNTS");
 		Assert.True(_sd.SaveBaseImage(out string info), info);
 		_sd = Start();

@@ -28,27 +28,7 @@ public sealed class JournalDirectivesTests : IDisposable
 		}
 
 		TxaDirectories.Ensure(_dir);
-		AddGroupKinds(Path.Combine(_dir, "CAS.RUL"));
 		_sd = Start();
-	}
-
-	/// <summary>Виды операций { и } верхнего уровня (записи CAS.RUL по 321 байту), если их нет в примере.</summary>
-	static void AddGroupKinds(string rul)
-	{
-		var root = CasTreeLoader.Load(rul).Root;
-		if (root.Children.Any(c => c.Node.Name == "{"))
-			return;
-		var bytes = File.ReadAllBytes(rul).ToList();
-		for (int k = 0; k < 2; k++)
-		{
-			bytes[261 + 4 * (root.Children.Count + k)] = 1;            // ссылка List корня
-			var rec = new byte[321];
-			rec[5] = 1;                                                // имя — Паскаль-строка длины 1
-			rec[6] = (byte)"{}"[k];
-			bytes.AddRange(rec);
-		}
-
-		File.WriteAllBytes(rul, bytes.ToArray());
 	}
 
 	static string FindRoot()
@@ -75,8 +55,8 @@ public sealed class JournalDirectivesTests : IDisposable
 		return string.Join("\n", r.Lines) + r.TrailingFragment;
 	}
 
-	const string Cash = " ·Касса·50 51·";
-	const string Buyers = " ·Покупатели·51 62·";
+	const string Cash = " ·Касса·Получение наличных·";
+	const string Buyers = " ·Покупатели·Оплата от покупателя·";
 
 	[Fact]
 	public void O_EntersInTwoMonths_AndARestartFindsThem()
@@ -87,8 +67,8 @@ public sealed class JournalDirectivesTests : IDisposable
 
 		_sd = Start();
 		string j = Ask("J");
-		Assert.Contains("BAAA-002 05.02 200 IVANOV ·Касса·50 51·", j);
-		Assert.Contains("CAAA-001 15.03 100 IVANOV ·Касса·50 51···сегодня·", j);
+		Assert.Contains("BAAA-002 05.02 200 IVANOV ·Касса·Получение наличных·", j);
+		Assert.Contains("CAAA-001 15.03 100 IVANOV ·Касса·Получение наличных···сегодня·", j);
 		Assert.Equal("CAAA-003 ", Ask("O 1" + Cash));
 	}
 
@@ -97,13 +77,14 @@ public sealed class JournalDirectivesTests : IDisposable
 	{
 		Ask("O MC=2 DC=5 200" + Cash);
 		Assert.Equal("BAAA-001", Ask("O KEY=BAAA-001 350" + Buyers));
-		Assert.StartsWith("BAAA-001 05.02 350 IVANOV ·Покупатели·51 62·", Ask("J BAAA-001"));
+		Assert.StartsWith("BAAA-001 05.02 350 IVANOV ·Покупатели·Оплата от покупателя·", Ask("J BAAA-001"));
 		Assert.True(_sd.BalanceDirty);
 	}
 
 	[Fact]
 	public void D_DeletesOneAndAGroup()
 	{
+		_sd.RebuildBalance();
 		Ask("O 100" + Cash);
 		Ask("O 0 ·{·");
 		Ask("O 5" + Cash);
@@ -114,6 +95,15 @@ public sealed class JournalDirectivesTests : IDisposable
 		Assert.Equal("", Ask("J"));
 		Assert.Equal("E-25: нет опеpации с ключом CAAA-003", Ask("O KEY=CAAA-003 1" + Cash));
 		Assert.Equal(0, JournalDatabase.Scan(_dir, 2025).OpsQns(3));
+		// Пересчет текущего месяца после удаления не удваивает его обороты.
+		Assert.Contains("50 Касса                          10000.00", Ask("R ACCOUNTS"));
+	}
+
+	[Fact]
+	public void A_month_file_in_lower_case_sets_the_year()
+	{
+		File.WriteAllBytes(Path.Combine(_dir, "202403.f3p"), []);
+		Assert.Equal(2024, ServerDateContext.Detect(_dir, ServerClock.Fixed(2025, 3, 15)).Year);
 	}
 
 	[Fact]
@@ -122,7 +112,7 @@ public sealed class JournalDirectivesTests : IDisposable
 		Assert.Equal("E-70: нельзя вводить опеpации в будущий месяц", Ask("O MC=4 1" + Cash));
 		Assert.Equal("E-70: номеp дня больше гpаницы месяца", Ask("O MC=2 DC=30 1" + Cash));
 		Assert.Equal("E-03: нет пpава на вмешательство в февpаль", Ask("O MC=2 DC=5 1" + Cash, "PETROV", "2222"));
-		Assert.StartsWith("E-03: нет пpава на использование ветви Капитал", Ask("O 1 ·Капитал·51 80·", "PETROV", "2222"));
+		Assert.StartsWith("E-03: нет пpава на использование ветви Капитал", Ask("O 1 ·Капитал·Взнос в уставный капитал·", "PETROV", "2222"));
 		Ask("O 0 ·{·");
 		Assert.Equal("E-45: нельзя изменять опеpации { или }", Ask("O KEY=CAAA-001 1" + Cash));
 		Ask("O 1" + Cash);
@@ -158,9 +148,9 @@ public sealed class JournalDirectivesTests : IDisposable
 	[Fact]
 	public void L_ReturnsTheDocumentText()
 	{
-		Ask("O 100" + Cash);
-		File.WriteAllLines(Path.Combine(_dir, "TXA", "C-MAR", "CAAA-001.TXA"), new[] { "Приходный ордер", "100" }, MilezoEncoding.Cp866);
-		Assert.Equal("Приходный ордер\n100", Ask("L CAAA-001"));
+		Ask("O 100 ·Касса·Кассовый ордер·");
+		_sd.RebuildIfDirty();
+		Assert.Equal("Кассовый ордер\nСумма       100.00", Ask("L CAAA-001"));
 		Assert.Equal("E-25: нет опеpации CAAA-009", Ask("L CAAA-009"));
 	}
 

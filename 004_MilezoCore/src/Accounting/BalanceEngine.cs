@@ -91,6 +91,10 @@ public sealed class BalanceEngine
         else
         {
             Runtime.Facts.ClearFrom(_journal.Year, startMonth, 1);
+            // Turnovers of a month that is posted again are dropped, so CdcMonth neither keeps nor
+            // carries them into the rest vector.
+            foreach (var a in _accounts.Preorder())
+                if (a.Record.MC >= startMonth) { a.Record.M_OD = 0; a.Record.M_OK = 0; }
         }
         Runtime.CurrentDoc = null;
 

@@ -9,7 +9,7 @@ namespace Milezo.Core.Box;
 /// </summary>
 public sealed partial class BoxProcessor
 {
-    private readonly object _gate = new();
+    private object _gate = new();
     private string? _boxDir;
 
     /// <summary>
@@ -71,13 +71,25 @@ public sealed partial class BoxProcessor
         if (left > 0) TransportLog?.Invoke($"Транспорт: при остановке в box остались неполученные ответы: {left}");
     }
 
-    /// <summary>Один клиент именованного канала: строка запроса, ответ в тот же поток.</summary>
+    /// <summary>Действие под тем же замком, что и запросы файлов и каналов (пауза, пересборка, запись при W OFF).</summary>
+    public void RunExclusive(Action action)
+    {
+        lock (_gate) action();
+    }
+
+    /// <summary>
+    /// Один клиент именованного канала: запрос — то, что клиент передал одной записью (как содержимое
+    /// файла <c>*.IN</c>: строка запроса, у G за ней тело формы), ответ в тот же поток.
+    /// </summary>
     public void ProcessClient(Stream stream)
     {
         DateTime received = DateTime.Now;
-        byte[]? line = RequestLineReader.ReadLines(stream).FirstOrDefault();
-        if (line == null) return;
-        var header = RequestHeader.Parse(line);
+        // The client keeps the pipe open for the answer, so no end of stream marks the end of the
+        // request: it is what one read returns.
+        var buffer = new byte[64 * 1024];
+        int count = stream.Read(buffer, 0, buffer.Length);
+        if (count <= 0) return;
+        var header = ParseRequest(new MemoryStream(buffer, 0, count));
         var watch = Stopwatch.StartNew();
         var result = Handle(header, "PIPE:" + stream.GetHashCode(), out string? error);
         WriteAnswer(stream, header, result);
@@ -102,13 +114,7 @@ public sealed partial class BoxProcessor
             return false;
         }
 
-        var input = new MemoryStream(content);
-        byte[] line = RequestLineReader.ReadLines(input).FirstOrDefault() ?? [];
-        var header = RequestHeader.Parse(line);
-        // G carries its form in the lines after the request line.
-        if (header.Directive.Length > 0 && MilezoAscii.UpCase(header.Directive[0]) == 'G')
-            header.FormBodyLines = RequestLineReader.ReadBodyLines(input);
-
+        var header = ParseRequest(new MemoryStream(content));
         var watch = Stopwatch.StartNew();
         var result = Handle(header, sd, out string? error);
         try
@@ -129,6 +135,16 @@ public sealed partial class BoxProcessor
             TransportLog?.Invoke($"Транспорт: не удалось удалить запрос {file}: {deleteError}");
         Report(header, result, error, watch, received);
         return deleted;
+    }
+
+    private static RequestHeader ParseRequest(Stream input)
+    {
+        byte[] line = RequestLineReader.ReadLines(input).FirstOrDefault() ?? [];
+        var header = RequestHeader.Parse(line);
+        // G carries its form in the lines after the request line.
+        if (header.Directive.Length > 0 && MilezoAscii.UpCase(header.Directive[0]) == 'G')
+            header.FormBodyLines = RequestLineReader.ReadBodyLines(input);
+        return header;
     }
 
     /// <summary>Проверка прав и монополии, затем исполнение директивы; E-04 при сбое исполнения.</summary>

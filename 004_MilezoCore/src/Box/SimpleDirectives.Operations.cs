@@ -1544,6 +1544,7 @@ public sealed partial class SimpleDirectives
 	/// </summary>
 	public void UpdateUpti()
 	{
+		_formCache?.InvalidateAll();
 		if (BoxDirPath == null)
 			return;
 		string root = Path.EndsInDirectorySeparator(BoxDirPath) ? BoxDirPath : BoxDirPath + Path.DirectorySeparatorChar;

@@ -38,6 +38,11 @@ public sealed partial class SimpleDirectives
 			return;
 		}
 
+		// Тот же запрос после последнего изменения данных получает ответ из кэша (CACHE/CONFIG.TXT).
+		_formCache ??= new FormResponseCache(_workDirName);
+		if (_formCache.TryCopy(header, result))
+			return;
+		long startTicks = _stats.TicksSinceStart;
 		EnsureBalance();
 		if (_balance != null && !_balance.DsOk)
 		{
@@ -57,6 +62,7 @@ public sealed partial class SimpleDirectives
 			header.ServerFilter1, header.ServerFilter2);
 		lines.AddRange(runResult.Lines);
 		result.TrailingFragment = runResult.Trailing;
+		_formCache.Store(header, form, result, _stats.TicksSinceStart - startTicks);
 	}
 
 	void DirectiveG(string s, RequestHeader header, DispatchResult result)

@@ -17,7 +17,7 @@ public sealed partial class SimpleDirectives
 	{
 		try
 		{
-			foreach (string file in Directory.GetFiles(_workDirName, "*.TMR"))
+			foreach (string file in Directory.GetFiles(_workDirName, "*.TMR", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }))
 			{
 				byte[] bytes = File.ReadAllBytes(file);
 				int eol = Array.IndexOf(bytes, (byte)10);

@@ -64,6 +64,9 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 
 	FormRunner? _formRunner;
 
+	// Кэш ответов форм R; сбрасывается при каждом изменении данных (UpdateUpti) и по W FORM.
+	FormResponseCache? _formCache;
+
 	VarBlock? _varBlock;
 
 	readonly bool _compressionMode;
@@ -1155,6 +1158,7 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 			_formRunner ??= new FormRunner(_workDirName, _accounts, BoxDirPath);
 			_formRunner.Accounting = _balance?.Runtime;
 			_formRunner.RecompileForms(_formBody!, result);
+			_formCache?.InvalidateAll();
 			result.Add(WFormDone);
 			return;
 		}
