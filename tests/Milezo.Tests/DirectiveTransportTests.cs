@@ -1,5 +1,6 @@
 using Milezo.Core;
 using Milezo.Core.Box;
+using Milezo.Core.Journal;
 using Milezo.Core.Trees;
 using Xunit;
 
@@ -9,11 +10,9 @@ namespace Milezo.Tests;
 /// Простые директивы (issue 3) из файла запроса на базе-примере, и правила, на которых стоит
 /// разбор запроса и файла прав.
 /// </summary>
-public sealed class DirectiveTransportTests : IDisposable
+public sealed class DirectiveTransportTests : ExampleBase
 {
-    readonly TransportTests _t = new();
-
-    public void Dispose() => _t.Dispose();
+    public DirectiveTransportTests() => StartBox(Load(ServerClock.System));
 
     [Theory]
     [InlineData("IVANOV·1111··I", "YES\r\nПример \r\n")]
@@ -27,26 +26,26 @@ public sealed class DirectiveTransportTests : IDisposable
     [InlineData("IVANOV·1111··P -", "Пересчет вЫключен")]
     public void Directive_answers(string request, string start)
     {
-        Assert.StartsWith(start, _t.Ask(request));
+        Assert.StartsWith(start, AskBox(request));
     }
 
     [Fact]
     public void P_bang_marks_update_in_box()
     {
-        Assert.Equal("", _t.Ask("IVANOV·1111··P !"));
-        Assert.True(File.Exists(Path.Combine(_t.BoxDir, "UPTI")));
+        Assert.Equal("", AskBox("IVANOV·1111··P !"));
+        Assert.True(File.Exists(Path.Combine(BoxDir, "UPTI")));
     }
 
     [Fact]
     public void A_and_K_reach_ACNT_A3P_at_stop()
     {
-        Assert.Equal("субсчет 603 создан", _t.Ask("IVANOV·1111··A ·60·603·ООО Василек·"));
-        Assert.Equal("A E: ·601· N2=ООО Ромашка и К", _t.Ask("IVANOV·1111··A E ·601· N2=·ООО Ромашка и К·"));
-        Assert.Equal("субсчет 602 удален", _t.Ask("IVANOV·1111··K 602"));
-        Assert.Equal("E-15: нет пpава U", _t.Ask("PETROV·2222··K 601"));
-        _t.Processor.ProcessBreakRequests(_t.BoxDir);   // остановка сервера
+        Assert.Equal("субсчет 603 создан", AskBox("IVANOV·1111··A ·60·603·ООО Василек·"));
+        Assert.Equal("A E: ·601· N2=ООО Ромашка и К", AskBox("IVANOV·1111··A E ·601· N2=·ООО Ромашка и К·"));
+        Assert.Equal("субсчет 602 удален", AskBox("IVANOV·1111··K 602"));
+        Assert.Equal("E-15: нет пpава U", AskBox("PETROV·2222··K 601"));
+        Processor.ProcessBreakRequests(BoxDir);   // остановка сервера
 
-        var saved = AccountTreeLoader.Load(Path.Combine(_t.BaseDir, "ACNT.A3P"));
+        var saved = AccountTreeLoader.Load(Path.Combine(DataDir, "ACNT.A3P"));
         Assert.Equal("ООО Василек", saved.Find("603")!.Rest.Name2);
         Assert.Equal("ООО Ромашка и К", saved.Find("601")!.Rest.Name2);
         Assert.Null(saved.Find("602"));
@@ -55,7 +54,7 @@ public sealed class DirectiveTransportTests : IDisposable
     [Fact]
     public void Request_line_splits_on_byte_250_and_expands_escapes()
     {
-        byte[] raw = MilezoEncoding.Cp866.GetBytes("ivanov//250//Pw//250//x3//250//K 60   \r\nnext");
+        byte[] raw = Cp866("ivanov//250//Pw//250//x3//250//K 60   \r\nnext");
         var lines = RequestLineReader.ReadLines(new MemoryStream(raw)).ToList();
         var h = RequestHeader.Parse(lines[0]);
         Assert.Equal(("IVANOV", "Pw", "x3", "K 60"), (h.User, h.Pswd, h.Desire, h.Directive));
@@ -66,7 +65,7 @@ public sealed class DirectiveTransportTests : IDisposable
     [Fact]
     public void Request_without_directive_keeps_defaults()
     {
-        var h = RequestHeader.Parse(MilezoEncoding.Cp866.GetBytes("IVANOV·1111·"));
+        var h = RequestHeader.Parse(Cp866("IVANOV·1111·"));
         Assert.Equal(("IVANOV", "1111", "x"), (h.User, h.Pswd, h.Directive));
     }
 
@@ -82,11 +81,11 @@ public sealed class DirectiveTransportTests : IDisposable
     [Fact]
     public void Rights_file_rules()
     {
-        var t = RightsTable.Load(MilezoEncoding.Cp866.GetBytes("A 1\r\n P -2\r\n T ·X·Y`Z·\r\nB 2\r\n"), trueMonth: 5);
+        var t = RightsTable.Load(Cp866("A 1\r\n P -2\r\n T ·X·Y`Z·\r\nB 2\r\n"), trueMonth: 5);
         Assert.Equal(new[] { false, false, false, true, true }, t.Users[0].PeriodMonths![..5]);
         Assert.Equal(new[] { "X", "Y" }, t.Users[0].Branches.Select(b => b.Level1));
         Assert.Equal(2, t.Authenticate("b", "2"));
         Assert.Equal(0, t.Authenticate("B", "3"));
-        Assert.Throws<InvalidDataException>(() => RightsTable.Load(MilezoEncoding.Cp866.GetBytes(" A 1\r\n")));
+        Assert.Throws<InvalidDataException>(() => RightsTable.Load(Cp866(" A 1\r\n")));
     }
 }

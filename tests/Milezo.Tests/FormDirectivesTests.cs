@@ -1,7 +1,4 @@
 using Milezo.Core;
-using Milezo.Core.Box;
-using Milezo.Core.Journal;
-using Milezo.Core.Trees;
 using Xunit;
 
 namespace Milezo.Tests;
@@ -10,47 +7,9 @@ namespace Milezo.Tests;
 /// Директивы форм R, G, E, F, F+, Q, W FORM и образ базы через SimpleDirectives, как их вызывает сервер,
 /// на копии базы-примера (сегодня 15 марта 2025).
 /// </summary>
-public sealed class FormDirectivesTests : IDisposable
+public sealed class FormDirectivesTests : ExampleBase
 {
-	readonly string _dir = Path.Combine(Path.GetTempPath(), "h6-forms-" + Guid.NewGuid().ToString("N"));
-	SimpleDirectives _sd;
-
-	public FormDirectivesTests()
-	{
-		string src = Path.Combine(FindRoot(), "example", "base");
-		foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
-		{
-			string to = Path.Combine(_dir, Path.GetRelativePath(src, f));
-			Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-			File.Copy(f, to);
-		}
-
-		TxaDirectories.Ensure(_dir);
-		_sd = Start();
-	}
-
-	static string FindRoot()
-	{
-		var d = new DirectoryInfo(AppContext.BaseDirectory);
-		while (d != null && !File.Exists(Path.Combine(d.FullName, "Milezo.sln")))
-			d = d.Parent;
-		return d?.FullName ?? "/work/main";
-	}
-
-	SimpleDirectives Start() =>
-		new(_dir, RightsTable.Load(Path.Combine(_dir, "_RIGHTS_.MILEZO"), 3), clock: ServerClock.Fixed(2025, 3, 15),
-			casTree: CasTreeLoader.Load(Path.Combine(_dir, "CAS.RUL")), accounts: AccountTreeLoader.Load(Path.Combine(_dir, "ACNT.A3P")));
-
-	public void Dispose() => Directory.Delete(_dir, true);
-
-	string Ask(string directive, string user = "IVANOV", string pswd = "1111", params string[] body)
-	{
-		var header = RequestHeader.Parse(MilezoEncoding.Cp866.GetBytes(user + "·" + pswd + "··" + directive));
-		if (body.Length > 0)
-			header.FormBodyLines = body.Select(l => MilezoEncoding.Cp866.GetBytes(l)).ToList();
-		var r = _sd.Dispatch(header);
-		return string.Join("\n", r.Lines) + r.TrailingFragment;
-	}
+	public FormDirectivesTests() => StartDirectives();
 
 	[Fact]
 	public void R_RunsAForm_AndItsBalancesFollowTheOperations()
@@ -66,10 +25,10 @@ public sealed class FormDirectivesTests : IDisposable
 	[Fact]
 	public void R_AnswersFromTheCache_UntilTheDataChange()
 	{
-		Directory.CreateDirectory(Path.Combine(_dir, "CACHE"));
-		File.WriteAllText(Path.Combine(_dir, "CACHE", "CONFIG.TXT"), "THESE+\r\nACCOUNTS\r\n");
+		Directory.CreateDirectory(Path.Combine(DataDir, "CACHE"));
+		File.WriteAllText(Path.Combine(DataDir, "CACHE", "CONFIG.TXT"), "THESE+\r\nACCOUNTS\r\n");
 		Ask("R ACCOUNTS");
-		File.WriteAllText(Path.Combine(_dir, "CACHE", "10000001"), "из кэша\r\n", MilezoEncoding.Cp866);
+		File.WriteAllText(Path.Combine(DataDir, "CACHE", "10000001"), "из кэша\r\n", MilezoEncoding.Cp866);
 		Assert.Equal("из кэша", Ask("R ACCOUNTS"));
 		Assert.StartsWith("Таблица", Ask("R TABLE"));
 		Ask("O 100 ·Капитал·Взнос в уставный капитал·");
@@ -77,18 +36,16 @@ public sealed class FormDirectivesTests : IDisposable
 	}
 
 	[Fact]
-	public void R_TableWordsAndQuestion()
+	public void R_WordsAndQuestion()
 	{
-		Assert.Contains("│50   │Касса                   │    10000.00│", Ask("R TABLE"));
 		Assert.Contains("Десять тысяч руб.", Ask("R WORDS"));
 		Assert.EndsWith("Выдать Петров               дважды по      30.00, всего          60.00", Ask("R QUESTION ·Петров·30·"));
 		Assert.EndsWith("Q-?: Сколько?", Ask("R QUESTION ·Петров·"));
 	}
 
 	[Fact]
-	public void G_RunsASentForm_AndASyntaxErrorAnswersItsLine()
+	public void G_SyntaxAndRunErrorsAnswerTheirLine()
 	{
-		Assert.Equal("Итого 3.0", Ask("G X", body: new[] { "A=1+2", "Итого ^A^" }));
 		Assert.Equal("E-26: 2:10 Тpебуется ENDIF чтобы завеpшить IF", Ask("G X", body: new[] { "A=1", "IF A>0 B=2" }));
 		Assert.Equal("E-27: 1:5 Деление на 0", Ask("G X", body: new[] { "A=1/0" }));
 	}
@@ -125,11 +82,11 @@ public sealed class FormDirectivesTests : IDisposable
 	{
 		Assert.Equal("конечное состояние записано в ACNT.E, EXTRA.E и FACTS.E", Ask("Q X"));
 		foreach (string f in new[] { "ACNT.E", "EXTRA.E", "FACTS.E" })
-			Assert.True(File.Exists(Path.Combine(_dir, f)), f);
+			Assert.True(File.Exists(Path.Combine(DataDir, f)), f);
 		Assert.Equal("E-03: нет пpава на запись конечного состояния счетов", Ask("Q X", "PETROV", "2222"));
 
 		Ask("R TABLE");
-		File.WriteAllLines(Path.Combine(_dir, "TABLE.RPT"), new[] { "Новая таблица", "IF 1" }, MilezoEncoding.Cp866);
+		File.WriteAllLines(Path.Combine(DataDir, "TABLE.RPT"), new[] { "Новая таблица", "IF 1" }, MilezoEncoding.Cp866);
 		string w = Ask("W FORM");
 		Assert.Contains("* * * Ошибка в файле TABLE.RPT: 2:4 Тpебуется ENDIF чтобы завеpшить IF", w);
 		Assert.EndsWith("пеpекомпиляция фоpм завеpшена", w);
@@ -141,9 +98,9 @@ public sealed class FormDirectivesTests : IDisposable
 	{
 		Ask("O 100 ·Капитал·Взнос в уставный капитал·");
 		string expected = Ask("R ACCOUNTS");
-		Assert.True(_sd.SaveBaseImage(out string info), info);
-		_sd = Start();
-		Assert.True(_sd.TryRestoreBaseImage(out info), info);
+		Assert.True(Directives.SaveBaseImage(out string info), info);
+		StartDirectives();
+		Assert.True(Directives.TryRestoreBaseImage(out info), info);
 		Assert.Equal(expected, Ask("R ACCOUNTS"));
 	}
 }

@@ -1,7 +1,5 @@
 using Milezo.Core;
-using Milezo.Core.Box;
 using Milezo.Core.Journal;
-using Milezo.Core.Trees;
 using Xunit;
 
 namespace Milezo.Tests;
@@ -10,50 +8,9 @@ namespace Milezo.Tests;
 /// Директивы журнала O, D, P, L, J через SimpleDirectives, как их вызывает сервер, на копии базы-примера
 /// (сегодня 15 марта 2025: март — текущий месяц).
 /// </summary>
-public sealed class JournalDirectivesTests : IDisposable
+public sealed class JournalDirectivesTests : ExampleBase
 {
-	readonly string _dir = Path.Combine(Path.GetTempPath(), "h5-journal-" + Guid.NewGuid().ToString("N"));
-	SimpleDirectives _sd;
-
-	public JournalDirectivesTests()
-	{
-		string src = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "example", "base");
-		if (!Directory.Exists(src))
-			src = Path.Combine(FindRoot(), "example", "base");
-		foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
-		{
-			string to = Path.Combine(_dir, Path.GetRelativePath(src, f));
-			Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-			File.Copy(f, to);
-		}
-
-		TxaDirectories.Ensure(_dir);
-		_sd = Start();
-	}
-
-	static string FindRoot()
-	{
-		var d = new DirectoryInfo(AppContext.BaseDirectory);
-		while (d != null && !File.Exists(Path.Combine(d.FullName, "Milezo.sln")))
-			d = d.Parent;
-		return d?.FullName ?? "/work/main";
-	}
-
-	SimpleDirectives Start()
-	{
-		var clock = ServerClock.Fixed(2025, 3, 15);
-		return new SimpleDirectives(_dir, RightsTable.Load(Path.Combine(_dir, "_RIGHTS_.MILEZO"), 3), clock: clock,
-			casTree: CasTreeLoader.Load(Path.Combine(_dir, "CAS.RUL")), accounts: AccountTreeLoader.Load(Path.Combine(_dir, "ACNT.A3P")));
-	}
-
-	public void Dispose() => Directory.Delete(_dir, true);
-
-	string Ask(string directive, string user = "IVANOV", string pswd = "1111", string desire = "")
-	{
-		var line = MilezoEncoding.Cp866.GetBytes(user + "·" + pswd + "·" + desire + "·" + directive);
-		var r = _sd.Dispatch(RequestHeader.Parse(line));
-		return string.Join("\n", r.Lines) + r.TrailingFragment;
-	}
+	public JournalDirectivesTests() => StartDirectives();
 
 	const string Cash = " ·Касса·Получение наличных·";
 	const string Buyers = " ·Покупатели·Оплата от покупателя·";
@@ -63,9 +20,9 @@ public sealed class JournalDirectivesTests : IDisposable
 	{
 		Assert.Equal("CAAA-001 ", Ask("O 100" + Cash + "··сегодня·"));
 		Assert.Equal("BAAA-002 ", Ask("O MC=2 DC=5 200" + Cash));
-		Assert.True(File.Exists(Path.Combine(_dir, "202502.F3P")) && File.Exists(Path.Combine(_dir, "202503.F3P")));
+		Assert.True(File.Exists(Path.Combine(DataDir, "202502.F3P")) && File.Exists(Path.Combine(DataDir, "202503.F3P")));
 
-		_sd = Start();
+		StartDirectives();
 		string j = Ask("J");
 		Assert.Contains("BAAA-002 05.02 200 IVANOV ·Касса·Получение наличных·", j);
 		Assert.Contains("CAAA-001 15.03 100 IVANOV ·Касса·Получение наличных···сегодня·", j);
@@ -78,13 +35,13 @@ public sealed class JournalDirectivesTests : IDisposable
 		Ask("O MC=2 DC=5 200" + Cash);
 		Assert.Equal("BAAA-001", Ask("O KEY=BAAA-001 350" + Buyers));
 		Assert.StartsWith("BAAA-001 05.02 350 IVANOV ·Покупатели·Оплата от покупателя·", Ask("J BAAA-001"));
-		Assert.True(_sd.BalanceDirty);
+		Assert.True(Directives.BalanceDirty);
 	}
 
 	[Fact]
 	public void D_DeletesOneAndAGroup()
 	{
-		_sd.RebuildBalance();
+		Directives.RebuildBalance();
 		Ask("O 100" + Cash);
 		Ask("O 0 ·{·");
 		Ask("O 5" + Cash);
@@ -94,7 +51,7 @@ public sealed class JournalDirectivesTests : IDisposable
 		Assert.Equal("удалено", Ask("D { CAAA-002 CAAA-004 }"));
 		Assert.Equal("", Ask("J"));
 		Assert.Equal("E-25: нет опеpации с ключом CAAA-003", Ask("O KEY=CAAA-003 1" + Cash));
-		Assert.Equal(0, JournalDatabase.Scan(_dir, 2025).OpsQns(3));
+		Assert.Equal(0, JournalDatabase.Scan(DataDir, 2025).OpsQns(3));
 		// Пересчет текущего месяца после удаления не удваивает его обороты.
 		Assert.Contains("50 Касса                          10000.00", Ask("R ACCOUNTS"));
 	}
@@ -102,8 +59,8 @@ public sealed class JournalDirectivesTests : IDisposable
 	[Fact]
 	public void A_month_file_in_lower_case_sets_the_year()
 	{
-		File.WriteAllBytes(Path.Combine(_dir, "202403.f3p"), []);
-		Assert.Equal(2024, ServerDateContext.Detect(_dir, ServerClock.Fixed(2025, 3, 15)).Year);
+		File.WriteAllBytes(Path.Combine(DataDir, "202403.f3p"), []);
+		Assert.Equal(2024, ServerDateContext.Detect(DataDir, ServerClock.Fixed(2025, 3, 15)).Year);
 	}
 
 	[Fact]
@@ -128,9 +85,9 @@ public sealed class JournalDirectivesTests : IDisposable
 		var lines = Ask("J").Split('\n');
 		Assert.Equal(new[] { "CAAA-003", "CAAA-001", "CAAA-002" }, lines.Select(l => l[..8]));
 		Assert.StartsWith("CAAA-002 12.03 2", Ask("J CAAA-002"));
-		var db = JournalDatabase.Scan(_dir, 2025);
+		var db = JournalDatabase.Scan(DataDir, 2025);
 		Assert.Equal(new long[] { 0, 1, 2 }, new[] { db.DayAddr(3, 3), db.DayAddr(3, 10), db.DayAddr(3, 12) });
-		Assert.False(File.Exists(Path.Combine(_dir, "202503.F3P.BAK")));
+		Assert.False(File.Exists(Path.Combine(DataDir, "202503.F3P.BAK")));
 	}
 
 	[Fact]
@@ -149,7 +106,7 @@ public sealed class JournalDirectivesTests : IDisposable
 	public void L_ReturnsTheDocumentText()
 	{
 		Ask("O 100 ·Касса·Кассовый ордер·");
-		_sd.RebuildIfDirty();
+		Directives.RebuildIfDirty();
 		Assert.Equal("Кассовый ордер\nСумма       100.00", Ask("L CAAA-001"));
 		Assert.Equal("E-25: нет опеpации CAAA-009", Ask("L CAAA-009"));
 	}
@@ -158,20 +115,20 @@ public sealed class JournalDirectivesTests : IDisposable
 	public void P_Key_MarksTheBalanceDirtyFromThatMonth()
 	{
 		Ask("O MC=2 DC=5 1" + Cash);
-		_sd = Start();
-		_sd.RebuildBalance();
-		Assert.False(_sd.BalanceDirty);
+		StartDirectives();
+		Directives.RebuildBalance();
+		Assert.False(Directives.BalanceDirty);
 		Assert.Equal("Пересчет включен", Ask("P KEY=BAAA-001"));
-		Assert.True(_sd.BalanceDirty);
-		_sd.RebuildIfDirty();
-		Assert.Equal(2, _sd.LastRebuildStartMonth);
+		Assert.True(Directives.BalanceDirty);
+		Directives.RebuildIfDirty();
+		Assert.Equal(2, Directives.LastRebuildStartMonth);
 		Assert.Equal("Пересчет включенE-25: нет опеpации с ключом BAAA-007", Ask("P KEY=BAAA-007"));
 	}
 
 	[Fact]
 	public void Stamp_IsReadBackByTheSelectorsScanAndTheBalanceUse()
 	{
-		var m = new JournalModifier(JournalDatabase.Scan(_dir, 2025), ServerClock.Fixed(2025, 3, 15));
+		var m = new JournalModifier(JournalDatabase.Scan(DataDir, 2025), ServerClock.Fixed(2025, 3, 15));
 		string c = m.ReStamp("оплата", "CAAA-001", "PETROV");
 		Assert.Equal(56, c.Length);
 		Assert.Equal("AAA-001", UnikeyStamp.SelectUniKey_(c, out string ms));
