@@ -149,7 +149,7 @@ public sealed class ArchiveSettingsForm : Form
         ListBox list, TextBox input, string inputPlaceholder, string listCaption,
         params (string Text, Action Click)[] buttons)
     {
-        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1, RowCount = 4 };
+        var layout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, RowCount = 4 };
         for (var r = 0; r < 4; r++) layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         layout.Controls.Add(MakeHint(hint), 0, 0);
 
@@ -189,7 +189,7 @@ public sealed class ArchiveSettingsForm : Form
 
     private Control BuildTypeGroup(ArchiveOptions opt)
     {
-        var group = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+        var group = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
         _full.AutoSize = true;        _full.MaximumSize = new Size(430, 0);        _full.Text = "Полный — в архив записываются все выбранные файлы";
         _incremental.AutoSize = true; _incremental.MaximumSize = new Size(430, 0); _incremental.Text = "Инкрементный — только изменившиеся с прошлого архива";
         (opt.Incremental ? _incremental : _full).Checked = true;
@@ -199,7 +199,7 @@ public sealed class ArchiveSettingsForm : Form
 
     private Control BuildScheduleGroup(ArchiveOptions opt)
     {
-        var group = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+        var group = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
         var line = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = true };
         line.Controls.Add(MakeCaption("Создавать архив каждые"));
         // Clamping is needed because NumericUpDown throws if Value is outside Minimum..Maximum. A
