@@ -290,30 +290,30 @@ internal static class ServerEngine
         // channel waits for the next client. Exceptions from ProcessClient are swallowed so
         // that Disconnect and Dispose always run. The processor is read at connection time, so a
         // reloaded base (W OFF) serves the pipes too.
-        void Serve(Func<NamedPipeServerStream> open)
+        void Serve(string name, Func<NamedPipeServerStream> open)
         {
             var chan = open();
             chan.WaitForConnectionAsync(pipesStop.Token).ContinueWith(_ =>
             {
                 if (chan.IsConnected)
                 {
-                    try { if (!pipesStop.IsCancellationRequested) Serve(open); }
+                    try { if (!pipesStop.IsCancellationRequested) Serve(name, open); }
                     catch (Exception e) { Console.WriteLine("Канал не открыт заново: " + e.Message); }
-                    try { processor!.ProcessClient(chan); } catch { }
+                    try { processor!.ProcessClient(chan, name); } catch { }
                 }
                 try { chan.Disconnect(); } catch { }
                 try { chan.Dispose(); } catch { }
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.None, System.Threading.Tasks.TaskScheduler.Default);
         }
 
-        Serve(() => new NamedPipeServerStream(ServerOptions.ServiceChannel,
+        Serve(ServerOptions.ServiceChannel, () => new NamedPipeServerStream(ServerOptions.ServiceChannel,
             PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
             ProtocolConcurrency.BoxBytes, ProtocolConcurrency.BoxBytes));
         // один канал на юзера
         for (int k = 1; k < rights.Users.Count; k++)
         { int user = k;
-          Serve(() => new NamedPipeServerStream(ServerOptions.UserPath(user),
+          Serve(ServerOptions.UserPath(user), () => new NamedPipeServerStream(ServerOptions.UserPath(user),
             PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
             opt.ReceiveBuffer, opt.SendBuffer));

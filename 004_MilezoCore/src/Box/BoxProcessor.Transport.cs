@@ -80,8 +80,9 @@ public sealed partial class BoxProcessor
     /// <summary>
     /// Один клиент именованного канала: запрос — то, что клиент передал одной записью (как содержимое
     /// файла <c>*.IN</c>: строка запроса, у G за ней тело формы), ответ в тот же поток.
+    /// Канал клиента для монополии M ON — имя канала <paramref name="pipeName"/>: соединение на запрос новое.
     /// </summary>
-    public void ProcessClient(Stream stream)
+    public void ProcessClient(Stream stream, string? pipeName = null)
     {
         DateTime received = DateTime.Now;
         // The client keeps the pipe open for the answer, so no end of stream marks the end of the
@@ -91,7 +92,7 @@ public sealed partial class BoxProcessor
         if (count <= 0) return;
         var header = ParseRequest(new MemoryStream(buffer, 0, count));
         var watch = Stopwatch.StartNew();
-        var result = Handle(header, "PIPE:" + stream.GetHashCode(), out string? error);
+        var result = Handle(header, "PIPE:" + (pipeName ?? stream.GetHashCode().ToString()), out string? error);
         WriteAnswer(stream, header, result);
         stream.Flush();
         Report(header, result, error, watch, received);
