@@ -17,7 +17,7 @@ public sealed partial class SimpleDirectives
 	{
 		try
 		{
-			foreach (string file in Directory.GetFiles(_workDirName, "*.TMR", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }))
+			foreach (string file in Directory.GetFiles(_workDirName, "*.TMR", FileMasks.AnyCase))
 			{
 				byte[] bytes = File.ReadAllBytes(file);
 				int eol = Array.IndexOf(bytes, (byte)10);

@@ -1611,8 +1611,7 @@ public sealed class Computer
 		IReadOnlyList<string> Matches()
 		{
 			var list = new List<string>();
-			try { foreach (string e in Directory.EnumerateFileSystemEntries(dir, patMask,
-				new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, MatchType = MatchType.Win32, AttributesToSkip = 0 })) list.Add(e); }
+			try { foreach (string e in Directory.EnumerateFileSystemEntries(dir, patMask, FileMasks.AnyCase)) list.Add(e); }
 			catch (IOException) { return list; }
 			catch (UnauthorizedAccessException) { return list; }
 			return list;

@@ -72,7 +72,7 @@ public static class FormBody
         Func<FormBodyEntry, string, FormProgram> compile,
         List<string> result)
     {
-        foreach (string filePath in Directory.GetFiles(workDirName, "*.rpt", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }))
+        foreach (string filePath in Directory.GetFiles(workDirName, "*.rpt", FileMasks.AnyCase))
         {
             string fileName = Path.GetFileName(filePath);
             string formName = UpCaseAscii(fileName);
@@ -186,7 +186,7 @@ public static class FormBody
         body.Add(new FormBodyEntry { Fn = "", Re = 8 });
         body.Add(new FormBodyEntry { Fn = " ", Line1 = CommonDefs, Re = 8 });
 
-        foreach (string filePath in Directory.GetFiles(workDirName, "*.rpt", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }))
+        foreach (string filePath in Directory.GetFiles(workDirName, "*.rpt", FileMasks.AnyCase))
         {
             // Capacity is shared with the headers and the system forms, and any further files are
             // dropped without notice.

@@ -320,7 +320,7 @@ public sealed class FormRunner
         List<string> paths = new List<string> { path };
         // All *.lib files in the work directory are compiled together with LIBRARY.RPT as one
         // program.
-        paths.AddRange(Directory.GetFiles(workDirName, "*.lib", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }));
+        paths.AddRange(Directory.GetFiles(workDirName, "*.lib", FileMasks.AnyCase));
         FormProgram program = FormCompiler.CompileFiles(paths, accounts, false, 18000, factsProto);
         if (program.Error is not null) return program;
         // The leading 'x' keeps execution that reaches the end of the preceding code from falling

@@ -37,7 +37,7 @@ public sealed class ServerDateContext
         int foundYear = 0;
         try
         {
-            foreach (string file in Directory.EnumerateFiles(workDirName, "*.F3P", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }))
+            foreach (string file in Directory.EnumerateFiles(workDirName, "*.F3P", FileMasks.AnyCase))
             {
                 string name = Path.GetFileName(file);
                 // Only files whose name starts with four digits count; a sign or spaces in the

@@ -253,7 +253,7 @@ internal static class BaseImage
             try
             {
                 // Only file names are kept here; size and time are read later, after sorting.
-                foreach (var path in Directory.EnumerateFiles(workDirName, pattern, new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }))
+                foreach (var path in Directory.EnumerateFiles(workDirName, pattern, FileMasks.AnyCase))
                 {
                     names.Add(Path.GetFileName(path));
                 }
