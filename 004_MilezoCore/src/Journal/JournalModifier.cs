@@ -12,7 +12,6 @@ public sealed class JournalModifier
 {
 	const char Mark = (char)183;
 	const string UkeyVar = "--UKEY--";
-	const double RafineRfz = 3.14159265358e+27;
 
 	readonly JournalDatabase _journal;
 	readonly ServerClock _clock;
@@ -94,7 +93,7 @@ public sealed class JournalModifier
 			return false;
 		}
 
-		Extrd?.Set(UkeyVar, _journal.MaxUnikey, RafineRfz);
+		Extrd?.Set(UkeyVar, _journal.MaxUnikey, SuperValue.V);
 		return true;
 	}
 
@@ -123,7 +122,7 @@ public sealed class JournalModifier
 		File.Move(tmp, path);
 		File.Delete(path + ".BAK");
 		_journal.SetRecordCount(month, count + 1);
-		Extrd?.Set(UkeyVar, _journal.MaxUnikey, RafineRfz);
+		Extrd?.Set(UkeyVar, _journal.MaxUnikey, SuperValue.V);
 	}
 
 	/// <summary>Ключ и адреса дней для записи с 1-based номером <paramref name="n"/>, как их строит Scan.</summary>
