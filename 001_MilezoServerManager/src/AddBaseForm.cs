@@ -183,7 +183,7 @@ sealed class AddBaseForm : Form
         InstallRequested = !_editMode && _installNow.Checked; // при изменении установка не выполняется
     }
 
-    static void AddRow(TableLayoutPanel t, int row, string label, Control control, Control? browse)
+    internal static void AddRow(TableLayoutPanel t, int row, string label, Control control, Control? browse)
     {
         t.Controls.Add(new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, row);
         control.Dock = DockStyle.Fill;

@@ -169,8 +169,8 @@ internal sealed class ServersForm : Form
             FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,
             StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(620, 130), ShowInTaskbar = false,
         };
-        var name = new TextBox { Text = editing?.Name ?? "", Dock = DockStyle.Fill };
-        var exe = new TextBox { Text = editing?.Exe ?? "", Dock = DockStyle.Fill };
+        var name = new TextBox { Text = editing?.Name ?? "" };
+        var exe = new TextBox { Text = editing?.Exe ?? "" };
         var browse = new Button { Text = "…", Width = 30 };
         browse.Click += (_, _) =>
         {
@@ -181,11 +181,8 @@ internal sealed class ServersForm : Form
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 40));
-        layout.Controls.Add(new Label { Text = "Имя сервера:", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
-        layout.Controls.Add(name, 1, 0);
-        layout.Controls.Add(new Label { Text = "Исполняемый файл:", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 1);
-        layout.Controls.Add(exe, 1, 1);
-        layout.Controls.Add(browse, 2, 1);
+        AddBaseForm.AddRow(layout, 0, "Имя сервера:", name, null);
+        AddBaseForm.AddRow(layout, 1, "Исполняемый файл:", exe, browse);
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 44, Padding = new Padding(0, 6, 10, 0) };
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Width = 120, Height = 30 };
         var cancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Width = 120, Height = 30 };

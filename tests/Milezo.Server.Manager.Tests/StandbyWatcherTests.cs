@@ -2,7 +2,7 @@ namespace Milezo.Server.Manager.Tests;
 
 public sealed class StandbyWatcherTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "standby-" + Guid.NewGuid().ToString("N"));
+    private readonly TempDir _dir = new();
     private readonly BaseEntry _entry;
     private readonly List<string> _notices = [];
     private readonly List<string> _started = [];
@@ -14,15 +14,15 @@ public sealed class StandbyWatcherTests : IDisposable
     {
         _entry = new BaseEntry
         {
-            Name = "A", DataDir = Path.Combine(_root, "data"), BoxDir = Path.Combine(_root, "box"), ServiceSuffix = "A",
-            ServerExe = Path.Combine(_root, "MilezoServer.exe"), Standby = new StandbyOptions { Enabled = true, IdleTimeoutMin = 1 },
+            Name = "A", DataDir = _dir.Path("data"), BoxDir = _dir.Path("box"), ServiceSuffix = "A",
+            ServerExe = _dir.Path("MilezoServer.exe"), Standby = new StandbyOptions { Enabled = true, IdleTimeoutMin = 1 },
         };
         Directory.CreateDirectory(Path.Combine(_entry.BoxDir, "user1"));
         _watcher = new StandbyWatcher((_, text) => _notices.Add(text), _ => _service, _ => _state,
-            name => { lock (_started) _started.Add(name); }, Path.Combine(_root, "store"), () => 0);
+            name => { lock (_started) _started.Add(name); }, _dir.Path("store"), () => 0);
     }
 
-    public void Dispose() => Directory.Delete(_root, true);
+    public void Dispose() => _dir.Dispose();
 
     private string Request => Path.Combine(_entry.BoxDir, "user1", "Q1.IN");
 
