@@ -36,9 +36,10 @@ public class ServiceController : IDisposable
     {
         get
         {
-            Query();
-            using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + ServiceName);
-            return key?.GetValue("DisplayName") as string ?? ServiceName;
+            // The service's key is what sc query looks up too; a missing service fails like the real class.
+            using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + ServiceName)
+                ?? throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.");
+            return key.GetValue("DisplayName") as string ?? ServiceName;
         }
     }
 

@@ -25,14 +25,16 @@ public static class ServerAccess
         }
     }
 
-    /// <summary>Создаёт локальную группу серверов, если её нет.</summary>
-    public static void EnsureGroup(string groupName)
+    /// <summary>Создаёт локальную группу серверов, если её нет; возвращает вывод net.exe о группе со списком членов.</summary>
+    public static string EnsureGroup(string groupName)
     {
-        if (ServiceControl.RunTool("net.exe", "localgroup", groupName).Code == 0) return;
+        var (found, members) = ServiceControl.RunTool("net.exe", "localgroup", groupName);
+        if (found == 0) return members;
         var (code, output) = ServiceControl.RunTool("net.exe", "localgroup", groupName, "/add",
             "/comment:Учётные записи служб серверов ФБП");
         if (code != 0)
             throw new InvalidOperationException($"Группа «{groupName}» не создана: {output.Trim()}");
+        return ""; // новая группа пуста
     }
 
     /// <summary>SID группы; нет группы — IdentityNotMappedException.</summary>
@@ -76,14 +78,14 @@ public static class ServerAccess
         IReadOnlyCollection<string> boxDirs, IReadOnlyCollection<string>? programDirs = null)
     {
         var result = new ApplyResult();
-        try { EnsureGroup(groupName); }
+        string members;
+        try { members = EnsureGroup(groupName); }
         catch (InvalidOperationException ex)
         {
             result.Error(ex.Message);
             return result;
         }
 
-        var (_, members) = ServiceControl.RunTool("net.exe", "localgroup", groupName);
         foreach (var service in services)
         {
             var account = ServiceAccount.VirtualFor(service);
