@@ -248,8 +248,7 @@ internal sealed class Program
     {
         Console.Error.WriteLine(
             "Использование: Milezo.Server <datadir> <boxdir> [--hdbios N] [--servername S] [--date YYYY-MM-DD] " +
-            "[--date-file <файл>] [--factmonths m1 m2] [--once] [--demo-minutes N] [--log <каталог|файл>] " +
-            "[--loop-freeze SEC] [--mem-trim SEC] [--idle-exit-min N] [--no-base-image]");
+            "[--factmonths m1 m2] [--once] [--log <каталог|файл>] [--idle-exit-min N]");
         return 1;
     }
 }

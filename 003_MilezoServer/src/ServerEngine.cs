@@ -11,6 +11,7 @@ using Milezo.Core.Box;
 using Milezo.Core.Diag;
 using Milezo.Core.Journal;
 using Milezo.Core.Trees;
+using Milezo.Shared;
 
 namespace Milezo.Server;
 
@@ -258,6 +259,8 @@ internal static class ServerEngine
         {
             if (!opt.NoBaseImage && File.Exists(Path.Combine(opt.DataDir, "_BASEIMG_.MILEZO")))
                 Console.WriteLine("Образ базы не использован" + (imageInfo.Length > 0 ? ": " + imageInfo : "") + directives.DiscardBaseImage());
+            else if (imageInfo.Length > 0)
+                Console.WriteLine("Образ базы не использован: " + imageInfo);
             directives.RebuildBalance();
         }
         directives.BuildFormBodyAtStartup();

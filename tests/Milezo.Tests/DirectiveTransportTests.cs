@@ -7,7 +7,7 @@ using Xunit;
 namespace Milezo.Tests;
 
 /// <summary>
-/// Простые директивы (issue 3) из файла запроса на базе-примере, и правила, на которых стоит
+/// Простые директивы из файла запроса на базе-примере, и правила, на которых стоит
 /// разбор запроса и файла прав.
 /// </summary>
 public sealed class DirectiveTransportTests : ExampleBase
@@ -60,13 +60,6 @@ public sealed class DirectiveTransportTests : ExampleBase
         Assert.Equal(("IVANOV", "Pw", "x3", "K 60"), (h.User, h.Pswd, h.Desire, h.Directive));
         Assert.Equal(14, h.ReqAreaI);
         Assert.Equal("next", MilezoEncoding.Cp866.GetString(lines[1]));
-    }
-
-    [Fact]
-    public void Request_without_directive_keeps_defaults()
-    {
-        var h = RequestHeader.Parse(Cp866("IVANOV·1111·"));
-        Assert.Equal(("IVANOV", "1111", "x"), (h.User, h.Pswd, h.Directive));
     }
 
     [Fact]

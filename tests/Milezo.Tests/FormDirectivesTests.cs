@@ -51,10 +51,11 @@ public sealed class FormDirectivesTests : ExampleBase
 	}
 
 	[Fact]
-	public void G_TfWritesTheOperationKindTreeToExtrd()
+	public void G_TfAndUfWriteTheTreeAndTheRightsToExtrd()
 	{
 		string r = Ask("G X", body: new[] { "N=[TF '+']", "S=[GED 'tf.2']", "^^N ^S^^^^^^^" });
 		Assert.Matches(@"^ *[1-9]\d* \u0011Касса", r);
+		Assert.EndsWith(" IVANOV 1111", Ask("G X", body: new[] { "N=[UF '+']", "S=[GED 'uf.1']", "^^N ^S^^^^^^^^^^^" }).TrimEnd());
 	}
 
 	[Fact]

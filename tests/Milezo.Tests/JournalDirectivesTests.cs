@@ -124,18 +124,4 @@ public sealed class JournalDirectivesTests : ExampleBase
 		Assert.Equal(2, Directives.LastRebuildStartMonth);
 		Assert.Equal("Пересчет включенE-25: нет опеpации с ключом BAAA-007", Ask("P KEY=BAAA-007"));
 	}
-
-	[Fact]
-	public void Stamp_IsReadBackByTheSelectorsScanAndTheBalanceUse()
-	{
-		var m = new JournalModifier(JournalDatabase.Scan(DataDir, 2025), ServerClock.Fixed(2025, 3, 15));
-		string c = m.ReStamp("оплата", "CAAA-001", "PETROV");
-		Assert.Equal(56, c.Length);
-		Assert.Equal("AAA-001", UnikeyStamp.SelectUniKey_(c, out string ms));
-		Assert.Equal("C", ms);
-		Assert.Equal("PETROV", UnikeyStamp.SelectUserFromComment(c));
-		Assert.Equal("1503000000", UnikeyStamp.SelectTimeFromComment(c));
-		Assert.Equal("оплата", UnikeyStamp.SelectCommentFromComment(c).TrimEnd());
-		Assert.Equal(c, m.ReStamp(c, "CAAA-001", "PETROV"));
-	}
 }

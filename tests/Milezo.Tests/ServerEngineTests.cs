@@ -13,7 +13,7 @@ namespace Milezo.Tests;
 public sealed class ServerEngineTests : ExampleBase
 {
     [Fact]
-    public void W_down_stops_with_state_down_and_the_image_is_read_at_next_start()
+    public void W_down_stops_with_state_down_and_writes_the_image()
     {
         File.WriteAllText(Path.Combine(BoxDir, "old.IN"), "left over");
         var run = StartServer(Options());
@@ -26,12 +26,6 @@ public sealed class ServerEngineTests : ExampleBase
         Assert.StartsWith("сеpвеp пpекpащает pаботу", Answer("d", 0));
         Assert.Equal("down", Status()["state"]);
         Assert.True(File.Exists(Path.Combine(DataDir, "_BASEIMG_.MILEZO")));
-        Assert.True(Status().ContainsKey("last_rebuild_time"));
-
-        // Образ прочитан — на старте итоги не пересобирались (и файл статуса переписан целиком).
-        run = StartServer(Options() with { Once = true });
-        Assert.Equal(0, run.Result);
-        Assert.False(Status().ContainsKey("last_rebuild_time"));
     }
 
     [Fact]

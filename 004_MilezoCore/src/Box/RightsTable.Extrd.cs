@@ -17,7 +17,7 @@ public sealed partial class RightsTable
     public int OutRightsToExtrd(ExtrdRuntime extrd, bool withPswd)
     {
         int counter = 0;
-        void Put(string s) => extrd.Set("uf." + (++counter).ToString(CultureInfo.InvariantCulture), s, 0);
+        void Put(string s) => extrd.Set("uf." + (++counter).ToString(CultureInfo.InvariantCulture), s, SuperValue.V);
 
         foreach (RightsEntry u in Users)
         {

@@ -116,7 +116,7 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 	const string E70DayUnder1 = "E-70: номеp дня меньше 1";
 	const string E70DayOver31 = "E-70: номеp дня больше 31";
 	const string E17BadKey = "E-17: непpавильно указан ключ";
-	const string E18BadKey = "E-18: ошибочный ключ ";
+	internal const string E18BadKey = "E-18: ошибочный ключ ";
 
 	const string E25NoOp = "E-25: нет опеpации с ключом ";
 
@@ -250,7 +250,7 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 	const string MonoOff = "монополия на доступ к сеpвеpу снята";
 	const string E03NoRightMono = "E-03: нет пpава на монополизацию доступа";
 	const string E17KeyExpected = "E-17: должен идти ключ";
-	const string E25NoOpShort = "E-25: нет опеpации ";
+	internal const string E25NoOpShort = "E-25: нет опеpации ";
 	const string E05NoFileL = "E-05: нет файла ";
 	const string E71NoTxa = "E-71: нет файла ";
 	const string E03NoRightDoc = "E-03: нет пpава на пpосмотp документов пользователя ";

@@ -327,8 +327,6 @@ public sealed class FormRunner
         // into the library.
         List<CmdNode> cmds = new List<CmdNode> { new CmdNode { Cmd = 'x' } };
         cmds.AddRange(program.Commands);
-        // The profiler books time spent in these commands to the library (ServerProfiler.Charge).
-        foreach (CmdNode cmd in cmds) cmd.ProfileIsLibrary = true;
         return new FormProgram { Commands = cmds };
     }
 }

@@ -1,12 +1,12 @@
 using System.Text;
 
-namespace Milezo.Server;
+namespace Milezo.Shared;
 
 /// <summary>
 /// Файл статуса сервера <c>&lt;datadir&gt;/_STATUS_.MILEZO</c>: UTF-8, строка «ключ=значение»,
 /// при каждой записи заменяется целиком. Читает его менеджер (BaseStatus).
 /// </summary>
-internal static class StatusFile
+public static class StatusFile
 {
     public const string FileName = "_STATUS_.MILEZO";
 
