@@ -237,14 +237,18 @@ public sealed class ArchiveSettingsForm : Form
     }
 
     /// <summary>Enter в поле ввода — то же, что кнопка «Добавить».</summary>
-    private static void WireEnter(TextBox input, ListBox list) => input.KeyDown += (_, e) =>
+    private static void WireEnter(TextBox input, ListBox list)
     {
-        if (e.KeyCode != Keys.Enter) return;
-        AddTyped(input, list);
-        // Suppressing the key press stops Enter from reaching the form's AcceptButton, so adding a
-        // mask does not also press OK and close the dialog.
-        e.SuppressKeyPress = true;
-    };
+        // A single-line TextBox hands Enter to the form's AcceptButton before KeyDown; marking Enter
+        // an input key brings it here instead, so adding a mask does not also press OK and close the dialog.
+        input.PreviewKeyDown += (_, e) => e.IsInputKey |= e.KeyCode == Keys.Enter;
+        input.KeyDown += (_, e) =>
+        {
+            if (e.KeyCode != Keys.Enter) return;
+            AddTyped(input, list);
+            e.SuppressKeyPress = true;
+        };
+    }
 
     private static void AddLine(ListBox list, string line)
     {

@@ -46,11 +46,6 @@ internal sealed class BaseStatus
     public string? License { get; private set; }
     public string? Version { get; private set; }
     public long? DemoLeftSec { get; private set; }
-    public string? DataDir { get; private set; }
-    public string? BoxDir { get; private set; }
-    public int? Users { get; private set; }
-    public int? Accounts { get; private set; }
-    public int? CasRecords { get; private set; }
 
     /// <summary>
     /// Свежесть определяется по содержимому — ключу server_time (момент записи), а не
@@ -177,11 +172,6 @@ internal sealed class BaseStatus
                     case "demo_left_sec": if (long.TryParse(val, out var v11)) st.DemoLeftSec = v11; break;
                     case "loop_tick": if (long.TryParse(val, out var v12)) st.LoopTick = v12; break;
                     case "pending_requests": if (long.TryParse(val, out var v13)) st.PendingRequests = v13; break;
-                    case "datadir": st.DataDir = val; break;
-                    case "boxdir": st.BoxDir = val; break;
-                    case "users": if (int.TryParse(val, out var v14)) st.Users = v14; break;
-                    case "accounts": if (int.TryParse(val, out var v15)) st.Accounts = v15; break;
-                    case "cas_records": if (int.TryParse(val, out var v16)) st.CasRecords = v16; break;
                 }
             }
         }

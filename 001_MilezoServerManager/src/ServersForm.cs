@@ -2,7 +2,7 @@ namespace Milezo.Server.Manager;
 
 /// <summary>
 /// Список серверов (кнопка «Серверы…»): добавить, изменить, удалить сервер — у каждого своя папка,
-/// свой исполняемый файл и свой файл лицензии; установить лицензию в папку одного сервера.
+/// свой исполняемый файл и свой файл лицензии.
 /// </summary>
 internal sealed class ServersForm : Form
 {
@@ -44,7 +44,6 @@ internal sealed class ServersForm : Form
         buttons.Controls.Add(MakeButton("Добавить…", AddServer));
         buttons.Controls.Add(MakeButton("Изменить…", EditServer));
         buttons.Controls.Add(MakeButton("Удалить", RemoveServer));
-        buttons.Controls.Add(MakeButton("Установить лицензию…", InstallLicense));
         var close = MakeButton("Закрыть", Close);
         buttons.Controls.Add(close);
         CancelButton = close;
@@ -138,26 +137,6 @@ internal sealed class ServersForm : Form
         _servers.Remove(server);
         _save();
         FillList();
-    }
-
-    private void InstallLicense()
-    {
-        var server = Selected;
-        if (server == null)
-        {
-            MessageBox.Show(this, "Выберите сервер в списке.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
-            return;
-        }
-        using var dialog = new OpenFileDialog
-        {
-            Title = "Выберите файл лицензии",
-            Filter = "Файлы лицензий (*.lic)|*.lic|Все файлы (*.*)|*.*",
-        };
-        if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        var (lines, failed) = ServerRegistry.CopyLicense(dialog.FileName, [server]);
-        FillList();
-        MessageForm.Show(this, failed ? "Лицензия не установлена" : "Лицензия установлена",
-            string.Join("\r\n", lines) + "\r\n\r\nПерезапустите серверы этой папки, чтобы лицензия вступила в силу.");
     }
 
     /// <summary>Окно имени и исполняемого файла сервера; null — отмена.</summary>

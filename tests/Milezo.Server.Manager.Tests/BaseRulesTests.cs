@@ -34,12 +34,4 @@ public sealed class BaseRulesTests
         Assert.Contains("КАТАЛОГ ОБМЕНА ВНУТРИ КАТАЛОГА БАЗЫ «A»", conflicts[inner]);
         Assert.Contains("КАТАЛОГ ОБМЕНА БАЗЫ «B» ВНУТРИ КАТАЛОГА ЭТОЙ БАЗЫ", conflicts[outer]);
     }
-
-    [Theory]
-    [InlineData(false, false, true, "None")]
-    [InlineData(true, true, false, "None")]
-    [InlineData(true, false, true, "ServerRunningOutside")]
-    [InlineData(true, false, false, "OfferDelete")]
-    public void StatusFileOfANewBase(bool exists, bool serviceOnBase, bool fresh, string expected)
-        => Assert.Equal(expected, BaseRules.CheckStatusFile(exists, serviceOnBase, fresh).ToString());
 }

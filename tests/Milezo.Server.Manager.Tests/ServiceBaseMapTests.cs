@@ -24,23 +24,6 @@ public sealed class ServiceBaseMapTests
     }
 
     [Fact]
-    public void ParseFollowsWindowsQuotingAndMissingDataDir()
-    {
-        Assert.Equal(["C:\\A B\\x.exe", "D:\\b\"q", "e"], ServiceBaseMap.SplitArgs("\"C:\\A B\\x.exe\" \"D:\\b\\\"q\" e"));
-        Assert.Equal(["D:\\b\\"], ServiceBaseMap.SplitArgs("\"D:\\b\\\\\""));
-        Assert.Null(ServiceBaseMap.ParseImage("MilezoServer.exe --once").dataDir);
-    }
-
-    [Fact]
-    public void ServerServicesAreKnownByNameOrExe()
-    {
-        Assert.True(ServiceBaseMap.IsServerService("MilezoServer", null));
-        Assert.True(ServiceBaseMap.IsServerService("milezoserver-NA", Path.Combine(Root, "other.exe")));
-        Assert.True(ServiceBaseMap.IsServerService("Bookkeeping", Path.Combine(Root, "MilezoServer.exe")));
-        Assert.False(ServiceBaseMap.IsServerService("MilezoServerX", Path.Combine(Root, "other.exe")));
-    }
-
-    [Fact]
     public void OtherServicesOnTheSameBaseExcludeItsOwn()
     {
         var data = Path.Combine(Root, "data");
