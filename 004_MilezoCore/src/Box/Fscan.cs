@@ -136,8 +136,8 @@ public sealed class Fscan
                     break;
                 }
 
-                // This loop reads past the closing mark, so after it _ch is the character
-                // following the fragment.
+                // The loop stops on the closing mark and leaves it current, so a following
+                // fragment starts from it: "·A·B·" scans as "·A·" and "·B·".
                 Sym += _ch;
             }
             while (_ch != BranchMark);
