@@ -51,6 +51,30 @@ public sealed class FormDirectivesTests : ExampleBase
 	}
 
 	[Fact]
+	public void G_ConditionLinesPrintNothing_AndTolerantLinesGoOnAfterTheSkippedStatement()
+	{
+		File.WriteAllText(Path.Combine(DataDir, "FIRST.RPT"), "LSOLVE 1; Z=5\r\n");
+		Assert.Equal("да", Ask("G X", body: new[] { "A=1", "! A>0", "да", "! A<0", "нет" }));
+		Assert.Equal("    5", Ask("G X", body: new[] { "^^^^Z" }));
+	}
+
+	[Fact]
+	public void G_FactStatementsTakeEveryListedField()
+	{
+		File.WriteAllText(Path.Combine(DataDir, "FACTS.B"), "5.3.2024\r\nN=5\r\nN=7\r\n\r\n6.3.2024\r\nN=1\r\nN=2\r\n");
+		Assert.Equal("    6    9    9",
+			Ask("G X", body: new[] { "AB=0", "C=0", "D=0", "REWIND FACTS", "TOTAL ?AB, ?C", "TOTAL ??, ?D", "^^^AB ^^^C ^^^D" }));
+		Assert.StartsWith("E-27: 1:", Ask("G X", body: new[] { "ERASE ?A" }));
+	}
+
+	[Fact]
+	public void G_LoadDirListsSubfolders_AndCharCodeChecksThePosition()
+	{
+		Assert.Equal("  1 HELP", Ask("G X", body: new[] { "LOADDIR 'HE*'", "N=[GED 'ld.N']", "S=[GED 'ld.1']", "^^N ^S^^" }));
+		Assert.Equal("E-27: 1:14 Указанная позиция вне пpеделов стpоки", Ask("G X", body: new[] { "N=[HC 'abc',0]" }));
+	}
+
+	[Fact]
 	public void G_TfAndUfWriteTheTreeAndTheRightsToExtrd()
 	{
 		string r = Ask("G X", body: new[] { "N=[TF '+']", "S=[GED 'tf.2']", "^^N ^S^^^^^^^" });

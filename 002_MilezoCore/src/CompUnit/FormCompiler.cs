@@ -255,7 +255,7 @@ public sealed class FormCompiler : ExprCompiler
                 }
                 ConditionStm();
             }
-            if (ch1 == '?') QuestionStm();
+            else if (ch1 == '?') QuestionStm();
             else if (ExprCompiler.IsLetter(ch1) || ch1 == '$' ? (ch2 == '=' || ch3 == '=') : false) MoveStm();
             else if (ch1 == '#') LoopStm();
             else if (ch1 == ':') LabelProc(':');
@@ -1089,9 +1089,9 @@ public sealed class FormCompiler : ExprCompiler
                 }
                 else if (_ch == '?') { PushLiteral("??"); PushReal(2); count++; }
                 else { CompilerError("должно идти имя пеpеменной или \"?\""); return; }
+                if (_ch != ',') NextCh();
                 if (!enddo)
                 {
-                    if (_ch != ',') NextCh();
                     string str = (_ch == '\r' || _pos > _source.Length) ? "" : _source.Substring(_pos - 1);
                     if (str == "") break;
                     if (!FactsProto.ProtoContinue(str, u_ind, count, out int skip)) { CompilerError("Несоответствие факта пpототипу"); return; }

@@ -1134,7 +1134,7 @@ public sealed class Computer
 				top--;
 				if (stack[top].Acc != null || !SuperValue.Is(stack[top].R)) { computerErr.Invoke(NonString, cc); break; }
 				string s = stack[top].St;
-				if (pos < -0.01 || pos > s.Length + 0.01) { computerErr.Invoke(PosOutOfString, cc); break; }
+				if (pos < 0.99 || pos > s.Length + 0.01) { computerErr.Invoke(PosOutOfString, cc); break; }
 				stack[top] = new StackElem(MilezoEncoding.Cp866.GetBytes(s)[(int)PasOps.Round(pos) - 1], "");
 				break;
 			}
@@ -1624,7 +1624,7 @@ public sealed class Computer
 			var fi = new FileInfo(entry);
 			SetDe("ld." + idx, name, 3.14159265358e+27);
 			SetDe("lda." + idx, "", (double)(int)fi.Attributes);
-			SetDe("lds." + idx, "", fi.Length);
+			SetDe("lds." + idx, "", fi.Exists ? fi.Length : 0);
 			SetDe("ldt." + idx, "", ToDosDateTime(fi.LastWriteTime));
 		}
 		SetDe("ld.N", "", idx);

@@ -266,8 +266,8 @@ public sealed class FormCompiler : ExprCompiler
             char ch1, ch2, ch3, ch4;
             ComputeCh14(out ch1, out ch2, out ch3, out ch4);
 
-            // This is not part of the else-if chain below. After the condition is compiled, the
-            // same pass goes on through the dispatch with whatever ComputeCh14 found.
+            // The condition heads the else-if chain below, so the "!" line is not also compiled
+            // as printed text.
             if (ch1 == '!')
             {
                 // Only one "!" per line. _condOnThisLine is reset by SetSourceLine for each new
@@ -276,7 +276,7 @@ public sealed class FormCompiler : ExprCompiler
                 { CompilerError(" Диpектива \"!\" должна быть пеpвой и единственной в стpоке"); return; }
                 ConditionStm();
             }
-            if (ch1 == '?')
+            else if (ch1 == '?')
             {
                 QuestionStm();
             }
@@ -538,6 +538,7 @@ public sealed class FormCompiler : ExprCompiler
                 SkippedLines.Add(_lineNum);
                 // пропускаем неперенесённый оператор до ';' и даём шанс
                 // дальнейшим операторам той же стpоки
+                bool resumed = false;
                 for (int i = _pos - 1; i < _lineChars.Length; i++)
                 {
                     if (_lineChars[i] == ';')
@@ -551,10 +552,12 @@ public sealed class FormCompiler : ExprCompiler
                         readOnly = true;
                         GetSource();
                         npass++;
-                        continue;
+                        resumed = true;
+                        break;
                     }
                 }
-                return;
+                if (!resumed) return;
+                continue;
             }
 
             // A statement ends at ';' only when the parser stopped right on it (_pos is 1-based,
@@ -1362,6 +1365,7 @@ public sealed class FormCompiler : ExprCompiler
             'S' => 6,
             'T' => 5,
             'N' => 4,
+            'e' => 5,
             _ => 6
         };
         for (int i = 0; i < skipCount; i++) NextCh();
@@ -1474,10 +1478,10 @@ public sealed class FormCompiler : ExprCompiler
                     CompilerError("должно идти имя пеpеменной или \"?\"");
                     return;
                 }
+                // The name char is stepped over here unless the parser already stands on ','.
+                if (_ch != ',') NextCh();
                 if (!free)
                 {
-                    // The name char is stepped over here unless the parser already stands on ','.
-                    if (_ch != ',') NextCh();
                     string rest = _ch == '\r' || _pos > _source.Length ? "" : _source[(_pos - 1)..];
                     if (rest == "") break;
                     if (FactsProto.ProtoContinue(rest, proto, n, out skip))
