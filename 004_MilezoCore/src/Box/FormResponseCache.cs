@@ -94,7 +94,7 @@ internal sealed class FormResponseCache
             foreach (var line in answer.Lines)
                 WriteLine(stream, line);
             if (answer.TrailingFragment is not null)
-                WriteLine(stream, answer.TrailingFragment);
+                stream.Write(MilezoEncoding.Cp866.GetBytes(answer.TrailingFragment));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -68,8 +68,10 @@ public class ExprCompiler
 
     public CompiledExpr CompileExpr(string s, VarBlock vars)
     {
-        // All per-compile state is reset here, but the Depend* flags are not, so a reused compiler
-        // keeps dependencies found by earlier formulas.
+        // All per-compile state is reset here, the Depend* flags too, so a reused compiler
+        // reports only the dependencies of this formula.
+        DependMF = DependML = DependDF = DependDL = false;
+        DependCT = DependUser = DependGed = DependSed = false;
         _prog.Clear();
         Error = null;
         ErrorPos = 0;

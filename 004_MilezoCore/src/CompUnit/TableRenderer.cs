@@ -46,10 +46,12 @@ internal sealed class TableRenderer
         if (width < 1)
             throw new TableFunctionException("Ширина колонки таблицы должна быть положительной");
         _columns.Add(new Column(title, width, alignment, decimals, wrap));
-        // The column is added before the width check, so after a throw the too-wide column stays
-        // in the list.
+        // The column is added before the width check and taken back out when it is too wide.
         if (TotalWidth() > 255)
+        {
+            _columns.RemoveAt(_columns.Count - 1);
             throw new TableFunctionException("Общая ширина таблицы превышает 255 символов");
+        }
     }
 
     /// <summary>
