@@ -59,6 +59,16 @@ public sealed class FormDirectivesTests : ExampleBase
 	}
 
 	[Fact]
+	public void G_RewindFactsRange_TakesAFullDate_AndAReversedRangeIsEmpty()
+	{
+		File.WriteAllLines(Path.Combine(DataDir, "FACTS.B"), new[] { "5.3.2024", "S=a" }, MilezoEncoding.Cp866);
+		StartDirectives();
+		string Found(string range) => Ask("G X", body: new[] { "REWIND FACTS RANGE " + range, "TOTAL {1,'a'}", "N=[FOUND]", "^^N^^^^" }).Trim();
+		Assert.Equal("1.0000", Found("2024.0301, 2024.0331"));
+		Assert.Equal("0.0000", Found("2024.0331, 2024.0301"));
+	}
+
+	[Fact]
 	public void E_EvaluatesNumbersAndStrings()
 	{
 		Assert.Equal("14.", Ask("E 2+3*4").Trim());

@@ -275,9 +275,10 @@ public sealed class FactsStore
         RewindChain();
         if (_chain.Count == 0) return;
         // Dates come as numbers times 100. 5.07 becomes 507, that is month 5, day 7 of
-        // CurrentYear. Anything above 1231 is read as yyyymmdd with the year taken from the
-        // leading digits.
+        // CurrentYear. Anything above 1231 is yyyy.mmdd, read times 10000 as yyyymmdd with the
+        // year taken from the leading digits.
         long a = PasOps.Round(t1 * 100), b = PasOps.Round(t2 * 100);     // ммдд или ггггммдд
+        if (a > 1231) a = PasOps.Round(t1 * 10000); if (b > 1231) b = PasOps.Round(t2 * 10000);
         long ya = a > 1231 ? a / 10000 : CurrentYear, yb = b > 1231 ? b / 10000 : CurrentYear;
         if (a > 1231) a -= ya * 10000; if (b > 1231) b -= yb * 10000;
         long md = a / 100, dd = a % 100, mm = b / 100, dd2 = b % 100;
@@ -285,7 +286,7 @@ public sealed class FactsStore
         // default.
         md = md == 0 ? 1 : md; dd = dd == 0 ? 1 : dd;
         long k1 = ya * 10000 + md * 100 + dd, k2 = yb * 10000 + mm * 100 + dd2;
-        if (k2 < k1) return;                                             // интервал пуст
+        if (k2 < k1) { _current = -1; _fact1 = -1; _fact2 = -1; return; } // интервал пуст
         int p1 = -1, p2 = -1;
         for (int p = 0; p < _chain.Count; p++)
         {

@@ -317,20 +317,20 @@ public sealed class FactsStore
             return;
         }
 
-        // A bound is a number like dd.mm or yyyy.mmdd times 100: 3.15 gives month 3, day 15 of
-        // CurrentYear; 1996.0315 gives 19960315. Values up to 12.31 take CurrentYear.
+        // A bound is a number like mm.dd times 100 or yyyy.mmdd times 10000: 3.15 gives month 3,
+        // day 15 of CurrentYear; 1996.0315 gives 19960315. Values up to 12.31 take CurrentYear.
         long c1 = PasOps.Round(t1 * 100), c2 = PasOps.Round(t2 * 100);
-        long year1 = c1 > 1231 ? c1 / 10000 : CurrentYear;
-        long year2 = c2 > 1231 ? c2 / 10000 : CurrentYear;
+        long year1 = c1 > 1231 ? (long)t1 : CurrentYear;
+        long year2 = c2 > 1231 ? (long)t2 : CurrentYear;
 
         if (c1 > 1231)
         {
-            c1 -= year1 * 10000;
+            c1 = PasOps.Round(t1 * 10000) - year1 * 10000;
         }
 
         if (c2 > 1231)
         {
-            c2 -= year2 * 10000;
+            c2 = PasOps.Round(t2 * 10000) - year2 * 10000;
         }
 
         long month1 = c1 / 100, day1 = c1 % 100;
@@ -351,8 +351,9 @@ public sealed class FactsStore
         long to = year2 * 10000 + month2 * 100 + day2;
         if (to < from)
         {
-            // A reversed range leaves the full Rewind range in place rather than an empty one.
-            return; // Rewind stands
+            // A reversed range is empty.
+            _current = -1; _fact1 = -1; _fact2 = -1;
+            return;
         }
 
         int a1 = -1, a2 = -1;
