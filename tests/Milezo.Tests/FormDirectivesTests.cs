@@ -1,4 +1,5 @@
 using Milezo.Core;
+using Milezo.Core.Accounting;
 using Xunit;
 
 namespace Milezo.Tests;
@@ -66,6 +67,18 @@ public sealed class FormDirectivesTests : ExampleBase
 		string Found(string range) => Ask("G X", body: new[] { "REWIND FACTS RANGE " + range, "TOTAL {1,'a'}", "N=[FOUND]", "^^N^^^^" }).Trim();
 		Assert.Equal("1.0000", Found("2024.0301, 2024.0331"));
 		Assert.Equal("0.0000", Found("2024.0331, 2024.0301"));
+	}
+
+	[Fact]
+	public void G_Sed_AfterAnotherProgramRefinedExtrd_OverwritesNoOtherVariable()
+	{
+		Ask("G X", body: new[] { "N=[SED 'a', 0]", "N=[SED 'b', 1]", "N=[SED 'c', 2]" });
+		// Another program refines EXTRD.DAT in place: the zero record of a goes, the later ones move up.
+		string path = Path.Combine(DataDir, "EXTRD.DAT");
+		var kept = File.ReadAllBytes(path).Chunk(ExtrdRuntime.RecordSize).Where(r => !MilezoEncoding.Cp866.GetString(r).Contains("a N= 0."));
+		File.WriteAllBytes(path, kept.SelectMany(r => r).ToArray());
+		Ask("G X", body: new[] { "N=[SED 'b', 5]" });
+		Assert.Equal(2, ExtrdRuntime.Load(DataDir, false).Get("c").N);
 	}
 
 	[Fact]

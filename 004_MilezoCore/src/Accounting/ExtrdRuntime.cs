@@ -90,10 +90,9 @@ public sealed class ExtrdRuntime {
             using (var s = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) {
                 foreach (var rec in kept) s.Write(rec);
             }
-            // Delete then move leaves a short window with no EXTRD.DAT; on failure the temporary
-            // file is removed and the original may already be gone.
-            File.Delete(_path);
-            File.Move(tmp, _path);
+            // The move replaces EXTRD.DAT in one step; on failure the temporary file is removed and
+            // the original stays as it was.
+            File.Move(tmp, _path, true);
         } catch (IOException) { TryDeleteTmp(tmp); } catch (UnauthorizedAccessException) { TryDeleteTmp(tmp); }
     }
 
@@ -165,6 +164,8 @@ public sealed class ExtrdRuntime {
                 return ("", Computer.ValPas(rec[(p + 3)..], out _));
             return (rec.Length > p + 3 ? rec[(p + 3)..] : "", 3.14159265358e+27);
         }
+        // The record now belongs to another variable, so the next Set appends instead.
+        _iii = -1;
         return ("", 0);
     }
 
