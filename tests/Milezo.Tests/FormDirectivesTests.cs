@@ -118,6 +118,13 @@ public sealed class FormDirectivesTests : ExampleBase
 	}
 
 	[Fact]
+	public void WForm_LeavesAnUnchangedFormWithALongNameAlone()
+	{
+		File.WriteAllLines(Path.Combine(DataDir, "LONGFORMNAME.RPT"), new[] { "Длинное имя" }, MilezoEncoding.Cp866);
+		Assert.DoesNotContain("LONGFORMNAME", Ask("W FORM"));
+	}
+
+	[Fact]
 	public void BaseImage_WritesAndReadsBackTheCompiledForms()
 	{
 		Ask("O 100 ·Капитал·Взнос в уставный капитал·");

@@ -85,7 +85,8 @@ public static class FormBody
             if (rptPos >= 0)
                 formName = formName.Remove(rptPos, Math.Min(4, formName.Length - rptPos));
 
-            FormBodyEntry? found = FindBodyElem(body, formName);
+            // The list keeps names cut to FnLimit characters, so the lookup cuts the same way.
+            FormBodyEntry? found = FindBodyElem(body, Trunc(formName, FnLimit));
 
             if (found is null)
             {
@@ -301,7 +302,7 @@ public static class FormBody
                         name = name.Remove(j, Math.Min(4, name.Length - j));
                 }
 
-                FormBodyEntry? q = FindBodyElem(body, name);
+                FormBodyEntry? q = FindBodyElem(body, Trunc(name, FnLimit));
 
                 if (q is not null)
                 {
