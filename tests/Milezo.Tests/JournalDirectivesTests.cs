@@ -86,7 +86,7 @@ public sealed class JournalDirectivesTests : ExampleBase
 		Assert.Equal(new[] { "CAAA-003", "CAAA-001", "CAAA-002" }, lines.Select(l => l[..8]));
 		Assert.StartsWith("CAAA-002 12.03 2", Ask("J CAAA-002"));
 		var db = JournalDatabase.Scan(DataDir, 2025);
-		Assert.Equal(new long[] { 0, 1, 2 }, new[] { db.DayAddr(3, 3), db.DayAddr(3, 10), db.DayAddr(3, 12) });
+		Assert.Equal(new long[] { 0, 1, 1, 2 }, new[] { db.DayAddr(3, 3), db.DayAddr(3, 5), db.DayAddr(3, 10), db.DayAddr(3, 12) });
 		Assert.False(File.Exists(Path.Combine(DataDir, "202503.F3P.BAK")));
 	}
 

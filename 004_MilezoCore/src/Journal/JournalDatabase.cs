@@ -159,7 +159,7 @@ public sealed class JournalDatabase
                 if (doc.Day > prevDay)
                 {
                     // Example: days 1,1,3 give day 1 = 0, day 2 = 2 (filled forward), day 3 = 2.
-                    db.SetDayAddr(m, doc.Day, n - 1);
+                    db.SetDayAddr(m, (int)prevDay + 1, n - 1);
                     prevDay = doc.Day;
                 }
 

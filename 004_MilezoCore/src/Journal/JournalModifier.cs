@@ -133,7 +133,7 @@ public sealed class JournalModifier
             _journal.NoteUnikey(key, n);
         if (d.Day > prevDay)
         {
-            _journal.SetDayAddr(month, d.Day, n - 1);
+            _journal.SetDayAddr(month, prevDay + 1, n - 1);
             prevDay = d.Day;
         }
 
