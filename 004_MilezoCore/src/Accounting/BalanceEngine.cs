@@ -552,10 +552,12 @@ public sealed class BalanceEngine
         }
         catch (IOException)
         {
-            return;                               /* disk error: skip the document */
+            _journal.Unikeys.Add(hash, 0);        /* disk error: skip the document until the next rebuild */
+            return;
         }
         catch (UnauthorizedAccessException)
         {
+            _journal.Unikeys.Add(hash, 0);
             return;
         }
         FileStream outFile;
