@@ -56,7 +56,7 @@ internal static class FormBodyImage {
     }
 
     public static List<FormBodyEntry> Read(BinaryReader reader) {
-        var count = reader.ReadInt32();
+        var count = ImageIo.ReadCount(reader, 34);
         var formBody = new List<FormBodyEntry>(count);
         for (var index = 0; index < count; index++) {
             var form = new FormBodyEntry {
