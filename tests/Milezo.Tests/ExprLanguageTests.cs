@@ -72,6 +72,20 @@ public sealed class ExprLanguageTests : IDisposable
 	}
 
 	[Fact]
+	public void Profiler_ResetClearsTheTicksRestoredIntoFreshPrograms()
+	{
+		File.WriteAllLines(_file, new[] { "A=1" }, MilezoEncoding.Cp866);
+		var programs = new Dictionary<(string, bool), IReadOnlyList<CmdNode>> { [("X", false)] = FormCompiler.CompileFile(_file).Commands };
+		programs[("X", false)][0].ProfileTicks = 7;
+		using var profiler = new ServerProfiler(Path.GetTempPath());
+		var snapshot = profiler.Capture(programs, null);
+		programs[("X", false)] = FormCompiler.CompileFile(_file).Commands;
+		profiler.Restore(snapshot, programs, null);
+		profiler.Reset();
+		Assert.Equal(0, programs[("X", false)][0].ProfileTicks);
+	}
+
+	[Fact]
 	public void EncryptedForm_AnswersTheMissingKeyError()
 	{
 		File.WriteAllBytes(_file, MilezoEncoding.Cp866.GetBytes("Форма\r\nEN.. Зашифровано.\r\n0000AB\r\n"));

@@ -203,6 +203,15 @@ public sealed class ServerProfiler : IDisposable
                 Interlocked.Exchange(ref library.Commands[i].ProfileCoefficientTicks,
                     snapshot.LibraryCoefficientTicks[i]);
         }
+        // Restored nodes join the known set, so Reset clears them even before they run.
+        lock (_knownNodesLock)
+        {
+            foreach (var node in programs.Values.SelectMany(nodes => nodes).Concat(library?.Commands ?? Array.Empty<CmdNode>()))
+            {
+                _knownNodes.Add(node);
+                node.ProfileObserved = true;
+            }
+        }
     }
 
     public void Reset()
@@ -217,7 +226,7 @@ public sealed class ServerProfiler : IDisposable
         _programRuns.Clear();
         _coefficientTotals.Clear();
         _coefficientLibraryTotals.Clear();
-        // Only nodes that passed through BeforeCommand are cleared.
+        // Only nodes that passed through BeforeCommand or Restore are cleared.
         lock (_knownNodesLock)
         {
             foreach (var node in _knownNodes)
