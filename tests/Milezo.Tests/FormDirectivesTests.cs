@@ -1,4 +1,5 @@
 using Milezo.Core;
+using Milezo.Core.Accounting;
 using Xunit;
 
 namespace Milezo.Tests;
@@ -83,6 +84,28 @@ public sealed class FormDirectivesTests : ExampleBase
 	}
 
 	[Fact]
+	public void G_RewindFactsRange_TakesAFullDate_AndAReversedRangeIsEmpty()
+	{
+		File.WriteAllLines(Path.Combine(DataDir, "FACTS.B"), new[] { "5.3.2024", "S=a" }, MilezoEncoding.Cp866);
+		StartDirectives();
+		string Found(string range) => Ask("G X", body: new[] { "REWIND FACTS RANGE " + range, "TOTAL {1,'a'}", "N=[FOUND]", "^^N^^^^" }).Trim();
+		Assert.Equal("1.0000", Found("2024.0301, 2024.0331"));
+		Assert.Equal("0.0000", Found("2024.0331, 2024.0301"));
+	}
+
+	[Fact]
+	public void G_Sed_AfterAnotherProgramRefinedExtrd_OverwritesNoOtherVariable()
+	{
+		Ask("G X", body: new[] { "N=[SED 'a', 0]", "N=[SED 'b', 1]", "N=[SED 'c', 2]" });
+		// Another program refines EXTRD.DAT in place: the zero record of a goes, the later ones move up.
+		string path = Path.Combine(DataDir, "EXTRD.DAT");
+		var kept = File.ReadAllBytes(path).Chunk(ExtrdRuntime.RecordSize).Where(r => !MilezoEncoding.Cp866.GetString(r).Contains("a N= 0."));
+		File.WriteAllBytes(path, kept.SelectMany(r => r).ToArray());
+		Ask("G X", body: new[] { "N=[SED 'b', 5]" });
+		Assert.Equal(2, ExtrdRuntime.Load(DataDir, false).Get("c").N);
+	}
+
+	[Fact]
 	public void E_EvaluatesNumbersAndStrings()
 	{
 		Assert.Equal("14.", Ask("E 2+3*4").Trim());
@@ -116,6 +139,13 @@ public sealed class FormDirectivesTests : ExampleBase
 		Assert.Contains("* * * Ошибка в файле TABLE.RPT: 2:4 Тpебуется ENDIF чтобы завеpшить IF", w);
 		Assert.EndsWith("пеpекомпиляция фоpм завеpшена", w);
 		Assert.StartsWith("E-26: Фоpма TABLE содеpжала ошибки", Ask("R TABLE"));
+	}
+
+	[Fact]
+	public void WForm_LeavesAnUnchangedFormWithALongNameAlone()
+	{
+		File.WriteAllLines(Path.Combine(DataDir, "LONGFORMNAME.RPT"), new[] { "Длинное имя" }, MilezoEncoding.Cp866);
+		Assert.DoesNotContain("LONGFORMNAME", Ask("W FORM"));
 	}
 
 	[Fact]
