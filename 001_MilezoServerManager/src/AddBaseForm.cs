@@ -14,6 +14,7 @@ sealed class AddBaseForm : Form
     readonly IReadOnlyCollection<string> _usedServiceNames;
     readonly bool _editMode;
     bool _suffixTouched;
+    string _autoName = "", _autoBox = ""; // the last suggested name and exchange folder
 
     public AddBaseForm(IReadOnlyList<BaseEntry> others, List<ServerInstall> servers, Action editServers,
                        BaseEntry? editEntry = null)
@@ -42,14 +43,14 @@ sealed class AddBaseForm : Form
 
         _dataDir.TextChanged += (_, _) =>
         {
-            // The exchange folder is only filled in while it is empty. For example,
-            // "C:\Data\Base1" gives "C:\Data\Base1\BOX_\".
-            if (string.IsNullOrWhiteSpace(_boxDir.Text) && !string.IsNullOrWhiteSpace(_dataDir.Text))
-                _boxDir.Text = Path.Combine(_dataDir.Text.Trim(), "BOX_") + Path.DirectorySeparatorChar;
+            // The exchange folder is only filled in while it is empty or still holds the previous
+            // suggestion. For example, "C:\Data\Base1" gives "C:\Data\Base1\BOX_\".
+            if ((string.IsNullOrWhiteSpace(_boxDir.Text) || _boxDir.Text == _autoBox) && !string.IsNullOrWhiteSpace(_dataDir.Text))
+                _boxDir.Text = _autoBox = Path.Combine(_dataDir.Text.Trim(), "BOX_") + Path.DirectorySeparatorChar;
             // Имя базы подставляется автоматически из последнего каталога данных, но только
-            // пока поле имени пусто — ручной ввод не перезаписывается.
-            if (string.IsNullOrWhiteSpace(_name.Text) && !string.IsNullOrWhiteSpace(_dataDir.Text))
-                _name.Text = new DirectoryInfo(_dataDir.Text.Trim().TrimEnd('\\')).Name;
+            // пока поле имени пусто или хранит прежнюю подстановку — ручной ввод не перезаписывается.
+            if ((string.IsNullOrWhiteSpace(_name.Text) || _name.Text == _autoName) && !string.IsNullOrWhiteSpace(_dataDir.Text))
+                _name.Text = _autoName = new DirectoryInfo(_dataDir.Text.Trim().TrimEnd('\\')).Name;
             // Автоматическая подстановка имени службы: если пользователь ещё не трогал
             // поле суффикса — берём имя последнего каталога из каталога данных, оставляя
             // только латинские буквы и цифры.
@@ -60,6 +61,7 @@ sealed class AddBaseForm : Form
                 // made only of Cyrillic letters gives an empty suffix and the plain name
                 // "MilezoServer".
                 _suffix.Text = new string(last.Where(c => (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9')).ToArray());
+                _suffixTouched = false; // the suggestion itself is no edit by the user
             }
         };
         _suffix.TextChanged += (_, _) => { _suffixTouched = true; UpdateServicePreview(); };
@@ -106,14 +108,15 @@ sealed class AddBaseForm : Form
         ok.Click += (_, _) => OnOk();
         if (editEntry is not null)
         {
-            // В режиме изменения автопредложение имени службы отключается и поля заполняются
-            // значениями выбранной записи; имя базы, каталоги и суффикс могут меняться.
+            // В режиме изменения автопредложения имени службы и каталога обмена отключаются и поля
+            // заполняются значениями выбранной записи; имя базы, каталоги и суффикс могут меняться.
             _suffixTouched = true;
             // The order of these assignments matters. Setting the name first stops the data-folder
             // handler from overwriting it. The exchange folder is set after the data folder so the
             // handler's default is replaced by the stored value.
             _name.Text = editEntry.Name; _dataDir.Text = editEntry.DataDir; _boxDir.Text = editEntry.BoxDir;
             _suffix.Text = editEntry.ServiceSuffix;
+            _autoBox = "";
         }
         FillServers(editEntry?.Server ?? "");
         UpdateServicePreview();
