@@ -143,7 +143,6 @@ internal sealed class MainForm : Form
         _standbyWatcher.RestoreLeftovers(_entries);
         // Остатки архивов, недописанных при прошлом завершении менеджера, убираются.
         ArchiveRunner.CleanupLeftovers(_entries);
-        RestoreServerAccess(notify: true);
         _standbyTimer.Interval = 3000;
         _standbyTimer.Tick += (_, _) => _standbyWatcher.Poll(_entries);
         _standbyTimer.Start();
@@ -168,6 +167,7 @@ internal sealed class MainForm : Form
         _iconBad = MakeStatusIcon(Color.Firebrick);
         _iconIdle = MakeStatusIcon(Color.Gray);
         BuildTray();
+        RestoreServerAccess(notify: true); // после BuildTray: сообщение показывается в значке
 
         RefreshAll();
     }
@@ -922,7 +922,7 @@ internal sealed class MainForm : Form
                         // working. The base was not closed normally, so it counts as a problem
                         // rather than as idle.
                         bool doing = status.Rebuilding
-                                     || status.State is "serving" or "loading" or "stopping";
+                                     || status.State is "serving" or "loading" or "stopping" or "archive_pause";
                         if (doing) bad++;                                     // база не закрыта штатно
                         else if (sleeping2) sleeping++;                       // гибернация: управляемое состояние
                         else inactive++;
@@ -1656,9 +1656,10 @@ internal sealed class MainForm : Form
 
     private void SaveRegistry()
     {
-        // After a load failure, saving first reloads the file. If it is now valid, the in-memory
-        // list is replaced by the file contents and nothing is written in this call. If it is
-        // still broken, writing requires an explicit Yes (default No).
+        // After a load failure, saving first reloads the file. If it is now valid, its bases are
+        // put before the in-memory list (which started empty, so it holds only this session's
+        // bases) and the whole list is written. If it is still broken, writing requires an
+        // explicit Yes (default No).
         if (_registryBroken)
         {
             // файл мог быть исправлен вручную без перезапуска менеджера — проверяем, прежде
@@ -1667,10 +1668,8 @@ internal sealed class MainForm : Form
             if (retry.Error == null)
             {
                 _registryBroken = false;
-                _entries.Clear();
-                _entries.AddRange(retry.Entries);
+                _entries.InsertRange(0, retry.Entries);
                 RefreshAll();
-                return;
             }
             else if (MessageBox.Show(this,
                     $"Файл реестра баз всё ещё повреждён ({_registryPath}):\n{retry.Error}\n\n" +
