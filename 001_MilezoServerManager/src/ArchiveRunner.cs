@@ -192,13 +192,15 @@ public static class ArchiveRunner
             if (toCopy.Count == 0)
                 return new ArchiveResult(true, "", 0, 0, skipped, "без изменений" + pausedNote);
 
-            string note = $"{toCopy.Count - skipped.Count} файлов, {archiveBytes / 1024} КБ"
+            // A file gone before its copy (deleted by the server) is neither copied nor skipped.
+            int archived = copied.Count - skipped.Count(copied.ContainsKey);
+            string note = $"{archived} файлов, {archiveBytes / 1024} КБ"
                 + (skipped.Count > 0 ? $", пропущено: {skipped.Count}" : "")
                 + pausedNote
                 + (raced.Count > 0 ? $", изменились во время архива: {raced.Count} (войдут в следующий разностный)" : "");
-            // The count subtracts skipped files. Those include files skipped while copying and
-            // files skipped while zipping, all of which were in toCopy.
-            return new ArchiveResult(skipped.Count == 0, archivePath, toCopy.Count - skipped.Count, archiveBytes, skipped, note);
+            // The count is of the copies that reached the zip: those skipped while zipping are
+            // subtracted.
+            return new ArchiveResult(skipped.Count == 0, archivePath, archived, archiveBytes, skipped, note);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
