@@ -116,6 +116,7 @@ internal sealed class ServerActivityForm : Form
         _facePanel.AutoScroll = true;
         _facePanel.Paint += FacePanelPaint;
         _facePanel.Resize += (_, _) => { _facePanel.Invalidate(); _faceHeaderPanel.Invalidate(); };
+        _facePanel.Scroll += (_, _) => _faceHeaderPanel.Invalidate(); // шапка следует за строками при прокрутке вбок
 
         // Docked controls are laid out in reverse order of adding, so the Fill panel is added
         // first and takes only the space left after the top and bottom strips.
@@ -191,8 +192,10 @@ internal sealed class ServerActivityForm : Form
             int col = StatToColumn[cmdId];
             if (col < 0) continue;
             var key = (user, col);
-            // Запоминается новый текст запроса или более свежий сигнал о том же запросе.
-            if (!_recent.TryGetValue(key, out var cur) || cur.Value != value || cur.Dttm > dttm)
+            // Запоминается новый текст запроса или более свежий сигнал о том же запросе, а после
+            // угасания — любой другой сигнал (тот же — это тот же файл статуса).
+            if (!_recent.TryGetValue(key, out var cur) || cur.Value != value || cur.Dttm > dttm
+                || cur.Dttm != dttm && cur.Dttm + (DateTime.Now - cur.Seen).TotalMilliseconds > HighlightMs)
                 _recent[key] = (dttm, value, DateTime.Now);
         }
 
@@ -437,19 +440,20 @@ internal sealed class ServerActivityForm : Form
         var g = e.Graphics;
         int cellW = FaceMetrics().CellW;
         var r = _faceHeaderPanel.ClientRectangle;
+        int scrollX = _facePanel.AutoScrollPosition.X;
         using var headBrush = new SolidBrush(Color.AliceBlue);
         using var gridPen = new Pen(Color.Silver);
         g.FillRectangle(headBrush, r);
-        g.DrawLine(gridPen, 0, 0, 0, r.Height);
+        g.DrawLine(gridPen, scrollX, 0, scrollX, r.Height);
         for (int i = 0; i <= Categories.Length; i++)
         {
-            int x = FaceNameW + i * cellW;
+            int x = scrollX + FaceNameW + i * cellW;
             g.DrawLine(gridPen, x, 0, x, r.Height);
         }
-        TextRenderer.DrawText(g, "Пользователь", _monoBold, new Rectangle(4, 0, FaceNameW, r.Height), SystemColors.WindowText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
+        TextRenderer.DrawText(g, "Пользователь", _monoBold, new Rectangle(scrollX + 4, 0, FaceNameW, r.Height), SystemColors.WindowText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
         for (int c = 0; c < Categories.Length; c++)
         {
-            var rc = new Rectangle(FaceNameW + c * cellW, 0, cellW, r.Height);
+            var rc = new Rectangle(scrollX + FaceNameW + c * cellW, 0, cellW, r.Height);
             TextRenderer.DrawText(g, Categories[c].Label, _monoBold, rc, SystemColors.WindowText, TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
         }
         g.DrawLine(gridPen, 0, r.Height - 1, r.Width, r.Height - 1);
@@ -464,8 +468,8 @@ internal sealed class ServerActivityForm : Form
         int scrollY = _facePanel.AutoScrollPosition.Y;
         int scrollX = _facePanel.AutoScrollPosition.X;
         // One spare row is added to the scroll height so the last user row is not flush with the
-        // bottom edge.
-        _facePanel.AutoScrollMinSize = new Size(0, (_users.Count + 1) * FaceRowH);
+        // bottom edge; the width is the least of FaceMetrics, so a narrower panel scrolls sideways.
+        _facePanel.AutoScrollMinSize = new Size(FaceNameW + Categories.Length * 96, (_users.Count + 1) * FaceRowH);
 
         using var lightPen = new Pen(Color.Gainsboro);   // горизонтальные линии строк
         using var darkPen = new Pen(Color.Silver);       // вертикальная сетка
@@ -510,9 +514,8 @@ internal sealed class ServerActivityForm : Form
                         TextRenderer.DrawText(g, lastValue.Value, _mono, rc, Color.Black, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
                         continue;
                     }
-                    // Once the highlight has expired the entry is dropped, so the cell falls back
-                    // to the total count and the dictionary does not grow without bound.
-                    _recent.Remove((userId, c));
+                    // Once the highlight has expired the cell falls back to the total count. The
+                    // entry stays (one per user and column), so RefreshData knows its stamp.
                 }
                 if (total > 0)
                     TextRenderer.DrawText(g, total.ToString(), _mono, rc, SystemColors.WindowText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);

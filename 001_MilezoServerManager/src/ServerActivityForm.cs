@@ -139,6 +139,8 @@ internal sealed class ServerActivityForm : Form
         _facePanel.Paint += FacePanelPaint;
         // The header is repainted too, because its column widths depend on this panel's width.
         _facePanel.Resize += (_, _) => { _facePanel.Invalidate(); _faceHeaderPanel.Invalidate(); };
+        // Scrolled sideways, the header follows the rows.
+        _facePanel.Scroll += (_, _) => _faceHeaderPanel.Invalidate();
 
         // Top-docked controls stack in the reverse of this order. The version line comes first,
         // then the head, months, buttons and face header. The status line takes the bottom.
@@ -217,8 +219,10 @@ internal sealed class ServerActivityForm : Form
             var key = (user, col);
             // The original Shown is kept while the text is unchanged and the stamp does not drop,
             // so the fade runs on the local clock. New text or a smaller stamp restarts the
-            // highlight.
-            if (!_recent.TryGetValue(key, out var prev) || prev.Text != text || prev.Stamp > stamp)
+            // highlight, and so does any other stamp once it has expired: the same stamp again is
+            // the same status file.
+            if (!_recent.TryGetValue(key, out var prev) || prev.Text != text || prev.Stamp > stamp
+                || prev.Stamp != stamp && prev.Stamp + (DateTime.Now - prev.Shown).TotalMilliseconds > HighlightMs)
                 _recent[key] = (stamp, text, DateTime.Now);
         }
 
@@ -494,22 +498,23 @@ internal sealed class ServerActivityForm : Form
         // The header and the body both take widths from FaceMetrics so their column lines match.
         int monthW = FaceMetrics().MonthW;
         Rectangle r = _faceHeaderPanel.ClientRectangle;
+        int offX = _facePanel.AutoScrollPosition.X;
 
         using var fill = new SolidBrush(Color.AliceBlue);
         using var border = new Pen(Color.Silver);
         g.FillRectangle(fill, r);
-        g.DrawLine(border, 0, 0, 0, r.Height);
+        g.DrawLine(border, offX, 0, offX, r.Height);
         for (int i = 0; i <= Categories.Length; i++)
         {
-            int x = FaceNameW + i * monthW;
+            int x = offX + FaceNameW + i * monthW;
             g.DrawLine(border, x, 0, x, r.Height);
         }
 
-        TextRenderer.DrawText(g, "Пользователь", _monoBold, new Rectangle(4, 0, FaceNameW, r.Height),
+        TextRenderer.DrawText(g, "Пользователь", _monoBold, new Rectangle(offX + 4, 0, FaceNameW, r.Height),
             SystemColors.WindowText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
         for (int i = 0; i < Categories.Length; i++)
         {
-            var cell = new Rectangle(FaceNameW + i * monthW, 0, monthW, r.Height);
+            var cell = new Rectangle(offX + FaceNameW + i * monthW, 0, monthW, r.Height);
             TextRenderer.DrawText(g, Categories[i].Header, _monoBold, cell, SystemColors.WindowText,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
@@ -528,8 +533,9 @@ internal sealed class ServerActivityForm : Form
         using var grid = new Pen(Color.Gainsboro);
         using var border = new Pen(Color.Silver);
 
-        // This reserves one spare row of height below the last user.
-        _facePanel.AutoScrollMinSize = new Size(0, (_users.Count + 1) * rowH);
+        // This reserves one spare row of height below the last user, and the 696 px of FaceMetrics
+        // across, so a narrower panel scrolls sideways.
+        _facePanel.AutoScrollMinSize = new Size(FaceNameW + Categories.Length * 96, (_users.Count + 1) * rowH);
         int bodyBottom = off + _users.Count * rowH;
         g.DrawLine(border, offX, off, offX, bodyBottom);
         for (int i = 0; i <= Categories.Length; i++)
@@ -574,7 +580,7 @@ internal sealed class ServerActivityForm : Form
                             TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
                         recentDrawn = true;
                     }
-                    else _recent.Remove((user, col));
+                    // An expired entry stays (one per user and column), so RefreshData knows its stamp.
                 }
                 // A live highlight replaces the count text in that cell.
                 if (!recentDrawn && cnt > 0)
