@@ -488,9 +488,12 @@ internal sealed class ServerActivityForm : Form
     {
         // Each category gets at least 96 px: 120 + 6·96 = 696. A wider panel shares the rest; at
         // 900 px each column is (900 − 120)/6 = 130.
-        int total = Math.Max(_facePanel.ClientSize.Width, FaceNameW + Categories.Length * 96);
+        int total = Math.Max(_facePanel.ClientSize.Width, FaceMinWidth);
         return (total, (total - FaceNameW) / Categories.Length);
     }
+
+    /// <summary>Наименьшая ширина таблицы: колонка имени и по 96 px на категорию.</summary>
+    static int FaceMinWidth => FaceNameW + Categories.Length * 96;
 
     void FaceHeaderPaint(object? sender, PaintEventArgs e)
     {
@@ -535,7 +538,7 @@ internal sealed class ServerActivityForm : Form
 
         // This reserves one spare row of height below the last user, and the 696 px of FaceMetrics
         // across, so a narrower panel scrolls sideways.
-        _facePanel.AutoScrollMinSize = new Size(FaceNameW + Categories.Length * 96, (_users.Count + 1) * rowH);
+        _facePanel.AutoScrollMinSize = new Size(FaceMinWidth, (_users.Count + 1) * rowH);
         int bodyBottom = off + _users.Count * rowH;
         g.DrawLine(border, offX, off, offX, bodyBottom);
         for (int i = 0; i <= Categories.Length; i++)
