@@ -561,7 +561,7 @@ internal sealed class ServerActivityForm : Form
             for (int col = 0; col < Categories.Length; col++)
             {
                 var cell = new Rectangle(offX + FaceNameW + col * monthW + 1, y + 1, monthW - 2, rowH - 2);
-                long cnt = counts is not null && (int)Categories[col].Stat < counts.Length ? counts[(int)Categories[col].Stat] : 0;
+                long cnt = counts is not null && Categories[col].Stat < counts.Length ? counts[Categories[col].Stat] : 0;
 
                 // недавняя активность пользователя: яркий фон с затуханием за HighlightMs
                 bool recentDrawn = false;
