@@ -484,7 +484,7 @@ internal sealed class ServerActivityForm : Form
     }
 
     /// <summary>Метрики таблицы активности: общая ширина и ширина колонки категории (и в заголовке, и в строках).</summary>
-    (int TotalWidth, int MonthW) FaceMetrics()
+    (int TotalWidth, int CategoryW) FaceMetrics()
     {
         // Each category gets at least 96 px: 120 + 6·96 = 696. A wider panel shares the rest; at
         // 900 px each column is (900 − 120)/6 = 130.
@@ -499,7 +499,7 @@ internal sealed class ServerActivityForm : Form
     {
         var g = e.Graphics;
         // The header and the body both take widths from FaceMetrics so their column lines match.
-        int monthW = FaceMetrics().MonthW;
+        int categoryW = FaceMetrics().CategoryW;
         Rectangle r = _faceHeaderPanel.ClientRectangle;
         int offX = _facePanel.AutoScrollPosition.X;
 
@@ -509,7 +509,7 @@ internal sealed class ServerActivityForm : Form
         g.DrawLine(border, offX, 0, offX, r.Height);
         for (int i = 0; i <= Categories.Length; i++)
         {
-            int x = offX + FaceNameW + i * monthW;
+            int x = offX + FaceNameW + i * categoryW;
             g.DrawLine(border, x, 0, x, r.Height);
         }
 
@@ -517,7 +517,7 @@ internal sealed class ServerActivityForm : Form
             SystemColors.WindowText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
         for (int i = 0; i < Categories.Length; i++)
         {
-            var cell = new Rectangle(offX + FaceNameW + i * monthW, 0, monthW, r.Height);
+            var cell = new Rectangle(offX + FaceNameW + i * categoryW, 0, categoryW, r.Height);
             TextRenderer.DrawText(g, Categories[i].Header, _monoBold, cell, SystemColors.WindowText,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
@@ -527,7 +527,7 @@ internal sealed class ServerActivityForm : Form
     void FacePanelPaint(object? sender, PaintEventArgs e)
     {
         var g = e.Graphics;
-        var (totalWidth, monthW) = FaceMetrics();
+        var (totalWidth, categoryW) = FaceMetrics();
         int rowH = FaceRowH;
         // AutoScrollPosition is negative when scrolled, so adding it shifts the drawing up and
         // left.
@@ -543,7 +543,7 @@ internal sealed class ServerActivityForm : Form
         g.DrawLine(border, offX, off, offX, bodyBottom);
         for (int i = 0; i <= Categories.Length; i++)
         {
-            int x = offX + FaceNameW + i * monthW;
+            int x = offX + FaceNameW + i * categoryW;
             g.DrawLine(border, x, off, x, bodyBottom);
         }
 
@@ -560,7 +560,7 @@ internal sealed class ServerActivityForm : Form
             long[]? counts = user < _status.UserCounts.Count ? _status.UserCounts[user] : null;
             for (int col = 0; col < Categories.Length; col++)
             {
-                var cell = new Rectangle(offX + FaceNameW + col * monthW + 1, y + 1, monthW - 2, rowH - 2);
+                var cell = new Rectangle(offX + FaceNameW + col * categoryW + 1, y + 1, categoryW - 2, rowH - 2);
                 long cnt = counts is not null && Categories[col].Stat < counts.Length ? counts[Categories[col].Stat] : 0;
 
                 // недавняя активность пользователя: яркий фон с затуханием за HighlightMs
