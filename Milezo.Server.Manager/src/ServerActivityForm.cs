@@ -441,7 +441,7 @@ internal sealed class ServerActivityForm : Form
         // гибернация: сервер спит — индикатор синий
         bool sleeping = _sleeping;
         // Sleeping also counts as "lit", but the brush below then switches to SleepColor.
-        bool green = _status.Rebuilding || gleam || sleeping;
+        bool lit = _status.Rebuilding || gleam || sleeping;
 
         // Прямоугольники по месяцам: закрашены до последнего месяца с записями
         int curMon = 0;   // текущий месяц — последний с записями
@@ -449,7 +449,7 @@ internal sealed class ServerActivityForm : Form
             for (int m = 0; m < 12 && m < counts.Length; m++)
                 if (counts[m] > 0) curMon = m + 1;
         int top = 78, rectH = 20;
-        using var greenBrush = new SolidBrush(sleeping ? SleepColor : RunColor);   // сон — по ТЗ
+        using var litBrush = new SolidBrush(sleeping ? SleepColor : RunColor);   // сон — по ТЗ
         using var gridPen = new Pen(Color.Gray);
 
         if (_status.Rebuilding)
@@ -460,7 +460,7 @@ internal sealed class ServerActivityForm : Form
             // 4 at 50% gives (3 + 0.5)/12 ≈ 0.29 of the track width.
             double frac = ((rebuildMonth - 1) + rebuildPct / 100.0) / 12.0;
             int fillW = (int)Math.Round(gw * frac);
-            if (fillW > 0) g.FillRectangle(greenBrush, gx, top, fillW, rectH);
+            if (fillW > 0) g.FillRectangle(litBrush, gx, top, fillW, rectH);
             var track = new Rectangle(gx, top, gw, rectH);
             for (int m = 1; m < 12; m++)
             {
@@ -477,7 +477,7 @@ internal sealed class ServerActivityForm : Form
             {
                 int gx = x0 + (m - 1) * colW + 2;
                 var rect = new Rectangle(gx, top, colW - 4, rectH);
-                if (m <= curMon && green) g.FillRectangle(greenBrush, rect);
+                if (m <= curMon && lit) g.FillRectangle(litBrush, rect);
                 g.DrawRectangle(gridPen, rect);
             }
         }
