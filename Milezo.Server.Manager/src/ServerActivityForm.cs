@@ -42,11 +42,11 @@ internal sealed class ServerActivityForm : Form
     {
         // There are seven slots for codes 0..6, and a Stat of 7 or more in Categories would throw
         // during type initialization. Code 5 keeps −1 and gets no column.
-        var a = new int[7];
-        Array.Fill(a, -1);
+        var map = new int[7];
+        Array.Fill(map, -1);
         for (int i = 0; i < Categories.Length; i++)
-            a[Categories[i].Stat] = i;
-        return a;
+            map[Categories[i].Stat] = i;
+        return map;
     }
 
     /// <summary>
