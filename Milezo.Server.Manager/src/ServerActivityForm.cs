@@ -531,7 +531,7 @@ internal sealed class ServerActivityForm : Form
         int rowH = FaceRowH;
         // AutoScrollPosition is negative when scrolled, so adding it shifts the drawing up and
         // left.
-        int off = _facePanel.AutoScrollPosition.Y, offX = _facePanel.AutoScrollPosition.X;
+        int offY = _facePanel.AutoScrollPosition.Y, offX = _facePanel.AutoScrollPosition.X;
 
         using var grid = new Pen(Color.Gainsboro);
         using var border = new Pen(Color.Silver);
@@ -539,19 +539,19 @@ internal sealed class ServerActivityForm : Form
         // This reserves one spare row of height below the last user, and the 696 px of FaceMetrics
         // across, so a narrower panel scrolls sideways.
         _facePanel.AutoScrollMinSize = new Size(FaceMinWidth, (_users.Count + 1) * rowH);
-        int bodyBottom = off + _users.Count * rowH;
-        g.DrawLine(border, offX, off, offX, bodyBottom);
+        int bodyBottom = offY + _users.Count * rowH;
+        g.DrawLine(border, offX, offY, offX, bodyBottom);
         for (int i = 0; i <= Categories.Length; i++)
         {
             int x = offX + FaceNameW + i * categoryW;
-            g.DrawLine(border, x, off, x, bodyBottom);
+            g.DrawLine(border, x, offY, x, bodyBottom);
         }
 
         var now = DateTime.Now;
         for (int u = 0; u < _users.Count; u++)
         {
             var (user, name) = _users[u];
-            int y = off + u * rowH;
+            int y = offY + u * rowH;
             g.DrawLine(grid, offX, y + rowH, offX + totalWidth, y + rowH);
             TextRenderer.DrawText(g, name, _mono, new Rectangle(offX + 4, y, FaceNameW, rowH),
                 SystemColors.WindowText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
@@ -594,7 +594,7 @@ internal sealed class ServerActivityForm : Form
 
         if (_users.Count == 0)
             TextRenderer.DrawText(g, "(список пользователей недоступен — нет _RIGHTS_.MILEZO)", _mono,
-                new Rectangle(offX + 8, off + 8, totalWidth - 16, 20), SystemColors.GrayText, TextFormatFlags.Left);
+                new Rectangle(offX + 8, offY + 8, totalWidth - 16, 20), SystemColors.GrayText, TextFormatFlags.Left);
     }
 
     protected override void Dispose(bool disposing)
