@@ -813,14 +813,14 @@ internal sealed class MainForm : Form
             var status = BaseStatus.Read(entry.DataDir);
             if (status.Rebuilding) anyRebuilding = true;
 
-            bool running2 = serviceStatus == "работает";
+            bool serviceRunning = serviceStatus == "работает";
             // A crash needs an installed service (status not null) that is not running, starting
             // or stopping, while the status file still reports serving, loading, stopping,
             // archive_pause or a rebuild. A base with no service is never reported as crashed.
             bool crashed = IsCrashed(serviceStatus, status.State, status.Rebuilding);
             // Sleeping requires standby to be enabled and supported, the service stopped, and the
             // status file in "standby". A crash takes precedence, so a base cannot count as both.
-            bool sleeping2 = IsSleeping(entry, serviceStatus, status.State) && !crashed;
+            bool asleep = IsSleeping(entry, serviceStatus, status.State) && !crashed;
             // Сообщение о падении — один раз на каждое падение.
             if (!crashed)
                 _crashNotified.Remove(entry.DataDir);
@@ -843,7 +843,7 @@ internal sealed class MainForm : Form
             item.SubItems.Add(crashed
                 ? "УПАЛ — разберитесь в причине"
                 : status.Rebuilding ? "пересчёт: " + RusMonth(status.RebuildMonth)
-                : sleeping2
+                : asleep
                     ? StateToRussian("standby")
                     : StateToRussian(status.State));
             item.SubItems[StateColumn].Tag = status;
@@ -865,7 +865,7 @@ internal sealed class MainForm : Form
             item.SubItems.Add(ServiceStartupColumn(entry, serviceStatus, serviceImages));
 
             // служба работает, а сигнал жизни сервера устарел
-            bool autostopped = running2 && status.State == "serving" && !status.IsFresh;
+            bool autostopped = serviceRunning && status.State == "serving" && !status.IsFresh;
             // Цикл сервера не сдвигается дольше порога при ожидающих запросах — завис.
             bool stuck = false;
             // Stall detection runs only while the server is fresh, serving, not rebuilding, in no
@@ -901,8 +901,8 @@ internal sealed class MainForm : Form
                 item.ForeColor = Color.Red;
                 item.SubItems[StateColumn].Text = "работает, цикл завис (запросы ждут)";
             }
-            else if (!running2)
-                item.ForeColor = sleeping2 ? ServerActivityForm.SleepColor : Color.Gray;
+            else if (!serviceRunning)
+                item.ForeColor = asleep ? ServerActivityForm.SleepColor : Color.Gray;
             if (conflict)
                 item.ForeColor = Color.Red;
 
@@ -916,7 +916,7 @@ internal sealed class MainForm : Form
                 case null: inactive++; break;                                    // служба не установлена
                 case "запускается" or "останавливается": busy++; break;          // переходное состояние
                 default:
-                    if (!running2)                                      // остановлена или упала
+                    if (!serviceRunning)                                // остановлена или упала
                     {
                         // The service is stopped, but the status file says the server was still
                         // working. The base was not closed normally, so it counts as a problem
@@ -924,7 +924,7 @@ internal sealed class MainForm : Form
                         bool doing = status.Rebuilding
                                      || status.State is "serving" or "loading" or "stopping" or "archive_pause";
                         if (doing) bad++;                                     // база не закрыта штатно
-                        else if (sleeping2) sleeping++;                       // гибернация: управляемое состояние
+                        else if (asleep) sleeping++;                          // гибернация: управляемое состояние
                         else inactive++;
                         break;
                     }
@@ -947,7 +947,7 @@ internal sealed class MainForm : Form
                 item.Selected = true;
                 // The standby button is highlighted only when exactly one base is selected and it
                 // is sleeping.
-                busySelection = selectedDirs.Count == 1 && sleeping2;
+                busySelection = selectedDirs.Count == 1 && asleep;
             }
         }
         if (_btnStandby != null)
