@@ -865,7 +865,7 @@ internal sealed class MainForm : Form
             item.SubItems.Add(ServiceStartupColumn(entry, serviceStatus, serviceImages));
 
             // служба работает, а сигнал жизни сервера устарел
-            bool autostopped = serviceRunning && status.State == "serving" && !status.IsFresh;
+            bool staleHeartbeat = serviceRunning && status.State == "serving" && !status.IsFresh;
             // Цикл сервера не сдвигается дольше порога при ожидающих запросах — завис.
             bool stuck = false;
             // Stall detection runs only while the server is fresh, serving, not rebuilding, in no
@@ -891,7 +891,7 @@ internal sealed class MainForm : Form
             // afterwards whatever was chosen here.
             if (duplicateName)
                 item.ForeColor = Color.Red;
-            else if (autostopped)
+            else if (staleHeartbeat)
             {
                 item.ForeColor = Color.Red;
                 item.SubItems[StateColumn].Text = "работает, сигнал жизни устарел";
@@ -909,7 +909,7 @@ internal sealed class MainForm : Form
             // Tray counters. Every anomaly counts as bad before service state is considered:
             // duplicate name, list conflict, stale heartbeat, stuck loop, or another service on
             // the same folder. Each base lands in exactly one counter.
-            if (duplicateName || conflict || autostopped || stuck || usurped) bad++; // аномалии
+            if (duplicateName || conflict || staleHeartbeat || stuck || usurped) bad++; // аномалии
             else
             switch (serviceStatus)
             {
