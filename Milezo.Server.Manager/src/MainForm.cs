@@ -802,7 +802,7 @@ internal sealed class MainForm : Form
         // ListViewItems. Matching rows are reselected as they are rebuilt.
         var selectedDirs = new HashSet<string>(
             SelectedEntries.Select(e => e.DataDir), StringComparer.OrdinalIgnoreCase);
-        bool busySelection = false; // выделена одна спящая база — подсветить кнопку гибернации
+        bool sleepingSelection = false; // выделена одна спящая база — подсветить кнопку гибернации
         _list.Items.Clear();
         bool anyRebuilding = false; // идёт пересчёт — список обновляется чаще
         int running = 0, busy = 0, bad = 0, inactive = 0, sleeping = 0;
@@ -947,12 +947,12 @@ internal sealed class MainForm : Form
                 item.Selected = true;
                 // The standby button is highlighted only when exactly one base is selected and it
                 // is sleeping.
-                busySelection = selectedDirs.Count == 1 && asleep;
+                sleepingSelection = selectedDirs.Count == 1 && asleep;
             }
         }
         if (_btnStandby != null)
         {
-            if (busySelection)
+            if (sleepingSelection)
             {
                 _btnStandby.BackColor = ServerActivityForm.SleepColor;
                 _btnStandby.ForeColor = Color.White;
