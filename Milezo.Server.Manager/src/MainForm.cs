@@ -470,9 +470,9 @@ internal sealed class MainForm : Form
         // Одиночное действие: без ошибки показывать нечего — достаточно того, что таблица обновилась.
         if (targets.Count == 1 && batch.Count == 1 && op != ServiceOp.Reinstall)
         {
-            if (batch[0].Error is { } err1)
+            if (batch[0].Error is { } error)
                 MessageForm.Show(this, ServiceBatch.OpName(op) + " сервера: ошибка",
-                    batch[0].Entry.Name + ": " + err1);
+                    batch[0].Entry.Name + ": " + error);
             return;
         }
 
@@ -921,9 +921,9 @@ internal sealed class MainForm : Form
                         // The service is stopped, but the status file says the server was still
                         // working. The base was not closed normally, so it counts as a problem
                         // rather than as idle.
-                        bool doing = status.Rebuilding
-                                     || status.State is "serving" or "loading" or "stopping" or "archive_pause";
-                        if (doing) bad++;                                     // база не закрыта штатно
+                        bool stillWorking = status.Rebuilding
+                                            || status.State is "serving" or "loading" or "stopping" or "archive_pause";
+                        if (stillWorking) bad++;                              // база не закрыта штатно
                         else if (asleep) sleeping++;                          // гибернация: управляемое состояние
                         else inactive++;
                         break;
