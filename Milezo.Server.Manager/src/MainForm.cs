@@ -793,8 +793,8 @@ internal sealed class MainForm : Form
         // Службы Windows и папки баз, на которые они настроены.
         var serviceImages = ServiceBaseMap.ReadImages();
         var serviceToBase = serviceImages
-            .Where(kv => kv.Value.Item2 != null)
-            .ToDictionary(kv => kv.Key, kv => kv.Value.Item2!, StringComparer.OrdinalIgnoreCase);
+            .Where(kv => kv.Value.dataDir != null)
+            .ToDictionary(kv => kv.Key, kv => kv.Value.dataDir!, StringComparer.OrdinalIgnoreCase);
         RefreshCrashCounts();
         var conflicts = BaseRules.ListConflicts(_entries);
 
@@ -1095,8 +1095,8 @@ internal sealed class MainForm : Form
         string oldBoxDir = entry.BoxDir;
         // Прежний exe службы — фактический из сведений Windows, иначе — назначенный базе.
         string oldServerExe = ServiceBaseMap.ReadImages().TryGetValue(oldService, out var image)
-            && image.Item1 != null
-                ? image.Item1
+            && image.serverExe != null
+                ? image.serverExe
                 : ServiceControl.ServerExeFor(entry);
         string oldServerName = entry.Server;
         string oldDisplayName = entry.Name;
