@@ -104,7 +104,7 @@ internal sealed class MainForm : Form
             SaveRegistry(); // только после проверки: поверх повреждённого файла реестра не пишем
         }
 
-        Controls.Add(BuildSplit());
+        Controls.Add(BuildListPanel());
         Controls.Add(BuildButtonRow(true));
         Controls.Add(BuildButtonRow(false));
 
@@ -613,7 +613,7 @@ internal sealed class MainForm : Form
             TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
     }
 
-    private Control BuildSplit()
+    private Control BuildListPanel()
     {
         _list.Dock = DockStyle.Fill;
         _list.View = View.Details;
