@@ -1358,7 +1358,7 @@ internal sealed class MainForm : Form
     // Список папок, доступных серверам ФБП, — рядом с реестром баз.
     private string AccessSettingsPath => Path.Combine(
         Path.GetDirectoryName(_registryPath) ?? AppContext.BaseDirectory,
-        "MilezoManager.access.json");
+        ServerAccessSettings.FileName);
 
     private ServerAccessSettings? LoadAccessSettings()
     {
