@@ -89,7 +89,7 @@ public static class ArchiveRunner
             Directory.CreateDirectory(opt.DestDir);
             var files = BuildFileList(entry);
             // Служебные файлы паузы исключаются всегда.
-            var excludes = new List<string>(opt.Excludes.Count > 0 ? opt.Excludes : (IEnumerable<string>)DefaultExcludes);
+            var excludes = new List<string>(opt.Excludes.Count > 0 ? opt.Excludes : DefaultExcludes);
             excludes.AddRange(AlwaysExcluded);
             files = files.Where(f => !IsExcluded(entry.DataDir, f, excludes)).ToList();
 
