@@ -254,16 +254,16 @@ public static class ArchiveRunner
     /// <summary>Чтение статуса с повторами, если файл застали во время перезаписи.</summary>
     private static BaseStatus ReadStatusStable(string dataDir)
     {
-        string status = Path.Combine(dataDir, "_STATUS_.MILEZO");
-        var first = BaseStatus.Read(dataDir);
+        string statusPath = Path.Combine(dataDir, "_STATUS_.MILEZO");
+        var status = BaseStatus.Read(dataDir);
         // ServerTime being null with the file present is taken to mean the file was read
         // mid-rewrite. The read is retried up to 20 times, 50 ms apart, about one second in total.
-        for (int attempt = 0; attempt < 20 && first.ServerTime is null && File.Exists(status); attempt++)
+        for (int attempt = 0; attempt < 20 && status.ServerTime is null && File.Exists(statusPath); attempt++)
         {
             Thread.Sleep(50);
-            first = BaseStatus.Read(dataDir);
+            status = BaseStatus.Read(dataDir);
         }
-        return first;
+        return status;
     }
 
     private static bool StillPaused(string dataDir, DateTime? pausedStart)
