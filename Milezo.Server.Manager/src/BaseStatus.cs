@@ -128,13 +128,13 @@ internal sealed class BaseStatus
                     // la<usrPos>.<usrId>=<at>|<activity>
                     int dot = key.IndexOf('.', 2);
                     // dot > 2 requires at least one character of usrPos between "la" and the dot.
-                    if (dot > 2 && int.TryParse(key[2..dot], out int up) && int.TryParse(key[(dot + 1)..], out int uid))
+                    if (dot > 2 && int.TryParse(key[2..dot], out int usrPos) && int.TryParse(key[(dot + 1)..], out int usrId))
                     {
                         int bar = val.IndexOf('|');
                         // Only the first '|' splits, so the activity text may itself contain '|';
                         // bar > 0 rejects an empty moment.
                         if (bar > 0 && long.TryParse(val[..bar], out long at))
-                            st.LastActivities.Add((up, uid, at, val[(bar + 1)..]));
+                            st.LastActivities.Add((usrPos, usrId, at, val[(bar + 1)..]));
                     }
                     continue;
                 }
@@ -144,19 +144,19 @@ internal sealed class BaseStatus
                     case "state": st.State = val; break;
                     // Parsed with the current culture and without a zone, so IsFresh compares it
                     // against local time.
-                    case "server_time": if (DateTime.TryParse(val, out var v1)) st.ServerTime = v1; break;
-                    case "start_time": if (DateTime.TryParse(val, out var v2)) st.StartTime = v2; break;
-                    case "uptime_sec": if (long.TryParse(val, out var v3)) st.UptimeSec = v3; break;
-                    case "requests_total": if (long.TryParse(val, out var v4)) st.RequestsTotal = v4; break;
-                    case "memory_mb": if (long.TryParse(val, out var v5)) st.MemoryMb = v5; break;
+                    case "server_time": if (DateTime.TryParse(val, out var serverTime)) st.ServerTime = serverTime; break;
+                    case "start_time": if (DateTime.TryParse(val, out var startTime)) st.StartTime = startTime; break;
+                    case "uptime_sec": if (long.TryParse(val, out var uptimeSec)) st.UptimeSec = uptimeSec; break;
+                    case "requests_total": if (long.TryParse(val, out var requestsTotal)) st.RequestsTotal = requestsTotal; break;
+                    case "memory_mb": if (long.TryParse(val, out var memoryMb)) st.MemoryMb = memoryMb; break;
                     case "rebuilding": st.Rebuilding = val == "1"; break;
-                    case "rebuild_month": if (int.TryParse(val, out var v6)) st.RebuildMonth = v6; break;
-                    case "rebuild_pct": if (int.TryParse(val, out var v7)) st.RebuildPct = v7; break;
+                    case "rebuild_month": if (int.TryParse(val, out var rebuildMonth)) st.RebuildMonth = rebuildMonth; break;
+                    case "rebuild_pct": if (int.TryParse(val, out var rebuildPct)) st.RebuildPct = rebuildPct; break;
                     case "rebuild_phase": st.RebuildPhase = val; break;
                     case "balance_dirty": st.BalanceDirty = val == "1"; break;
-                    case "last_rebuild_time": if (DateTime.TryParse(val, out var v8)) st.LastRebuildTime = v8; break;
-                    case "last_rebuild_start_month": if (int.TryParse(val, out var v9)) st.LastRebuildStartMonth = v9; break;
-                    case "last_rebuild_ms": if (long.TryParse(val, out var v10)) st.LastRebuildMs = v10; break;
+                    case "last_rebuild_time": if (DateTime.TryParse(val, out var lastRebuildTime)) st.LastRebuildTime = lastRebuildTime; break;
+                    case "last_rebuild_start_month": if (int.TryParse(val, out var lastRebuildStartMonth)) st.LastRebuildStartMonth = lastRebuildStartMonth; break;
+                    case "last_rebuild_ms": if (long.TryParse(val, out var lastRebuildMs)) st.LastRebuildMs = lastRebuildMs; break;
                     case "label": st.Label = val; break;
                     case "ops":
                         st.OpsCounts = val.Split(',').Select(s => long.TryParse(s, out long v) ? v : 0L).ToArray();
@@ -170,8 +170,8 @@ internal sealed class BaseStatus
                     case "license": st.License = val; break;
                     case "version": st.Version = val; break;
                     case "demo_left_sec": if (long.TryParse(val, out var v11)) st.DemoLeftSec = v11; break;
-                    case "loop_tick": if (long.TryParse(val, out var v12)) st.LoopTick = v12; break;
-                    case "pending_requests": if (long.TryParse(val, out var v13)) st.PendingRequests = v13; break;
+                    case "loop_tick": if (long.TryParse(val, out var loopTick)) st.LoopTick = loopTick; break;
+                    case "pending_requests": if (long.TryParse(val, out var pendingRequests)) st.PendingRequests = pendingRequests; break;
                 }
             }
         }
