@@ -24,7 +24,7 @@ public sealed class ArchiveSettingsForm : Form
     {
         // A base that was never configured gets a fresh ArchiveOptions, so the controls start from
         // its defaults: daily at 03:00, full, disabled. The entry itself is not touched here.
-        var d = entry.Archive ?? new ArchiveOptions();
+        var opt = entry.Archive ?? new ArchiveOptions();
         _allEntries = allEntries;
         Text = $"Архивирование базы «{entry.Name}»";
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -41,7 +41,7 @@ public sealed class ArchiveSettingsForm : Form
 
         _enabled.AutoSize = true;
         _enabled.Text    = "Архивировать автоматически по расписанию";
-        _enabled.Checked = d.Enabled;
+        _enabled.Checked = opt.Enabled;
         var enabledLine = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
         enabledLine.Controls.Add(_enabled);
         enabledLine.Controls.Add(new Label
@@ -89,16 +89,16 @@ public sealed class ArchiveSettingsForm : Form
             ("Добавить", () => AddTyped(_excludeInput, _excludes)),
             ("Убрать выбранную строку", () => RemoveSelected(_excludes))), 1, 2);
 
-        var destRow = BuildDestRow(entry, d);
+        var destRow = BuildDestRow(entry, opt);
         _layout.Controls.Add(destRow, 0, 3);
         _layout.SetColumnSpan(destRow, 2);
-        _layout.Controls.Add(BuildTypeGroup(d), 0, 4);
-        _layout.Controls.Add(BuildScheduleGroup(d), 1, 4);
+        _layout.Controls.Add(BuildTypeGroup(opt), 0, 4);
+        _layout.Controls.Add(BuildScheduleGroup(opt), 1, 4);
 
         // The lists are filled after the groups are built. Existing entries are added as stored,
         // without the trimming or empty-line filtering that AddLine applies.
-        foreach (var s in d.Includes) _includes.Items.Add(s);
-        foreach (var s in d.Excludes) _excludes.Items.Add(s);
+        foreach (var s in opt.Includes) _includes.Items.Add(s);
+        foreach (var s in opt.Excludes) _excludes.Items.Add(s);
 
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, 6, 10, 6) };
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, AutoSize = true };
