@@ -119,10 +119,10 @@ internal sealed class StandbyWatcher
             {
                 if (FreshServing(entry, state))
                 {
-                    var by = state.Starting;
+                    var startedByWatcher = state.Starting;
                     state.Starting = false;
                     var returned = RestoreFiles(entry);
-                    Log(entry, by
+                    Log(entry, startedByWatcher
                         ? $"сервер поднялся (state=serving) — запросы возвращены в box: {returned}"
                         : $"служба запущена не сторожем (state=serving) — запросы возвращены в box: {returned}");
                 }
