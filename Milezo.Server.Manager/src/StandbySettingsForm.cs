@@ -88,14 +88,14 @@ internal sealed class StandbySettingsForm : Form
         AcceptButton = okButton;
         CancelButton = cancelButton;
 
-        var s = entry.Standby;
-        if (s is { Enabled: true })
+        var standby = entry.Standby;
+        if (standby is { Enabled: true })
         {
             // Setting true raises CheckedChanged, which enables the minutes field disabled above.
             _enabled.Checked = true;
             // NumericUpDown.Value throws outside Minimum..Maximum, so a stored value is clamped:
             // 2000 shows as 1440, 0 shows as 1.
-            _minutes.Value = Math.Clamp(s.IdleTimeoutMin, (int)_minutes.Minimum, (int)_minutes.Maximum);
+            _minutes.Value = Math.Clamp(standby.IdleTimeoutMin, (int)_minutes.Minimum, (int)_minutes.Maximum);
         }
 
         okButton.Click += (_, _) =>
