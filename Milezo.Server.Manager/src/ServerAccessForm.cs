@@ -248,11 +248,11 @@ internal sealed class ServerAccessForm : Form
         // Only data directories are counted for the warning. Bases whose box directory alone lies
         // inside the folder are not named.
         var affected = _bases.Where(b => ServerAccessPaths.IsUnder(b.DataDir, folder)).Select(b => b.Name).ToList();
-        var r = MessageBox.Show(this,
+        var choice = MessageBox.Show(this,
             $"Убрать папку {folder} из списка и снять с неё права серверов ФБП?" +
             (affected.Count > 0 ? $"\r\n\r\nВ ней базы: {string.Join(", ", affected)} — их серверы перестанут открывать данные." : ""),
             Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
-        if (r != DialogResult.Yes)
+        if (choice != DialogResult.Yes)
         {
             return;
         }
@@ -316,12 +316,12 @@ internal sealed class ServerAccessForm : Form
 
     private async void RevertToSystem()
     {
-        var r = MessageBox.Show(this,
+        var choice = MessageBox.Show(this,
             "Вернуть всем службам ФБП системную учётную запись?\r\n\r\nПод системной записью у сервера (и у форм базы) полные " +
             "права на компьютер. Возвращайте её, только если сервер не может работать под ограниченной записью (например, база в " +
             "сетевой папке, на которую не удаётся выдать права), и сообщите о причине поставщику.",
             Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
-        if (r != DialogResult.Yes)
+        if (choice != DialogResult.Yes)
         {
             return;
         }
