@@ -186,11 +186,11 @@ sealed class AddBaseForm : Form
         InstallRequested = !_editMode && _installNow.Checked; // при изменении установка не выполняется
     }
 
-    internal static void AddRow(TableLayoutPanel t, int row, string label, Control control, Control? browse)
+    internal static void AddRow(TableLayoutPanel layout, int row, string label, Control control, Control? browse)
     {
-        t.Controls.Add(new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, row);
+        layout.Controls.Add(new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, row);
         control.Dock = DockStyle.Fill;
-        t.Controls.Add(control, 1, row);
-        if (browse is not null) t.Controls.Add(browse, 2, row);
+        layout.Controls.Add(control, 1, row);
+        if (browse is not null) layout.Controls.Add(browse, 2, row);
     }
 }
