@@ -147,7 +147,7 @@ internal sealed class Program
         {
             Console.Error.WriteLine(
                 $"База {dataDir} уже обслуживается другим экземпляром сервера " +
-                $"({"_SRVNEW_.LCK"}).");
+                $"({ServerLock.FileName}).");
             return 3;
         }
 
