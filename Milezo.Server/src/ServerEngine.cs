@@ -158,7 +158,7 @@ internal static class ServerEngine
                 lastRequestUtc = DateTime.UtcNow;   // момент последнего запроса — только в памяти, НЕ в файл
                 // console: метка времени запроса (момент получения), код пользователя, длительность, команда, ошибка и код операции если есть
                 string head = $"{received:HH:mm:ss} {user} | {ms,7} | {command}";
-                Console.WriteLine("\u0001" + head + (error == null ? "" : " | " + error) + (opCode == null ? "" : " | " + opCode));
+                Console.WriteLine(TeeLog.NoPrefixMarker + head + (error == null ? "" : " | " + error) + (opCode == null ? "" : " | " + opCode));
             };
             box.TransportLog = msg => { Console.WriteLine(msg); };
             // учёт запросов в очереди — для pending_requests в статусе
