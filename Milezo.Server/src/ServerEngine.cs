@@ -130,7 +130,7 @@ internal static class ServerEngine
                         // Each user has 7 last-command slots. A negative LastMs marks an empty
                         // slot. With now=10000 and ms=7500, slot 3 of user 0 gives
                         // "la0.3=2500|cmd".
-                        for (int o = 0; o < 7; o++)
+                        for (int o = 0; o < ServerStatistics.CategoryCount; o++)
                         {
                             long ms = us.LastMs[o];
                             if (ms < 0) continue;
