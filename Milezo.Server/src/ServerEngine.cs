@@ -323,8 +323,7 @@ internal static class ServerEngine
           Console.WriteLine($"Пользователь {rights.UserNames[(byte)k]}: канал {ServerOptions.UserPath(k)}"); }
         }
 
-        bool serving = true;
-        while (serving && (opt.RunMs <= 0 || uptimeWatch.ElapsedMilliseconds < opt.RunMs))
+        while (opt.RunMs <= 0 || uptimeWatch.ElapsedMilliseconds < opt.RunMs)
         {
             Interlocked.Increment(ref loopTick);
             if (token.IsCancellationRequested || directives.DownRequested || directives.RebootRequested) break;
@@ -367,7 +366,6 @@ internal static class ServerEngine
             }
             if (timersAllowed) directives.ProcessTimers(false);
         }
-        serving = false;                             // останавливаем цикл
         if (!directives.RebootRequested) break;
         // W OFF: сохранить план счетов и перечитать базу.
         Console.WriteLine("W OFF: перезагрузка базы.");
