@@ -311,7 +311,7 @@ internal static class ServerEngine
         Serve(ServerOptions.ServiceChannel, () => new NamedPipeServerStream(ServerOptions.ServiceChannel,
             PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
-            ProtocolConcurrency.BoxBytes, ProtocolConcurrency.BoxBytes));
+            PipeBuffers.BoxBytes, PipeBuffers.BoxBytes));
         // один канал на юзера
         for (int k = 1; k < rights.Users.Count; k++)
         { int user = k;

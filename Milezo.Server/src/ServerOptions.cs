@@ -29,8 +29,8 @@ internal sealed record ServerOptions(string DataDir, string BoxDir, long HdBios,
     public bool HostMode => !Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService();
     /// <summary>Тестовый режим; ни одна опция его не включает.</summary>
     public bool TestMode { get; init; }
-    public int ReceiveBuffer { get; init; } = ProtocolConcurrency.BoxBytes;
-    public int SendBuffer { get; init; } = ProtocolConcurrency.BoxBytes;
+    public int ReceiveBuffer { get; init; } = PipeBuffers.BoxBytes;
+    public int SendBuffer { get; init; } = PipeBuffers.BoxBytes;
 
     /// <summary>Имя основного именованного канала сервера.</summary>
     public const string ServiceChannel = "MilezoServer";
