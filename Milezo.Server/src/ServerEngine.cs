@@ -315,11 +315,11 @@ internal static class ServerEngine
         // один канал на юзера
         for (int k = 1; k < rights.Users.Count; k++)
         { int user = k;
-          Serve(ServerOptions.UserPath(user), () => new NamedPipeServerStream(ServerOptions.UserPath(user),
+          Serve(ServerOptions.UserChannel(user), () => new NamedPipeServerStream(ServerOptions.UserChannel(user),
             PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
             opt.ReceiveBuffer, opt.SendBuffer));
-          Console.WriteLine($"Пользователь {rights.UserNames[(byte)k]}: канал {ServerOptions.UserPath(k)}"); }
+          Console.WriteLine($"Пользователь {rights.UserNames[(byte)k]}: канал {ServerOptions.UserChannel(k)}"); }
         }
 
         while (opt.RunMs <= 0 || uptimeWatch.ElapsedMilliseconds < opt.RunMs)

@@ -35,7 +35,7 @@ internal sealed record ServerOptions(string DataDir, string BoxDir, long HdBios,
     /// <summary>Имя основного именованного канала сервера.</summary>
     public const string ServiceChannel = "MilezoServer";
     /// <summary>Канал пользователя с номером <paramref name="user"/>.</summary>
-    public static string UserPath(int user) => ServiceChannel + "." + user;
+    public static string UserChannel(int user) => ServiceChannel + "." + user;
 
     // Режим полного лога ни одна опция не включает.
     public static bool FullLogMode => false;

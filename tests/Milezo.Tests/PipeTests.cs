@@ -21,15 +21,15 @@ public sealed class PipeTests : ExampleBase
     {
         Assert.Equal("Итого 3.0\r\n", AskPipe(ServerOptions.ServiceChannel, "IVANOV·1111··G X\r\nA=1+2\r\nИтого ^A^\r\n"));
         Assert.StartsWith("\"Финансы", AskPipe(ServerOptions.ServiceChannel, "IVANOV·1111··V\r\n"));
-        Assert.StartsWith("YES\r\n", AskPipe(ServerOptions.UserPath(1), "PETROV·2222··I\r\n"));
-        Assert.StartsWith("YES\r\n", AskPipe(ServerOptions.UserPath(1), "PETROV·2222··I\r\n"));
+        Assert.StartsWith("YES\r\n", AskPipe(ServerOptions.UserChannel(1), "PETROV·2222··I\r\n"));
+        Assert.StartsWith("YES\r\n", AskPipe(ServerOptions.UserChannel(1), "PETROV·2222··I\r\n"));
     }
 
     [Fact]
     public void M_ON_holds_the_channel_so_its_next_connection_releases_it()
     {
         AskPipe(ServerOptions.ServiceChannel, "IVANOV·1111··M ON\r\n");
-        Assert.StartsWith("E-93", AskPipe(ServerOptions.UserPath(1), "PETROV·2222··V\r\n"));
+        Assert.StartsWith("E-93", AskPipe(ServerOptions.UserChannel(1), "PETROV·2222··V\r\n"));
         Assert.Equal("монополия на доступ к сеpвеpу снята\r\n", AskPipe(ServerOptions.ServiceChannel, "IVANOV·1111··M OFF\r\n"));
     }
 }
