@@ -104,23 +104,23 @@ internal sealed class Program
                 case "--loop-freeze":
                     if (i + 1 >= args.Length) goto default;
                     if (!double.TryParse(args[++i], System.Globalization.NumberStyles.Float,
-                            System.Globalization.CultureInfo.InvariantCulture, out var lf) || lf <= 0)
+                            System.Globalization.CultureInfo.InvariantCulture, out var freezeSeconds) || freezeSeconds <= 0)
                     { Console.Error.WriteLine($"Неправильное значение --loop-freeze: {args[i]}"); return 1; }
-                    loopFreeze = TimeSpan.FromSeconds(lf);
+                    loopFreeze = TimeSpan.FromSeconds(freezeSeconds);
                     break;
                 case "--mem-trim":
                     if (i + 1 >= args.Length) goto default;
                     if (!double.TryParse(args[++i], System.Globalization.NumberStyles.Float,
-                            System.Globalization.CultureInfo.InvariantCulture, out var mt) || mt <= 0)
+                            System.Globalization.CultureInfo.InvariantCulture, out var trimSeconds) || trimSeconds <= 0)
                     { Console.Error.WriteLine($"Неправильное значение --mem-trim: {args[i]}"); return 1; }
-                    memTrimAfter = TimeSpan.FromSeconds(mt);
+                    memTrimAfter = TimeSpan.FromSeconds(trimSeconds);
                     break;
                 case "--idle-exit-min":
                     if (i + 1 >= args.Length) goto default;
                     if (!double.TryParse(args[++i], System.Globalization.NumberStyles.Float,
-                            System.Globalization.CultureInfo.InvariantCulture, out var ie) || ie <= 0)
+                            System.Globalization.CultureInfo.InvariantCulture, out var idleMinutes) || idleMinutes <= 0)
                     { Console.Error.WriteLine($"Неправильное значение --idle-exit-min: {args[i]}"); return 1; }
-                    idleExitMinutes = ie;
+                    idleExitMinutes = idleMinutes;
                     break;
                 case "--no-base-image":
                     noBaseImage = true;
