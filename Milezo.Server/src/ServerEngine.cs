@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Design;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
@@ -130,7 +129,7 @@ internal static class ServerEngine
                         // Each user has 7 last-command slots. A negative LastMs marks an empty
                         // slot. With now=10000 and ms=7500, slot 3 of user 0 gives
                         // "la0.3=2500|cmd".
-                        for (int o = 0; o < 7; o++)
+                        for (int o = 0; o < ServerStatistics.CategoryCount; o++)
                         {
                             long ms = us.LastMs[o];
                             if (ms < 0) continue;
@@ -158,7 +157,7 @@ internal static class ServerEngine
                 lastRequestUtc = DateTime.UtcNow;   // момент последнего запроса — только в памяти, НЕ в файл
                 // console: метка времени запроса (момент получения), код пользователя, длительность, команда, ошибка и код операции если есть
                 string head = $"{received:HH:mm:ss} {user} | {ms,7} | {command}";
-                Console.WriteLine("\u0001" + head + (error == null ? "" : " | " + error) + (opCode == null ? "" : " | " + opCode));
+                Console.WriteLine(TeeLog.NoPrefixMarker + head + (error == null ? "" : " | " + error) + (opCode == null ? "" : " | " + opCode));
             };
             box.TransportLog = msg => { Console.WriteLine(msg); };
             // учёт запросов в очереди — для pending_requests в статусе
@@ -312,19 +311,18 @@ internal static class ServerEngine
         Serve(ServerOptions.ServiceChannel, () => new NamedPipeServerStream(ServerOptions.ServiceChannel,
             PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
-            ProtocolConcurrency.BoxBytes, ProtocolConcurrency.BoxBytes));
+            PipeBuffers.BoxBytes, PipeBuffers.BoxBytes));
         // один канал на юзера
         for (int k = 1; k < rights.Users.Count; k++)
         { int user = k;
-          Serve(ServerOptions.UserPath(user), () => new NamedPipeServerStream(ServerOptions.UserPath(user),
+          Serve(ServerOptions.UserChannel(user), () => new NamedPipeServerStream(ServerOptions.UserChannel(user),
             PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
             opt.ReceiveBuffer, opt.SendBuffer));
-          Console.WriteLine($"Пользователь {rights.UserNames[(byte)k]}: канал {ServerOptions.UserPath(k)}"); }
+          Console.WriteLine($"Пользователь {rights.UserNames[(byte)k]}: канал {ServerOptions.UserChannel(k)}"); }
         }
 
-        bool serving = true;
-        while (serving && (opt.RunMs <= 0 || uptimeWatch.ElapsedMilliseconds < opt.RunMs))
+        while (opt.RunMs <= 0 || uptimeWatch.ElapsedMilliseconds < opt.RunMs)
         {
             Interlocked.Increment(ref loopTick);
             if (token.IsCancellationRequested || directives.DownRequested || directives.RebootRequested) break;
@@ -367,7 +365,6 @@ internal static class ServerEngine
             }
             if (timersAllowed) directives.ProcessTimers(false);
         }
-        serving = false;                             // останавливаем цикл
         if (!directives.RebootRequested) break;
         // W OFF: сохранить план счетов и перечитать базу.
         Console.WriteLine("W OFF: перезагрузка базы.");

@@ -29,13 +29,13 @@ internal sealed record ServerOptions(string DataDir, string BoxDir, long HdBios,
     public bool HostMode => !Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService();
     /// <summary>Тестовый режим; ни одна опция его не включает.</summary>
     public bool TestMode { get; init; }
-    public int ReceiveBuffer { get; init; } = ProtocolConcurrency.BoxBytes;
-    public int SendBuffer { get; init; } = ProtocolConcurrency.BoxBytes;
+    public int ReceiveBuffer { get; init; } = PipeBuffers.BoxBytes;
+    public int SendBuffer { get; init; } = PipeBuffers.BoxBytes;
 
     /// <summary>Имя основного именованного канала сервера.</summary>
     public const string ServiceChannel = "MilezoServer";
     /// <summary>Канал пользователя с номером <paramref name="user"/>.</summary>
-    public static string UserPath(int user) => ServiceChannel + "." + user;
+    public static string UserChannel(int user) => ServiceChannel + "." + user;
 
     // Режим полного лога ни одна опция не включает.
     public static bool FullLogMode => false;
