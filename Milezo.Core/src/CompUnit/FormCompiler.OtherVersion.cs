@@ -438,8 +438,7 @@ public sealed class FormCompiler : ExprCompiler
     /// <summary>Первые 4 непробельных символа строки.</summary>
     private void ComputeCh14(out char ch1, out char ch2, out char ch3, out char ch4)
     {
-        const int paramsLimit = ParamsLimit;
-        ch1 = ch2 = ch3 = ch4 = (char)paramsLimit;
+        ch1 = ch2 = ch3 = ch4 = ' ';
         int n = 0;
         foreach (char c in _source)
         {

@@ -583,11 +583,10 @@ public sealed class FormCompiler : ExprCompiler
     /// </summary>
     private void ComputeCh14(out char ch1, out char ch2, out char ch3, out char ch4)
     {
-        // (char)32 is a space. No collected char can be a space because blanks are skipped, so an
-        // unfilled slot never matches a letter, '=' or any statement lead. These are the first
-        // four non-blank chars, not words: for "A1 = 5", ch2 is '1' and ch3 is '='.
-        char noLet = (char)ParamsLimit;
-        ch1 = ch2 = ch3 = ch4 = noLet;
+        // An unfilled slot stays a space. No collected char can be a space because blanks are
+        // skipped, so an unfilled slot never matches a letter, '=' or any statement lead. These are
+        // the first four non-blank chars, not words: for "A1 = 5", ch2 is '1' and ch3 is '='.
+        ch1 = ch2 = ch3 = ch4 = ' ';
         int wordno = 0;
         foreach (char c in _source)
         {
