@@ -587,15 +587,15 @@ public sealed class FormCompiler : ExprCompiler
         // skipped, so an unfilled slot never matches a letter, '=' or any statement lead. These are
         // the first four non-blank chars, not words: for "A1 = 5", ch2 is '1' and ch3 is '='.
         ch1 = ch2 = ch3 = ch4 = ' ';
-        int wordno = 0;
+        int charNo = 0;
         foreach (char c in _source)
         {
             if (c == ' ') continue;
-            wordno++;
-            if (wordno == 1) ch1 = c;
-            else if (wordno == 2) ch2 = c;
-            else if (wordno == 3) ch3 = c;
-            else if (wordno == 4) { ch4 = c; break; }
+            charNo++;
+            if (charNo == 1) ch1 = c;
+            else if (charNo == 2) ch2 = c;
+            else if (charNo == 3) ch3 = c;
+            else if (charNo == 4) { ch4 = c; break; }
         }
     }
 
