@@ -727,7 +727,6 @@ public sealed class FormCompiler : ExprCompiler
             GetCh();            // остаток ключевого слова
         }
         NextCh();
-        lab = "";
         bool stop = false, hasParams = false;
         while (!(_ch is '\r' or ' ' or ',' or ']'))
         {
