@@ -836,8 +836,8 @@ public sealed class FormCompiler : ExprCompiler
     private void SimpleLineProc(bool readOnly)
     {                                  // simple_line_proc
         string src = _source;
-        bool red = IsItRedirection(ref src, out char fc1, out char fc2, out bool fileam);
-        if (red) Append(new CmdNode { Cmd = '\\', C1 = fc1, C2 = fc2, NFun = fileam ? 1 : 0 });
+        bool red = IsItRedirection(ref src, out char fc1, out char fc2, out bool fileAppend);
+        if (red) Append(new CmdNode { Cmd = '\\', C1 = fc1, C2 = fc2, NFun = fileAppend ? 1 : 0 });
         if (readOnly && !red) return;
         bool crlf = true;
         if (src.EndsWith('\\')) { crlf = false; src = src[..^1]; }
@@ -914,15 +914,15 @@ public sealed class FormCompiler : ExprCompiler
     private void DoPrintVar(char c1, char c2, int n, int m, int srcPos) => _prog.Add(new CmdNode
     { Cmd = 'P', C1 = c1, C2 = c2, NFun = n, M = m, SrcLine = _lineNum, SrcPos = srcPos });
 
-    private bool IsItRedirection(ref string s, out char fc1, out char fc2, out bool fileam)
+    private bool IsItRedirection(ref string s, out char fc1, out char fc2, out bool fileAppend)
     {
-        fc1 = ' '; fc2 = ' '; fileam = false;
+        fc1 = ' '; fc2 = ' '; fileAppend = false;
         for (int i = s.Length - 1; i >= 0; i--)
         {
             if (s[i] == '>')
             {
                 if (!IsItFileName(s.Substring(i + 1), out fc1, out fc2)) return false;
-                if (i > 0 && s[i - 1] == '>') { fileam = true; s = s[..(i - 1)]; }
+                if (i > 0 && s[i - 1] == '>') { fileAppend = true; s = s[..(i - 1)]; }
                 else s = s[..i];
                 return true;
             }

@@ -1223,11 +1223,11 @@ public sealed class FormCompiler : ExprCompiler
     }
 
     /// <summary>Переадресация печати в конце строки: "> FILE v" или ">> FILE v".</summary>
-    private bool IsItRedirection(ref string s, out char fc1, out char fc2, out bool fileam)
+    private bool IsItRedirection(ref string s, out char fc1, out char fc2, out bool fileAppend)
     {
         fc1 = ' ';
         fc2 = ' ';
-        fileam = false;
+        fileAppend = false;
         // Only the last '>' on the line is considered. If the text after it is not "FILE v", the
         // line is not a redirection, even if an earlier '>' is. ">>" selects append and removes
         // both chars from the printed text.
@@ -1237,7 +1237,7 @@ public sealed class FormCompiler : ExprCompiler
             if (!IsItFileName(s[(i + 1)..], out fc1, out fc2)) return false;
             if (i > 0 && s[i - 1] == '>')
             {
-                fileam = true;
+                fileAppend = true;
                 s = s[..(i - 1)];
             }
             else
