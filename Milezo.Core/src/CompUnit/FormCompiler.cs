@@ -261,7 +261,7 @@ public sealed class FormCompiler : ExprCompiler
             // Error is cleared at the start of each statement, so in tolerant mode a skipped
             // statement does not abort the ones after it.
             Error = null;
-            int kod = _prog.Count;
+            int statementStart = _prog.Count;
 
             char ch1, ch2, ch3, ch4;
             ComputeCh14(out ch1, out ch2, out ch3, out ch4);
@@ -526,13 +526,13 @@ public sealed class FormCompiler : ExprCompiler
                 }
                 SimpleLineProc(readOnly);
             }
-            // Tolerant mode: every command this statement emitted since kod is removed, so no
-            // partial code is left. The line is recorded, and parsing resumes after the next ';'
+            // Tolerant mode: every command this statement emitted since statementStart is removed,
+            // so no partial code is left. The line is recorded, and parsing resumes after the next ';'
             // on the line. If there is no ';', the rest of the line is dropped.
             if (Error != null)
             {
                 if (!_tolerant) return;
-                _prog.RemoveRange(kod, _prog.Count - kod);
+                _prog.RemoveRange(statementStart, _prog.Count - statementStart);
                 Error = null;
                 SkippedStatements++;
                 SkippedLines.Add(_lineNum);
