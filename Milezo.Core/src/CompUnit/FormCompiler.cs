@@ -628,26 +628,26 @@ public sealed class FormCompiler : ExprCompiler
         // start marks where this assignment's code begins. The whole segment up to and including
         // the store 's' is matched below against short command patterns.
         int start = _prog.Count;          // вывод байт-кода
-        char p = _source[_pos - 1], q = _pos >= _source.Length ? '?' : _source[_pos];
-        p = MilezoAscii.UpCase(p);
-        q = MilezoAscii.UpCase(q);
+        char c1 = _source[_pos - 1], c2 = _pos >= _source.Length ? '?' : _source[_pos];
+        c1 = MilezoAscii.UpCase(c1);
+        c2 = MilezoAscii.UpCase(c2);
         // "$" is the single special variable. Its store is encoded as C1='A', C2='@'.
-        if (p == '$') q = ' ';
+        if (c1 == '$') c2 = ' ';
         else
         {
             // A variable name is one letter plus an optional letter or digit. '?' marks a one-char
             // name, and the second char is consumed only when it is part of the name. The same
             // rule is used for LOCAL, labels, '?' input and print fields.
-            if (q is not (>= 'A' and <= 'Z' or >= '0' and <= '9')) q = '?';
-            if (q != '?') _pos++;
+            if (c2 is not (>= 'A' and <= 'Z' or >= '0' and <= '9')) c2 = '?';
+            if (c2 != '?') _pos++;
         }
         NextCh();
         NextCh();
         Expression();
 
-        Append(new CmdNode { Cmd = 's', C1 = p == '$' ? 'A' : p, C2 = p == '$' ? '@' : q });
-        _vCh1 = p;
-        _vCh2 = q;
+        Append(new CmdNode { Cmd = 's', C1 = c1 == '$' ? 'A' : c1, C2 = c1 == '$' ? '@' : c2 });
+        _vCh1 = c1;
+        _vCh2 = c2;
         var seg = _prog.GetRange(start, _prog.Count - start);
         CmdNode? single = null;
         // A pattern string lists the Cmd chars of the segment in order. "vr+s" with the same
