@@ -287,7 +287,7 @@ public sealed class FormCompiler : ExprCompiler
             else if (IsKeyword("RETURN"))
             {
                 if (_lineChars.Length > _pos + 6 - 1) _pos += 6;  // len('RETURN')
-                int ii = _pos;
+                int saveReturn = _pos;
                 NextCh();
                 if (_ch == '(')
                 {
@@ -298,7 +298,7 @@ public sealed class FormCompiler : ExprCompiler
                     if (_ch != ')') { CompilerError(CloseParenExpected); return; }
                     NextCh();
                 }
-                else { _pos = ii; Append('z'); }
+                else { _pos = saveReturn; Append('z'); }
                 Append('u');
             }
             else if (IsKeyword("IF")) IfStm();
@@ -717,19 +717,19 @@ public sealed class FormCompiler : ExprCompiler
         {
             if (GetWordLexem() != "TO") { CompilerError("После PRINTSTR s может следовать только ТО"); return; }
             GetNonBlank();                     // BLANK_SKIP
-            char kin = 'Æ';
+            char cmd = 'Æ';
             if (_ch == '>')
             {
                 GetCh();
                 if (_ch == '>') NextCh();      // OpenForAppend
-                else { GetNonBlank(); kin = 'Å'; }   // OpenForCreate + BLANK_SKIP
+                else { GetNonBlank(); cmd = 'Å'; }   // OpenForCreate + BLANK_SKIP
             }
             if (MilezoAscii.UpCase(_ch) != 'F') { CompilerError("После TO или > или >> должно следовать FILE"); return; }
             if (GetWordLexem() != "FILE") { CompilerError("После TO или > или >> должно следовать FILE"); return; }
             GetNonBlank();                     // BLANK_SKIP (после FILE)
             Expression();
             if (Error != null) return;
-            Append(new CmdNode { Cmd = kin });
+            Append(new CmdNode { Cmd = cmd });
         }
         else Append(new CmdNode { Cmd = 'Ä' });
     }
@@ -836,9 +836,9 @@ public sealed class FormCompiler : ExprCompiler
     private void SimpleLineProc(bool readOnly)
     {                                  // simple_line_proc
         string src = _source;
-        bool red = IsItRedirection(ref src, out char fc1, out char fc2, out bool fileAppend);
-        if (red) Append(new CmdNode { Cmd = '\\', C1 = fc1, C2 = fc2, NFun = fileAppend ? 1 : 0 });
-        if (readOnly && !red) return;
+        bool redirected = IsItRedirection(ref src, out char fc1, out char fc2, out bool fileAppend);
+        if (redirected) Append(new CmdNode { Cmd = '\\', C1 = fc1, C2 = fc2, NFun = fileAppend ? 1 : 0 });
+        if (readOnly && !redirected) return;
         bool crlf = true;
         if (src.EndsWith('\\')) { crlf = false; src = src[..^1]; }
 
@@ -863,7 +863,7 @@ public sealed class FormCompiler : ExprCompiler
             if (Error != null) return;
         }
         if (crlf) Append(new CmdNode { Cmd = 'p', Ps = "\n" });
-        if (red) Append(new CmdNode { Cmd = '\\', C1 = ' ', C2 = ' ' });
+        if (redirected) Append(new CmdNode { Cmd = '\\', C1 = ' ', C2 = ' ' });
     }
 
     /// <summary>Строка — только '^'-символы и пробелы с ≥1 '^'.</summary>
@@ -873,42 +873,42 @@ public sealed class FormCompiler : ExprCompiler
         int idx = s.IndexOf('^');
         if (idx < 0) return false;
         string tail = s.Substring(idx);
-        int nx = tail.IndexOf(' ');
-        if (nx < 0) nx = tail.Length;
-        Append(new CmdNode { Cmd = 'P', C1 = '+', C2 = '+', NFun = nx, M = idx + 1 });  // sam_ex_cur
+        int width = tail.IndexOf(' ');
+        if (width < 0) width = tail.Length;
+        Append(new CmdNode { Cmd = 'P', C1 = '+', C2 = '+', NFun = width, M = idx + 1 });  // sam_ex_cur
         return true;
     }
 
     private void FormatProc(string s, ref int i)
     {                        // format_proc
         char varia1c1 = '\0', varia1c2 = '\0';
-        int q = 0, sv = 0; int n = s.Length;
+        int width = 0, frac = 0; int n = s.Length;
         while (i < n)
         {
-            if (s[i] == '^') { q++; }
+            if (s[i] == '^') { width++; }
             else
             {
                 if (ExprCompiler.IsLetter(s[i]) || s[i] == '$')
                 {
-                    varia1c1 = s[i]; i = i + 1; q++;
+                    varia1c1 = s[i]; i = i + 1; width++;
                     varia1c2 = i >= n ? '?' : s[i];
                     varia1c1 = MilezoAscii.UpCase(varia1c1);
                     varia1c2 = MilezoAscii.UpCase(varia1c2);
                     if (!((varia1c2 >= 'A' && varia1c2 <= 'Z') || (varia1c2 >= '0' && varia1c2 <= '9'))) varia1c2 = ' ';
-                    if (varia1c2 != ' ') { i = i + 1; q++; if (!(i < n && s[i] == '^')) { DoPrintVar(varia1c1, varia1c2, q, 0, i + 1); return; } }
-                    else if (!(i < n && s[i] == '^')) { DoPrintVar(varia1c1, ' ', q, 0, i + 1); return; }
+                    if (varia1c2 != ' ') { i = i + 1; width++; if (!(i < n && s[i] == '^')) { DoPrintVar(varia1c1, varia1c2, width, 0, i + 1); return; } }
+                    else if (!(i < n && s[i] == '^')) { DoPrintVar(varia1c1, ' ', width, 0, i + 1); return; }
                     break;
                 }
-                else { DoPrintVar(' ', ' ', q, 0, 1); return; }
+                else { DoPrintVar(' ', ' ', width, 0, 1); return; }
             }
             i = i + 1;
         }
         for (; i < n; i++)    // StopProcessing
         {
-            if (s[i] == '^') sv++;
-            else { DoPrintVar(varia1c1, varia1c2, q + sv, sv, i + 1); return; }
+            if (s[i] == '^') frac++;
+            else { DoPrintVar(varia1c1, varia1c2, width + frac, frac, i + 1); return; }
         }
-        DoPrintVar(varia1c1, varia1c2, q + sv, sv, i + 1);   // Fpos=srclength+1
+        DoPrintVar(varia1c1, varia1c2, width + frac, frac, i + 1);   // Fpos=srclength+1
     }
 
     private void DoPrintVar(char c1, char c2, int n, int m, int srcPos) => _prog.Add(new CmdNode
