@@ -276,10 +276,10 @@ public class ExprCompiler
         {
             c1 = MilezoAscii.UpCase(c1);
             c2 = MilezoAscii.UpCase(c2);
-            var f = c2 is >= 'A' and <= 'Z' or >= '0' and <= '9';
+            var isNameChar = c2 is >= 'A' and <= 'Z' or >= '0' and <= '9';
             // A second character that is not a letter or digit leaves a one-letter variable named
             // with '?' and is not consumed.
-            if (!f)
+            if (!isNameChar)
                 c2 = '?';
             // Advancing _pos by hand consumes the second character; NextCh then reads past it.
             if (c2 != '?')
@@ -353,8 +353,8 @@ public class ExprCompiler
     {
         // A leading minus applies to the whole term, after its multiplications: "-a*b" is emitted
         // as a b * then '^'.
-        var flag = _ch == '-';
-        if (flag)
+        var negate = _ch == '-';
+        if (negate)
             NextCh();
         Factor();
         if (Error != null) return;
@@ -368,7 +368,7 @@ public class ExprCompiler
             if (Error != null) return;
             Append(c);
         }
-        if (flag)
+        if (negate)
             Append('^');
     }
 
@@ -392,7 +392,7 @@ public class ExprCompiler
         SimpleExpression();
         if (Error != null) return;
         char opc;
-        bool n = false;
+        bool negate = false;
 
         if (_ch is '<' or '=' or '>')
         {
@@ -402,14 +402,14 @@ public class ExprCompiler
             {
                 GetCh();
                 opc = '=';
-                n = true;
+                negate = true;
                 NextCh();
             }
             else if (_ch == '<' && _chn == '=')
             {
                 GetCh();
                 opc = '>';
-                n = true;
+                negate = true;
                 NextCh();
             }
             else if (_ch == '>' && _chn == '=')
@@ -417,13 +417,13 @@ public class ExprCompiler
                 // ">=" is compiled as the negation of '<'.
                 GetCh();
                 opc = '<';
-                n = true;
+                negate = true;
                 NextCh();
             }
             else
             {
                 opc = _ch;
-                n = false;
+                negate = false;
                 NextCh();
             }
             SimpleExpression();
@@ -458,7 +458,7 @@ public class ExprCompiler
 
         if (Error != null) return;
         Append(opc);
-        if (n)
+        if (negate)
             Append('~');
         // MergeExpr sees only the commands emitted since exprMark, so it folds this expression
         // alone and never touches code from an enclosing expression.
@@ -1433,8 +1433,8 @@ public class ExprCompiler
         if (s[0] == '@')
         {
             // "@x" requires x to exist and have child accounts.
-            var n = Accounts?.Find(s.Substring(1));
-            return n != null && n.Children.Count > 0;
+            var node = Accounts?.Find(s.Substring(1));
+            return node != null && node.Children.Count > 0;
         }
         // With Accounts unset, every ordinary or '@' account is reported missing.
         return Accounts?.Find(s) != null;
