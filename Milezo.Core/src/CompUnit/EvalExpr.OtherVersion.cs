@@ -21,23 +21,23 @@ public static class EvalExpr
     public static EvalResult Eval(string s, VarBlock vars, bool userRightE, string? workDirName = null, AccountingRuntime? accounting = null, string userName = "")
     {
         // Users without right E compile with ECheckFlag set.
-        var ec = new ExprCompiler { ECheckFlag = !userRightE, Accounts = accounting?.Accounts };
-        var x = ec.CompileExpr(s, vars);
-        if (x.Error != null) return new EvalResult { Error = x.Error };
-        var c = new Computer(vars) { WorkDirName = workDirName, Accounting = accounting, UserName = userName };
-        if (accounting != null) c.Accounts = accounting.Accounts;
+        var compiler = new ExprCompiler { ECheckFlag = !userRightE, Accounts = accounting?.Accounts };
+        var res = compiler.CompileExpr(s, vars);
+        if (res.Error != null) return new EvalResult { Error = res.Error };
+        var computer = new Computer(vars) { WorkDirName = workDirName, Accounting = accounting, UserName = userName };
+        if (accounting != null) computer.Accounts = accounting.Accounts;
         // Вычисление выражения не должно само менять состояние бухгалтерии (кеш Accounts).
-        var ro = accounting?.ReadOnly ?? true;
+        var prevReadOnly = accounting?.ReadOnly ?? true;
         // The previous flag is restored in finally, even if Run throws. With no accounting nothing
         // is touched.
         if (accounting != null) accounting.ReadOnly = true;
-        ComputerResult r;
-        try { r = c.Run(x.Commands); }
-        finally { if (accounting != null) accounting.ReadOnly = ro; }
-        if (r.Error != null) return new EvalResult { Error = r.Error };
+        ComputerResult execRes;
+        try { execRes = computer.Run(res.Commands); }
+        finally { if (accounting != null) accounting.ReadOnly = prevReadOnly; }
+        if (execRes.Error != null) return new EvalResult { Error = execRes.Error };
         // A SuperValue result carries text, not a number. The text is returned as a quoted error
         // with value 0.
-        if (SuperValue.Is(r.DoubleValue)) return new EvalResult { Error = "'" + r.StringValue + "'", Value = 0 };
-        return new EvalResult { Value = r.DoubleValue };
+        if (SuperValue.Is(execRes.DoubleValue)) return new EvalResult { Error = "'" + execRes.StringValue + "'", Value = 0 };
+        return new EvalResult { Value = execRes.DoubleValue };
     }
 }

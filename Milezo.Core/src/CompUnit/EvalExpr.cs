@@ -18,13 +18,13 @@ public static class EvalExpr
         string userName = "")
     {
         // Without right E the compiler runs with its check flag set.
-        var vc = new ExprCompiler
+        var compiler = new ExprCompiler
         {
             ECheckFlag = !userRightE,
             Accounts = accounting?.Accounts,
         };
 
-        var res = vc.CompileExpr(s, vars);
+        var res = compiler.CompileExpr(s, vars);
         if (res.Error != null)
             return new EvalResult { Error = res.Error };
 
