@@ -77,7 +77,7 @@ public static class RusNumWords
         {
             string a = D2[r / 100];
             string b = StrNumS(r % 100, female);
-            return (a != "" && b != "") ? a + " " + b : a + " " + b;
+            return a + " " + b;
         }
         if (r <= 999999)
         {
