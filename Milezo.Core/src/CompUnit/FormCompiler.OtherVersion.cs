@@ -587,52 +587,52 @@ public sealed class FormCompiler : ExprCompiler
         else if (RupCompare.EqStrRup(direction, "DOWNTO")) dir = 2;
         else { CompilerError("Должно идти TO или DOWNTO"); return; }
         NextCh();
-        int cnt = _forN.Count;
-        if (_forNCounters.Count == cnt) _forNCounters.Add(0);
-        string s1 = SpecF(++_forNCounters[cnt] + _firstOffset), s2 = (cnt + 1).ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = ':', Ls = "f" + s1 + " " + s2 });
+        int level = _forN.Count;
+        if (_forNCounters.Count == level) _forNCounters.Add(0);
+        string id = SpecF(++_forNCounters[level] + _firstOffset), depth = (level + 1).ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = ':', Ls = "f" + id + " " + depth });
         Expression();
         if (Error != null) return;
         _forN.Add(dir);
         _forVarC1.Add(_vCh1); _forVarC2.Add(_vCh2);
-        Append(new CmdNode { Cmd = (char)(150 + dir), Varia1C1 = _vCh1, Varia1C2 = _vCh2, Ls = "r" + s1 + " " + s2, NFun = dir });
+        Append(new CmdNode { Cmd = (char)(150 + dir), Varia1C1 = _vCh1, Varia1C2 = _vCh2, Ls = "r" + id + " " + depth, NFun = dir });
         if (_pos < _lineChars.Length) { _pos--; _lineChars[_pos - 1] = ';'; }     // Fpos--; sourceline[Fpos]:=';'
     }
 
     private void EndForStm()
     {
         if (_forN.Count == 0) { CompilerError(" Еще не было FOR"); return; }
-        int n = _forN.Count - 1;
-        int dir = _forN[n];
-        _forN.RemoveAt(n);
-        string s1 = SpecF(_forNCounters[n] + _firstOffset), s2 = (n + 1).ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = dir == 1 ? '\u008D' : '\u008E', Varia1C1 = _forVarC1[n], Varia1C2 = _forVarC2[n], Ls = "f" + s1 + " " + s2 });
-        Append(new CmdNode { Cmd = ':', Ls = "r" + s1 + " " + s2 });
-        _forVarC1.RemoveAt(n); _forVarC2.RemoveAt(n);
+        int level = _forN.Count - 1;
+        int dir = _forN[level];
+        _forN.RemoveAt(level);
+        string id = SpecF(_forNCounters[level] + _firstOffset), depth = (level + 1).ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = dir == 1 ? '\u008D' : '\u008E', Varia1C1 = _forVarC1[level], Varia1C2 = _forVarC2[level], Ls = "f" + id + " " + depth });
+        Append(new CmdNode { Cmd = ':', Ls = "r" + id + " " + depth });
+        _forVarC1.RemoveAt(level); _forVarC2.RemoveAt(level);
     }
 
     private void WhileStm()
     {                                     // WHILE
         NextCh(); NextCh(); NextCh(); NextCh(); NextCh();   // skip_word('WHILE')
-        int cnt = _whileN.Count;
-        if (_whileNCounters.Count == cnt) _whileNCounters.Add(0);
-        string s1 = SpecF(++_whileNCounters[cnt] + _firstOffset), s2 = (cnt + 1).ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = ':', Ls = "w" + s1 + " " + s2 });
+        int level = _whileN.Count;
+        if (_whileNCounters.Count == level) _whileNCounters.Add(0);
+        string id = SpecF(++_whileNCounters[level] + _firstOffset), depth = (level + 1).ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = ':', Ls = "w" + id + " " + depth });
         Expression();
         if (Error != null) return;
         if (_pos < _lineChars.Length) { _pos--; _lineChars[_pos - 1] = ';'; }     // Fpos--; sourceline[Fpos]:=';'
-        Append(new CmdNode { Cmd = '\u009A', Ls = "h" + s1 + " " + s2 });
+        Append(new CmdNode { Cmd = '\u009A', Ls = "h" + id + " " + depth });
         _whileN.Add(1);
     }
 
     private void EndWhileStm()
     {
         if (_whileN.Count == 0) { CompilerError(" Еще не было WHILE"); return; }
-        int n = _whileN.Count - 1;
-        _whileN.RemoveAt(n);
-        string s1 = SpecF(_whileNCounters[n] + _firstOffset), s2 = (n + 1).ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = 'g', Ls = "w" + s1 + " " + s2 });
-        Append(new CmdNode { Cmd = ':', Ls = "h" + s1 + " " + s2 });
+        int level = _whileN.Count - 1;
+        _whileN.RemoveAt(level);
+        string id = SpecF(_whileNCounters[level] + _firstOffset), depth = (level + 1).ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = 'g', Ls = "w" + id + " " + depth });
+        Append(new CmdNode { Cmd = ':', Ls = "h" + id + " " + depth });
     }
 
     private void LoopStm()
@@ -766,16 +766,16 @@ public sealed class FormCompiler : ExprCompiler
     private void IfStm()
     {                                         // S_IF
         if (_ifElseIf.Count >= IfStackLimit) { CompilerError(IfStackOverflow); return; }
-        int n = _ifElseIf.Count;
-        if (_ifN.Count == n) _ifN.Add(0);
-        string s1 = SpecF(++_ifN[n] + _firstOffset), s2 = (n + 1).ToString(CultureInfo.InvariantCulture);
+        int level = _ifElseIf.Count;
+        if (_ifN.Count == level) _ifN.Add(0);
+        string id = SpecF(++_ifN[level] + _firstOffset), depth = (level + 1).ToString(CultureInfo.InvariantCulture);
         _ifElseIf.Add(1);
         NextCh();
         NextCh();
         Expression();
         if (Error != null) return;
         if (_pos < _lineChars.Length) { _pos--; _lineChars[_pos - 1] = ';'; }     // Fpos--; sourceline[Fpos]:=';'
-        Append(new CmdNode { Cmd = '\u009A', Ls = "e" + s1 + " " + s2 + " " + 1 });     // JMACROIFNOT
+        Append(new CmdNode { Cmd = '\u009A', Ls = "e" + id + " " + depth + " " + 1 });     // JMACROIFNOT
     }
 
     /// <summary>ELSE или ELSEIF — различаются по символам после 'ELSE'.</summary>
@@ -796,41 +796,41 @@ public sealed class FormCompiler : ExprCompiler
     private void ElseIfStm()
     {
         if (_ifElseIf.Count == 0) { CompilerError(NoIfSeen); return; }
-        int n = _ifN[_ifElseIf.Count - 1];
-        int e = _ifElseIf[_ifElseIf.Count - 1];
-        if (e == -1) { CompilerError(ElseAfterElse); return; }
-        string s1 = SpecF(n + _firstOffset), s2 = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = 'g', Ls = "d" + s1 + " " + s2 });
-        Append(new CmdNode { Cmd = ':', Ls = "e" + s1 + " " + s2 + " " + e.ToString() });
+        int counter = _ifN[_ifElseIf.Count - 1];
+        int branch = _ifElseIf[_ifElseIf.Count - 1];
+        if (branch == -1) { CompilerError(ElseAfterElse); return; }
+        string id = SpecF(counter + _firstOffset), depth = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = 'g', Ls = "d" + id + " " + depth });
+        Append(new CmdNode { Cmd = ':', Ls = "e" + id + " " + depth + " " + branch.ToString() });
         _ifElseIf[_ifElseIf.Count - 1]++;
         NextCh();
         Expression();
         if (Error != null) return;
         if (_pos < _lineChars.Length) { _pos--; _lineChars[_pos - 1] = ';'; }
-        Append(new CmdNode { Cmd = '\u009A', Ls = "e" + s1 + " " + s2 + " " + (e + 1).ToString() });   // JMACROIFNOT
+        Append(new CmdNode { Cmd = '\u009A', Ls = "e" + id + " " + depth + " " + (branch + 1).ToString() });   // JMACROIFNOT
     }
 
     private void ElseStm()
     {
         if (_ifElseIf.Count == 0) { CompilerError(NoIfSeen); return; }
-        int n = _ifN[_ifElseIf.Count - 1];
-        int e = _ifElseIf[_ifElseIf.Count - 1];
-        if (e == -1) { CompilerError(ElseAfterElse); return; }
-        string s1 = SpecF(n + _firstOffset), s2 = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = 'g', Ls = "d" + s1 + " " + s2 });
-        Append(new CmdNode { Cmd = ':', Ls = "e" + s1 + " " + s2 + " " + e.ToString() });
+        int counter = _ifN[_ifElseIf.Count - 1];
+        int branch = _ifElseIf[_ifElseIf.Count - 1];
+        if (branch == -1) { CompilerError(ElseAfterElse); return; }
+        string id = SpecF(counter + _firstOffset), depth = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = 'g', Ls = "d" + id + " " + depth });
+        Append(new CmdNode { Cmd = ':', Ls = "e" + id + " " + depth + " " + branch.ToString() });
         _ifElseIf[_ifElseIf.Count - 1] = -1;
     }
 
     private void EndIfStm()
     {
         if (_ifElseIf.Count == 0) { CompilerError(NoIfSeen); return; }
-        int n = _ifN[_ifElseIf.Count - 1];
-        int e = _ifElseIf[_ifElseIf.Count - 1];
-        string s1 = SpecF(n + _firstOffset), s2 = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
-        if (e != -1) Append(new CmdNode { Cmd = ':', Ls = "e" + s1 + " " + s2 + " " + e.ToString() });
+        int counter = _ifN[_ifElseIf.Count - 1];
+        int branch = _ifElseIf[_ifElseIf.Count - 1];
+        string id = SpecF(counter + _firstOffset), depth = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
+        if (branch != -1) Append(new CmdNode { Cmd = ':', Ls = "e" + id + " " + depth + " " + branch.ToString() });
         _ifElseIf.RemoveAt(_ifElseIf.Count - 1);
-        if (e != 1) Append(new CmdNode { Cmd = ':', Ls = "d" + s1 + " " + s2 });  // ELSESTR
+        if (branch != 1) Append(new CmdNode { Cmd = ':', Ls = "d" + id + " " + depth });  // ELSESTR
     }
 
     private void SimpleLineProc(bool readOnly)
