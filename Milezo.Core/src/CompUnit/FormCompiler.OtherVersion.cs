@@ -287,7 +287,7 @@ public sealed class FormCompiler : ExprCompiler
             else if (IsKeyword("RETURN"))
             {
                 if (_lineChars.Length > _pos + 6 - 1) _pos += 6;  // len('RETURN')
-                int ii = _pos;
+                int saveReturn = _pos;
                 NextCh();
                 if (_ch == '(')
                 {
@@ -298,7 +298,7 @@ public sealed class FormCompiler : ExprCompiler
                     if (_ch != ')') { CompilerError(CloseParenExpected); return; }
                     NextCh();
                 }
-                else { _pos = ii; Append('z'); }
+                else { _pos = saveReturn; Append('z'); }
                 Append('u');
             }
             else if (IsKeyword("IF")) IfStm();
@@ -438,8 +438,7 @@ public sealed class FormCompiler : ExprCompiler
     /// <summary>Первые 4 непробельных символа строки.</summary>
     private void ComputeCh14(out char ch1, out char ch2, out char ch3, out char ch4)
     {
-        const int paramsLimit = ParamsLimit;
-        ch1 = ch2 = ch3 = ch4 = (char)paramsLimit;
+        ch1 = ch2 = ch3 = ch4 = ' ';
         int n = 0;
         foreach (char c in _source)
         {
@@ -588,52 +587,52 @@ public sealed class FormCompiler : ExprCompiler
         else if (RupCompare.EqStrRup(direction, "DOWNTO")) dir = 2;
         else { CompilerError("Должно идти TO или DOWNTO"); return; }
         NextCh();
-        int cnt = _forN.Count;
-        if (_forNCounters.Count == cnt) _forNCounters.Add(0);
-        string s1 = SpecF(++_forNCounters[cnt] + _firstOffset), s2 = (cnt + 1).ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = ':', Ls = "f" + s1 + " " + s2 });
+        int level = _forN.Count;
+        if (_forNCounters.Count == level) _forNCounters.Add(0);
+        string id = SpecF(++_forNCounters[level] + _firstOffset), depth = (level + 1).ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = ':', Ls = "f" + id + " " + depth });
         Expression();
         if (Error != null) return;
         _forN.Add(dir);
         _forVarC1.Add(_vCh1); _forVarC2.Add(_vCh2);
-        Append(new CmdNode { Cmd = (char)(150 + dir), Varia1C1 = _vCh1, Varia1C2 = _vCh2, Ls = "r" + s1 + " " + s2, NFun = dir });
+        Append(new CmdNode { Cmd = (char)(150 + dir), Varia1C1 = _vCh1, Varia1C2 = _vCh2, Ls = "r" + id + " " + depth, NFun = dir });
         if (_pos < _lineChars.Length) { _pos--; _lineChars[_pos - 1] = ';'; }     // Fpos--; sourceline[Fpos]:=';'
     }
 
     private void EndForStm()
     {
         if (_forN.Count == 0) { CompilerError(" Еще не было FOR"); return; }
-        int n = _forN.Count - 1;
-        int dir = _forN[n];
-        _forN.RemoveAt(n);
-        string s1 = SpecF(_forNCounters[n] + _firstOffset), s2 = (n + 1).ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = dir == 1 ? '\u008D' : '\u008E', Varia1C1 = _forVarC1[n], Varia1C2 = _forVarC2[n], Ls = "f" + s1 + " " + s2 });
-        Append(new CmdNode { Cmd = ':', Ls = "r" + s1 + " " + s2 });
-        _forVarC1.RemoveAt(n); _forVarC2.RemoveAt(n);
+        int level = _forN.Count - 1;
+        int dir = _forN[level];
+        _forN.RemoveAt(level);
+        string id = SpecF(_forNCounters[level] + _firstOffset), depth = (level + 1).ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = dir == 1 ? '\u008D' : '\u008E', Varia1C1 = _forVarC1[level], Varia1C2 = _forVarC2[level], Ls = "f" + id + " " + depth });
+        Append(new CmdNode { Cmd = ':', Ls = "r" + id + " " + depth });
+        _forVarC1.RemoveAt(level); _forVarC2.RemoveAt(level);
     }
 
     private void WhileStm()
     {                                     // WHILE
         NextCh(); NextCh(); NextCh(); NextCh(); NextCh();   // skip_word('WHILE')
-        int cnt = _whileN.Count;
-        if (_whileNCounters.Count == cnt) _whileNCounters.Add(0);
-        string s1 = SpecF(++_whileNCounters[cnt] + _firstOffset), s2 = (cnt + 1).ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = ':', Ls = "w" + s1 + " " + s2 });
+        int level = _whileN.Count;
+        if (_whileNCounters.Count == level) _whileNCounters.Add(0);
+        string id = SpecF(++_whileNCounters[level] + _firstOffset), depth = (level + 1).ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = ':', Ls = "w" + id + " " + depth });
         Expression();
         if (Error != null) return;
         if (_pos < _lineChars.Length) { _pos--; _lineChars[_pos - 1] = ';'; }     // Fpos--; sourceline[Fpos]:=';'
-        Append(new CmdNode { Cmd = '\u009A', Ls = "h" + s1 + " " + s2 });
+        Append(new CmdNode { Cmd = '\u009A', Ls = "h" + id + " " + depth });
         _whileN.Add(1);
     }
 
     private void EndWhileStm()
     {
         if (_whileN.Count == 0) { CompilerError(" Еще не было WHILE"); return; }
-        int n = _whileN.Count - 1;
-        _whileN.RemoveAt(n);
-        string s1 = SpecF(_whileNCounters[n] + _firstOffset), s2 = (n + 1).ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = 'g', Ls = "w" + s1 + " " + s2 });
-        Append(new CmdNode { Cmd = ':', Ls = "h" + s1 + " " + s2 });
+        int level = _whileN.Count - 1;
+        _whileN.RemoveAt(level);
+        string id = SpecF(_whileNCounters[level] + _firstOffset), depth = (level + 1).ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = 'g', Ls = "w" + id + " " + depth });
+        Append(new CmdNode { Cmd = ':', Ls = "h" + id + " " + depth });
     }
 
     private void LoopStm()
@@ -718,19 +717,19 @@ public sealed class FormCompiler : ExprCompiler
         {
             if (GetWordLexem() != "TO") { CompilerError("После PRINTSTR s может следовать только ТО"); return; }
             GetNonBlank();                     // BLANK_SKIP
-            char kin = 'Æ';
+            char cmd = 'Æ';
             if (_ch == '>')
             {
                 GetCh();
                 if (_ch == '>') NextCh();      // OpenForAppend
-                else { GetNonBlank(); kin = 'Å'; }   // OpenForCreate + BLANK_SKIP
+                else { GetNonBlank(); cmd = 'Å'; }   // OpenForCreate + BLANK_SKIP
             }
             if (MilezoAscii.UpCase(_ch) != 'F') { CompilerError("После TO или > или >> должно следовать FILE"); return; }
             if (GetWordLexem() != "FILE") { CompilerError("После TO или > или >> должно следовать FILE"); return; }
             GetNonBlank();                     // BLANK_SKIP (после FILE)
             Expression();
             if (Error != null) return;
-            Append(new CmdNode { Cmd = kin });
+            Append(new CmdNode { Cmd = cmd });
         }
         else Append(new CmdNode { Cmd = 'Ä' });
     }
@@ -767,16 +766,16 @@ public sealed class FormCompiler : ExprCompiler
     private void IfStm()
     {                                         // S_IF
         if (_ifElseIf.Count >= IfStackLimit) { CompilerError(IfStackOverflow); return; }
-        int n = _ifElseIf.Count;
-        if (_ifN.Count == n) _ifN.Add(0);
-        string s1 = SpecF(++_ifN[n] + _firstOffset), s2 = (n + 1).ToString(CultureInfo.InvariantCulture);
+        int level = _ifElseIf.Count;
+        if (_ifN.Count == level) _ifN.Add(0);
+        string id = SpecF(++_ifN[level] + _firstOffset), depth = (level + 1).ToString(CultureInfo.InvariantCulture);
         _ifElseIf.Add(1);
         NextCh();
         NextCh();
         Expression();
         if (Error != null) return;
         if (_pos < _lineChars.Length) { _pos--; _lineChars[_pos - 1] = ';'; }     // Fpos--; sourceline[Fpos]:=';'
-        Append(new CmdNode { Cmd = '\u009A', Ls = "e" + s1 + " " + s2 + " " + 1 });     // JMACROIFNOT
+        Append(new CmdNode { Cmd = '\u009A', Ls = "e" + id + " " + depth + " " + 1 });     // JMACROIFNOT
     }
 
     /// <summary>ELSE или ELSEIF — различаются по символам после 'ELSE'.</summary>
@@ -797,49 +796,49 @@ public sealed class FormCompiler : ExprCompiler
     private void ElseIfStm()
     {
         if (_ifElseIf.Count == 0) { CompilerError(NoIfSeen); return; }
-        int n = _ifN[_ifElseIf.Count - 1];
-        int e = _ifElseIf[_ifElseIf.Count - 1];
-        if (e == -1) { CompilerError(ElseAfterElse); return; }
-        string s1 = SpecF(n + _firstOffset), s2 = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = 'g', Ls = "d" + s1 + " " + s2 });
-        Append(new CmdNode { Cmd = ':', Ls = "e" + s1 + " " + s2 + " " + e.ToString() });
+        int counter = _ifN[_ifElseIf.Count - 1];
+        int branch = _ifElseIf[_ifElseIf.Count - 1];
+        if (branch == -1) { CompilerError(ElseAfterElse); return; }
+        string id = SpecF(counter + _firstOffset), depth = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = 'g', Ls = "d" + id + " " + depth });
+        Append(new CmdNode { Cmd = ':', Ls = "e" + id + " " + depth + " " + branch.ToString() });
         _ifElseIf[_ifElseIf.Count - 1]++;
         NextCh();
         Expression();
         if (Error != null) return;
         if (_pos < _lineChars.Length) { _pos--; _lineChars[_pos - 1] = ';'; }
-        Append(new CmdNode { Cmd = '\u009A', Ls = "e" + s1 + " " + s2 + " " + (e + 1).ToString() });   // JMACROIFNOT
+        Append(new CmdNode { Cmd = '\u009A', Ls = "e" + id + " " + depth + " " + (branch + 1).ToString() });   // JMACROIFNOT
     }
 
     private void ElseStm()
     {
         if (_ifElseIf.Count == 0) { CompilerError(NoIfSeen); return; }
-        int n = _ifN[_ifElseIf.Count - 1];
-        int e = _ifElseIf[_ifElseIf.Count - 1];
-        if (e == -1) { CompilerError(ElseAfterElse); return; }
-        string s1 = SpecF(n + _firstOffset), s2 = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
-        Append(new CmdNode { Cmd = 'g', Ls = "d" + s1 + " " + s2 });
-        Append(new CmdNode { Cmd = ':', Ls = "e" + s1 + " " + s2 + " " + e.ToString() });
+        int counter = _ifN[_ifElseIf.Count - 1];
+        int branch = _ifElseIf[_ifElseIf.Count - 1];
+        if (branch == -1) { CompilerError(ElseAfterElse); return; }
+        string id = SpecF(counter + _firstOffset), depth = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
+        Append(new CmdNode { Cmd = 'g', Ls = "d" + id + " " + depth });
+        Append(new CmdNode { Cmd = ':', Ls = "e" + id + " " + depth + " " + branch.ToString() });
         _ifElseIf[_ifElseIf.Count - 1] = -1;
     }
 
     private void EndIfStm()
     {
         if (_ifElseIf.Count == 0) { CompilerError(NoIfSeen); return; }
-        int n = _ifN[_ifElseIf.Count - 1];
-        int e = _ifElseIf[_ifElseIf.Count - 1];
-        string s1 = SpecF(n + _firstOffset), s2 = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
-        if (e != -1) Append(new CmdNode { Cmd = ':', Ls = "e" + s1 + " " + s2 + " " + e.ToString() });
+        int counter = _ifN[_ifElseIf.Count - 1];
+        int branch = _ifElseIf[_ifElseIf.Count - 1];
+        string id = SpecF(counter + _firstOffset), depth = _ifElseIf.Count.ToString(CultureInfo.InvariantCulture);
+        if (branch != -1) Append(new CmdNode { Cmd = ':', Ls = "e" + id + " " + depth + " " + branch.ToString() });
         _ifElseIf.RemoveAt(_ifElseIf.Count - 1);
-        if (e != 1) Append(new CmdNode { Cmd = ':', Ls = "d" + s1 + " " + s2 });  // ELSESTR
+        if (branch != 1) Append(new CmdNode { Cmd = ':', Ls = "d" + id + " " + depth });  // ELSESTR
     }
 
     private void SimpleLineProc(bool readOnly)
     {                                  // simple_line_proc
         string src = _source;
-        bool red = IsItRedirection(ref src, out char fc1, out char fc2, out bool fileam);
-        if (red) Append(new CmdNode { Cmd = '\\', C1 = fc1, C2 = fc2, NFun = fileam ? 1 : 0 });
-        if (readOnly && !red) return;
+        bool redirected = IsItRedirection(ref src, out char fc1, out char fc2, out bool fileAppend);
+        if (redirected) Append(new CmdNode { Cmd = '\\', C1 = fc1, C2 = fc2, NFun = fileAppend ? 1 : 0 });
+        if (readOnly && !redirected) return;
         bool crlf = true;
         if (src.EndsWith('\\')) { crlf = false; src = src[..^1]; }
 
@@ -864,7 +863,7 @@ public sealed class FormCompiler : ExprCompiler
             if (Error != null) return;
         }
         if (crlf) Append(new CmdNode { Cmd = 'p', Ps = "\n" });
-        if (red) Append(new CmdNode { Cmd = '\\', C1 = ' ', C2 = ' ' });
+        if (redirected) Append(new CmdNode { Cmd = '\\', C1 = ' ', C2 = ' ' });
     }
 
     /// <summary>Строка — только '^'-символы и пробелы с ≥1 '^'.</summary>
@@ -874,56 +873,56 @@ public sealed class FormCompiler : ExprCompiler
         int idx = s.IndexOf('^');
         if (idx < 0) return false;
         string tail = s.Substring(idx);
-        int nx = tail.IndexOf(' ');
-        if (nx < 0) nx = tail.Length;
-        Append(new CmdNode { Cmd = 'P', C1 = '+', C2 = '+', NFun = nx, M = idx + 1 });  // sam_ex_cur
+        int width = tail.IndexOf(' ');
+        if (width < 0) width = tail.Length;
+        Append(new CmdNode { Cmd = 'P', C1 = '+', C2 = '+', NFun = width, M = idx + 1 });  // sam_ex_cur
         return true;
     }
 
     private void FormatProc(string s, ref int i)
     {                        // format_proc
         char varia1c1 = '\0', varia1c2 = '\0';
-        int q = 0, sv = 0; int n = s.Length;
+        int width = 0, frac = 0; int n = s.Length;
         while (i < n)
         {
-            if (s[i] == '^') { q++; }
+            if (s[i] == '^') { width++; }
             else
             {
                 if (ExprCompiler.IsLetter(s[i]) || s[i] == '$')
                 {
-                    varia1c1 = s[i]; i = i + 1; q++;
+                    varia1c1 = s[i]; i = i + 1; width++;
                     varia1c2 = i >= n ? '?' : s[i];
                     varia1c1 = MilezoAscii.UpCase(varia1c1);
                     varia1c2 = MilezoAscii.UpCase(varia1c2);
                     if (!((varia1c2 >= 'A' && varia1c2 <= 'Z') || (varia1c2 >= '0' && varia1c2 <= '9'))) varia1c2 = ' ';
-                    if (varia1c2 != ' ') { i = i + 1; q++; if (!(i < n && s[i] == '^')) { DoPrintVar(varia1c1, varia1c2, q, 0, i + 1); return; } }
-                    else if (!(i < n && s[i] == '^')) { DoPrintVar(varia1c1, ' ', q, 0, i + 1); return; }
+                    if (varia1c2 != ' ') { i = i + 1; width++; if (!(i < n && s[i] == '^')) { DoPrintVar(varia1c1, varia1c2, width, 0, i + 1); return; } }
+                    else if (!(i < n && s[i] == '^')) { DoPrintVar(varia1c1, ' ', width, 0, i + 1); return; }
                     break;
                 }
-                else { DoPrintVar(' ', ' ', q, 0, 1); return; }
+                else { DoPrintVar(' ', ' ', width, 0, 1); return; }
             }
             i = i + 1;
         }
         for (; i < n; i++)    // StopProcessing
         {
-            if (s[i] == '^') sv++;
-            else { DoPrintVar(varia1c1, varia1c2, q + sv, sv, i + 1); return; }
+            if (s[i] == '^') frac++;
+            else { DoPrintVar(varia1c1, varia1c2, width + frac, frac, i + 1); return; }
         }
-        DoPrintVar(varia1c1, varia1c2, q + sv, sv, i + 1);   // Fpos=srclength+1
+        DoPrintVar(varia1c1, varia1c2, width + frac, frac, i + 1);   // Fpos=srclength+1
     }
 
     private void DoPrintVar(char c1, char c2, int n, int m, int srcPos) => _prog.Add(new CmdNode
     { Cmd = 'P', C1 = c1, C2 = c2, NFun = n, M = m, SrcLine = _lineNum, SrcPos = srcPos });
 
-    private bool IsItRedirection(ref string s, out char fc1, out char fc2, out bool fileam)
+    private bool IsItRedirection(ref string s, out char fc1, out char fc2, out bool fileAppend)
     {
-        fc1 = ' '; fc2 = ' '; fileam = false;
+        fc1 = ' '; fc2 = ' '; fileAppend = false;
         for (int i = s.Length - 1; i >= 0; i--)
         {
             if (s[i] == '>')
             {
                 if (!IsItFileName(s.Substring(i + 1), out fc1, out fc2)) return false;
-                if (i > 0 && s[i - 1] == '>') { fileam = true; s = s[..(i - 1)]; }
+                if (i > 0 && s[i - 1] == '>') { fileAppend = true; s = s[..(i - 1)]; }
                 else s = s[..i];
                 return true;
             }

@@ -261,7 +261,7 @@ public sealed class FormCompiler : ExprCompiler
             // Error is cleared at the start of each statement, so in tolerant mode a skipped
             // statement does not abort the ones after it.
             Error = null;
-            int kod = _prog.Count;
+            int statementStart = _prog.Count;
 
             char ch1, ch2, ch3, ch4;
             ComputeCh14(out ch1, out ch2, out ch3, out ch4);
@@ -526,13 +526,13 @@ public sealed class FormCompiler : ExprCompiler
                 }
                 SimpleLineProc(readOnly);
             }
-            // Tolerant mode: every command this statement emitted since kod is removed, so no
-            // partial code is left. The line is recorded, and parsing resumes after the next ';'
+            // Tolerant mode: every command this statement emitted since statementStart is removed,
+            // so no partial code is left. The line is recorded, and parsing resumes after the next ';'
             // on the line. If there is no ';', the rest of the line is dropped.
             if (Error != null)
             {
                 if (!_tolerant) return;
-                _prog.RemoveRange(kod, _prog.Count - kod);
+                _prog.RemoveRange(statementStart, _prog.Count - statementStart);
                 Error = null;
                 SkippedStatements++;
                 SkippedLines.Add(_lineNum);
@@ -583,20 +583,19 @@ public sealed class FormCompiler : ExprCompiler
     /// </summary>
     private void ComputeCh14(out char ch1, out char ch2, out char ch3, out char ch4)
     {
-        // (char)32 is a space. No collected char can be a space because blanks are skipped, so an
-        // unfilled slot never matches a letter, '=' or any statement lead. These are the first
-        // four non-blank chars, not words: for "A1 = 5", ch2 is '1' and ch3 is '='.
-        char noLet = (char)ParamsLimit;
-        ch1 = ch2 = ch3 = ch4 = noLet;
-        int wordno = 0;
+        // An unfilled slot stays a space. No collected char can be a space because blanks are
+        // skipped, so an unfilled slot never matches a letter, '=' or any statement lead. These are
+        // the first four non-blank chars, not words: for "A1 = 5", ch2 is '1' and ch3 is '='.
+        ch1 = ch2 = ch3 = ch4 = ' ';
+        int charNo = 0;
         foreach (char c in _source)
         {
             if (c == ' ') continue;
-            wordno++;
-            if (wordno == 1) ch1 = c;
-            else if (wordno == 2) ch2 = c;
-            else if (wordno == 3) ch3 = c;
-            else if (wordno == 4) { ch4 = c; break; }
+            charNo++;
+            if (charNo == 1) ch1 = c;
+            else if (charNo == 2) ch2 = c;
+            else if (charNo == 3) ch3 = c;
+            else if (charNo == 4) { ch4 = c; break; }
         }
     }
 
@@ -629,26 +628,26 @@ public sealed class FormCompiler : ExprCompiler
         // start marks where this assignment's code begins. The whole segment up to and including
         // the store 's' is matched below against short command patterns.
         int start = _prog.Count;          // вывод байт-кода
-        char p = _source[_pos - 1], q = _pos >= _source.Length ? '?' : _source[_pos];
-        p = MilezoAscii.UpCase(p);
-        q = MilezoAscii.UpCase(q);
+        char c1 = _source[_pos - 1], c2 = _pos >= _source.Length ? '?' : _source[_pos];
+        c1 = MilezoAscii.UpCase(c1);
+        c2 = MilezoAscii.UpCase(c2);
         // "$" is the single special variable. Its store is encoded as C1='A', C2='@'.
-        if (p == '$') q = ' ';
+        if (c1 == '$') c2 = ' ';
         else
         {
             // A variable name is one letter plus an optional letter or digit. '?' marks a one-char
             // name, and the second char is consumed only when it is part of the name. The same
             // rule is used for LOCAL, labels, '?' input and print fields.
-            if (q is not (>= 'A' and <= 'Z' or >= '0' and <= '9')) q = '?';
-            if (q != '?') _pos++;
+            if (c2 is not (>= 'A' and <= 'Z' or >= '0' and <= '9')) c2 = '?';
+            if (c2 != '?') _pos++;
         }
         NextCh();
         NextCh();
         Expression();
 
-        Append(new CmdNode { Cmd = 's', C1 = p == '$' ? 'A' : p, C2 = p == '$' ? '@' : q });
-        _vCh1 = p;
-        _vCh2 = q;
+        Append(new CmdNode { Cmd = 's', C1 = c1 == '$' ? 'A' : c1, C2 = c1 == '$' ? '@' : c2 });
+        _vCh1 = c1;
+        _vCh2 = c2;
         var seg = _prog.GetRange(start, _prog.Count - start);
         CmdNode? single = null;
         // A pattern string lists the Cmd chars of the segment in order. "vr+s" with the same
@@ -728,7 +727,6 @@ public sealed class FormCompiler : ExprCompiler
             GetCh();            // остаток ключевого слова
         }
         NextCh();
-        lab = "";
         bool stop = false, hasParams = false;
         while (!(_ch is '\r' or ' ' or ',' or ']'))
         {
@@ -1225,11 +1223,11 @@ public sealed class FormCompiler : ExprCompiler
     }
 
     /// <summary>Переадресация печати в конце строки: "> FILE v" или ">> FILE v".</summary>
-    private bool IsItRedirection(ref string s, out char fc1, out char fc2, out bool fileam)
+    private bool IsItRedirection(ref string s, out char fc1, out char fc2, out bool fileAppend)
     {
         fc1 = ' ';
         fc2 = ' ';
-        fileam = false;
+        fileAppend = false;
         // Only the last '>' on the line is considered. If the text after it is not "FILE v", the
         // line is not a redirection, even if an earlier '>' is. ">>" selects append and removes
         // both chars from the printed text.
@@ -1239,7 +1237,7 @@ public sealed class FormCompiler : ExprCompiler
             if (!IsItFileName(s[(i + 1)..], out fc1, out fc2)) return false;
             if (i > 0 && s[i - 1] == '>')
             {
-                fileam = true;
+                fileAppend = true;
                 s = s[..(i - 1)];
             }
             else
