@@ -1623,7 +1623,7 @@ public sealed class Computer
 			string name = Path.GetFileName(entry);
 			var fi = new FileInfo(entry);
 			SetDe("ld." + idx, name, 3.14159265358e+27);
-			SetDe("lda." + idx, "", (double)(int)fi.Attributes);
+			SetDe("lda." + idx, "", (int)fi.Attributes);
 			SetDe("lds." + idx, "", fi.Exists ? fi.Length : 0);
 			SetDe("ldt." + idx, "", ToDosDateTime(fi.LastWriteTime));
 		}
