@@ -182,7 +182,7 @@ public sealed class Computer
 					stack[++top] = new StackElem(cc.Rdb, "");
 					break;
 				case 'L':
-					stack[++top] = new StackElem(3.14159265358e+27, cc.Ps);
+					stack[++top] = new StackElem(SuperValue.V, cc.Ps);
 					break;
 				case 'v':
 					stack[++top] = new StackElem(_vars.GetR(cc.C1, cc.C2), _vars.GetS(cc.C1, cc.C2));
@@ -269,8 +269,8 @@ public sealed class Computer
 						string ans = Answers[CurAnswer - 1]; CurAnswer++;
 						if (ans == "") ans = " ";
 						double v = ValPas(ans, out bool ok);
-						if (cc.C1 == '$') _vars.Set('A', '@', ok ? v : 3.14159265358e+27, ans);
-						else _vars.Set(cc.C1, cc.C2, ok ? v : 3.14159265358e+27, ans);
+						if (cc.C1 == '$') _vars.Set('A', '@', ok ? v : SuperValue.V, ans);
+						else _vars.Set(cc.C1, cc.C2, ok ? v : SuperValue.V, ans);
 					}
 					break;
 				case 'y': top--; break;
@@ -279,7 +279,7 @@ public sealed class Computer
 						double r1 = stack[top].R; string s1 = stack[top--].St;
 						double r2 = stack[top].R; string s2 = stack[top].St;
 						if (!SuperValue.Is(r1) && !SuperValue.Is(r2)) stack[top] = new StackElem(r1 + r2, "");
-						else if (SuperValue.Is(r1) && SuperValue.Is(r2) && s2 != "" && s1 != "") stack[top] = new StackElem(3.14159265358e+27, s2 + s1);
+						else if (SuperValue.Is(r1) && SuperValue.Is(r2) && s2 != "" && s1 != "") stack[top] = new StackElem(SuperValue.V, s2 + s1);
 						else err.Report(AddStringToNumber, cc);
 						break;
 					}
@@ -413,16 +413,16 @@ public sealed class Computer
 					{ err.Report(AddStringToNumber, cc); break; }
 					{
 						string old = _vars.GetS(cc.Varia1C1, cc.Varia1C2);
-						stack[++top] = new StackElem(3.14159265358e+27, cc.Cmd == '\u0086' ? old + cc.String1 : cc.String1 + old);
+						stack[++top] = new StackElem(SuperValue.V, cc.Cmd == '\u0086' ? old + cc.String1 : cc.String1 + old);
 					}
 					break;
 				case '\u0089':
-					_vars.Set(cc.Varia1C1, cc.Varia1C2, 3.14159265358e+27, cc.String1);
+					_vars.Set(cc.Varia1C1, cc.Varia1C2, SuperValue.V, cc.String1);
 					break;
 				case '\u0088':
 					if (!SuperValue.Is(_vars.GetR(cc.Varia1C1, cc.Varia1C2)))
 					{ err.Report("", cc); break; }
-					stack[++top] = new StackElem(3.14159265358e+27, PasOps.Copy(_vars.GetS(cc.Varia1C1, cc.Varia1C2), cc.Int1, cc.Int2));
+					stack[++top] = new StackElem(SuperValue.V, PasOps.Copy(_vars.GetS(cc.Varia1C1, cc.Varia1C2), cc.Int1, cc.Int2));
 					break;
 				case '\u00A0': case '¡': case '¢':
 					{
@@ -468,7 +468,7 @@ public sealed class Computer
 					break;
 				}
 				case 'º': _exPrecaution = true; break;
-				case '¹': stack[++top] = new StackElem(3.14159265358e+27, cc.Ls); break;
+				case '¹': stack[++top] = new StackElem(SuperValue.V, cc.Ls); break;
 				case '!': _nextIf = cc.NextIfIndex; break;
 				case '"':
 					{
@@ -916,7 +916,7 @@ public sealed class Computer
 				top--;
 				if (stack[top].Acc != null || SuperValue.Is(stack[top].R) || stack[top].IsVarRef) { computerErr.Invoke(NonNumeric, cc); break; }
 				double r = stack[top].R;
-				stack[top] = new StackElem(3.14159265358e+27, RusNumWords.StrNumDouble(r, true) + s);
+				stack[top] = new StackElem(SuperValue.V, RusNumWords.StrNumDouble(r, true) + s);
 				break;
 			}
 			case 25:  // дробная часть в сотых долях
@@ -946,7 +946,7 @@ public sealed class Computer
 				if (SuperValue.Is(r) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); break; }
 				long n = PasOps.Round(r);
 				if (n < 0 || n > 255) { computerErr.Invoke(" Код символа вне диапазона 0..255", cc); break; }
-				stack[top] = new StackElem(3.14159265358e+27, MilezoEncoding.Cp866.GetString(new[] { (byte)n }));
+				stack[top] = new StackElem(SuperValue.V, MilezoEncoding.Cp866.GetString(new[] { (byte)n }));
 				break;
 			}
 			case 41:  // Copy(строка, с, п)
@@ -958,7 +958,7 @@ public sealed class Computer
 				int c = (int)PasOps.Round(stack[top].R);
 				top--;
 				if (stack[top].Acc != null || !SuperValue.Is(stack[top].R)) { computerErr.Invoke(NonString, cc); break; }
-				stack[top] = new StackElem(3.14159265358e+27, PasOps.Copy(stack[top].St, c, n));
+				stack[top] = new StackElem(SuperValue.V, PasOps.Copy(stack[top].St, c, n));
 				break;
 			}
 			case 42:  // DA — номер дня для даты
@@ -1009,7 +1009,7 @@ public sealed class Computer
 			{
 				if (stack[top].Acc != null || !SuperValue.Is(stack[top].R)) { computerErr.Invoke(NonString, cc); break; }
 				double x = ValPas(stack[top].St, out bool ok);
-				stack[top] = new StackElem(ok ? x : 3.14159265358e+27, ok ? "" : stack[top].St);
+				stack[top] = new StackElem(ok ? x : SuperValue.V, ok ? "" : stack[top].St);
 				break;
 			}
 			case 50:  // Pos — позиция подстроки
@@ -1026,7 +1026,7 @@ public sealed class Computer
 				double r = stack[top].R;
 				if (SuperValue.Is(r) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); break; }
 				if (r < -2.147483647e9 || r > 2.147483647e9) { computerErr.Invoke(TooBig, cc); break; }
-				stack[top] = new StackElem(3.14159265358e+27, PasOps.Round(r).ToString(CultureInfo.InvariantCulture));
+				stack[top] = new StackElem(SuperValue.V, PasOps.Round(r).ToString(CultureInfo.InvariantCulture));
 				break;
 			}
 			case 84:  // Len — длина строки
@@ -1057,9 +1057,9 @@ public sealed class Computer
 					string s = stack[top].St;
 					if (s == "") s = " ";
 					else if (s[0] == ' ' || s[^1] == ' ') s = StripFun(s);
-					stack[top] = new StackElem(3.14159265358e+27, s);
+					stack[top] = new StackElem(SuperValue.V, s);
 				}
-				else stack[top] = new StackElem(3.14159265358e+27, " ");
+				else stack[top] = new StackElem(SuperValue.V, " ");
 				break;
 			}
 			case 92:
@@ -1076,9 +1076,9 @@ public sealed class Computer
 					break;
 				}
 				if (Math.Abs(v) < Epsilon)
-					stack[top] = new StackElem(3.14159265358e+27, WorkDirName ?? "");
+					stack[top] = new StackElem(SuperValue.V, WorkDirName ?? "");
 				else if (Math.Abs(v - 1) < Epsilon)
-					stack[top] = new StackElem(3.14159265358e+27, BoxName ?? "");
+					stack[top] = new StackElem(SuperValue.V, BoxName ?? "");
 				else
 				{
 					computerErr.Invoke(" Номеp pежима для DIR должен быть 0 или 1", cc);
@@ -1102,11 +1102,11 @@ public sealed class Computer
 				}
 				long code = PasOps.Round(x);
 				if (code == 9)
-					stack[top] = new StackElem(3.14159265358e+27, DTS());
+					stack[top] = new StackElem(SuperValue.V, DTS());
 				else if (code == 99)
-					stack[top] = new StackElem(3.14159265358e+27, GiveDate());
+					stack[top] = new StackElem(SuperValue.V, GiveDate());
 				else if (code == 98)
-					stack[top] = new StackElem(3.14159265358e+27, GetConte("$$TISIG"));
+					stack[top] = new StackElem(SuperValue.V, GetConte("$$TISIG"));
 				else
 					stack[top] = new StackElem(0, "");
 				break;
@@ -1116,7 +1116,7 @@ public sealed class Computer
 				string ip = GetConte("$$ADDR1");
 				string br = GetConte("$$ADDR2");
 				if (br != "null") ip += br;
-				stack[++top] = new StackElem(3.14159265358e+27, ip);
+				stack[++top] = new StackElem(SuperValue.V, ip);
 				break;
 			}
 			case 101:  // размер файла
@@ -1168,7 +1168,7 @@ public sealed class Computer
 						: fn == 17 ? nodeP.Name1
 						: fn == 18 ? WithOutSpaces(nodeP.Rest.Name2)
 						: nodeP.Parent.Name1;
-					stack[top] = new StackElem(3.14159265358e+27, s == "" ? " " : s);
+					stack[top] = new StackElem(SuperValue.V, s == "" ? " " : s);
 					break;
 				}
 			case 33:  // Q-A — ввод строки
@@ -1182,7 +1182,7 @@ public sealed class Computer
 				}
 				else
 				{
-					stack[top] = new StackElem(3.14159265358e+27, Answers[CurAnswer - 1]);
+					stack[top] = new StackElem(SuperValue.V, Answers[CurAnswer - 1]);
 					CurAnswer++;
 				}
 				break;
@@ -1279,7 +1279,7 @@ public sealed class Computer
 					}
 					else
 					{
-						stack[top] = new StackElem(3.14159265358e+27, Answers[CurAnswer - 1]);
+						stack[top] = new StackElem(SuperValue.V, Answers[CurAnswer - 1]);
 						CurAnswer++;
 					}
 				}
@@ -1287,14 +1287,14 @@ public sealed class Computer
 			case 40:  // текущее время
 			{
 				TimeOnly t = Clock?.Now ?? TimeOnly.FromDateTime(DateTime.Now);
-				stack[++top] = new StackElem(3.14159265358e+27, $"{t.Hour:00}:{t.Minute:00}:{t.Second:00}");
+				stack[++top] = new StackElem(SuperValue.V, $"{t.Hour:00}:{t.Minute:00}:{t.Second:00}");
 				break;
 			}
 			case 51:
-				stack[++top] = new StackElem(3.14159265358e+27, ServerFilter1);
+				stack[++top] = new StackElem(SuperValue.V, ServerFilter1);
 				break;
 			case 52:
-				stack[++top] = new StackElem(3.14159265358e+27, ServerFilter2);
+				stack[++top] = new StackElem(SuperValue.V, ServerFilter2);
 				break;
 			default:
 				if (EvalFunAccounting(cc, stack, ref top, computerErr))
@@ -1463,7 +1463,7 @@ public sealed class Computer
 		if (i == 0) return new StackElem(_arrays.TryGetValue(c, out var h) ? h.N : 0, "");
 		if (!_arrays.TryGetValue(c, out var fa) || !fa.E.TryGetValue(i, out var e))
 			return new StackElem(0.0, "");
-		if (e.S != null) return new StackElem(3.14159265358e+27, e.S);
+		if (e.S != null) return new StackElem(SuperValue.V, e.S);
 		return new StackElem(e.R, "");
 	}
 
@@ -1622,7 +1622,7 @@ public sealed class Computer
 			idx++;
 			string name = Path.GetFileName(entry);
 			var fi = new FileInfo(entry);
-			SetDe("ld." + idx, name, 3.14159265358e+27);
+			SetDe("ld." + idx, name, SuperValue.V);
 			SetDe("lda." + idx, "", (int)fi.Attributes);
 			SetDe("lds." + idx, "", fi.Exists ? fi.Length : 0);
 			SetDe("ldt." + idx, "", ToDosDateTime(fi.LastWriteTime));
@@ -1645,7 +1645,7 @@ public sealed class Computer
 			idx++;
 			string s = idx.ToString(CultureInfo.InvariantCulture);
 			if (l.Length > 255 - s.Length - 6) SetDe("lt.overflow", "", 1.0);
-			SetDe("lt." + s, l, 3.14159265358e+27);
+			SetDe("lt." + s, l, SuperValue.V);
 		}
 		SetDe("lt.N", "", idx);
 	}
@@ -1665,7 +1665,7 @@ public sealed class Computer
 			var rec = new byte[len + 1];
 			rec[0] = (byte)len;
 			Array.Copy(all, start, rec, 1, len);
-			SetDe("lb." + idx, MilezoEncoding.Cp866.GetString(rec), 3.14159265358e+27);
+			SetDe("lb." + idx, MilezoEncoding.Cp866.GetString(rec), SuperValue.V);
 		}
 		SetDe("lb.N", "", idx);
 	}
@@ -1843,7 +1843,7 @@ public sealed class Computer
 				if (!ReferenceEquals(n.Parent, Accounts?.Root)) n = n.Parent;  // субсчет → его родитель
 				string r = n.Rest.GetParamName((int)PasOps.Round(p));
 				if (r == "") r = " ";
-				stack[top] = new StackElem(3.14159265358e+27, r);
+				stack[top] = new StackElem(SuperValue.V, r);
 				return true;
 			}
 			case 38:  // имя субсчета по номеру
@@ -1865,7 +1865,7 @@ public sealed class Computer
 					return true;
 				}
 				if (x > na.Children.Count) { computerErr.Invoke(NoSuchSubaccount, cc); return true; }
-				stack[top] = new StackElem(3.14159265358e+27, na.Children[(int)x - 1].Name1);
+				stack[top] = new StackElem(SuperValue.V, na.Children[(int)x - 1].Name1);
 				return true;
 			}
 			case 47:  // существует ли счет
@@ -1904,7 +1904,7 @@ public sealed class Computer
 						bool found = Accounting.Extra.TryGetValue(pm, f, d, out double oldValue, out string oldText);
 						bool oldString = found && SuperValue.Is(oldValue);
 						bool addingString = SuperValue.Is(paramNum);
-						if (oldString && addingString) Accounting.Extra.SetValue(pm, oldText + paramName, 3.14159265358e+27, f, d);
+						if (oldString && addingString) Accounting.Extra.SetValue(pm, oldText + paramName, SuperValue.V, f, d);
 						else if (!oldString && !addingString) Accounting.Extra.SetValue(pm, "", paramNum + (found ? oldValue : 0), f, d);
 						else { computerErr.Invoke(PlusIncompatible, cc); return true; }
 					}
@@ -1961,11 +1961,11 @@ public sealed class Computer
 				top--;
 				double b = stack[top].R;
 				if (SuperValue.Is(b) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
-				stack[top] = new StackElem(3.14159265358e+27, FstFormat.Fst(b, (int)PasOps.Round(d), (int)PasOps.Round(a), FullAccuracyMode, CommaNumbersMode));
+				stack[top] = new StackElem(SuperValue.V, FstFormat.Fst(b, (int)PasOps.Round(d), (int)PasOps.Round(a), FullAccuracyMode, CommaNumbersMode));
 				return true;
 			}
 			case 79:  // имя пользователя
-				stack[++top] = new StackElem(3.14159265358e+27, UserName);
+				stack[++top] = new StackElem(SuperValue.V, UserName);
 				return true;
 			case 82:  // CT — значение из контекста запроса
 				{
@@ -1976,7 +1976,7 @@ public sealed class Computer
 					}
 					if (!SuperValue.Is(stack[top].R)) { computerErr.Invoke(NonString, cc); return true; }
 					string key = stack[top].St;
-					stack[top] = new StackElem(3.14159265358e+27, RequestContext != null && RequestContext.TryGetValue(key, out string? v) ? v : " ");
+					stack[top] = new StackElem(SuperValue.V, RequestContext != null && RequestContext.TryGetValue(key, out string? v) ? v : " ");
 					return true;
 				}
 			case 98:
@@ -1995,7 +1995,7 @@ public sealed class Computer
 						return true;
 					}
 					string key = stack[top].St;
-					stack[top] = new StackElem(3.14159265358e+27, JournalQuery?.Invoke(key) ?? "I/O error");
+					stack[top] = new StackElem(SuperValue.V, JournalQuery?.Invoke(key) ?? "I/O error");
 					return true;
 				}
 			case 97:  // [TF] — дерево видов операций в поля tf.*
@@ -2026,21 +2026,21 @@ public sealed class Computer
 					return true;
 				}
 			case 29:  // комментарий текущего документа
-				stack[++top] = new StackElem(3.14159265358e+27, Accounting?.CurrentDoc is {} lv ? Journal.UnikeyStamp.SelectCommentFromComment(lv.Comment) : "*** [CO] ***");
+				stack[++top] = new StackElem(SuperValue.V, Accounting?.CurrentDoc is {} lv ? Journal.UnikeyStamp.SelectCommentFromComment(lv.Comment) : "*** [CO] ***");
 				return true;
 			case 105:  // UnicFile — уникальное имя файла
-				stack[++top] = new StackElem(3.14159265358e+27, UnicFile());
+				stack[++top] = new StackElem(SuperValue.V, UnicFile());
 				return true;
 			case 64:  // IsS — строковое ли значение
 				stack[top] = new StackElem(SuperValue.Is(stack[top].R) ? 1 : 0, "");
 				return true;
 			case 113:
 				if (!SuperValue.Is(stack[top].R)) { computerErr.Invoke(NonString, cc); return true; }
-				stack[top] = new StackElem(3.14159265358e+27, Box.RussLett.Siw(stack[top].St));
+				stack[top] = new StackElem(SuperValue.V, Box.RussLett.Siw(stack[top].St));
 				return true;
 			case 114:
 				if (!SuperValue.Is(stack[top].R)) { computerErr.Invoke(NonString, cc); return true; }
-				stack[top] = new StackElem(3.14159265358e+27, Box.RussLett.Swi(stack[top].St));
+				stack[top] = new StackElem(SuperValue.V, Box.RussLett.Swi(stack[top].St));
 				return true;
 			case 65:  // успешен ли поиск факта
 				stack[++top] = new StackElem(Accounting?.Facts.SearchSuccess == true ? 1 : 0, "");
@@ -2065,7 +2065,7 @@ public sealed class Computer
 					double r = stack[top].R;
 					if (SuperValue.Is(r) || stack[top].Acc != null) return true;
 					if (r < -2.147483647e9 || r > 2.147483647e9) { computerErr.Invoke(TooBig, cc); return true; }
-					stack[top] = new StackElem(3.14159265358e+27, PasOps.Round(r).ToString(CultureInfo.InvariantCulture));
+					stack[top] = new StackElem(SuperValue.V, PasOps.Round(r).ToString(CultureInfo.InvariantCulture));
 					return true;
 				}
 			case 87:  // запись в EXTRD
@@ -2102,7 +2102,7 @@ public sealed class Computer
 					}
 					else res = "* * * STAMP * * *";
 				}
-				stack[top] = new StackElem(3.14159265358e+27, res);
+				stack[top] = new StackElem(SuperValue.V, res);
 				return true;
 			}
 			default: return false;
@@ -2157,7 +2157,7 @@ public sealed class Computer
 		var values = new List<ValueTuple<bool, string, double>>(count);
 		for (int i = 0; i < count; i++)
 		{
-			values.Add(SuperValue.Is(stack[top].R) ? (true, stack[top].St, 3.14159265358e+27) : (false, "", stack[top].R));
+			values.Add(SuperValue.Is(stack[top].R) ? (true, stack[top].St, SuperValue.V) : (false, "", stack[top].R));
 			top--;
 		}
 		values.Reverse();
