@@ -990,12 +990,12 @@ public sealed class Computer
 					top--;
 					if (!PopNum(stack, ref top, out double yy)) { computerErr.Invoke(NonNumeric, cc); break; }
 					if (!PopNum(stack, ref top, out double mm)) { computerErr.Invoke(NonNumeric, cc); break; }
-					double v = stack[top].R;
-					if (SuperValue.Is(v) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); break; }
+					double dd = stack[top].R;
+					if (SuperValue.Is(dd) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); break; }
 					if (yy < 1900) { computerErr.Invoke("Функция DW пpименима, начиная с 1900 г.", cc); break; }
 					if (mm < 1 || mm > 12) { computerErr.Invoke("Номеp месяца вне диапазона 1..12", cc); break; }
-					if (v < 1 || v > 31) { computerErr.Invoke("Число месяца вне диапазона 1..31", cc); break; }
-					ab = AbsDay(PasOps.Round(v), PasOps.Round(mm), PasOps.Round(yy));
+					if (dd < 1 || dd > 31) { computerErr.Invoke("Число месяца вне диапазона 1..31", cc); break; }
+					ab = AbsDay(PasOps.Round(dd), PasOps.Round(mm), PasOps.Round(yy));
 				}
 				else
 				{
