@@ -1738,8 +1738,8 @@ public sealed class Computer
 				AccountNode? na = stack[top].Acc; top--;
 				AccountNode? nd = stack[top].Acc;
 				if (nd == null || na == null) { computerErr.Invoke(NonNumeric, cc); return true; }
-				int we = fn == 10 ? (int)t2 : 1;
-				stack[top] = new StackElem(Accounting?.Cross.FunCross(nd.Name1, na.Name1, we, (int)t2) ?? 0, "");
+				int firstMonth = fn == 10 ? (int)t2 : 1;
+				stack[top] = new StackElem(Accounting?.Cross.FunCross(nd.Name1, na.Name1, firstMonth, (int)t2) ?? 0, "");
 				return true;
 			}
 			case 12: case 13: case 14: case 15:
