@@ -1799,9 +1799,9 @@ public sealed class Computer
 						if (PasOps.Round(parMe1) > 12) { computerErr.Invoke(MonthOverPeriod, cc); return true; }
 					}
 				}
-				AccountNode? mn = stack[top].Acc;
-				if (mn == null) { computerErr.Invoke(NonNumeric, cc); return true; }
-				if (mn.Children.Count != 0)
+				AccountNode? subaccount = stack[top].Acc;
+				if (subaccount == null) { computerErr.Invoke(NonNumeric, cc); return true; }
+				if (subaccount.Children.Count != 0)
 				{
 					computerErr.Invoke(BpEpOnlySubaccounts, cc);
 					return true;
@@ -1810,20 +1810,20 @@ public sealed class Computer
 				if (fn == 21)
 				{
 					if (parMe1 == MegaValue)
-						r = AccountMath.PP(Accounts, mn.Name1, (int)t1 - 1, 1);
+						r = AccountMath.PP(Accounts, subaccount.Name1, (int)t1 - 1, 1);
 					else if (parMe2 == MegaValue)
-						r = AccountMath.PP(Accounts, mn.Name1, (int)t1 - 1, (int)parMe1);
+						r = AccountMath.PP(Accounts, subaccount.Name1, (int)t1 - 1, (int)parMe1);
 					else
-						r = AccountMath.PP(Accounts, mn.Name1, (int)parMe1 - 1, (int)parMe2);
+						r = AccountMath.PP(Accounts, subaccount.Name1, (int)parMe1 - 1, (int)parMe2);
 				}
 				else
 				{
 					if (parMe1 == MegaValue)
-						r = AccountMath.PP(Accounts, mn.Name1, (int)t2, 1);
+						r = AccountMath.PP(Accounts, subaccount.Name1, (int)t2, 1);
 					else if (parMe2 == MegaValue)
-						r = AccountMath.PP(Accounts, mn.Name1, (int)t2, (int)parMe1);
+						r = AccountMath.PP(Accounts, subaccount.Name1, (int)t2, (int)parMe1);
 					else
-						r = AccountMath.PP(Accounts, mn.Name1, (int)parMe1, (int)parMe2);
+						r = AccountMath.PP(Accounts, subaccount.Name1, (int)parMe1, (int)parMe2);
 				}
 				stack[top] = new StackElem(r, "");
 				return true;
