@@ -2207,8 +2207,8 @@ public sealed class Computer
 			}
 			else if (kind == 1)
 			{
-				bool r = SuperValue.Is(stack[top].R);
-				elems.Add(new SearchElem(1, r, stack[top].St, stack[top].R, (' ', ' ')));
+				bool isString = SuperValue.Is(stack[top].R);
+				elems.Add(new SearchElem(1, isString, stack[top].St, stack[top].R, (' ', ' ')));
 			}
 			else if (kind == 3)  // шаблон: ?? — любое значение, ?x / ?xy — ссылка на переменную
 			{
