@@ -1248,8 +1248,8 @@ public sealed class Computer
 					if (CurAnswer > Answers.Count)
 					{
 						Cro();
-						string n = "·" + caption + "·" + CPrintf.Fixed(x2, 1, maxLen) + "·" + maxLen.ToString(CultureInfo.InvariantCulture) + "·";
-						computerErr.Invoke("Q-R: " + n, cc);
+						string question = "·" + caption + "·" + CPrintf.Fixed(x2, 1, maxLen) + "·" + maxLen.ToString(CultureInfo.InvariantCulture) + "·";
+						computerErr.Invoke("Q-R: " + question, cc);
 					}
 					else
 					{
@@ -1274,8 +1274,8 @@ public sealed class Computer
 					if (CurAnswer > Answers.Count)
 					{
 						Cro();
-						var n = "·" + caption + "·" + x2 + "·" + ((int)PasOps.Round(x3)).ToString(CultureInfo.InvariantCulture) + "·";
-						computerErr.Invoke("Q-S: " + n, cc);
+						var question = "·" + caption + "·" + x2 + "·" + ((int)PasOps.Round(x3)).ToString(CultureInfo.InvariantCulture) + "·";
+						computerErr.Invoke("Q-S: " + question, cc);
 					}
 					else
 					{
