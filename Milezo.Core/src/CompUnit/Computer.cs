@@ -2318,8 +2318,7 @@ public sealed class Computer
 					break;
 				}
 				case "CLOSE":
-					var close = GetTable(name).Renderer.Close();
-					WriteTableLines(close);
+					WriteTableLines(GetTable(name).Renderer.Close());
 					_tables.Remove(name);
 					break;
 				default:
