@@ -1461,7 +1461,7 @@ public sealed class Computer
 	private StackElem GetArr(char c, long i)
 	{
 		if (i == 0) return new StackElem(_arrays.TryGetValue(c, out var h) ? h.N : 0, "");
-		if (!_arrays.TryGetValue(c, out var fa) || !fa.E.TryGetValue(i, out var e))
+		if (!_arrays.TryGetValue(c, out var fa) || !fa.Elements.TryGetValue(i, out var e))
 			return new StackElem(0.0, "");
 		if (e.S != null) return new StackElem(SuperValue.V, e.S);
 		return new StackElem(e.R, "");
@@ -1471,7 +1471,7 @@ public sealed class Computer
 	{
 		if (!_arrays.TryGetValue(c, out var fa)) { fa = new FormArray(); _arrays[c] = fa; }
 		if (i > fa.N) fa.N = i;
-		fa.E[i] = SuperValue.Is(r) ? (0.0, s) : (r, null);
+		fa.Elements[i] = SuperValue.Is(r) ? (0.0, s) : (r, null);
 	}
 
 	// ── SortArray — быстрая сортировка с явным стеком ───
@@ -1497,8 +1497,8 @@ public sealed class Computer
 					if (x <= y)
 					{
 						var a = GetArr(c, x); var b = GetArr(c, y);
-						fa.E[x] = (b.Acc == null && !SuperValue.Is(b.R)) ? (b.R, null) : (0.0, b.St);
-						fa.E[y] = (a.Acc == null && !SuperValue.Is(a.R)) ? (a.R, null) : (0.0, a.St);
+						fa.Elements[x] = (b.Acc == null && !SuperValue.Is(b.R)) ? (b.R, null) : (0.0, b.St);
+						fa.Elements[y] = (a.Acc == null && !SuperValue.Is(a.R)) ? (a.R, null) : (0.0, a.St);
 						x++; y--;
 					}
 				} while (x <= y);
@@ -2405,7 +2405,7 @@ public sealed class Computer
 	private sealed class FormArray
 	{
 		public long N;
-		public readonly Dictionary<long, (double R, string? S)> E = new();
+		public readonly Dictionary<long, (double R, string? S)> Elements = new();
 	}
 
 	private sealed class ActiveTable
