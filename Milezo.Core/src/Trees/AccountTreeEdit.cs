@@ -35,7 +35,7 @@ public static class AccountTreeEdit
 
         var child = new AccountNode(raw);
         // Only direct children of the root get this flag; other new accounts keep 0.
-        if (ReferenceEquals(parent, tree.Root)) raw.Aflag = (byte)MilezoEncoding.Cp866.GetBytes("н")[0];
+        if (ReferenceEquals(parent, tree.Root)) raw.Aflag = MilezoEncoding.Cp866.GetBytes("н")[0];
         raw.NumLink = 0;
         raw.Saldo0 = 0;
         raw.ZeroC = 8190;
