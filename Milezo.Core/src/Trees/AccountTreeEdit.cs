@@ -48,9 +48,9 @@ public static class AccountTreeEdit
         raw.FilterF = true;
 
         // Rest part: nine empty parameters, the ninth starting at 1.
-        var rest = new AcntRestRecord(new byte[1468]);
+        var rest = new AcntRestRecord(new byte[AcntRestRecord.Size]);
         rest.Name2 = n2;
-        for (int p = 1; p <= 9; p++) { rest.SetParamName(p, ""); rest.SetParamV0(p, 0); rest.SetParamLV(p, 0); }
+        for (int p = 1; p <= AcntRestRecord.ParamLimit; p++) { rest.SetParamName(p, ""); rest.SetParamV0(p, 0); rest.SetParamLV(p, 0); }
         // After the loop clears all nine, the ninth parameter's V0 starts at 1.0.
         rest.SetParamV0(9, 1.0);
         raw.SetRest(rest);
@@ -148,7 +148,7 @@ public static class AccountTreeEdit
         var name = copy.Name1;
         copy.Saldo0 = AccountMath.SA(tree, name, 12);
         var rest = copy.GetRest();
-        for (int p = 1; p <= 9; p++) rest.SetParamV0(p, AccountMath.PP(tree, name, 12, p));
+        for (int p = 1; p <= AcntRestRecord.ParamLimit; p++) rest.SetParamV0(p, AccountMath.PP(tree, name, 12, p));
         copy.SetRest(rest);
         copy.Name2Len = (byte)Math.Min(rest.Name2.Length, 255);
         copy.Write(stream);
