@@ -71,24 +71,24 @@ public static class AccountTreeEdit
     /// <summary>SortAcnt: bubble sort children by Name1 ascending, then recurse.</summary>
     public static void SortAcnt(AccountNode node)
     {
-        var c = node.ChildrenMutable;
-        if (c.Count == 0) return;
-        bool ls;
+        var children = node.ChildrenMutable;
+        if (children.Count == 0) return;
+        bool swapped;
         do
         {
-            ls = false;
-            for (int i = 0; i + 1 < c.Count; i++)
+            swapped = false;
+            for (int i = 0; i + 1 < children.Count; i++)
             {
                 // Ordinal comparison orders names by character code, not by culture.
-                if (string.CompareOrdinal(c[i].Name1, c[i + 1].Name1) > 0)
+                if (string.CompareOrdinal(children[i].Name1, children[i + 1].Name1) > 0)
                 {
-                    (c[i], c[i + 1]) = (c[i + 1], c[i]);
-                    ls = true;
+                    (children[i], children[i + 1]) = (children[i + 1], children[i]);
+                    swapped = true;
                 }
             }
-        } while (ls);
+        } while (swapped);
         // Every descendant is re-sorted, not just the direct children.
-        foreach (var child in c) SortAcnt(child);
+        foreach (var child in children) SortAcnt(child);
     }
 
     /// <summary>SaveAcnts: write the tree to ACNT.A3P, rotating the old one to ACNT.BAK.</summary>
