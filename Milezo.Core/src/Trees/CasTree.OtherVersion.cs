@@ -59,8 +59,8 @@ public sealed class CasTreeCompiler
     internal const string EnglDocWord = "document";
     private const string RussBreakWord = "выход";
     private const string EnglBreakWord = "break";
-    private const string RussContinueWord = "continue";
-    private const string EnglContinueWord = "следующий";
+    private const string RussContinueWord = "следующий";
+    private const string EnglContinueWord = "continue";
     private const string RussIfWord = "если";
     private const string EnglIfWord = "if";
     private const string RussHotWord = "гоpячая";
