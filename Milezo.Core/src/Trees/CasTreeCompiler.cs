@@ -124,36 +124,36 @@ public sealed class CasTreeCompiler
     {
         var info = new CasGroupInfo();
         p.GroupInfo = info;
-        string fullPath = p.Name;
-        int n = fullPath.Length, i = 0;
-        while (i < n && fullPath[i] == ' ') i++;
+        string oName = p.Name;
+        int n = oName.Length, i = 0;
+        while (i < n && oName[i] == ' ') i++;
         if (i >= n) { Error(EmptyProvLine); return; }
         int first = i;
-        while (i < n && fullPath[i] != ' ') i++;
-        info.ODebet = Trunc(fullPath.Substring(first, i - first), DebetCreditLimit);
-        while (i < n && fullPath[i] == ' ') i++;
+        while (i < n && oName[i] != ' ') i++;
+        info.ODebet = Trunc(oName.Substring(first, i - first), DebetCreditLimit);
+        while (i < n && oName[i] == ' ') i++;
         if (i >= n) { Error(EmptyProvLine); return; }
         first = i;
-        while (i < n && fullPath[i] != ' ') i++;
-        info.OCredit = Trunc(fullPath.Substring(first, i - first), DebetCreditLimit);
-        while (i < n && fullPath[i] == ' ') i++;
+        while (i < n && oName[i] != ' ') i++;
+        info.OCredit = Trunc(oName.Substring(first, i - first), DebetCreditLimit);
+        while (i < n && oName[i] == ' ') i++;
         if (i >= n) { info.OUsedSumma = true; return; }     // без хвоста проводка использует сумму
-        string probe = fullPath.Substring(i);               // хвост после кредита
-        string up = UpCaseAscii(probe);
+        string suffix = oName.Substring(i);                // хвост после кредита
+        string up = UpCaseAscii(suffix);
         info.OMultiLine = up.Contains("MULTILINE", StringComparison.Ordinal);
         // PRAGMA — первое вхождение в хвосте, за ним одно или два числа
         int pg = up.IndexOf("PRAGMA", StringComparison.Ordinal);
         if (pg >= 0)
         {
-            var fs = new Fscan(probe.Substring(pg + 6));
-            if (!fs.IsNumber) { Error(PragmaError + fullPath); return; }
+            var fs = new Fscan(suffix.Substring(pg + 6));
+            if (!fs.IsNumber) { Error(PragmaError + oName); return; }
             info.OPragma[0] = (long)Math.Round(fs.Val);
             if (!fs.Eol)
             {
                 fs.Next();
-                if (!fs.IsNumber) { Error(PragmaError + fullPath); return; }
+                if (!fs.IsNumber) { Error(PragmaError + oName); return; }
                 info.OPragma[1] = (long)Math.Round(fs.Val);
-                if (!fs.Eol) { Error(PragmaError + fullPath); return; }
+                if (!fs.Eol) { Error(PragmaError + oName); return; }
             }
         }
         // A hot-key leaf returns before the break/continue flags and before the amount flag, so
@@ -162,7 +162,7 @@ public sealed class CasTreeCompiler
             if (EqStrRup(info.OCredit, RussPointWord) || EqStrRup(info.OCredit, EnglPointWord))
             { info.OHotKey = true; return; }
         // проводка-формула: хвост начинается с цифры, '(', '+', '-' или '['
-        char first0 = fullPath[i];
+        char first0 = oName[i];
         bool exprFormula = (first0 >= '0' && first0 <= '9') || first0 == '(' || first0 == '+'
                            || first0 == '-' || first0 == '[';
         bool constFlag, senfwd, sensum;
@@ -171,7 +171,7 @@ public sealed class CasTreeCompiler
             if (_accounts is not null)
             {
                 var ec = new ExprCompiler { Accounts = _accounts };
-                var r = ec.CompileExpr(probe, new VarBlock());
+                var r = ec.CompileExpr(suffix, new VarBlock());
                 if (r.Error is not null) { Error(r.Error); return; }
                 constFlag = r.ConstFlag;
                 senfwd = r.UsedSummaFlag;
@@ -184,8 +184,8 @@ public sealed class CasTreeCompiler
             {
                 // Without an account directory the formula is not compiled; constness and amount
                 // use are estimated from the text alone.
-                constFlag = IsConstExpr(probe);
-                senfwd = HasBareDollar(probe);
+                constFlag = IsConstExpr(suffix);
+                senfwd = HasBareDollar(suffix);
                 sensum = true;
             }
         }
@@ -197,14 +197,14 @@ public sealed class CasTreeCompiler
                     info.ODocument = true;
             // dollar — первое слово хвоста, parameter — второе
             int k = 0;
-            while (k < probe.Length && probe[k] != ' ') k++;
-            info.ODollar = Trunc(probe.Substring(0, k), DollarLimit);
-            while (k < probe.Length && probe[k] == ' ') k++;
-            if (k < probe.Length)
+            while (k < suffix.Length && suffix[k] != ' ') k++;
+            info.ODollar = Trunc(suffix.Substring(0, k), DollarLimit);
+            while (k < suffix.Length && suffix[k] == ' ') k++;
+            if (k < suffix.Length)
             {
                 int fw = k;
-                while (k < probe.Length && probe[k] != ' ') k++;
-                info.OParameter = Trunc(probe.Substring(fw, k - fw), ParameterLimit);
+                while (k < suffix.Length && suffix[k] != ' ') k++;
+                info.OParameter = Trunc(suffix.Substring(fw, k - fw), ParameterLimit);
             }
             constFlag = false;
             // The cache key separates document ("RW ") and plain ("RO ") uses of the same program
