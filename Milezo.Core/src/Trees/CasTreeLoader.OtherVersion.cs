@@ -31,12 +31,12 @@ public static class CasTreeLoader
     public static CasTree Load(Stream stream)
     {
         long fileSize = stream.Length;
-        long recordCount = fileSize / 321;
+        long recordCount = fileSize / OldCasRecord.Size;
         // The file must hold at least one whole 321-byte record and no partial one.
-        if (fileSize < 321 || fileSize % 321 != 0)
+        if (fileSize < OldCasRecord.Size || fileSize % OldCasRecord.Size != 0)
         {
             throw new InvalidDataException(
-                $"Размер файла видов операций ({fileSize}) не кратен размеру записи {321}.");
+                $"Размер файла видов операций ({fileSize}) не кратен размеру записи {OldCasRecord.Size}.");
         }
 
         long read = 0;
@@ -76,7 +76,7 @@ public static class CasTreeLoader
         // first in slot order 1..15, which is the file layout.
         if (!rec.Group)
         {
-            for (int i = 1; i <= 15; i++)
+            for (int i = 1; i <= OldCasRecord.ListLimit; i++)
             {
                 if (rec.GetList(i) == 0) continue;
                 node.AddChild(i, LoadNode(stream, node, ref read));

@@ -28,7 +28,7 @@ public static class CasTreeLoader
     /// <summary>Загрузка справочника видов операций: длина потока обязана быть кратна 321 (иначе InvalidDataException); корневой узел = первая запись.</summary>
     public static CasTree Load(Stream stream)
     {
-        const int recordSize = 321;
+        const int recordSize = OldCasRecord.Size;
         long streamLength = stream.Length;
         // An empty file or any trailing partial record is rejected before parsing. For example 642
         // bytes gives two records and 700 bytes is an error.
@@ -49,10 +49,10 @@ public static class CasTreeLoader
     // Глубина рекурсии равна глубине дерева CAS.RUL.
     private static CasNode LoadNode(Stream stream, CasNode? parent, ref long read)
     {
-        Records.OldCasRecord record;
+        OldCasRecord record;
         try
         {
-            record = Records.OldCasRecord.Read(stream);
+            record = OldCasRecord.Read(stream);
         }
         catch (EndOfStreamException ex)
         {
@@ -80,7 +80,7 @@ public static class CasTreeLoader
         if (!record.Group)
         {
             // Ссылки просматриваются по возрастанию индекса List1..List15.
-            for (int i = 1; i <= 15; i++)
+            for (int i = 1; i <= OldCasRecord.ListLimit; i++)
             {
                 if (record.GetList(i) == 0) continue;
                 // Children follow their parent directly in the stream, so recursion order must
