@@ -40,7 +40,7 @@ public sealed class CasTree
             // nodes in the same depth-first order the loader read them from the file.
             for (int k = node.Children.Count - 1; k >= 0; k--)
             {
-                stack.Push(node.Children[k].Item2); // файл хранит слоты по возрастанию номера
+                stack.Push(node.Children[k].Node); // файл хранит слоты по возрастанию номера
             }
         }
     }

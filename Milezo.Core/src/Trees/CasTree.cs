@@ -38,7 +38,7 @@ public sealed class CasTree
             // Children are pushed in reverse so the first link is popped first, which keeps
             // preorder in link order without recursion.
             for (int i = node.Children.Count - 1; i >= 0; i--)
-                stack.Push(node.Children[i].Item2);
+                stack.Push(node.Children[i].Node);
         }
     }
 }
