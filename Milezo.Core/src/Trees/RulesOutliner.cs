@@ -124,15 +124,14 @@ public sealed class RulesOutliner
 
             foreach (var (_, child) in c.Children)
             {
-                CasNode n = child;
                 // Throws when compilation never ran, or stopped at an error before reaching this
                 // node.
-                CasGroupInfo info = n.GroupInfo
+                CasGroupInfo info = child.GroupInfo
                                     ?? throw new InvalidOperationException(
                                         "Дерево видов операций не скомпилировано (CompileTree).");
                 if (info.OHotKey)
                 {
-                    Add(IndentString(_level) + Section + Section + n.Name);
+                    Add(IndentString(_level) + Section + Section + child.Name);
                 }
                 else
                 {
@@ -191,7 +190,6 @@ public sealed class RulesOutliner
         {
             foreach (var (_, child) in c.Children)
             {
-                CasNode n = child;
                 // Filtering applies only to children at levels 1..3. An empty rights list hides
                 // everything below the root.
                 if (_level <= 3 && !_all
@@ -200,7 +198,7 @@ public sealed class RulesOutliner
                     // Deeper path entries are cleared so names left from an earlier sibling cannot
                     // match.
                     for (int i = _level + 1; i <= CasRulPathLimit; i++) _path[i] = "";
-                    _path[_level] = n.Name;
+                    _path[_level] = child.Name;
                     bool found = false;
                     foreach (var branch in _branches)
                     {
@@ -228,7 +226,7 @@ public sealed class RulesOutliner
                     if (!found) continue;
                 }
 
-                OutCas(n);
+                OutCas(child);
             }
         }
 
