@@ -77,15 +77,15 @@ public sealed class RulesOutliner
             _level++;
             _alfaList.Clear();
             // строка-признак: '$', если хоть одна проводка использует сумму
-            bool rtrimed = true;
+            bool dollarUnprinted = true;
             foreach (var (_, p) in c.Children)
-                if ((p.GroupInfo?.OUsedSumma ?? false) && rtrimed)
+                if ((p.GroupInfo?.OUsedSumma ?? false) && dollarUnprinted)
                 {
                     _lines.Add(IndentString(_level) + Section + "$");
-                    rtrimed = false;
+                    dollarUnprinted = false;
                     break;
                 }
-            if (rtrimed) _lines.Add(IndentString(_level) + Section);
+            if (dollarUnprinted) _lines.Add(IndentString(_level) + Section);
             foreach (var (_, p) in c.Children)
             {
                 // Compilation must run before outlining; a leaf without GroupInfo stops the
@@ -98,7 +98,7 @@ public sealed class RulesOutliner
                     continue;
                 }
                 int it = 0;
-                bool spaces = true;
+                bool multilineUnprinted = true;
                 string debet = vpp.ODebet, credit = vpp.OCredit;
                 // Each @-name is listed once per group; the list is reset for every group.
                 if (debet.Length > 0 && debet[0] == '@' && !_alfaList.Contains(debet))
@@ -113,7 +113,7 @@ public sealed class RulesOutliner
                     }
                     // "multiline" is written only once, on the debit line if there is one,
                     // otherwise on the credit line.
-                    if (vpp.OMultiLine) { s += " multiline"; spaces = false; }
+                    if (vpp.OMultiLine) { s += " multiline"; multilineUnprinted = false; }
                     _lines.Add(s);
                 }
                 if (credit.Length > 0 && credit[0] == '@' && !_alfaList.Contains(credit))
@@ -123,7 +123,7 @@ public sealed class RulesOutliner
                     string s = IndentString(_level) + Section + credit;
                     if (vpp.OPragma[it] > 0)
                         s += PragmaSep + vpp.OPragma[it].ToString(CultureInfo.InvariantCulture) + Dot;
-                    if (vpp.OMultiLine && spaces) s += " multiline";
+                    if (vpp.OMultiLine && multilineUnprinted) s += " multiline";
                     _lines.Add(s);
                 }
             }

@@ -104,20 +104,20 @@ public sealed class RulesOutliner
             _level++;
             // Each section account is shown once per such node; the list resets for every node.
             _alfaList.Clear();
-            bool dollarDone = true;
+            bool dollarUnprinted = true;
             // One section header is printed per node: "$" when any child uses the sum, otherwise
             // bare.
             foreach (var (_, child) in c.Children)
             {
-                if ((child.GroupInfo?.OUsedSumma ?? false) && dollarDone)
+                if ((child.GroupInfo?.OUsedSumma ?? false) && dollarUnprinted)
                 {
                     Add(IndentString(_level) + Section + "$");
-                    dollarDone = false;
+                    dollarUnprinted = false;
                     break;
                 }
             }
 
-            if (dollarDone)
+            if (dollarUnprinted)
             {
                 Add(IndentString(_level) + Section);
             }
@@ -136,7 +136,7 @@ public sealed class RulesOutliner
                 else
                 {
                     int pragmaCount = 0;
-                    bool multilineDone = true;
+                    bool multilineUnprinted = true;
                     string debet = info.ODebet;
                     string credit = info.OCredit;
                     // The first section line printed takes OPragma[0]. When the debit is not new,
@@ -158,7 +158,7 @@ public sealed class RulesOutliner
                         if (info.OMultiLine)
                         {
                             lineD += " multiline";
-                            multilineDone = false;
+                            multilineUnprinted = false;
                         }
 
                         Add(lineD);
@@ -174,7 +174,7 @@ public sealed class RulesOutliner
                             lineK += PragmaSep + info.OPragma[pragmaCount].ToString(CultureInfo.InvariantCulture) + Dot;
                         }
 
-                        if (info.OMultiLine && multilineDone)
+                        if (info.OMultiLine && multilineUnprinted)
                         {
                             lineK += " multiline";
                         }
@@ -205,11 +205,11 @@ public sealed class RulesOutliner
                         bool eq = true;
                         for (int l = 1; l <= _level; l++)
                         {
-                            string rl = l switch { 1 => branch.Level1, 2 => branch.Level2, _ => branch.Level3 };
+                            string branchLevel = l switch { 1 => branch.Level1, 2 => branch.Level2, _ => branch.Level3 };
                             // An empty Level2 or Level3 grants the whole subtree from that point.
                             // An empty Level1 is still compared.
-                            if (l > 1 && rl.Length == 0) break; // пустая строка level2/3 в rules – не сравнивается
-                            if (!RupCompare.EqStrRup(rl, _path[l]))
+                            if (l > 1 && branchLevel.Length == 0) break; // пустая строка level2/3 в rules – не сравнивается
+                            if (!RupCompare.EqStrRup(branchLevel, _path[l]))
                             {
                                 eq = false;
                                 break;
