@@ -21,7 +21,7 @@ public sealed class RulesOutliner
     private readonly IReadOnlyList<BranchRight> _branches;
     private int _level;
     private readonly List<string> _lines = new();
-    private readonly string[] _path = new string[21];          // индекс 0 не используется
+    private readonly string[] _path = new string[CasRulPathLimit + 1]; // индекс 0 не используется
     private readonly List<string> _alfaList = new(AlfaListLimit);
 
     private RulesOutliner(IReadOnlyList<BranchRight> branches)
@@ -35,9 +35,9 @@ public sealed class RulesOutliner
     /// </summary>
     public static List<string> OutRules(CasTree tree, IReadOnlyList<BranchRight> branches)
     {
-        var o = new RulesOutliner(branches);
-        o.OutCas(tree.Root);
-        return o._lines;
+        var outliner = new RulesOutliner(branches);
+        outliner.OutCas(tree.Root);
+        return outliner._lines;
     }
 
     /// <summary>
@@ -90,30 +90,30 @@ public sealed class RulesOutliner
             {
                 // Compilation must run before outlining; a leaf without GroupInfo stops the
                 // output.
-                var vpp = p.GroupInfo ?? throw new InvalidOperationException(
+                var info = p.GroupInfo ?? throw new InvalidOperationException(
                     "Дерево видов операций не скомпилировано (CompileTree).");
-                if (vpp.OHotKey)
+                if (info.OHotKey)
                 {
                     _lines.Add(IndentString(_level) + Section + Section + p.Name);
                     continue;
                 }
-                int it = 0;
+                int pragmaCount = 0;
                 bool multilineUnprinted = true;
-                string debet = vpp.ODebet, credit = vpp.OCredit;
+                string debet = info.ODebet, credit = info.OCredit;
                 // Each @-name is listed once per group; the list is reset for every group.
                 if (debet.Length > 0 && debet[0] == '@' && !_alfaList.Contains(debet))
                 {
                     _alfaList.Add(debet);
                     debet = debet[1..];
                     string s = IndentString(_level) + Section + debet;
-                    if (vpp.OPragma[it] > 0)
+                    if (info.OPragma[pragmaCount] > 0)
                     {
-                        s += PragmaSep + vpp.OPragma[it].ToString(CultureInfo.InvariantCulture) + Dot;
-                        it++;
+                        s += PragmaSep + info.OPragma[pragmaCount].ToString(CultureInfo.InvariantCulture) + Dot;
+                        pragmaCount++;
                     }
                     // "multiline" is written only once, on the debit line if there is one,
                     // otherwise on the credit line.
-                    if (vpp.OMultiLine) { s += " multiline"; multilineUnprinted = false; }
+                    if (info.OMultiLine) { s += " multiline"; multilineUnprinted = false; }
                     _lines.Add(s);
                 }
                 if (credit.Length > 0 && credit[0] == '@' && !_alfaList.Contains(credit))
@@ -121,9 +121,9 @@ public sealed class RulesOutliner
                     _alfaList.Add(credit);
                     credit = credit[1..];
                     string s = IndentString(_level) + Section + credit;
-                    if (vpp.OPragma[it] > 0)
-                        s += PragmaSep + vpp.OPragma[it].ToString(CultureInfo.InvariantCulture) + Dot;
-                    if (vpp.OMultiLine && multilineUnprinted) s += " multiline";
+                    if (info.OPragma[pragmaCount] > 0)
+                        s += PragmaSep + info.OPragma[pragmaCount].ToString(CultureInfo.InvariantCulture) + Dot;
+                    if (info.OMultiLine && multilineUnprinted) s += " multiline";
                     _lines.Add(s);
                 }
             }
@@ -144,12 +144,12 @@ public sealed class RulesOutliner
                     // пустое значение ветви при j > 1 не участвует в сравнении;
                     // can_continue начинается с false — пустой список ветвей даёт false
                     bool continueOk = false;
-                    foreach (var gran in _branches)
+                    foreach (var branch in _branches)
                     {
                         bool branchOk = true;
                         for (int j = 1; j <= _level; j++)
                         {
-                            string val = j switch { 1 => gran.Level1, 2 => gran.Level2, _ => gran.Level3 };
+                            string val = j switch { 1 => branch.Level1, 2 => branch.Level2, _ => branch.Level3 };
                             // An empty Level2 or Level3 acts as a wildcard for that level and
                             // everything below it; an empty Level1 does not.
                             if (j > 1 && val.Length == 0) break;
