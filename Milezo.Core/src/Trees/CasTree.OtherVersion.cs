@@ -85,8 +85,8 @@ public sealed class CasTreeCompiler
     private readonly List<string> _fkTable = new(FKTableLimit);
 
     // AllFiles::Load: один файл может быть операциями с разными именами – анализ один раз по пути.
-    private readonly Dictionary<string, (bool SummaConst, bool SummaVar)> _opindCache = new();
-    private readonly Dictionary<string, (bool SummaConst, bool SummaVar)> _usageByPath = new();
+    private readonly Dictionary<string, (bool UsesSumma, bool AssignsSumma)> _opindCache = new();
+    private readonly Dictionary<string, (bool UsesSumma, bool AssignsSumma)> _usageByPath = new();
 
     private CasTreeCompiler(string workDirName, AccountTree? accounts,
         Func<string, bool, IReadOnlyList<CmdNode>>? compileFile)
@@ -344,8 +344,8 @@ public sealed class CasTreeCompiler
                 }
             }
 
-            usedSumma = known.SummaConst;
-            usedSummaKnown = known.SummaVar;
+            usedSumma = known.UsesSumma;
+            usedSummaKnown = known.AssignsSumma;
 
             if (_compileFile != null)
             {
@@ -454,9 +454,9 @@ public sealed class CasTreeCompiler
 
     /// <summary>Сканирует файл проводок: первый признак – в выражениях есть голый $, второй –
     /// есть присваивание $=... в начале оператора.</summary>
-    private static (bool SummaConst, bool SummaVar) ScanSummaUsage(string path)
+    private static (bool UsesSumma, bool AssignsSumma) ScanSummaUsage(string path)
     {
-        bool summaConst = false, summaVar = false;
+        bool usesSumma = false, assignsSumma = false;
         foreach (string fileLine in PasTextFile.ReadLines(path))
         {
             // Only '*' in the first column marks a comment line.
@@ -483,7 +483,7 @@ public sealed class CasTreeCompiler
                 int from = i1;
                 if (assign)
                 {
-                    summaVar = true;
+                    assignsSumma = true;
                     // The assigned $ itself is skipped so it is not counted as a read.
                     from = i1 + 1;
                 }
@@ -493,12 +493,12 @@ public sealed class CasTreeCompiler
                     if (st[i] != '$') continue;
                     if (i + 1 < st.Length
                         && st[i + 1] is >= 'A' and <= 'Z' or >= 'a' and <= 'z' or >= '0' and <= '9') continue; // $Name – поле базы
-                    summaConst = true;
+                    usesSumma = true;
                 }
             }
         }
 
-        return (summaConst, summaVar);
+        return (usesSumma, assignsSumma);
     }
 
     /// <summary>

@@ -45,8 +45,8 @@ public sealed class CasTreeCompiler
     private readonly AccountTree? _accounts;
     private readonly Func<string, bool, IReadOnlyList<CmdNode>>? _compileFile;      // необязательная компиляция файла программы
     private readonly List<string> _fkTable = new(FKTableLimit);                      // fk_table: имена файлов программ (имя ≤ 8)
-    private readonly Dictionary<string, (bool usesSumma, bool usesSummaLong)> _opindCache = new();
-    private readonly Dictionary<string, (bool usesSumma, bool usesSummaLong)> _usageByPath = new();
+    private readonly Dictionary<string, (bool usesSumma, bool assignsSumma)> _opindCache = new();
+    private readonly Dictionary<string, (bool usesSumma, bool assignsSumma)> _usageByPath = new();
 
     private CasTreeCompiler(string workDirName, AccountTree? accounts,
                             Func<string, bool, IReadOnlyList<CmdNode>>? compileFile)
@@ -227,7 +227,7 @@ public sealed class CasTreeCompiler
                 // characters; entries past 500 are dropped silently.
                 if (!info.ODocument && _fkTable.Count < FKTableLimit) _fkTable.Add(Trunc(info.ODollar, FKNameLimit));
             }
-            senfwd = u.usesSumma; sensum = u.usesSummaLong;
+            senfwd = u.usesSumma; sensum = u.assignsSumma;
             if (_compileFile is not null) info.Prog = _compileFile(info.ODollar, info.ODocument);
         }
         if (EqStrRup(info.ODebet, RussBreakWord) || EqStrRup(info.ODebet, EnglBreakWord))
@@ -296,9 +296,9 @@ public sealed class CasTreeCompiler
 
     /// <summary>
     /// Просмотр файла программы: usesSumma — в командах есть отдельный "$",
-    /// usesSummaLong — есть команда присваивания "$".
+    /// assignsSumma — есть команда присваивания "$".
     /// </summary>
-    private static (bool usesSumma, bool usesSummaLong) ScanSummaUsage(string path)
+    private static (bool usesSumma, bool assignsSumma) ScanSummaUsage(string path)
     {
         bool senfwd = false, sensum = false;
         foreach (string line in PasTextFile.ReadLines(path))
@@ -325,7 +325,7 @@ public sealed class CasTreeCompiler
                 if (assignsSumma)
                 {
                     sensum = true;
-                    // The assignment target's "$" is skipped, so "$=1" sets only usesSummaLong,
+                    // The assignment target's "$" is skipped, so "$=1" sets only assignsSumma,
                     // while "$=$+1" sets both flags.
                     start = first + 1;
                 }
