@@ -46,9 +46,9 @@ public static class UnikeyStamp
         while (i < s.Length && s[i] != (char)183) i++;
         if (i >= s.Length) return "";
         i++;
-        int startTime = i;
+        int startUser = i;
         while (i < s.Length && s[i] != (char)183) i++;
-        return s[startTime..i];
+        return s[startUser..i];
     }
 
     public static string SelectCommentFromComment(string s)
