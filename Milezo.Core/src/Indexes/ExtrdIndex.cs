@@ -105,7 +105,7 @@ public sealed class ExtrdIndex
 
     // Все записи индекса: ключ, номер записи и полезная нагрузка. Обход в глубину по байтам ключа
     // даёт лексикографический порядок в кодировке Cp866.
-    internal IEnumerable<(string Key, long RecordNumber, string? QueuePosition)> DumpEntries()
+    internal IEnumerable<(string Key, long RecordNumber, string? Payload)> DumpEntries()
     {
         // One shared path buffer is pushed before each child and popped after it, so every yielded
         // key is the exact byte path from the root.
