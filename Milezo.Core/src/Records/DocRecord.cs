@@ -124,7 +124,7 @@ public sealed class DocRecord
     /// </summary>
     public void SetCommentContentByte(int index, byte value)
     {
-        _data[CasLevels + index] = value;
+        _data[12 + index] = value;
     }
 
     /// <summary>
