@@ -145,24 +145,24 @@ public sealed class FormRunner
             ServerFilter1 = serverFilter1 ?? "",
             ServerFilter2 = serverFilter2 ?? "",
             InputAllowed = requestContext == null
-                || !requestContext.TryGetValue("$$TISIG", out string? __tisig)
-                || string.IsNullOrWhiteSpace(__tisig),
+                || !requestContext.TryGetValue("$$TISIG", out string? tisig)
+                || string.IsNullOrWhiteSpace(tisig),
         };
         // Form running — dated effective-month resolution, live-month facts.
-        int __savedMonth = 0;
+        int savedMonth = 0;
         if (Accounting is not null)
         {
             // The run needs write access and the live month, so ReadOnly is cleared and
             // CurrentMonth is set to the true month for the run.
             Accounting.ReadOnly = false;
-            __savedMonth = Accounting.CurrentMonth;
+            savedMonth = Accounting.CurrentMonth;
             Accounting.CurrentMonth = trueMonth;
         }
         computer.Answers.AddRange(answers);
         ComputerResult result = computer.Run(commands);
         // The month is restored only after a normal return; if Run throws, CurrentMonth keeps the
         // true month.
-        if (Accounting is not null) Accounting.CurrentMonth = __savedMonth;
+        if (Accounting is not null) Accounting.CurrentMonth = savedMonth;
 
         List<string> lines = new List<string>(computer.Lines);
         // Text left in the current line without a newline is returned separately as Trailing, or
