@@ -107,8 +107,8 @@ public sealed class FormRunner
         FormProgram program = FormCompiler.CompileFile(path, _accounts, false, 0, Accounting?.Facts);
         if (program.Error is not null)
         {
-            string err = program.ErrorLineNum.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" +
-                         program.ErrorPos.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+            string err = program.ErrorLineNum.ToString(CultureInfo.InvariantCulture) + ":" +
+                         program.ErrorPos.ToString(CultureInfo.InvariantCulture) +
                          (program.Error.Length > 0 && program.Error[0] == ' ' ? program.Error : " " + program.Error);
             return new FormRunResult(new List<string> { "E-26: " + err }, null);
         }
