@@ -49,20 +49,20 @@ public static class FormBody
         for (int i = 0; i < buffer.Length; i++)
             buffer[i] = MilezoAscii.UpCase(buffer[i]);
 
-        string ss = new(buffer);
-        int iss = ss.Length;
-        while (iss > 0 && ss[iss - 1] == ' ')
-            iss--;
+        string upper = new(buffer);
+        int length = upper.Length;
+        while (length > 0 && upper[length - 1] == ' ')
+            length--;
 
         // An all-blank name is returned as-is, with no extension added.
-        if (iss == 0)
-            return ss;
+        if (length == 0)
+            return upper;
         // ".RPT" alone is only 4 characters, so a name needs at least 5 to keep its own extension
         // unchanged.
-        if (iss >= 5 && ss[iss - 1] == 'T' && ss[iss - 2] == 'P' && ss[iss - 3] == 'R' && ss[iss - 4] == '.')
-            return ss;
+        if (length >= 5 && upper[length - 1] == 'T' && upper[length - 2] == 'P' && upper[length - 3] == 'R' && upper[length - 4] == '.')
+            return upper;
 
-        return ss + ".RPT";
+        return upper + ".RPT";
     }
 
     // Перекомпиляция изменённых форм; компиляция отдельной формы выполняется делегатом compile.
