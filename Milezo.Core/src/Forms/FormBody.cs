@@ -302,9 +302,9 @@ public static class FormBody
                         name = name.Remove(j, Math.Min(4, name.Length - j));
                 }
 
-                FormBodyEntry? q = FindBodyElem(body, Trunc(name, FnLimit));
+                FormBodyEntry? entry = FindBodyElem(body, Trunc(name, FnLimit));
 
-                if (q is not null)
+                if (entry is not null)
                 {
                     // A group whose name has both a "create" word and a "document" word marks its
                     // existing form as a document form (Re 5).
@@ -312,7 +312,7 @@ public static class FormBody
                     {
                         if (p.Name.Contains("документ", StringComparison.Ordinal) || p.Name.Contains("document", StringComparison.Ordinal))
                         {
-                            q.Re = 5;
+                            entry.Re = 5;
                         }
                     }
                 }
@@ -327,10 +327,10 @@ public static class FormBody
 
     internal static FormBodyEntry? FindBodyElem(List<FormBodyEntry> body, string s)
     {
-        foreach (var q in body)
+        foreach (var entry in body)
         {
-            if (EqStr(s, q.Fn))
-                return q;
+            if (EqStr(s, entry.Fn))
+                return entry;
         }
         return null;
     }
@@ -407,11 +407,11 @@ public static class FormBody
     {
         foreach (string fn in fkTable)
         {
-            foreach (var q in body)
+            foreach (var entry in body)
             {
                 // Document forms keep Re 5 even when they are listed in the coefficient table.
-                if (q.Re != 5 && MilezoAscii.EqStrLat(q.Fn, fn))
-                    q.Re = 3;
+                if (entry.Re != 5 && MilezoAscii.EqStrLat(entry.Fn, fn))
+                    entry.Re = 3;
             }
         }
     }
