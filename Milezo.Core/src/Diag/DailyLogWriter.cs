@@ -66,7 +66,7 @@ public sealed class DailyLogWriter : TextWriter
         try
         {
             // Вход в устаревший файл при работающем сервере: ему без разницы, что файл старый;
-            // предыдущий ежедневный файл FIBER20 по семантике write-once (7db2a58), текущий — write-through.
+            // предыдущий ежедневный файл FIBER20 по семантике write-once, текущий — write-through.
             _writer = new StreamWriter(_openFile(CurrentFilePath),
                 _encoding, bufferSize: -1) { AutoFlush = true };
             // A successful reopen re-arms failure reporting, so the next outage is reported once
@@ -128,7 +128,7 @@ public sealed class DailyLogWriter : TextWriter
         // Проверка даты на границе строки, не на каждом символе: смена файла ровно «строка
         // целиком в старом или целиком в новом», END_REPORT не разрезается полночью.
         // Файл открывается и при отказе записи (диск/ACL→сбой открытия), иначе Write(null)
-        // падал бы NRE под локом и валил потрактный поток — как при исчерпании FD (ra1).
+        // падал бы NRE под локом и валил потрактный поток — как при исчерпании FD.
         if (_writer is null || _lineStart) EnsureWriter();
         try { _writer?.Write(value); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
