@@ -65,26 +65,26 @@ public sealed class CasTreeCompiler
     /// <summary>Восстановить компилятор с готовой таблицей fk_table.</summary>
     internal static CasTreeCompiler RestoreFromImage(IReadOnlyList<string> fkTable)
     {
-        var c = new CasTreeCompiler("", null, null);
-        c._fkTable.AddRange(fkTable);
-        return c;
+        var compiler = new CasTreeCompiler("", null, null);
+        compiler._fkTable.AddRange(fkTable);
+        return compiler;
     }
 
     /// <summary>cp_t + compile_cas по каждому листу, без справочника счетов.</summary>
     public static CasTreeCompiler Compile(CasTree tree, string workDirName)
     {
-        var c = new CasTreeCompiler(workDirName, null, null);
-        c.CpT(tree.Root);
-        return c;
+        var compiler = new CasTreeCompiler(workDirName, null, null);
+        compiler.CpT(tree.Root);
+        return compiler;
     }
 
     /// <summary>Полный вариант: формулы компилируются через ExprCompiler, счета ищутся в справочнике, файлы программ компилируются.</summary>
     public static CasTreeCompiler Compile(CasTree tree, string workDirName, AccountTree accounts,
                                           Func<string, bool, IReadOnlyList<CmdNode>> compileFile)
     {
-        var c = new CasTreeCompiler(workDirName, accounts, compileFile);
-        c.CpT(tree.Root);
-        return c;
+        var compiler = new CasTreeCompiler(workDirName, accounts, compileFile);
+        compiler.CpT(tree.Root);
+        return compiler;
     }
 
     /// <summary>
@@ -145,15 +145,15 @@ public sealed class CasTreeCompiler
         int pg = up.IndexOf("PRAGMA", StringComparison.Ordinal);
         if (pg >= 0)
         {
-            var fs = new Fscan(suffix.Substring(pg + 6));
-            if (!fs.IsNumber) { Error(PragmaError + oName); return; }
-            info.OPragma[0] = (long)Math.Round(fs.Val);
-            if (!fs.Eol)
+            var fscan = new Fscan(suffix.Substring(pg + 6));
+            if (!fscan.IsNumber) { Error(PragmaError + oName); return; }
+            info.OPragma[0] = (long)Math.Round(fscan.Val);
+            if (!fscan.Eol)
             {
-                fs.Next();
-                if (!fs.IsNumber) { Error(PragmaError + oName); return; }
-                info.OPragma[1] = (long)Math.Round(fs.Val);
-                if (!fs.Eol) { Error(PragmaError + oName); return; }
+                fscan.Next();
+                if (!fscan.IsNumber) { Error(PragmaError + oName); return; }
+                info.OPragma[1] = (long)Math.Round(fscan.Val);
+                if (!fscan.Eol) { Error(PragmaError + oName); return; }
             }
         }
         // A hot-key leaf returns before the break/continue flags and before the amount flag, so
