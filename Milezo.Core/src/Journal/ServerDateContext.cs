@@ -126,18 +126,18 @@ public sealed class ServerDateContext
                 return 0;
             }
             using StreamReader reader = new(monthPlusFile);
-            string? unitFirstLine = reader.ReadLine();
-            if (unitFirstLine is null)
+            string? firstLine = reader.ReadLine();
+            if (firstLine is null)
             {
                 return 0;
             }
             // Only the first ten characters are read as the number; a missing, empty, unparsable
             // or negative value gives offset 0.
-            if (unitFirstLine.Length > 10)
+            if (firstLine.Length > 10)
             {
-                unitFirstLine = unitFirstLine[..10];
+                firstLine = firstLine[..10];
             }
-            if (!int.TryParse(unitFirstLine.TrimStart(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int monthPlus))
+            if (!int.TryParse(firstLine.TrimStart(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int monthPlus))
             {
                 return 0;
             }
