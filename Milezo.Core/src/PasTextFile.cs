@@ -28,7 +28,7 @@ internal static class PasTextFile
         return line.Length > limit ? line[..limit] : line;
     }
 
-    public static List<string> ReadLines(string path) => ReadLines(System.IO.File.ReadAllBytes(path));
+    public static List<string> ReadLines(string path) => ReadLines(File.ReadAllBytes(path));
 
     /// <summary>The same reading of a file's bytes already in memory (a decrypted form).</summary>
     public static List<string> ReadLines(byte[] data)
