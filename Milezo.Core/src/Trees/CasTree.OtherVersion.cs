@@ -215,10 +215,10 @@ public sealed class CasTreeCompiler
         // UpCaseAscii maps one char to one char, so an index found in upSuffix is valid in suffix.
         string upSuffix = UpCaseAscii(suffix);
         info.OMultiLine = upSuffix.Contains("MULTILINE", StringComparison.Ordinal);
-        int pr = upSuffix.IndexOf("PRAGMA", StringComparison.Ordinal);
-        if (pr >= 0)
+        int pragmaPos = upSuffix.IndexOf("PRAGMA", StringComparison.Ordinal);
+        if (pragmaPos >= 0)
         {
-            var fscan = new Fscan(suffix[(pr + 6)..]);
+            var fscan = new Fscan(suffix[(pragmaPos + 6)..]);
             if (!fscan.IsNumber)
             {
                 Error(PragmaError + oName);
@@ -299,15 +299,15 @@ public sealed class CasTreeCompiler
                                   || RupCompare.EqStrRup(info.OCredit, EnglDocWord));
             // The first token of the suffix is the file name, up to 15 chars. An optional second
             // token is the parameter, up to 10. Any further tokens are ignored.
-            int db = 0;
-            while (db < suffix.Length && suffix[db] != ' ') db++;
-            info.ODollar = Trunc(suffix[..db], DollarLimit);
-            while (db < suffix.Length && suffix[db] == ' ') db++;
-            if (db < suffix.Length)
+            int pos = 0;
+            while (pos < suffix.Length && suffix[pos] != ' ') pos++;
+            info.ODollar = Trunc(suffix[..pos], DollarLimit);
+            while (pos < suffix.Length && suffix[pos] == ' ') pos++;
+            if (pos < suffix.Length)
             {
-                int eb = db;
-                while (db < suffix.Length && suffix[db] != ' ') db++;
-                info.OParameter = Trunc(suffix[eb..db], ParameterLimit);
+                int start = pos;
+                while (pos < suffix.Length && suffix[pos] != ' ') pos++;
+                info.OParameter = Trunc(suffix[start..pos], ParameterLimit);
             }
 
             constExpr = false;
