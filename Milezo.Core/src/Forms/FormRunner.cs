@@ -56,7 +56,7 @@ public sealed class FormRunner
         string? serverFilter1 = null, string? serverFilter2 = null)
     {
         string display = formNameRaw ?? formName;
-        // Server locates the equipment by the Fn carried in the request.
+        // The form list entry is found by the Fn carried in the request.
         FormBodyEntry? entry = null;
         foreach (FormBodyEntry e in body)
         {
