@@ -49,20 +49,20 @@ public static class FormBody
         for (int i = 0; i < buffer.Length; i++)
             buffer[i] = MilezoAscii.UpCase(buffer[i]);
 
-        string ss = new(buffer);
-        int iss = ss.Length;
-        while (iss > 0 && ss[iss - 1] == ' ')
-            iss--;
+        string upper = new(buffer);
+        int length = upper.Length;
+        while (length > 0 && upper[length - 1] == ' ')
+            length--;
 
         // An all-blank name is returned as-is, with no extension added.
-        if (iss == 0)
-            return ss;
+        if (length == 0)
+            return upper;
         // ".RPT" alone is only 4 characters, so a name needs at least 5 to keep its own extension
         // unchanged.
-        if (iss >= 5 && ss[iss - 1] == 'T' && ss[iss - 2] == 'P' && ss[iss - 3] == 'R' && ss[iss - 4] == '.')
-            return ss;
+        if (length >= 5 && upper[length - 1] == 'T' && upper[length - 2] == 'P' && upper[length - 3] == 'R' && upper[length - 4] == '.')
+            return upper;
 
-        return ss + ".RPT";
+        return upper + ".RPT";
     }
 
     // Перекомпиляция изменённых форм; компиляция отдельной формы выполняется делегатом compile.
@@ -302,9 +302,9 @@ public static class FormBody
                         name = name.Remove(j, Math.Min(4, name.Length - j));
                 }
 
-                FormBodyEntry? q = FindBodyElem(body, Trunc(name, FnLimit));
+                FormBodyEntry? entry = FindBodyElem(body, Trunc(name, FnLimit));
 
-                if (q is not null)
+                if (entry is not null)
                 {
                     // A group whose name has both a "create" word and a "document" word marks its
                     // existing form as a document form (Re 5).
@@ -312,7 +312,7 @@ public static class FormBody
                     {
                         if (p.Name.Contains("документ", StringComparison.Ordinal) || p.Name.Contains("document", StringComparison.Ordinal))
                         {
-                            q.Re = 5;
+                            entry.Re = 5;
                         }
                     }
                 }
@@ -327,10 +327,10 @@ public static class FormBody
 
     internal static FormBodyEntry? FindBodyElem(List<FormBodyEntry> body, string s)
     {
-        foreach (var q in body)
+        foreach (var entry in body)
         {
-            if (EqStr(s, q.Fn))
-                return q;
+            if (EqStr(s, entry.Fn))
+                return entry;
         }
         return null;
     }
@@ -407,11 +407,11 @@ public static class FormBody
     {
         foreach (string fn in fkTable)
         {
-            foreach (var q in body)
+            foreach (var entry in body)
             {
                 // Document forms keep Re 5 even when they are listed in the coefficient table.
-                if (q.Re != 5 && MilezoAscii.EqStrLat(q.Fn, fn))
-                    q.Re = 3;
+                if (entry.Re != 5 && MilezoAscii.EqStrLat(entry.Fn, fn))
+                    entry.Re = 3;
             }
         }
     }

@@ -35,7 +35,7 @@ public static class AccountTreeEdit
 
         var child = new AccountNode(raw);
         // Only direct children of the root get this flag; other new accounts keep 0.
-        if (ReferenceEquals(parent, tree.Root)) raw.Aflag = (byte)MilezoEncoding.Cp866.GetBytes("н")[0];
+        if (ReferenceEquals(parent, tree.Root)) raw.Aflag = MilezoEncoding.Cp866.GetBytes("н")[0];
         raw.NumLink = 0;
         raw.Saldo0 = 0;
         raw.ZeroC = 8190;
@@ -48,9 +48,9 @@ public static class AccountTreeEdit
         raw.FilterF = true;
 
         // Rest part: nine empty parameters, the ninth starting at 1.
-        var rest = new AcntRestRecord(new byte[1468]);
+        var rest = new AcntRestRecord(new byte[AcntRestRecord.Size]);
         rest.Name2 = n2;
-        for (int p = 1; p <= 9; p++) { rest.SetParamName(p, ""); rest.SetParamV0(p, 0); rest.SetParamLV(p, 0); }
+        for (int p = 1; p <= AcntRestRecord.ParamLimit; p++) { rest.SetParamName(p, ""); rest.SetParamV0(p, 0); rest.SetParamLV(p, 0); }
         // After the loop clears all nine, the ninth parameter's V0 starts at 1.0.
         rest.SetParamV0(9, 1.0);
         raw.SetRest(rest);
@@ -71,24 +71,24 @@ public static class AccountTreeEdit
     /// <summary>SortAcnt: bubble sort children by Name1 ascending, then recurse.</summary>
     public static void SortAcnt(AccountNode node)
     {
-        var c = node.ChildrenMutable;
-        if (c.Count == 0) return;
-        bool ls;
+        var children = node.ChildrenMutable;
+        if (children.Count == 0) return;
+        bool swapped;
         do
         {
-            ls = false;
-            for (int i = 0; i + 1 < c.Count; i++)
+            swapped = false;
+            for (int i = 0; i + 1 < children.Count; i++)
             {
                 // Ordinal comparison orders names by character code, not by culture.
-                if (string.CompareOrdinal(c[i].Name1, c[i + 1].Name1) > 0)
+                if (string.CompareOrdinal(children[i].Name1, children[i + 1].Name1) > 0)
                 {
-                    (c[i], c[i + 1]) = (c[i + 1], c[i]);
-                    ls = true;
+                    (children[i], children[i + 1]) = (children[i + 1], children[i]);
+                    swapped = true;
                 }
             }
-        } while (ls);
+        } while (swapped);
         // Every descendant is re-sorted, not just the direct children.
-        foreach (var child in c) SortAcnt(child);
+        foreach (var child in children) SortAcnt(child);
     }
 
     /// <summary>SaveAcnts: write the tree to ACNT.A3P, rotating the old one to ACNT.BAK.</summary>
@@ -148,7 +148,7 @@ public static class AccountTreeEdit
         var name = copy.Name1;
         copy.Saldo0 = AccountMath.SA(tree, name, 12);
         var rest = copy.GetRest();
-        for (int p = 1; p <= 9; p++) rest.SetParamV0(p, AccountMath.PP(tree, name, 12, p));
+        for (int p = 1; p <= AcntRestRecord.ParamLimit; p++) rest.SetParamV0(p, AccountMath.PP(tree, name, 12, p));
         copy.SetRest(rest);
         copy.Name2Len = (byte)Math.Min(rest.Name2.Length, 255);
         copy.Write(stream);

@@ -40,7 +40,7 @@ public sealed class CasTree
             // nodes in the same depth-first order the loader read them from the file.
             for (int k = node.Children.Count - 1; k >= 0; k--)
             {
-                stack.Push(node.Children[k].Item2); // файл хранит слоты по возрастанию номера
+                stack.Push(node.Children[k].Node); // файл хранит слоты по возрастанию номера
             }
         }
     }
@@ -59,8 +59,8 @@ public sealed class CasTreeCompiler
     internal const string EnglDocWord = "document";
     private const string RussBreakWord = "выход";
     private const string EnglBreakWord = "break";
-    private const string RussContinueWord = "continue";
-    private const string EnglContinueWord = "следующий";
+    private const string RussContinueWord = "следующий";
+    private const string EnglContinueWord = "continue";
     private const string RussIfWord = "если";
     private const string EnglIfWord = "if";
     private const string RussHotWord = "гоpячая";
@@ -85,8 +85,8 @@ public sealed class CasTreeCompiler
     private readonly List<string> _fkTable = new(FKTableLimit);
 
     // AllFiles::Load: один файл может быть операциями с разными именами – анализ один раз по пути.
-    private readonly Dictionary<string, (bool SummaConst, bool SummaVar)> _opindCache = new();
-    private readonly Dictionary<string, (bool SummaConst, bool SummaVar)> _usageByPath = new();
+    private readonly Dictionary<string, (bool UsesSumma, bool AssignsSumma)> _opindCache = new();
+    private readonly Dictionary<string, (bool UsesSumma, bool AssignsSumma)> _usageByPath = new();
 
     private CasTreeCompiler(string workDirName, AccountTree? accounts,
         Func<string, bool, IReadOnlyList<CmdNode>>? compileFile)
@@ -215,10 +215,10 @@ public sealed class CasTreeCompiler
         // UpCaseAscii maps one char to one char, so an index found in upSuffix is valid in suffix.
         string upSuffix = UpCaseAscii(suffix);
         info.OMultiLine = upSuffix.Contains("MULTILINE", StringComparison.Ordinal);
-        int pr = upSuffix.IndexOf("PRAGMA", StringComparison.Ordinal);
-        if (pr >= 0)
+        int pragmaPos = upSuffix.IndexOf("PRAGMA", StringComparison.Ordinal);
+        if (pragmaPos >= 0)
         {
-            var fscan = new Fscan(suffix[(pr + 6)..]);
+            var fscan = new Fscan(suffix[(pragmaPos + 6)..]);
             if (!fscan.IsNumber)
             {
                 Error(PragmaError + oName);
@@ -299,15 +299,15 @@ public sealed class CasTreeCompiler
                                   || RupCompare.EqStrRup(info.OCredit, EnglDocWord));
             // The first token of the suffix is the file name, up to 15 chars. An optional second
             // token is the parameter, up to 10. Any further tokens are ignored.
-            int db = 0;
-            while (db < suffix.Length && suffix[db] != ' ') db++;
-            info.ODollar = Trunc(suffix[..db], DollarLimit);
-            while (db < suffix.Length && suffix[db] == ' ') db++;
-            if (db < suffix.Length)
+            int pos = 0;
+            while (pos < suffix.Length && suffix[pos] != ' ') pos++;
+            info.ODollar = Trunc(suffix[..pos], DollarLimit);
+            while (pos < suffix.Length && suffix[pos] == ' ') pos++;
+            if (pos < suffix.Length)
             {
-                int eb = db;
-                while (db < suffix.Length && suffix[db] != ' ') db++;
-                info.OParameter = Trunc(suffix[eb..db], ParameterLimit);
+                int start = pos;
+                while (pos < suffix.Length && suffix[pos] != ' ') pos++;
+                info.OParameter = Trunc(suffix[start..pos], ParameterLimit);
             }
 
             constExpr = false;
@@ -344,8 +344,8 @@ public sealed class CasTreeCompiler
                 }
             }
 
-            usedSumma = known.SummaConst;
-            usedSummaKnown = known.SummaVar;
+            usedSumma = known.UsesSumma;
+            usedSummaKnown = known.AssignsSumma;
 
             if (_compileFile != null)
             {
@@ -454,9 +454,9 @@ public sealed class CasTreeCompiler
 
     /// <summary>Сканирует файл проводок: первый признак – в выражениях есть голый $, второй –
     /// есть присваивание $=... в начале оператора.</summary>
-    private static (bool SummaConst, bool SummaVar) ScanSummaUsage(string path)
+    private static (bool UsesSumma, bool AssignsSumma) ScanSummaUsage(string path)
     {
-        bool summaConst = false, summaVar = false;
+        bool usesSumma = false, assignsSumma = false;
         foreach (string fileLine in PasTextFile.ReadLines(path))
         {
             // Only '*' in the first column marks a comment line.
@@ -483,7 +483,7 @@ public sealed class CasTreeCompiler
                 int from = i1;
                 if (assign)
                 {
-                    summaVar = true;
+                    assignsSumma = true;
                     // The assigned $ itself is skipped so it is not counted as a read.
                     from = i1 + 1;
                 }
@@ -493,12 +493,12 @@ public sealed class CasTreeCompiler
                     if (st[i] != '$') continue;
                     if (i + 1 < st.Length
                         && st[i + 1] is >= 'A' and <= 'Z' or >= 'a' and <= 'z' or >= '0' and <= '9') continue; // $Name – поле базы
-                    summaConst = true;
+                    usesSumma = true;
                 }
             }
         }
 
-        return (summaConst, summaVar);
+        return (usesSumma, assignsSumma);
     }
 
     /// <summary>

@@ -23,8 +23,8 @@ public sealed class CasTreeCompiler
     internal const string EnglDocWord = "document";
     private const string RussBreakWord = "выход";
     private const string EnglBreakWord = "break";
-    private const string RussContinueWord = "continue";
-    private const string EnglContinueWord = "следующий";
+    private const string RussContinueWord = "следующий";
+    private const string EnglContinueWord = "continue";
     private const string RussIfWord = "если";
     private const string EnglIfWord = "if";
     private const string RussHotWord = "гоpячая";
@@ -45,8 +45,8 @@ public sealed class CasTreeCompiler
     private readonly AccountTree? _accounts;
     private readonly Func<string, bool, IReadOnlyList<CmdNode>>? _compileFile;      // необязательная компиляция файла программы
     private readonly List<string> _fkTable = new(FKTableLimit);                      // fk_table: имена файлов программ (имя ≤ 8)
-    private readonly Dictionary<string, (bool usesSumma, bool usesSummaLong)> _opindCache = new();
-    private readonly Dictionary<string, (bool usesSumma, bool usesSummaLong)> _usageByPath = new();
+    private readonly Dictionary<string, (bool usesSumma, bool assignsSumma)> _opindCache = new();
+    private readonly Dictionary<string, (bool usesSumma, bool assignsSumma)> _usageByPath = new();
 
     private CasTreeCompiler(string workDirName, AccountTree? accounts,
                             Func<string, bool, IReadOnlyList<CmdNode>>? compileFile)
@@ -65,26 +65,26 @@ public sealed class CasTreeCompiler
     /// <summary>Восстановить компилятор с готовой таблицей fk_table.</summary>
     internal static CasTreeCompiler RestoreFromImage(IReadOnlyList<string> fkTable)
     {
-        var c = new CasTreeCompiler("", null, null);
-        c._fkTable.AddRange(fkTable);
-        return c;
+        var compiler = new CasTreeCompiler("", null, null);
+        compiler._fkTable.AddRange(fkTable);
+        return compiler;
     }
 
     /// <summary>cp_t + compile_cas по каждому листу, без справочника счетов.</summary>
     public static CasTreeCompiler Compile(CasTree tree, string workDirName)
     {
-        var c = new CasTreeCompiler(workDirName, null, null);
-        c.CpT(tree.Root);
-        return c;
+        var compiler = new CasTreeCompiler(workDirName, null, null);
+        compiler.CpT(tree.Root);
+        return compiler;
     }
 
     /// <summary>Полный вариант: формулы компилируются через ExprCompiler, счета ищутся в справочнике, файлы программ компилируются.</summary>
     public static CasTreeCompiler Compile(CasTree tree, string workDirName, AccountTree accounts,
                                           Func<string, bool, IReadOnlyList<CmdNode>> compileFile)
     {
-        var c = new CasTreeCompiler(workDirName, accounts, compileFile);
-        c.CpT(tree.Root);
-        return c;
+        var compiler = new CasTreeCompiler(workDirName, accounts, compileFile);
+        compiler.CpT(tree.Root);
+        return compiler;
     }
 
     /// <summary>
@@ -124,36 +124,36 @@ public sealed class CasTreeCompiler
     {
         var info = new CasGroupInfo();
         p.GroupInfo = info;
-        string fullPath = p.Name;
-        int n = fullPath.Length, i = 0;
-        while (i < n && fullPath[i] == ' ') i++;
+        string oName = p.Name;
+        int n = oName.Length, i = 0;
+        while (i < n && oName[i] == ' ') i++;
         if (i >= n) { Error(EmptyProvLine); return; }
         int first = i;
-        while (i < n && fullPath[i] != ' ') i++;
-        info.ODebet = Trunc(fullPath.Substring(first, i - first), DebetCreditLimit);
-        while (i < n && fullPath[i] == ' ') i++;
+        while (i < n && oName[i] != ' ') i++;
+        info.ODebet = Trunc(oName.Substring(first, i - first), DebetCreditLimit);
+        while (i < n && oName[i] == ' ') i++;
         if (i >= n) { Error(EmptyProvLine); return; }
         first = i;
-        while (i < n && fullPath[i] != ' ') i++;
-        info.OCredit = Trunc(fullPath.Substring(first, i - first), DebetCreditLimit);
-        while (i < n && fullPath[i] == ' ') i++;
+        while (i < n && oName[i] != ' ') i++;
+        info.OCredit = Trunc(oName.Substring(first, i - first), DebetCreditLimit);
+        while (i < n && oName[i] == ' ') i++;
         if (i >= n) { info.OUsedSumma = true; return; }     // без хвоста проводка использует сумму
-        string probe = fullPath.Substring(i);               // хвост после кредита
-        string up = UpCaseAscii(probe);
+        string suffix = oName.Substring(i);                // хвост после кредита
+        string up = UpCaseAscii(suffix);
         info.OMultiLine = up.Contains("MULTILINE", StringComparison.Ordinal);
         // PRAGMA — первое вхождение в хвосте, за ним одно или два числа
         int pg = up.IndexOf("PRAGMA", StringComparison.Ordinal);
         if (pg >= 0)
         {
-            var fs = new Fscan(probe.Substring(pg + 6));
-            if (!fs.IsNumber) { Error(PragmaError + fullPath); return; }
-            info.OPragma[0] = (long)Math.Round(fs.Val);
-            if (!fs.Eol)
+            var fscan = new Fscan(suffix.Substring(pg + 6));
+            if (!fscan.IsNumber) { Error(PragmaError + oName); return; }
+            info.OPragma[0] = (long)Math.Round(fscan.Val);
+            if (!fscan.Eol)
             {
-                fs.Next();
-                if (!fs.IsNumber) { Error(PragmaError + fullPath); return; }
-                info.OPragma[1] = (long)Math.Round(fs.Val);
-                if (!fs.Eol) { Error(PragmaError + fullPath); return; }
+                fscan.Next();
+                if (!fscan.IsNumber) { Error(PragmaError + oName); return; }
+                info.OPragma[1] = (long)Math.Round(fscan.Val);
+                if (!fscan.Eol) { Error(PragmaError + oName); return; }
             }
         }
         // A hot-key leaf returns before the break/continue flags and before the amount flag, so
@@ -162,7 +162,7 @@ public sealed class CasTreeCompiler
             if (EqStrRup(info.OCredit, RussPointWord) || EqStrRup(info.OCredit, EnglPointWord))
             { info.OHotKey = true; return; }
         // проводка-формула: хвост начинается с цифры, '(', '+', '-' или '['
-        char first0 = fullPath[i];
+        char first0 = oName[i];
         bool exprFormula = (first0 >= '0' && first0 <= '9') || first0 == '(' || first0 == '+'
                            || first0 == '-' || first0 == '[';
         bool constFlag, senfwd, sensum;
@@ -171,7 +171,7 @@ public sealed class CasTreeCompiler
             if (_accounts is not null)
             {
                 var ec = new ExprCompiler { Accounts = _accounts };
-                var r = ec.CompileExpr(probe, new VarBlock());
+                var r = ec.CompileExpr(suffix, new VarBlock());
                 if (r.Error is not null) { Error(r.Error); return; }
                 constFlag = r.ConstFlag;
                 senfwd = r.UsedSummaFlag;
@@ -184,8 +184,8 @@ public sealed class CasTreeCompiler
             {
                 // Without an account directory the formula is not compiled; constness and amount
                 // use are estimated from the text alone.
-                constFlag = IsConstExpr(probe);
-                senfwd = HasBareDollar(probe);
+                constFlag = IsConstExpr(suffix);
+                senfwd = HasBareDollar(suffix);
                 sensum = true;
             }
         }
@@ -197,14 +197,14 @@ public sealed class CasTreeCompiler
                     info.ODocument = true;
             // dollar — первое слово хвоста, parameter — второе
             int k = 0;
-            while (k < probe.Length && probe[k] != ' ') k++;
-            info.ODollar = Trunc(probe.Substring(0, k), DollarLimit);
-            while (k < probe.Length && probe[k] == ' ') k++;
-            if (k < probe.Length)
+            while (k < suffix.Length && suffix[k] != ' ') k++;
+            info.ODollar = Trunc(suffix.Substring(0, k), DollarLimit);
+            while (k < suffix.Length && suffix[k] == ' ') k++;
+            if (k < suffix.Length)
             {
                 int fw = k;
-                while (k < probe.Length && probe[k] != ' ') k++;
-                info.OParameter = Trunc(probe.Substring(fw, k - fw), ParameterLimit);
+                while (k < suffix.Length && suffix[k] != ' ') k++;
+                info.OParameter = Trunc(suffix.Substring(fw, k - fw), ParameterLimit);
             }
             constFlag = false;
             // The cache key separates document ("RW ") and plain ("RO ") uses of the same program
@@ -227,7 +227,7 @@ public sealed class CasTreeCompiler
                 // characters; entries past 500 are dropped silently.
                 if (!info.ODocument && _fkTable.Count < FKTableLimit) _fkTable.Add(Trunc(info.ODollar, FKNameLimit));
             }
-            senfwd = u.usesSumma; sensum = u.usesSummaLong;
+            senfwd = u.usesSumma; sensum = u.assignsSumma;
             if (_compileFile is not null) info.Prog = _compileFile(info.ODollar, info.ODocument);
         }
         if (EqStrRup(info.ODebet, RussBreakWord) || EqStrRup(info.ODebet, EnglBreakWord))
@@ -296,9 +296,9 @@ public sealed class CasTreeCompiler
 
     /// <summary>
     /// Просмотр файла программы: usesSumma — в командах есть отдельный "$",
-    /// usesSummaLong — есть команда присваивания "$".
+    /// assignsSumma — есть команда присваивания "$".
     /// </summary>
-    private static (bool usesSumma, bool usesSummaLong) ScanSummaUsage(string path)
+    private static (bool usesSumma, bool assignsSumma) ScanSummaUsage(string path)
     {
         bool senfwd = false, sensum = false;
         foreach (string line in PasTextFile.ReadLines(path))
@@ -325,7 +325,7 @@ public sealed class CasTreeCompiler
                 if (assignsSumma)
                 {
                     sensum = true;
-                    // The assignment target's "$" is skipped, so "$=1" sets only usesSummaLong,
+                    // The assignment target's "$" is skipped, so "$=1" sets only assignsSumma,
                     // while "$=$+1" sets both flags.
                     start = first + 1;
                 }
