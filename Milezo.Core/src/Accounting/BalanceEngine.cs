@@ -6,7 +6,6 @@ using Milezo.Core.Journal;
 using Milezo.Core.Records;
 using Milezo.Core.Trees;
 using System.IO;
-using CompUnitComputer = Milezo.Core.CompUnit.Computer;
 using Computer = Milezo.Core.CompUnit.Computer;
 using static Milezo.Core.Box.TxaDirectories;
 
@@ -47,7 +46,7 @@ public sealed class BalanceEngine
     private CasNode _cas;
     private string _loopName = "";
     private int _loopIdx;
-    private int _mu;
+    private int _nextKindEntry;
 
     public BalanceEngine(AccountTree accounts, JournalDatabase journal, CasNode rulesRoot,
         AccountingRuntime runtime, int trueMonth = 12, int trueDay = 31, ServerClock? clock = null)
@@ -221,9 +220,9 @@ public sealed class BalanceEngine
             if (ErrorText != null) return;
             j++;
         }
-        // _mu points at the first unused kind entry; ResolveAt reads further entries from here,
-        // one per @-reference.
-        _mu = j;
+        // _nextKindEntry points at the first unused kind entry; ResolveAt reads further entries
+        // from here, one per @-reference.
+        _nextKindEntry = j;
         if (_loopName != "")
         {
             var loopAcc = _accounts.Find(_loopName);
@@ -269,9 +268,8 @@ public sealed class BalanceEngine
             case '>':
                 if (src.Length >= 6)
                 {
-                    foreach (var (_, ch) in c.Children)
+                    foreach (var (_, f) in c.Children)
                     {
-                        var f = ch;
                         var tn = f.Name;
                         if (tn.Length > 0 && tn[0] == first && tn.Length >= 6)
                         {
@@ -288,9 +286,8 @@ public sealed class BalanceEngine
                 }
                 break;
             case '?':
-                foreach (var (_, ch) in c.Children)
+                foreach (var (_, f) in c.Children)
                 {
-                    var f = ch;
                     if (!f.Name.StartsWith('?')) continue;
                     if (!ParseQuestionName(f.Name, out var qs, out var qc1, out var qc2, out var error))
                     { ErrorText = error; return; }
@@ -305,15 +302,14 @@ public sealed class BalanceEngine
                         // The sentinel 3.14159265358e27 is stored as the numeric value when the
                         // prompt is string-only or the answer does not parse as a number; the text
                         // is always kept as the string value.
-                        _vars.Set(up1, up2, stringOnly || !isNum ? 3.14159265358e27 : num, s.V);
+                        _vars.Set(up1, up2, stringOnly || !isNum ? SuperValue.V : num, s.V);
                         return;
                     }
                 }
                 break;
             case '#':
-                foreach (var (_, ch) in c.Children)
+                foreach (var (_, f) in c.Children)
                 {
-                    var f = ch;
                     if (RupCompare.EqStrRup(src, f.Name))
                     {
                         // Only one loop branch is allowed per operation kind, because _loopName
@@ -329,9 +325,8 @@ public sealed class BalanceEngine
                 }
                 break;
             default:
-                foreach (var (_, ch) in c.Children)
+                foreach (var (_, f) in c.Children)
                 {
-                    var f = ch;
                     if (RupCompare.EqStrRup(f.Name, src)) { _cas = f; return; }
                 }
                 break;
@@ -367,9 +362,8 @@ public sealed class BalanceEngine
     private void EvalGroups(DocRecord doc, int month)
     {
         bool found = false;
-        foreach (var (_, ch) in _cas.Children)
+        foreach (var (_, g) in _cas.Children)
         {
-            var g = ch;
             var gi = g.GroupInfo;
             if (gi == null) continue;
             if (gi.OBreak)
@@ -407,11 +401,10 @@ public sealed class BalanceEngine
         // The read-only flag is set here and is not reset after the run; EvalDocument saves and
         // restores it around its own writable run.
         Runtime.ReadOnly = true;
-        var t = NewProvComputer();
-        return t.Run(gi.Prog);
+        return NewProvComputer().Run(gi.Prog);
     }
 
-    private CompUnitComputer NewProvComputer() => new(_vars)
+    private Computer NewProvComputer() => new(_vars)
     {
         Accounts = _accounts, Accounting = Runtime, WorkDirName = _journal.WorkDirName
     };
@@ -637,7 +630,7 @@ public sealed class BalanceEngine
             if (len > 0 && data[p + len - 1] == '\r') len--;
             // Line endings are normalized to CRLF. A trailing newline ends the loop without
             // writing an extra empty line.
-            if (first) { dest.Write(data, p, len); dest.WriteByte((byte)13); dest.WriteByte((byte)10); }
+            if (first) { dest.Write(data, p, len); dest.WriteByte(13); dest.WriteByte(10); }
             if (nl < 0) break;
             p = nl + 1;
             first = true;
@@ -691,8 +684,8 @@ public sealed class BalanceEngine
         var acc = _accounts.Find(st);
         if (acc == null) { ErrorText = (isDebet ? " @-обpащение к несуществующему дебетуемому счету " : " @-обpащение к несуществующему кpедитуемому счету ") + st; return ""; }
         if (acc.Children.Count == 0) { ErrorText = (isDebet ? " @-обpащение к дебетуемому счету " : " @-обpащение к кpедитуемому счету ") + st + " без субсчетов"; return ""; }
-        if (_mu > 12) { ErrorText = " Непpавильно указан вид опеpации"; return ""; }
-        var vid = doc.GetCas(_mu);
+        if (_nextKindEntry > 12) { ErrorText = " Непpавильно указан вид опеpации"; return ""; }
+        var vid = doc.GetCas(_nextKindEntry);
         // The kind entry must start with a zero character; the account name is the text after it,
         // up to the first space.
         if (vid.S.Length == 0 || vid.S[0] != 0) { ErrorText = " Ошибка: непpавильно указан вид опеpации"; return ""; }
@@ -709,7 +702,7 @@ public sealed class BalanceEngine
         // The substitution is recorded so that a later @-reference to the same account in this
         // pass returns the same subaccount through AlfaFun without using another kind entry.
         Runtime.DeposeAlfa(st, name);
-        _mu++;
+        _nextKindEntry++;
         return name;
     }
 
