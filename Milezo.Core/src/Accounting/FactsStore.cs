@@ -389,11 +389,11 @@ public sealed class FactsStore
     public void DoSearch(IReadOnlyList<SearchElem> block, int mode, VarBlock vars)
     {
         bool forTotal = mode == 1;
-        bool rev = mode == 2;
+        bool forSnap = mode == 2;
         bool forErase = mode is 3 or 4;
         // Snap (2) and into&erase (4) walk from the range end towards its start; total and erase
         // walk forward from the range start.
-        bool backward = rev || mode == 4;
+        bool backward = forSnap || mode == 4;
         SearchSuccess = false;
         Found = 0;
         SearchYear = SearchMonth = SearchDay = 0;
@@ -624,7 +624,7 @@ public sealed class FactsStore
                 {
                     // Only snap steps backward past a hit; other modes never stop here, since
                     // their Visit returns false.
-                    if (rev)
+                    if (forSnap)
                     {
                         _current--;
                     }
@@ -644,7 +644,7 @@ public sealed class FactsStore
             }
 
         // The position is restored after total, snap and erase searches; the range always.
-        if (forTotal || rev || forErase)
+        if (forTotal || forSnap || forErase)
         {
             _current = curSaved;
         }
@@ -767,8 +767,7 @@ public sealed class FactsStore
         if (_indexSingle!.TryGetValue(key, out int one))
         {
             // A fresh list each call, so adding to it never changes the index.
-            var tmp = new PosList { A = [one], Count = 1 }; // a view — never cached
-            return tmp;
+            return new PosList { A = [one], Count = 1 }; // a view — never cached
         }
 
         return null;
@@ -851,15 +850,15 @@ public sealed class FactsStore
     {
         // The test is the same as Year >= year, since Month > 1 or Day >= 1 holds for every valid
         // date.
-        int fi = _chain.FindIndex(f => f.Year > year || (f.Year == year && (f.Month > 1 || (f.Month == 1 && f.Day >= 1))));
-        if (fi >= 0)
+        int first = _chain.FindIndex(f => f.Year > year || (f.Year == year && (f.Month > 1 || (f.Month == 1 && f.Day >= 1))));
+        if (first >= 0)
         {
             // If everything from the first hit on is to go, a tail cut lets the index be trimmed;
             // otherwise it is rebuilt later.
-            if (_chain.FindIndex(fi + 1, f => !(f.Year > year || (f.Year == year && (f.Month > 1 || (f.Month == 1 && f.Day >= 1))))) < 0)
+            if (_chain.FindIndex(first + 1, f => !(f.Year > year || (f.Year == year && (f.Month > 1 || (f.Month == 1 && f.Day >= 1))))) < 0)
             {
-                _chain.RemoveRange(fi, _chain.Count - fi);
-                TruncateIndex(fi);
+                _chain.RemoveRange(first, _chain.Count - first);
+                TruncateIndex(first);
             }
             else
             {
@@ -877,11 +876,11 @@ public sealed class FactsStore
     {
         // This assumes date order: only the tail from the first fact on or after the date is cut,
         // so earlier-positioned later-dated facts stay.
-        int fi = _chain.FindIndex(f => f.Year > year || (f.Year == year && (f.Month > month || (f.Month == month && f.Day >= day))));
-        if (fi >= 0)
+        int first = _chain.FindIndex(f => f.Year > year || (f.Year == year && (f.Month > month || (f.Month == month && f.Day >= day))));
+        if (first >= 0)
         {
-            _chain.RemoveRange(fi, _chain.Count - fi);
-            TruncateIndex(fi);
+            _chain.RemoveRange(first, _chain.Count - first);
+            TruncateIndex(first);
         }
 
         _current = -1;
