@@ -207,7 +207,7 @@ public sealed class FactsStore
                 pending.Add((false, "", val));
             }
             else if (line.StartsWith("S=", StringComparison.Ordinal))
-                pending.Add((true, line[2..], 3.14159265358e+27));            // строка без обрезки концевых пробелов
+                pending.Add((true, line[2..], SuperValue.V));            // строка без обрезки концевых пробелов
         }
         if (haveHeader) StoreFact(y, m, d, pending);                 // последняя накладная без пустой строки в конце
     }
@@ -227,7 +227,7 @@ public sealed class FactsStore
             Fields = [.. fields.Select(t => new FactField(t.IsStr, t.IsStr ? Intern(t.S) : null, t.Val))],
         };
         if (fields.Count > 0 && fields[0].IsStr && fields[0].S.Length > 0)            // LBL: первый байт первого строкового поля
-            f.Lbl = MilezoEncoding.Cp866.GetBytes((fields[0].S))[0];
+            f.Lbl = MilezoEncoding.Cp866.GetBytes(fields[0].S)[0];
 
         _chain.Add(f);
         // A new fact has the highest position, so appending it keeps every position list sorted.
@@ -329,7 +329,7 @@ public sealed class FactsStore
                 var el = block[k];
                 if (el.V != 1) continue;                                   // элементы-переменные не проверяются
                 var (fIsStr, fS, fReals) = k < fact.Fields.Length ? fact.Fields[k]
-                    : new FactField(true, "NO ELEM", 3.14159265358e+27);
+                    : new FactField(true, "NO ELEM", SuperValue.V);
                 ok = el.IsStr ? (fIsStr && fS == el.S) : (!fIsStr && EqDouble(fReals, el.D));
             }
             if (!ok) return false;
@@ -351,11 +351,11 @@ public sealed class FactsStore
                 {
                     double cur = vars.GetR(el.Var.Item1, el.Var.Item2);
                     if (SuperValue.Is(cur))                             // строковая переменная: склейка строк
-                        vars.Set(el.Var.Item1, el.Var.Item2, 3.14159265358e+27,
+                        vars.Set(el.Var.Item1, el.Var.Item2, SuperValue.V,
                             fIsStr ? vars.GetS(el.Var.Item1, el.Var.Item2) + fS : "ошибка total - число + стpока");
                     else vars.Set(el.Var.Item1, el.Var.Item2, cur + (fIsStr ? 0 : fReals), vars.GetS(el.Var.Item1, el.Var.Item2));
                 }
-                else if (fIsStr) vars.Set(el.Var.Item1, el.Var.Item2, 3.14159265358e+27, fS);
+                else if (fIsStr) vars.Set(el.Var.Item1, el.Var.Item2, SuperValue.V, fS);
                 else vars.Set(el.Var.Item1, el.Var.Item2, fReals, vars.GetS(el.Var.Item1, el.Var.Item2));
             }
             if (forErase) fact.Active = false;
@@ -462,7 +462,7 @@ public sealed class FactsStore
     {
         // Every comparison during sorting also changes the fact that GetFactField reads.
         _lastExtracted = fact;
-        if (k < 1 || k > fact.Fields.Length) return new FactField(true, "NO ELEM", 3.14159265358e+27);
+        if (k < 1 || k > fact.Fields.Length) return new FactField(true, "NO ELEM", SuperValue.V);
         return fact.Fields[k - 1];
     }
 
@@ -530,15 +530,15 @@ public sealed class FactsStore
     /// <summary>Поле с номером r последней просмотренной накладной; 0 даёт число полей; нет накладной или поля — NO ELEM.</summary>
     public (double N, string S) GetFactField(double r)
     {
-        if (_lastExtracted is null) return (3.14159265358e+27, "NO ELEM");
+        if (_lastExtracted is null) return (SuperValue.V, "NO ELEM");
         int c = _lastExtracted.Fields.Length;
-        if (r < -0.1 || r > c + 1.1) return (3.14159265358e+27, "NO ELEM");
+        if (r < -0.1 || r > c + 1.1) return (SuperValue.V, "NO ELEM");
         // r is rounded, so 2.4 reads field 2. Anything outside -0.1 to c + 1.1 gives NO ELEM.
         int k = (int)PasOps.Round(r);
         if (k == 0) return (c, "");
-        if (k > c) return (3.14159265358e+27, "NO ELEM");
+        if (k > c) return (SuperValue.V, "NO ELEM");
         var (kIsStr, kS, kReals) = _lastExtracted.Fields[k - 1];
-        return kIsStr ? (3.14159265358e+27, kS) : (kReals, "");
+        return kIsStr ? (SuperValue.V, kS) : (kReals, "");
     }
     #region реального числа
     /// <summary>Сравнение с точностью Real48 (39 бит мантиссы).</summary>
