@@ -242,15 +242,15 @@ internal static class FactsImage
                 value >>= 8;
             }
         }
-        foreach (var fast in facts._chain)
+        foreach (var fact in facts._chain)
         {
-            Mix(fast.N);
+            Mix(fact.N);
             // Packs the date into one number, so 2024-03-07 gives 20240307.
-            Mix(fast.Year * 10000L + fast.Month * 100 + fast.Day);
-            Mix(fast.Active ? 1 : 0);
-            Mix(fast.Lbl);
-            Mix(fast.Fields.Length);
-            foreach (var field in fast.Fields)
+            Mix(fact.Year * 10000L + fact.Month * 100 + fact.Day);
+            Mix(fact.Active ? 1 : 0);
+            Mix(fact.Lbl);
+            Mix(fact.Fields.Length);
+            foreach (var field in fact.Fields)
             {
                 Mix(field.IsStr ? 1 : 0);
                 if (field.IsStr)
