@@ -175,16 +175,13 @@ public sealed class ExtraStore {
             var tag = i + 2 < raw.Length ? raw.Substring(i + 1, 2) : "";
             var v = i + 3 <= raw.Length ? raw[(i + 3)..] : "";
             if (tag == "S=") {
-                // This number is the super value that marks a text value; SuperValue.Is is
-                // expected to recognise it.
-                SetValue(af, v, 3.14159265358e+27, 0, 0);
+                SetValue(af, v, SuperValue.V, 0, 0);
                 continue;
             }
             while (v.Length > 0 && v[0] == ' ') v = v[1..];
             double n = Computer.ValPas(v, out bool ok);
             // Text that does not parse as a number stores 0, which SaveExtraE later drops.
-            double nn = refmode && ok ? n : 0;
-            SetValue(af, "", nn, 0, 0);
+            SetValue(af, "", refmode && ok ? n : 0, 0, 0);
         }
     }
 
