@@ -20,7 +20,7 @@ public sealed class ExtrdRuntime {
     private readonly ExtrdIndex _index = new();
     private long _fileSize;
     private FileStream? _stream;
-    private long _iii = -1;
+    private long _overwriteRecord = -1;
 
     private ExtrdRuntime(string path, bool fastGed) => (_path, _fastGed) = (path, fastGed);
 
@@ -140,39 +140,40 @@ public sealed class ExtrdRuntime {
     public (string S, double N) Get(string ind) {
         ind = NormInd(ind);
         if (!_index.TryFind(ind, out var index, out var cached)) {
-            _iii = -1;
+            _overwriteRecord = -1;
             return ("", 0);
         }
         if (_fastGed) {
             if (cached is null) {
-                _iii = -1;
+                _overwriteRecord = -1;
                 return ("", 0);
             }
-            // _iii is the zero-based record number that the next Set overwrites; -1 means append.
-            _iii = index - 1;
+            // _overwriteRecord is the zero-based record number that the next Set overwrites; -1
+            // means append.
+            _overwriteRecord = index - 1;
             if (cached.StartsWith("N=")) return ("", Computer.ValPas(cached[2..], out _));
-            return (cached.Length > 2 ? cached[2..] : "", 3.14159265358e+27);
+            return (cached.Length > 2 ? cached[2..] : "", SuperValue.V);
         }
-        _iii = index - 1;
+        _overwriteRecord = index - 1;
         // Make sure the cached index points at the requested value (another process may have moved it).
-        var rec = ReadRecord(_iii);
+        var rec = ReadRecord(_overwriteRecord);
         int p = rec.IndexOf(' ');
         if (p > 0 && rec[..p] == ind) {
             // The length guard keeps Substring in range when the record ends right after the
             // space.
             if (rec.Substring(p + 1, Math.Min(2, rec.Length - p - 1)) == "N=")
                 return ("", Computer.ValPas(rec[(p + 3)..], out _));
-            return (rec.Length > p + 3 ? rec[(p + 3)..] : "", 3.14159265358e+27);
+            return (rec.Length > p + 3 ? rec[(p + 3)..] : "", SuperValue.V);
         }
         // The record now belongs to another variable, so the next Set appends instead.
-        _iii = -1;
+        _overwriteRecord = -1;
         return ("", 0);
     }
 
     /// <summary>Stores a value: a super value writes the text with the <c>S=</c> prefix, any other number uses <c>N=</c>.</summary>
     public void Set(string ind, string s, double n) {
-        // The preceding lookup sets _iii, which decides between overwriting a record and appending
-        // one.
+        // The preceding lookup sets _overwriteRecord, which decides between overwriting a record
+        // and appending one.
         Get(ind); // refresh the index
         ind = NormInd(ind);
         string line;
@@ -187,13 +188,13 @@ public sealed class ExtrdRuntime {
         Array.Copy(data, 0, rec, 1, len);
 
         string? dataPart = _fastGed ? line[(ind.Length + 1)..] : null;
-        if (_iii >= 0) {
-            Stream.Position = _iii * RecordSize;
+        if (_overwriteRecord >= 0) {
+            Stream.Position = _overwriteRecord * RecordSize;
             Stream.Write(rec);
             Stream.Flush();
             // Outside fast mode an overwrite keeps the same index entry, so nothing needs
             // updating.
-            if (_fastGed) _index.Add(ind, _iii + 1, dataPart);
+            if (_fastGed) _index.Add(ind, _overwriteRecord + 1, dataPart);
         } else {
             Stream.Position = _fileSize * RecordSize;
             Stream.Write(rec);
