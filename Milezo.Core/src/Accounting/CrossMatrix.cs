@@ -79,7 +79,7 @@ public sealed class CrossMatrix(AccountTree accounts) {
     public CrossEntry? AddCross(string d, string c, int m, double s, bool ret) {
         // Links are collected before the pair itself is added, so the parent-level pairs enter the
         // chain ahead of the leaf pair.
-        var tree = new CrossEntry?[8];
+        var links = new CrossEntry?[8];
         if (ret) {
             var nd = accounts.Find(d); var nc = accounts.Find(c);
             if (nd is not null && nc is not null) {
@@ -88,21 +88,21 @@ public sealed class CrossMatrix(AccountTree accounts) {
                 // reach a grandparent.
                 bool dRoot = ReferenceEquals(nd.Parent, accounts.Root), cRoot = ReferenceEquals(nc.Parent, accounts.Root);
                 if (dRoot && cRoot) {
-                    tree[0] = AddCross(nd.Parent!.Name1, c, m, s, false); tree[1] = AddCross(d, nc.Parent!.Name1, m, s, false);
-                    tree[2] = AddCross(nd.Parent.Name1, nc.Parent.Name1, m, s, false);
+                    links[0] = AddCross(nd.Parent!.Name1, c, m, s, false); links[1] = AddCross(d, nc.Parent!.Name1, m, s, false);
+                    links[2] = AddCross(nd.Parent.Name1, nc.Parent.Name1, m, s, false);
                 } else if (!dRoot && cRoot) {
-                    tree[0] = AddCross(d, nc.Parent!.Name1, m, s, false); tree[1] = AddCross(nd.Parent!.Name1, nc.Parent!.Parent!.Name1, m, s, false);
-                    tree[2] = AddCross(nd.Parent.Name1, c, m, s, false); tree[3] = AddCross(nd.Parent.Parent!.Name1, c, m, s, false);
-                    tree[4] = AddCross(nd.Parent.Parent.Name1, nc.Parent.Name1, m, s, false);
+                    links[0] = AddCross(d, nc.Parent!.Name1, m, s, false); links[1] = AddCross(nd.Parent!.Name1, nc.Parent!.Parent!.Name1, m, s, false);
+                    links[2] = AddCross(nd.Parent.Name1, c, m, s, false); links[3] = AddCross(nd.Parent.Parent!.Name1, c, m, s, false);
+                    links[4] = AddCross(nd.Parent.Parent.Name1, nc.Parent.Name1, m, s, false);
                 } else if (dRoot && !cRoot) {
-                    tree[0] = AddCross(d, nc.Parent!.Name1, m, s, false); tree[1] = AddCross(d, nc.Parent!.Parent!.Name1, m, s, false);
-                    tree[2] = AddCross(nd.Parent!.Name1, c, m, s, false); tree[3] = AddCross(nd.Parent.Name1, nc.Parent!.Name1, m, s, false);
-                    tree[4] = AddCross(nd.Parent.Name1, nc.Parent.Parent!.Name1, m, s, false);
+                    links[0] = AddCross(d, nc.Parent!.Name1, m, s, false); links[1] = AddCross(d, nc.Parent!.Parent!.Name1, m, s, false);
+                    links[2] = AddCross(nd.Parent!.Name1, c, m, s, false); links[3] = AddCross(nd.Parent.Name1, nc.Parent!.Name1, m, s, false);
+                    links[4] = AddCross(nd.Parent.Name1, nc.Parent.Parent!.Name1, m, s, false);
                 } else {
-                    tree[0] = AddCross(d, nc.Parent!.Name1, m, s, false); tree[1] = AddCross(d, nc.Parent!.Parent!.Name1, m, s, false);
-                    tree[2] = AddCross(nd.Parent!.Name1, c, m, s, false); tree[3] = AddCross(nd.Parent.Parent!.Name1, c, m, s, false);
-                    tree[4] = AddCross(nd.Parent.Name1, nc.Parent!.Name1, m, s, false); tree[5] = AddCross(nd.Parent.Name1, nc.Parent.Parent!.Name1, m, s, false);
-                    tree[6] = AddCross(nd.Parent.Parent!.Name1, nc.Parent.Name1, m, s, false); tree[7] = AddCross(nd.Parent.Parent.Name1, nc.Parent.Parent.Name1, m, s, false);
+                    links[0] = AddCross(d, nc.Parent!.Name1, m, s, false); links[1] = AddCross(d, nc.Parent!.Parent!.Name1, m, s, false);
+                    links[2] = AddCross(nd.Parent!.Name1, c, m, s, false); links[3] = AddCross(nd.Parent.Parent!.Name1, c, m, s, false);
+                    links[4] = AddCross(nd.Parent.Name1, nc.Parent!.Name1, m, s, false); links[5] = AddCross(nd.Parent.Name1, nc.Parent.Parent!.Name1, m, s, false);
+                    links[6] = AddCross(nd.Parent.Parent!.Name1, nc.Parent.Name1, m, s, false); links[7] = AddCross(nd.Parent.Parent.Name1, nc.Parent.Parent.Name1, m, s, false);
                 }
             }
         }
@@ -114,7 +114,7 @@ public sealed class CrossMatrix(AccountTree accounts) {
         // creation; a later ret call adds no new links.
         if (_byKey.TryGetValue(key, out var e)) { e.MCross += s; e.Mc = m; return e; }
         var fresh = new CrossEntry(d, c, m, s);
-        if (ret) Array.Copy(tree, fresh.Links, 8);
+        if (ret) Array.Copy(links, fresh.Links, 8);
         _byKey.Add(key, fresh);
         // Next mirrors list order, so the chain stays walkable both by index and by link.
         if (_chain.Count > 0) _chain[^1].Next = fresh;
