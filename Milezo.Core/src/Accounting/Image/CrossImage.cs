@@ -22,19 +22,19 @@ internal static class CrossImage {
 
         strings.WriteTo(writer);
         writer.Write(chain.Count);
-        foreach (var link in chain) {
-            writer.Write(strings.Ref(link.D));
-            writer.Write(strings.Ref(link.C));
-            writer.Write(link.Zero);
-            writer.Write(link.Mc);
-            writer.Write(link.MCross);
-            writer.Write(link.LCross);
-            for (var body = 0; body <= 12; body++) {
-                writer.Write(link.GetBody(body));
+        foreach (var entry in chain) {
+            writer.Write(strings.Ref(entry.D));
+            writer.Write(strings.Ref(entry.C));
+            writer.Write(entry.Zero);
+            writer.Write(entry.Mc);
+            writer.Write(entry.MCross);
+            writer.Write(entry.LCross);
+            for (var month = 0; month <= 12; month++) {
+                writer.Write(entry.GetBody(month));
             }
 
-            foreach (var next in link.Links) {
-                writer.Write(next == null ? -1 : indexOf[next]);
+            foreach (var link in entry.Links) {
+                writer.Write(link == null ? -1 : indexOf[link]);
             }
         }
     }
@@ -46,9 +46,9 @@ internal static class CrossImage {
         var count = reader.ReadInt32();
         // Links may point forward, so indexes are held until every entry exists and are resolved
         // in a second pass.
-        var inlinks = new int[count][];
+        var linkIndexes = new int[count][];
         for (var index = 0; index < count; index++) {
-            var link = new CrossEntry(strings[reader.ReadInt32()], strings[reader.ReadInt32()], 0, 0d)
+            var entry = new CrossEntry(strings[reader.ReadInt32()], strings[reader.ReadInt32()], 0, 0d)
                         {
                             Zero = reader.ReadUInt16(),
                             Mc = reader.ReadInt32(),
@@ -56,8 +56,8 @@ internal static class CrossImage {
                             LCross = reader.ReadDouble()
                         };
 
-            for (var body = 0; body <= 12; body++) {
-                link.SetBody(body, reader.ReadDouble());
+            for (var month = 0; month <= 12; month++) {
+                entry.SetBody(month, reader.ReadDouble());
             }
 
             // Eight slots are assumed here; this must equal the number of Links written per entry.
@@ -66,22 +66,22 @@ internal static class CrossImage {
                 linkSet[slot] = reader.ReadInt32();
             }
 
-            inlinks[index] = linkSet;
-            cross.Chain.Add(link);
-            cross.ByKey.Add(link.D + " " + link.C, link);
+            linkIndexes[index] = linkSet;
+            cross.Chain.Add(entry);
+            cross.ByKey.Add(entry.D + " " + entry.C, entry);
         }
 
         for (var index = 0; index < count; index++) {
-            var link = cross.Chain[index];
+            var entry = cross.Chain[index];
             for (var slot = 0; slot < 8; slot++) {
-                if (inlinks[index][slot] >= 0) {
-                    link.Links[slot] = cross.Chain[inlinks[index][slot]];
+                if (linkIndexes[index][slot] >= 0) {
+                    entry.Links[slot] = cross.Chain[linkIndexes[index][slot]];
                 }
             }
 
             // Next is rebuilt from Chain order, with the last entry getting no Next.
             if (index + 1 < count) {
-                link.Next = cross.Chain[index + 1];
+                entry.Next = cross.Chain[index + 1];
             }
         }
 
