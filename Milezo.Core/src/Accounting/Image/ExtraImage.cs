@@ -31,15 +31,15 @@ internal static class ExtraImage {
             }
         }
 
-        foreach (var (year, entry) in extra.Entries) {
-            strings.Ref(year);
+        foreach (var (key, entry) in extra.Entries) {
+            strings.Ref(key);
             CollectValueStrings(strings, entry);
         }
 
         strings.WriteTo(writer);
         writer.Write(extra.Entries.Count);
-        foreach (var (year, entry) in extra.Entries) {
-            writer.Write(strings.Ref(year));
+        foreach (var (key, entry) in extra.Entries) {
+            writer.Write(strings.Ref(key));
             writer.Write(entry.Order);
             WriteValue(writer, strings, entry.Single);
             writer.Write(entry.Months != null);
@@ -71,7 +71,7 @@ internal static class ExtraImage {
         var count = reader.ReadInt32();
         var maxOrder = -1;
         for (var index = 0; index < count; index++) {
-            var year = strings[reader.ReadInt32()];
+            var key = strings[reader.ReadInt32()];
             var entry = new ExtraStore.YearEntry { Order = reader.ReadInt32() };
             if (entry.Order > maxOrder) {
                 maxOrder = entry.Order;
@@ -97,7 +97,7 @@ internal static class ExtraImage {
                 entry.Months = months;
             }
 
-            extra.Entries.Add(year, entry);
+            extra.Entries.Add(key, entry);
         }
 
         // New entries continue after the highest restored Order; with no entries the counter
@@ -108,11 +108,11 @@ internal static class ExtraImage {
 
     private static ExtraStore.ValueEntry ReadValue(
         BinaryReader reader, ImageStringTable strings, ExtraStore extra) {
-        var date = reader.ReadInt32();
+        var day = reader.ReadInt32();
         var number = reader.ReadDouble();
         var textReference = reader.ReadInt32();
         var text = textReference == -2 ? null :
             textReference == -1 ? "" : extra.InternForImage(strings[textReference]);
-        return new ExtraStore.ValueEntry { D = date, N = number, S = text };
+        return new ExtraStore.ValueEntry { D = day, N = number, S = text };
     }
 }
