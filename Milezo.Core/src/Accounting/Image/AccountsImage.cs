@@ -2,9 +2,9 @@ using Milezo.Core.Trees;
 
 namespace Milezo.Core.Accounting.Image;
 
-// ++ block 1 at the image layer: preorder (ancestor-before-successor) account records,
+// Account records at the image layer: preorder (ancestor-before-successor) account records,
 // overlaid into a structurally identical twin. The image carries only syntax records —
-// patterns belong to the program text (ported-behaviour decision).
+// patterns belong to the program text.
 internal static class AccountsImage
 {
     public static void Write(BinaryWriter writer, AccountTree accounts)
@@ -22,10 +22,10 @@ internal static class AccountsImage
     {
         // Layout: Int32 record count, then per record an Int32 length and its bytes.
         writer.Write(records.Count);
-        foreach (byte[] gBytes in records)
+        foreach (byte[] recordBytes in records)
         {
-            writer.Write(gBytes.Length);
-            writer.Write(gBytes);
+            writer.Write(recordBytes.Length);
+            writer.Write(recordBytes);
         }
     }
 
