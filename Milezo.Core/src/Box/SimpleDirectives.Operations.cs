@@ -1150,7 +1150,7 @@ public sealed partial class SimpleDirectives
 				0 => MilezoEncoding.Cp866.GetBytes("Д")[0],
 				1 => MilezoEncoding.Cp866.GetBytes("А")[0],
 				2 => MilezoEncoding.Cp866.GetBytes("н")[0],
-				_ => (byte)0
+				_ => 0
 			};
 			if (a < -1 || a > 2)
 			{
