@@ -1053,8 +1053,7 @@ public sealed partial class SimpleDirectives
 			}
 
 		var sb = new StringBuilder();
-		string nameWithoutSpaces = name;
-		foreach (char ch in nameWithoutSpaces)
+		foreach (char ch in name)
 			if (ch != ' ')
 				sb.Append(ch);
 		name = sb.ToString();
