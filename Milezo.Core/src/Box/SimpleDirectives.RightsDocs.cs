@@ -88,14 +88,13 @@ public sealed partial class SimpleDirectives
 			return;
 		}
 
-		var dOpt = modifier.ReadDoc0OrNull(mo, pos);
-		if (dOpt == null)
+		var d0 = modifier.ReadDoc0OrNull(mo, pos);
+		if (d0 == null)
 		{
 			result.Write("E-23: ошибка чтения опеpации");
 			return;
 		}
 
-		var d0 = dOpt;
 		string user = UnikeyStamp.SelectUserFromComment(d0.Comment);
 		if (!UserRightUserList(entry, entry.User, entry.JournalUsers, user))
 		{
