@@ -878,9 +878,8 @@ public sealed partial class SimpleDirectives
 												return;
 											}
 
-											var d0 = dd;
-											string user = UnikeyStamp.SelectUserFromComment(d0.Comment);
-											if (key1 != (char)(64 + mo) + UnikeyStamp.SelectUniKey_(d0.Comment, out _))
+											string user = UnikeyStamp.SelectUserFromComment(dd.Comment);
+											if (key1 != (char)(64 + mo) + UnikeyStamp.SelectUniKey_(dd.Comment, out _))
 											{
 												result.TrailingFragment = E89IndexGroup;
 												return;
@@ -892,7 +891,7 @@ public sealed partial class SimpleDirectives
 												return;
 											}
 
-											if (d0.Day + 100 * mo != _date.TrueDay + 100 * _trueMonth && !UserRightP(entry, mo))
+											if (dd.Day + 100 * mo != _date.TrueDay + 100 * _trueMonth && !UserRightP(entry, mo))
 											{
 												result.TrailingFragment = E03NoRightMonth + RusMonths.R[mo];
 												return;
