@@ -163,7 +163,7 @@ public sealed partial class RightsTable
 
         // Name and password are cut to 12 characters; a user with no second symbol gets an empty
         // password, which Authenticate then matches only against an empty string.
-        RightsEntry entry = new(Truncate(scan.Sym, 12), "");
+        RightsEntry entry = new(Truncate(scan.Sym, RightsEntry.NameLimit), "");
         if (!scan.Eol)
         {
             scan.Next();
@@ -368,7 +368,7 @@ public sealed partial class RightsTable
         bool[] closed = new bool[MonthsCount];
         // Marks the last count months ending at trueMonth: trueMonth 10 and -3 mark months 8, 9
         // and 10; months before the first are dropped, so trueMonth 2 and -5 mark only 1 and 2.
-        for (int i = trueMonth > 12 ? 12 : trueMonth; i >= 1 && count > 0; i--, count--)
+        for (int i = trueMonth > MonthsCount ? MonthsCount : trueMonth; i >= 1 && count > 0; i--, count--)
         {
             closed[i - 1] = true;
         }
