@@ -26,7 +26,7 @@ public sealed partial class SimpleDirectives
 		int mo = _trueMonth;
 		DocRecord dbuf = new(new byte[DocRecord.Size]);
 		dbuf.Day = (sbyte)_date.TrueDay;
-		bool hasMC = false, hasDC = false, hasKeyButNoKey = false, foundNotKey = false;
+		bool hasMC = false, hasDC = false, hasKey = false, foundNotKey = false;
 		string key = "";
 		var fs = new FscanEx(s);
 		bool endCommentLine = false;
@@ -34,7 +34,7 @@ public sealed partial class SimpleDirectives
 		{
 			if (fs.Sym == "MC")
 			{
-				if (hasKeyButNoKey)
+				if (hasKey)
 				{
 					lines.Add(E10KeyMix);
 					return;
@@ -79,7 +79,7 @@ public sealed partial class SimpleDirectives
 			}
 			else if (fs.Sym == "DC")
 			{
-				if (hasKeyButNoKey)
+				if (hasKey)
 				{
 					lines.Add(E10KeyMix);
 					return;
@@ -126,7 +126,7 @@ public sealed partial class SimpleDirectives
 			}
 			else if (fs.Sym == "PD")
 			{
-				if (hasKeyButNoKey)
+				if (hasKey)
 				{
 					lines.Add(E10KeyMix);
 					return;
@@ -145,13 +145,13 @@ public sealed partial class SimpleDirectives
 			}
 			else if (fs.Sym == "KEY")
 			{
-				if (hasKeyButNoKey || foundNotKey)
+				if (hasKey || foundNotKey)
 				{
 					lines.Add(E10KeyMix);
 					return;
 				}
 
-				hasKeyButNoKey = true;
+				hasKey = true;
 				if (fs.Eol)
 				{
 					lines.Add(E10BadO);
@@ -267,7 +267,7 @@ public sealed partial class SimpleDirectives
 		if (RupCompare.EqStrRup(dbuf.GetCas(1).S, "}"))
 			_onlySameFlag = false;
 
-		if (hasKeyButNoKey)
+		if (hasKey)
 		{
 			EditOperation(entry, header, modifier, key, dbuf, result);
 			return;
@@ -1341,14 +1341,14 @@ public sealed partial class SimpleDirectives
 		const string E10BadP = "E-10: ошибка команды o (p) ";
 		int moForYear = _trueMonth;
 		int day = _date.TrueDay;
-		bool hasMC = false, hasDC = false, hasKeyButNoKey = false, foundNotKey = false;
+		bool hasMC = false, hasDC = false, hasKey = false, foundNotKey = false;
 		string key = "";
 		var fs = new FscanEx(s);
 		do
 		{
 			if (fs.Sym == "MC")
 			{
-				if (hasKeyButNoKey)
+				if (hasKey)
 				{
 					result.WriteLine(E10KeyMix);
 					return;
@@ -1393,7 +1393,7 @@ public sealed partial class SimpleDirectives
 			}
 			else if (fs.Sym == "DC")
 			{
-				if (hasKeyButNoKey)
+				if (hasKey)
 				{
 					result.WriteLine(E10KeyMix);
 					return;
@@ -1440,13 +1440,13 @@ public sealed partial class SimpleDirectives
 			}
 			else if (fs.Sym == "KEY")
 			{
-				if (hasKeyButNoKey || foundNotKey)
+				if (hasKey || foundNotKey)
 				{
 					result.WriteLine(E10KeyMix);
 					return;
 				}
 
-				hasKeyButNoKey = true;
+				hasKey = true;
 				if (fs.Eol)
 				{
 					result.WriteLine(E10BadP);
@@ -1483,7 +1483,7 @@ public sealed partial class SimpleDirectives
 			}
 		}
 		while (!fs.Eol);
-		if (hasKeyButNoKey)
+		if (hasKey)
 		{
 			int mo = key[0] - 65 + 1;
 			string keyWithoutMonth = key.Substring(1);
