@@ -7,7 +7,7 @@ using System.Globalization;
 namespace Milezo.Core.CompUnit;
 
 /// <summary>
-/// Компилятор form-/*.fml-файлов — отчётных форм MILEZO.
+/// Компилятор *.RPT-файлов — отчётных форм MILEZO.
 /// Отчёты написаны на собственном мини-языке («Форма MILEZO»:
 /// FOR/WHILE/IF, присваивания, операторы PRINTSTR/ARRAY/SORT/SEARCH/TOTAL/FACT,
 /// циклы по счетам #…, счетные выражения).

@@ -13,7 +13,7 @@ namespace Milezo.Core.Diag;
 public static class ArchivePause
 {
     public const string FileName = "_ARCPAUSE_.MILEZO";
-    public const string StateName = "archive_pause"; // serverservicestate/names.go:StateArchivePause
+    public const string StateName = "archive_pause";
     private const string UntilKey = "until=";        // initput.cpp val_ArcPause_name
 
     /// <summary>Есть ли действующая пауза на момент <paramref name="utcNow"/>.</summary>

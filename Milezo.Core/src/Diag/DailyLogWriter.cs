@@ -3,8 +3,7 @@ using System.Text;
 namespace Milezo.Core.Diag;
 
 /// <summary>Журнал FIBER20 (Log_For_System): &lt;prefix&gt;-&lt;YYYY-MM-DD&gt;.log × LogServer/LogBackup,
-/// смена файла полночь→00:00, write-through (как Files_per). Строка в файле входит от автомата BnsTw195
-/// (lgprintf_long → Log_For_System = LogDispStr + fwrite).</summary>
+/// смена файла полночь→00:00, write-through (как Files_per).</summary>
 public sealed class DailyLogWriter : TextWriter
 {
     private readonly string _directory;
@@ -80,9 +79,7 @@ public sealed class DailyLogWriter : TextWriter
     }
 
     // Отказ журнала (файл не открылся — FileShare.Read занят; запись прервана, напр. гонка
-    // ротации/диск) — официант еще не в цикле, заявки грома нет: штатный лог ошибки с канала
-    // Log_For_Myself, старые копии как List_of_Warnings — здесь он (ot4 дает plaintext в тех же
-    // словах; путь в цитату не вписывается — уже в основном тексте; "200X:" - старый литерал ot4).
+    // ротации/диск) сообщается один раз в резервный канал ошибок (fallback).
     private void ReportFailure(Exception ex)
     {
         // Only the first failure of each outage is reported, so a dead disk doesn't flood the

@@ -1,7 +1,7 @@
 namespace Milezo.Core.Journal;
 
 /// <summary>
-/// Wat Milezo beschouwt als "vandaag": de systeemklok, of een vaste datum i.v.m. testen.
+/// What Milezo takes as "today": the system clock, or a fixed date for tests.
 /// </summary>
 public sealed class ServerClock
 {
@@ -34,7 +34,7 @@ public sealed class ServerClock
 
     public static ServerClock Fixed(int year, int month, int day) => new(new DateOnly(year, month, day));
 
-    /// <summary>"Date-file-uren": de datum komt uit een tekst-file, die kan het systeem aan de rand zetten.</summary>
+    /// <summary>The date comes from a text file, which the system around the server can set.</summary>
     public static ServerClock FromFile(string path) => new(new DateOnly(2000, 1, 1), path);
 
     /// <summary>
@@ -53,7 +53,7 @@ public sealed class ServerClock
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            // Koppeling kwijt: laatste datum, of desnoods de vaste begindatum.
+            // The file is lost: the last date, or else the fixed start date.
         }
         return _lastFileDate ?? _fixedDate!.Value;
     }

@@ -3,8 +3,8 @@ using System.Globalization;
 namespace Milezo.Core.Journal;
 
 /// <summary>
-/// Het wispelturige systeem van Milezo met de werkelijke datum: het boekjaar volgt de klok, maar in een
-/// ander jaar wordt 31 december als werkelijke datum genomen.
+/// Milezo's rule for the true date: the book year follows the clock, but in another year
+/// 31 December is taken as the true date.
 /// </summary>
 public sealed class ServerDateContext
 {
@@ -33,7 +33,7 @@ public sealed class ServerDateContext
 
         int monthPlus = ReadMonthPlus(workDirName);
 
-        // De hoogste bestaande cijferjaar-file, of het standaardjaar.
+        // The highest existing year file, or the default year.
         int foundYear = 0;
         try
         {
@@ -51,7 +51,7 @@ public sealed class ServerDateContext
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            // De werkmap is niet te lezen (bv. verdwenen); verder zoek je maar niet meer.
+            // The work folder can't be read (gone, say); the search stops there.
         }
 
         int trueMonth, trueDay;
@@ -76,7 +76,7 @@ public sealed class ServerDateContext
             {
                 return new ServerDateContext(foundYear, trueMonth, trueDay);
             }
-            // Huidig jaar nog niet aangelegd: zit al in een nieuw jaar, dan de 31ste december.
+            // The current year has no file yet: a file of another year is taken as at 31 December.
             return new ServerDateContext(foundYear, 12, 31);
         }
         return new ServerDateContext(defaultYear, trueMonth, trueDay);

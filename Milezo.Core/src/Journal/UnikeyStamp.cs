@@ -1,7 +1,7 @@
 namespace Milezo.Core.Journal;
 
 /// <summary>
-/// De ontcijfering van de 56 karakters aan het einde van elk toelichting-veld.
+/// Reads the 56 characters at the end of every comment field.
 /// File  : FBPUTIL.PAS:2391-2477
 /// </summary>
 public static class UnikeyStamp
