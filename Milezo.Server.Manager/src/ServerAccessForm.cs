@@ -117,13 +117,13 @@ internal sealed class ServerAccessForm : Form
         {
             // A folder is an exchange area when some base's box directory lies inside it but that
             // base's data directory does not.
-            var commonArea = _bases.Any(b =>
+            var exchangeArea = _bases.Any(b =>
                 ServerAccessPaths.IsUnder(b.BoxDir, folder) && !ServerAccessPaths.IsUnder(b.DataDir, folder));
             // The network check comes first: the file-system query for a UNC path returns null,
             // and a null format would make the folder look ACL-capable.
             var note = ServerAccessPaths.IsNetwork(folder) ? "сетевая папка — см. руководство, п. 9.3"
                 : !ServerAccessPaths.SupportsAcl(folder) ? $"диск {ServerAccessPaths.FileSystemOf(folder)} без прав доступа — доступ есть у всех"
-                : commonArea ? "каталог обмена" : "";
+                : exchangeArea ? "каталог обмена" : "";
             _folders.Items.Add(note.Length > 0 ? $"{folder}   ({note})" : folder);
         }
 
