@@ -534,14 +534,14 @@ internal static class ServerAccessPaths
             result.Add(common);
             return;
         }
-        foreach (var byUnit in dirs.GroupBy(d => NextLevel(common, d), StringComparer.OrdinalIgnoreCase).ToList())
+        foreach (var byNextLevel in dirs.GroupBy(d => NextLevel(common, d), StringComparer.OrdinalIgnoreCase).ToList())
         {
             // A directory equal to the common folder itself is skipped. It would recurse with the
             // same input forever, so a forbidden directory that is itself a base directory gets no
             // suggestion.
-            if (!byUnit.Key.Equals(common, StringComparison.OrdinalIgnoreCase))
+            if (!byNextLevel.Key.Equals(common, StringComparison.OrdinalIgnoreCase))
             {
-                SuggestInto(byUnit.ToList(), forbidden, result);
+                SuggestInto(byNextLevel.ToList(), forbidden, result);
             }
         }
     }
