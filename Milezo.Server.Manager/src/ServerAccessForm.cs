@@ -582,8 +582,8 @@ internal static class ServerAccessPaths
         // Cuts the folder and its separator off. D:\B with D:\B\X\2024 gives X, so the result is
         // D:\B\X.
         var sub = p[(f.EndsWith(Path.DirectorySeparatorChar) ? f.Length : f.Length + 1)..];
-        var key = sub.IndexOf(Path.DirectorySeparatorChar);
-        return Path.Combine(f, key < 0 ? sub : sub[..key]);
+        var separator = sub.IndexOf(Path.DirectorySeparatorChar);
+        return Path.Combine(f, separator < 0 ? sub : sub[..separator]);
     }
 
     /// <summary>
