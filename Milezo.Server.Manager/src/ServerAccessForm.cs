@@ -3,7 +3,7 @@ using System.Security.Principal;
 
 namespace Milezo.Server.Manager;
 
-/// <summary>Права серверов ФБП на каталоги с данными: владелец списка папок и текущие учётные записи служб.</summary>
+/// <summary>Права серверов ФБП на каталоги с данными: список папок и текущие учётные записи служб.</summary>
 internal sealed class ServerAccessForm : Form
 {
     /// <summary>
