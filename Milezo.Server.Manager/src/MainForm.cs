@@ -54,7 +54,7 @@ internal sealed class MainForm : Form
     private readonly Dictionary<string, (long Tick, long Since)> _loopStallSince =
         new(StringComparer.OrdinalIgnoreCase); // значение LoopTick и момент (Environment.TickCount64), с которого оно не меняется
     // Сбоев за последние сутки по отображаемым именам служб (журнал System сканируется
-    // не чаще раза в минуту — раздел обновляется каждые 5 секунд).
+    // не чаще раза в минуту — список обновляется каждые 5 секунд).
     private Dictionary<string, int> _crashCounts = new(StringComparer.OrdinalIgnoreCase);
     private long _crashCountsAtMs = long.MinValue;
     private bool _batchRunning;        // идёт запуск/остановка списка серверов
@@ -229,7 +229,7 @@ internal sealed class MainForm : Form
                 if (p.A == 0) continue;
                 // Окраска всей иконки цветом состояния, а не только ободка: в маленьком
                 // значке в области уведомлений рамка из пяти пикселей сливалась с серым
-                // фоном и состояние не читалось; темноту эталонов сохраняем пропорционально
+                // фоном и состояние не читалось; темноту иконки сохраняем пропорционально
                 // яркости пикселя (буквы «ФБП» и контуры остаются различимыми).
                 double luma = (0.299 * p.R + 0.587 * p.G + 0.114 * p.B) / 255.0;
                 // shade runs from 0.35 for black to 1.0 for white, so letters and outlines stay
