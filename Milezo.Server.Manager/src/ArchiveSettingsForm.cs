@@ -1,6 +1,6 @@
 namespace Milezo.Server.Manager;
 
-/// <summary>«Параметры архивирования» на вкладке базы: отдельное окно со списками масок.</summary>
+/// <summary>Параметры архивирования базы: отдельное окно со списками масок.</summary>
 public sealed class ArchiveSettingsForm : Form
 {
     private TableLayoutPanel _layout;
