@@ -15,8 +15,8 @@ internal sealed class BaseStatus
     /// <summary>Счётчики пользователей (ключи uc&lt;n&gt;): индекс = n, значение — числа через запятую.</summary>
     public List<long[]> UserCounts { get; } = [];
 
-    /// <summary>Последние операции (ключи la&lt;usrPos&gt;.&lt;usrId&gt;): позиция, id пользователя, момент, описание.</summary>
-    public List<(int UsrPos, int UsrId, long At, string Activity)> LastActivities { get; } = [];
+    /// <summary>Последние операции (ключи la&lt;usrPos&gt;.&lt;op&gt;): позиция пользователя, код операции, давность в мс, описание.</summary>
+    public List<(int UsrPos, int Op, long AgeMs, string Activity)> LastActivities { get; } = [];
 
     /// <summary>Момент чтения файла.</summary>
     public DateTime ReadTime { get; private set; } = DateTime.Now;
@@ -125,16 +125,16 @@ internal sealed class BaseStatus
                 }
                 if (key.Length > 2 && key[0] == 'l' && key[1] == 'a' && char.IsDigit(key[2]))
                 {
-                    // la<usrPos>.<usrId>=<at>|<activity>
+                    // la<usrPos>.<op>=<ageMs>|<activity>
                     int dot = key.IndexOf('.', 2);
                     // dot > 2 requires at least one character of usrPos between "la" and the dot.
-                    if (dot > 2 && int.TryParse(key[2..dot], out int usrPos) && int.TryParse(key[(dot + 1)..], out int usrId))
+                    if (dot > 2 && int.TryParse(key[2..dot], out int usrPos) && int.TryParse(key[(dot + 1)..], out int op))
                     {
                         int bar = val.IndexOf('|');
                         // Only the first '|' splits, so the activity text may itself contain '|';
-                        // bar > 0 rejects an empty moment.
-                        if (bar > 0 && long.TryParse(val[..bar], out long at))
-                            st.LastActivities.Add((usrPos, usrId, at, val[(bar + 1)..]));
+                        // bar > 0 rejects an empty age.
+                        if (bar > 0 && long.TryParse(val[..bar], out long ageMs))
+                            st.LastActivities.Add((usrPos, op, ageMs, val[(bar + 1)..]));
                     }
                     continue;
                 }

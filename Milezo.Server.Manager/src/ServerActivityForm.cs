@@ -203,27 +203,27 @@ internal sealed class ServerActivityForm : Form
     BaseStatus _status = new();
     List<(int User, string Name)> _users = new();
     string _headLabel = "—", _headStarted = "—", _headUptime = "—", _headMemory = "—";
-    readonly Dictionary<(int User, int Col), (long Stamp, string Text, DateTime Shown)> _recent = new();
+    readonly Dictionary<(int User, int Col), (long AgeMs, string Text, DateTime Shown)> _recent = new();
 
     void RefreshData()
     {
         _status = BaseStatus.Read(_entry.DataDir);
         _users = LoadUserNames(_entry.DataDir);
 
-        foreach (var (user, op, stamp, text) in _status.LastActivities)
+        foreach (var (user, op, ageMs, text) in _status.LastActivities)
         {
             // Codes outside 0..6, or codes without a column, are ignored rather than indexed.
             if (op < 0 || op >= StatToColumn.Length) continue;
             int col = StatToColumn[op];
             if (col < 0) continue;
             var key = (user, col);
-            // The original Shown is kept while the text is unchanged and the stamp does not drop,
-            // so the fade runs on the local clock. New text or a smaller stamp restarts the
-            // highlight, and so does any other stamp once it has expired: the same stamp again is
+            // The original Shown is kept while the text is unchanged and the age does not drop,
+            // so the fade runs on the local clock. New text or a smaller age restarts the
+            // highlight, and so does any other age once it has expired: the same age again is
             // the same status file.
-            if (!_recent.TryGetValue(key, out var prev) || prev.Text != text || prev.Stamp > stamp
-                || prev.Stamp != stamp && prev.Stamp + (DateTime.Now - prev.Shown).TotalMilliseconds > HighlightMs)
-                _recent[key] = (stamp, text, DateTime.Now);
+            if (!_recent.TryGetValue(key, out var prev) || prev.Text != text || prev.AgeMs > ageMs
+                || prev.AgeMs != ageMs && prev.AgeMs + (DateTime.Now - prev.Shown).TotalMilliseconds > HighlightMs)
+                _recent[key] = (ageMs, text, DateTime.Now);
         }
 
         // Метка — из сигнала сервера; если её нет — из FIN.LBL
@@ -567,10 +567,10 @@ internal sealed class ServerActivityForm : Form
                 bool recentDrawn = false;
                 if (_recent.TryGetValue((user, col), out var rec))
                 {
-                    // Age counts from the server-reported Stamp plus the local time since the
-                    // entry was first shown. For example, Stamp 800 shown 1000 ms ago gives an age
+                    // Age counts from the server-reported AgeMs plus the local time since the
+                    // entry was first shown. For example, AgeMs 800 shown 1000 ms ago gives an age
                     // of 1800, which is still highlighted because it is at most 2500.
-                    long age = rec.Stamp + (long)(now - rec.Shown).TotalMilliseconds;
+                    long age = rec.AgeMs + (long)(now - rec.Shown).TotalMilliseconds;
                     if (age <= HighlightMs)
                     {
                         // The blue channel falls from 255 at age 0 to 170 at age 2500 (255 −
@@ -583,7 +583,7 @@ internal sealed class ServerActivityForm : Form
                             TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
                         recentDrawn = true;
                     }
-                    // An expired entry stays (one per user and column), so RefreshData knows its stamp.
+                    // An expired entry stays (one per user and column), so RefreshData knows its age.
                 }
                 // A live highlight replaces the count text in that cell.
                 if (!recentDrawn && cnt > 0)
