@@ -437,11 +437,11 @@ internal sealed class ServerActivityForm : Form
 
         // Индикаторы сервера (прямоугольники + полоска прогресса) — ЗЕЛЁНЫЙ: запущен и сигнал свежий
         // (и/или идёт пересчёт).
-        bool gleam = _serviceRunning && _status.IsFresh && _status.State == "serving";
+        bool serving = _serviceRunning && _status.IsFresh && _status.State == "serving";
         // гибернация: сервер спит — индикатор синий
         bool sleeping = _sleeping;
         // Sleeping also counts as "lit", but the brush below then switches to SleepColor.
-        bool lit = _status.Rebuilding || gleam || sleeping;
+        bool lit = _status.Rebuilding || serving || sleeping;
 
         // Прямоугольники по месяцам: закрашены до последнего месяца с записями
         int curMon = 0;   // текущий месяц — последний с записями
