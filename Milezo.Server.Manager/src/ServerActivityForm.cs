@@ -58,7 +58,7 @@ internal sealed class ServerActivityForm : Form
     // Цвет индикаторов сервера (прямоугольники по месяцам): ЗЕЛЁНЫЙ — сервер запущен
     // и сигнал свежий (и/или идёт пересчёт), СИНИЙ — гибернация (сервер спит).
     internal static readonly Color RunColor = Color.LimeGreen;
-    internal static readonly Color SleepColor = Color.RoyalBlue;   // гибернация: спит по ТЗ
+    internal static readonly Color SleepColor = Color.RoyalBlue;   // гибернация: сервер спит
     const int FaceHeaderH = 42;   // высота шапки таблицы активности
     const int FaceRowH = 22;
     const int FaceNameW = 120;    // ширина колонки с именем пользователя
@@ -279,7 +279,7 @@ internal sealed class ServerActivityForm : Form
         // The same rule turns the status line red below.
         if (_status.State is not (null or "down" or "standby") && !_status.IsFresh) lines.Add("СИГНАЛ ЖИЗНИ УСТАРЕЛ");
 
-        // гибернация: сервер спит по ТЗ («проснётся» по запросу) — инфо, не ошибка
+        // гибернация: сервер спит («проснётся» по запросу) — инфо, не ошибка
         if (_status.State == "standby" || _sleeping) lines.Add("Гибернация: сервер спит — проснётся автоматически по запросу");
         else if (_status.State == "down") lines.Add("Сервер остановлен");
         _statusLine.Text = string.Join("   ·   ", lines);
@@ -449,7 +449,7 @@ internal sealed class ServerActivityForm : Form
             for (int m = 0; m < 12 && m < counts.Length; m++)
                 if (counts[m] > 0) curMon = m + 1;
         int top = 78, rectH = 20;
-        using var litBrush = new SolidBrush(sleeping ? SleepColor : RunColor);   // сон — по ТЗ
+        using var litBrush = new SolidBrush(sleeping ? SleepColor : RunColor);
         using var gridPen = new Pen(Color.Gray);
 
         if (_status.Rebuilding)
