@@ -96,8 +96,8 @@ internal sealed class ServerActivityForm : Form
         _versionLine.TextAlign = ContentAlignment.MiddleLeft;
         _versionLine.Padding = new Padding(6, 0, 0, 0);
 
-        // Add docked controls first: the highest Dock.Fill control must be added to the form
-        // last (WinForms docking processes controls in reverse z-order).
+        // The Dock.Fill panel must be added to the form first (WinForms docks controls in reverse
+        // z-order), so it gets only the space the other panels leave.
         _headPanel.Dock = DockStyle.Top;
         _headPanel.Height = 52;
         _headPanel.Paint += HeadPanelPaint;
