@@ -327,7 +327,7 @@ internal sealed class ServerActivityForm : Form
                 .OrderBy(t => t.User, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
         }
-        catch (Exception ex) when (ex is IOException or System.IO.InvalidDataException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
             // Read errors give an empty list, and the table then shows the placeholder text.
             return new List<(int, string)>();
