@@ -302,10 +302,8 @@ public static class ArchiveRunner
             string? destDir = entry.Archive?.DestDir;
             if (destDir is null || destDir.Length == 0 || !Directory.Exists(entry.Archive!.DestDir))
                 continue;
-            // The pattern must match StagingPrefix, otherwise old staging folders are never
-            // removed.
-            foreach (string phantom in Directory.EnumerateDirectories(entry.Archive!.DestDir, ".milezo-copy-*"))
-                TryDeleteDirectory(phantom);
+            foreach (string leftover in Directory.EnumerateDirectories(entry.Archive!.DestDir, StagingPrefix + "*"))
+                TryDeleteDirectory(leftover);
         }
     }
 
