@@ -42,7 +42,7 @@ public static class ArchiveRunner
     /// <summary>Фактический исход ожидания архивной паузы.</summary>
     private enum PauseResult
     {
-        /// <summary>Не нужна: сервер не работает или в резерве.</summary>
+        /// <summary>Не нужна: сервер не работает или спит (гибернация).</summary>
         NotNeeded,
         /// <summary>Сервер перешёл в архивную паузу.</summary>
         Paused,
@@ -70,7 +70,7 @@ public static class ArchiveRunner
     public static ArchiveResult Run(BaseEntry entry) => Run(entry, afterEachFile: null);
 
     /// <summary>
-    /// <paramref name="afterEachFile"/> — тестовый крючок: вызывается после копирования каждого файла.
+    /// <paramref name="afterEachFile"/> — для тестов: вызывается после копирования каждого файла.
     /// <paramref name="pauseNoAckTimeout"/> — замена <see cref="PauseNoAckTimeout"/> для тестов.
     /// </summary>
     internal static ArchiveResult Run(BaseEntry entry, Action<string>? afterEachFile, TimeSpan? pauseNoAckTimeout = null)
@@ -223,7 +223,7 @@ public static class ArchiveRunner
         var status = ReadStatusStable(dataDir);
         // A stale status file is read as "server not running", so no pause file is written at all.
         if (!status.IsFresh || status.State is "down" or "standby")
-            return PauseResult.NotNeeded; // сервер не работает или в резерве — ждать нечего
+            return PauseResult.NotNeeded; // сервер не работает или спит — ждать нечего
         ArchivePause.Request(dataDir, DateTime.UtcNow + PauseDeadline);
         requested = true;
         var waited = Stopwatch.StartNew();
