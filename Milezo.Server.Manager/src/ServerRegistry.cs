@@ -97,7 +97,7 @@ public static class ServerRegistry
         var clash = others.FirstOrDefault(s => SamePath(s.Folder, folder));
         if (clash is not null)
             return $"Папка {folder} уже занята сервером «{clash.Name}».\r\n" +
-                   $"Каждый сервер должен лежать в своей папке со своим файлом лицензии {"MilezoServer.lic"}.";
+                   "Каждый сервер должен лежать в своей папке со своим файлом лицензии MilezoServer.lic.";
         return null;
     }
 
