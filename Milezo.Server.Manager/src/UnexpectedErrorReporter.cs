@@ -53,7 +53,7 @@ internal sealed class UnexpectedErrorReporter
         }
         catch (Exception)
         {
-            // Оповещать не о чем: ошибку уже записал журнал.
+            // Сбой самого оповещения пропускается: ошибку уже записал журнал.
         }
     }
 }
