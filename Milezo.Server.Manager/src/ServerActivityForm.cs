@@ -382,7 +382,7 @@ internal sealed class ServerActivityForm : Form
         const int left = 8, totalColW = 70;
         // Each month column is at least 30 px. For example, a panel width of 964 gives (956 − 8 −
         // 70)/12 = 73.
-        int width = r.Width - 8, colW = Math.Max(30, (width - left - totalColW) / 12);
+        int right = r.Width - 8, colW = Math.Max(30, (right - left - totalColW) / 12);
         int x0 = left;
         // Both values are clamped so the month index and the progress fraction stay in range
         // whatever the server sends.
@@ -410,7 +410,7 @@ internal sealed class ServerActivityForm : Form
             progressColor = Color.DarkOrange;
         }
         if (progress is not null)
-            TextRenderer.DrawText(g, progress, _mono, new Rectangle(left, 24, width - left, 16),
+            TextRenderer.DrawText(g, progress, _mono, new Rectangle(left, 24, right - left, 16),
                 progressColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
 
         // Счётчики по месяцам — по данным сервера
