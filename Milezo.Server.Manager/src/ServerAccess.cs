@@ -28,8 +28,8 @@ public static class ServerAccess
     /// <summary>Создаёт локальную группу серверов, если её нет; возвращает вывод net.exe о группе со списком членов.</summary>
     public static string EnsureGroup(string groupName)
     {
-        var (found, members) = ServiceControl.RunTool("net.exe", "localgroup", groupName);
-        if (found == 0) return members;
+        var (listCode, members) = ServiceControl.RunTool("net.exe", "localgroup", groupName);
+        if (listCode == 0) return members;
         var (code, output) = ServiceControl.RunTool("net.exe", "localgroup", groupName, "/add",
             "/comment:Учётные записи служб серверов ФБП");
         if (code != 0)
