@@ -58,7 +58,7 @@ internal sealed class ServerActivityForm : Form
     // Цвет индикаторов сервера (прямоугольники по месяцам): ЗЕЛЁНЫЙ — сервер запущен
     // и сигнал свежий (и/или идёт пересчёт), СИНИЙ — гибернация (сервер спит).
     internal static readonly Color RunColor = Color.LimeGreen;
-    internal static readonly Color SleepColor = Color.RoyalBlue;   // гибернация: спит по ТЗ
+    internal static readonly Color SleepColor = Color.RoyalBlue;   // гибернация: сервер спит
     const int FaceHeaderH = 42;   // высота шапки таблицы активности
     const int FaceRowH = 22;
     const int FaceNameW = 120;    // ширина колонки с именем пользователя
@@ -96,8 +96,8 @@ internal sealed class ServerActivityForm : Form
         _versionLine.TextAlign = ContentAlignment.MiddleLeft;
         _versionLine.Padding = new Padding(6, 0, 0, 0);
 
-        // Add docked controls first: the highest Dock.Fill control must be added to the form
-        // last (WinForms docking processes controls in reverse z-order).
+        // The Dock.Fill panel must be added to the form first (WinForms docks controls in reverse
+        // z-order), so it gets only the space the other panels leave.
         _headPanel.Dock = DockStyle.Top;
         _headPanel.Height = 52;
         _headPanel.Paint += HeadPanelPaint;
@@ -203,27 +203,27 @@ internal sealed class ServerActivityForm : Form
     BaseStatus _status = new();
     List<(int User, string Name)> _users = new();
     string _headLabel = "—", _headStarted = "—", _headUptime = "—", _headMemory = "—";
-    readonly Dictionary<(int User, int Col), (long Stamp, string Text, DateTime Shown)> _recent = new();
+    readonly Dictionary<(int User, int Col), (long AgeMs, string Text, DateTime Shown)> _recent = new();
 
     void RefreshData()
     {
         _status = BaseStatus.Read(_entry.DataDir);
         _users = LoadUserNames(_entry.DataDir);
 
-        foreach (var (user, op, stamp, text) in _status.LastActivities)
+        foreach (var (user, op, ageMs, text) in _status.LastActivities)
         {
             // Codes outside 0..6, or codes without a column, are ignored rather than indexed.
             if (op < 0 || op >= StatToColumn.Length) continue;
             int col = StatToColumn[op];
             if (col < 0) continue;
             var key = (user, col);
-            // The original Shown is kept while the text is unchanged and the stamp does not drop,
-            // so the fade runs on the local clock. New text or a smaller stamp restarts the
-            // highlight, and so does any other stamp once it has expired: the same stamp again is
+            // The original Shown is kept while the text is unchanged and the age does not drop,
+            // so the fade runs on the local clock. New text or a smaller age restarts the
+            // highlight, and so does any other age once it has expired: the same age again is
             // the same status file.
-            if (!_recent.TryGetValue(key, out var prev) || prev.Text != text || prev.Stamp > stamp
-                || prev.Stamp != stamp && prev.Stamp + (DateTime.Now - prev.Shown).TotalMilliseconds > HighlightMs)
-                _recent[key] = (stamp, text, DateTime.Now);
+            if (!_recent.TryGetValue(key, out var prev) || prev.Text != text || prev.AgeMs > ageMs
+                || prev.AgeMs != ageMs && prev.AgeMs + (DateTime.Now - prev.Shown).TotalMilliseconds > HighlightMs)
+                _recent[key] = (ageMs, text, DateTime.Now);
         }
 
         // Метка — из сигнала сервера; если её нет — из FIN.LBL
@@ -279,7 +279,7 @@ internal sealed class ServerActivityForm : Form
         // The same rule turns the status line red below.
         if (_status.State is not (null or "down" or "standby") && !_status.IsFresh) lines.Add("СИГНАЛ ЖИЗНИ УСТАРЕЛ");
 
-        // гибернация: сервер спит по ТЗ («проснётся» по запросу) — инфо, не ошибка
+        // гибернация: сервер спит («проснётся» по запросу) — инфо, не ошибка
         if (_status.State == "standby" || _sleeping) lines.Add("Гибернация: сервер спит — проснётся автоматически по запросу");
         else if (_status.State == "down") lines.Add("Сервер остановлен");
         _statusLine.Text = string.Join("   ·   ", lines);
@@ -327,7 +327,7 @@ internal sealed class ServerActivityForm : Form
                 .OrderBy(t => t.User, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
         }
-        catch (Exception ex) when (ex is IOException or System.IO.InvalidDataException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
             // Read errors give an empty list, and the table then shows the placeholder text.
             return new List<(int, string)>();
@@ -382,7 +382,7 @@ internal sealed class ServerActivityForm : Form
         const int left = 8, totalColW = 70;
         // Each month column is at least 30 px. For example, a panel width of 964 gives (956 − 8 −
         // 70)/12 = 73.
-        int width = r.Width - 8, colW = Math.Max(30, (width - left - totalColW) / 12);
+        int right = r.Width - 8, colW = Math.Max(30, (right - left - totalColW) / 12);
         int x0 = left;
         // Both values are clamped so the month index and the progress fraction stay in range
         // whatever the server sends.
@@ -410,7 +410,7 @@ internal sealed class ServerActivityForm : Form
             progressColor = Color.DarkOrange;
         }
         if (progress is not null)
-            TextRenderer.DrawText(g, progress, _mono, new Rectangle(left, 24, width - left, 16),
+            TextRenderer.DrawText(g, progress, _mono, new Rectangle(left, 24, right - left, 16),
                 progressColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
 
         // Счётчики по месяцам — по данным сервера
@@ -437,11 +437,11 @@ internal sealed class ServerActivityForm : Form
 
         // Индикаторы сервера (прямоугольники + полоска прогресса) — ЗЕЛЁНЫЙ: запущен и сигнал свежий
         // (и/или идёт пересчёт).
-        bool gleam = _serviceRunning && _status.IsFresh && _status.State == "serving";
+        bool serving = _serviceRunning && _status.IsFresh && _status.State == "serving";
         // гибернация: сервер спит — индикатор синий
         bool sleeping = _sleeping;
         // Sleeping also counts as "lit", but the brush below then switches to SleepColor.
-        bool lit = _status.Rebuilding || gleam || sleeping;
+        bool lit = _status.Rebuilding || serving || sleeping;
 
         // Прямоугольники по месяцам: закрашены до последнего месяца с записями
         int curMon = 0;   // текущий месяц — последний с записями
@@ -449,7 +449,7 @@ internal sealed class ServerActivityForm : Form
             for (int m = 0; m < 12 && m < counts.Length; m++)
                 if (counts[m] > 0) curMon = m + 1;
         int top = 78, rectH = 20;
-        using var litBrush = new SolidBrush(sleeping ? SleepColor : RunColor);   // сон — по ТЗ
+        using var litBrush = new SolidBrush(sleeping ? SleepColor : RunColor);
         using var gridPen = new Pen(Color.Gray);
 
         if (_status.Rebuilding)
@@ -567,10 +567,10 @@ internal sealed class ServerActivityForm : Form
                 bool recentDrawn = false;
                 if (_recent.TryGetValue((user, col), out var rec))
                 {
-                    // Age counts from the server-reported Stamp plus the local time since the
-                    // entry was first shown. For example, Stamp 800 shown 1000 ms ago gives an age
+                    // Age counts from the server-reported AgeMs plus the local time since the
+                    // entry was first shown. For example, AgeMs 800 shown 1000 ms ago gives an age
                     // of 1800, which is still highlighted because it is at most 2500.
-                    long age = rec.Stamp + (long)(now - rec.Shown).TotalMilliseconds;
+                    long age = rec.AgeMs + (long)(now - rec.Shown).TotalMilliseconds;
                     if (age <= HighlightMs)
                     {
                         // The blue channel falls from 255 at age 0 to 170 at age 2500 (255 −
@@ -583,7 +583,7 @@ internal sealed class ServerActivityForm : Form
                             TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
                         recentDrawn = true;
                     }
-                    // An expired entry stays (one per user and column), so RefreshData knows its stamp.
+                    // An expired entry stays (one per user and column), so RefreshData knows its age.
                 }
                 // A live highlight replaces the count text in that cell.
                 if (!recentDrawn && cnt > 0)
