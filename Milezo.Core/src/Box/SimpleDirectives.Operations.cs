@@ -608,7 +608,7 @@ public sealed partial class SimpleDirectives
 	/// </summary>
 	static string SelectFirstWord(string s1)
 	{
-		if (EmptyS(s1.Length > 0 ? s1.Substring(0, 1) : ""))
+		if (IsEmpty(s1.Length > 0 ? s1.Substring(0, 1) : ""))
 			return "";
 		int i = 0;
 		while (i < s1.Length && s1[i] != ' ')
@@ -694,8 +694,6 @@ public sealed partial class SimpleDirectives
 	static bool IsQuoted(string sym) => sym.Length >= 2 && sym[0] == '·' && sym[sym.Length - 1] == '·';
 
 	static string Unquote(string sym) => sym[1..^1];
-
-	static bool EmptyS(string s) => s.All(c => c == ' ');
 
 	void DirectiveD(string s, RequestHeader header, DispatchResult result)
 	{
@@ -1011,13 +1009,13 @@ public sealed partial class SimpleDirectives
 			return;
 		}
 
-		if (parent.Length < 1 || parent.Length > 10 || EmptyS(parent))
+		if (parent.Length < 1 || parent.Length > 10 || IsEmpty(parent))
 		{
 			result.TrailingFragment = E12BadParent;
 			return;
 		}
 
-		if (name.Length < 1 || name.Length > 10 || EmptyS(name))
+		if (name.Length < 1 || name.Length > 10 || IsEmpty(name))
 		{
 			result.TrailingFragment = E13BadName;
 			return;
