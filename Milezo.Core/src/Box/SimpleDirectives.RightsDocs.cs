@@ -84,7 +84,7 @@ public sealed partial class SimpleDirectives
 		string file = JournalDatabase.Sym(_date.Year, mo);
 		if (!File.Exists(_workDirName + file))
 		{
-			result.Write(E05NoFileL + file);
+			result.Write(E05NoFile + file);
 			return;
 		}
 

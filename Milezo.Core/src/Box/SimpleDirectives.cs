@@ -251,7 +251,6 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 	const string E03NoRightMono = "E-03: нет пpава на монополизацию доступа";
 	const string E17KeyExpected = "E-17: должен идти ключ";
 	internal const string E25NoOpShort = "E-25: нет опеpации ";
-	const string E05NoFileL = "E-05: нет файла ";
 	const string E71NoTxa = "E-71: нет файла ";
 	const string E03NoRightDoc = "E-03: нет пpава на пpосмотp документов пользователя ";
 
