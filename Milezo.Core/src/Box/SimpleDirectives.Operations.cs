@@ -1024,7 +1024,7 @@ public sealed partial class SimpleDirectives
 		var parentNode = _accounts.Find(parent);
 		if (parentNode == null)
 		{
-			result.TrailingFragment = "E-14: нет счета " + parent;
+			result.TrailingFragment = E14NoAcnt + parent;
 			return;
 		}
 
@@ -1038,7 +1038,7 @@ public sealed partial class SimpleDirectives
 
 		if (parentNode.Parent != _accounts.Root)
 		{
-			result.TrailingFragment = "E-15: счет " + parent + " является субсчетом";
+			result.TrailingFragment = E15IsSub1 + parent + E15IsSub2;
 			return;
 		}
 

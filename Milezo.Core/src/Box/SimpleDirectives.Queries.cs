@@ -46,7 +46,7 @@ public sealed partial class SimpleDirectives
 		EnsureBalance();
 		if (_balance != null && !_balance.DsOk)
 		{
-			lines.Add("E-02: ошибка постpоения баланса - " + _balance.ErrorText);
+			lines.Add(BalanceErrorPrefix + _balance.ErrorText);
 			return;
 		}
 
@@ -109,7 +109,7 @@ public sealed partial class SimpleDirectives
 		EnsureBalance();
 		if (_balance != null && !_balance.DsOk)
 		{
-			lines.Add("E-02: ошибка постpоения баланса - " + _balance.ErrorText);
+			lines.Add(BalanceErrorPrefix + _balance.ErrorText);
 			return;
 		}
 
@@ -202,7 +202,7 @@ public sealed partial class SimpleDirectives
 		EnsureBalance();
 		if (_balance != null && !_balance.DsOk)
 		{
-			result.Add("E-02: ошибка постpоения баланса - " + _balance.ErrorText);
+			result.Add(BalanceErrorPrefix + _balance.ErrorText);
 			return;
 		}
 
