@@ -650,7 +650,7 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 
 	static void ClearRulesInExtrd(ExtrdRuntime extrd)
 	{
-		long num = (long)extrd.Get("tf.N").Item2;
+		long num = (long)extrd.Get("tf.N").N;
 		for (long i = 1; i <= num; i++)
 		{
 			extrd.Set("tf." + i, "", 0);
