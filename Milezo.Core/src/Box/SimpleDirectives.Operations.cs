@@ -1140,7 +1140,7 @@ public sealed partial class SimpleDirectives
 			}
 
 			int a = (int)PasOps.Round(fs.Val);
-			byte ysa = a switch
+			byte aflag = a switch
 			{
 				-1 => MilezoEncoding.Cp866.GetBytes("П")[0],
 				0 => MilezoEncoding.Cp866.GetBytes("Д")[0],
@@ -1155,7 +1155,7 @@ public sealed partial class SimpleDirectives
 				return;
 			}
 
-			acnt.Record.Aflag = ysa;
+			acnt.Record.Aflag = aflag;
 			NeedSaveAcnt = true;
 			UpdateUpti();
 			result.TrailingFragment = $"A E: ·{code}· AA={a}";
