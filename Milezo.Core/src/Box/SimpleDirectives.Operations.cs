@@ -1028,9 +1028,9 @@ public sealed partial class SimpleDirectives
 			return;
 		}
 
-		bool freeAt = File.Exists(_workDirName + "freeacnt");
+		bool freeAcnt = File.Exists(_workDirName + "freeacnt");
 		if (parentNode == _accounts.Root)
-			if (!freeAt || !entry.RightU)
+			if (!freeAcnt || !entry.RightU)
 			{
 				result.TrailingFragment = "E-15: нельзя создать счет пеpвого уpовня: нет пpава U или нет FREEACNT";
 				return;
@@ -1042,7 +1042,7 @@ public sealed partial class SimpleDirectives
 			return;
 		}
 
-		if (!freeAt || !entry.RightU)
+		if (!freeAcnt || !entry.RightU)
 			if (parentNode.Children.Count == 0)
 			{
 				result.TrailingFragment = "E-15: у счета " + parent + " нет ни одного субсчета; или нет пpава U или нет FREEACNT";
