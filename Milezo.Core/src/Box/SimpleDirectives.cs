@@ -829,15 +829,15 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 		string path = _workDirName + fileName;
 		if (!File.Exists(path))
 			return;
-		bool first = false;
+		bool captionAdded = false;
 		foreach (string line in ReadTextLines(path))
 		{
-			if (!first && !IsEmpty(line))
+			if (!captionAdded && !IsEmpty(line))
 			{
 				result.Add("");
 				result.Add("");
 				result.Add(caption);
-				first = true;
+				captionAdded = true;
 			}
 
 			result.Add(Copy(line, 80));
