@@ -114,8 +114,8 @@ public sealed partial class SimpleDirectives
 				{
 					for (long p = pos2; p <= pos; p++)
 					{
-						string u = UnikeyStamp.SelectUniKey_(modifier.ReadDoc0(mo, p).Comment, out string prefix);
-						OutPD(result, prefix + u, false);
+						string keyPart = UnikeyStamp.SelectUniKey_(modifier.ReadDoc0(mo, p).Comment, out string monthPart);
+						OutPD(result, monthPart + keyPart, false);
 					}
 
 					return;
