@@ -118,9 +118,9 @@ public sealed partial class SimpleDirectives
 		_formRunner.UsersToExtrd = OutRightsToExtrd;
 		_formRunner.RulesToExtrd = mode => OutRulesToExtrd(mode, entry);
 		_formRunner.JournalQuery = qs => JournalQueryForForms(qs, header, entry);
-		var ctxG = BuildRequestContext(header);
+		var ctx = BuildRequestContext(header);
 		var runResult = _formRunner.RunFromFile(file, answers, header.ForMF, header.ForML, header.ForDF, header.ForDL,
-			header.CommaNumbersMode, header.FullAccuracyMode, _trueMonth, _date.TrueDay, _date.Year, _clock, header.User, ctxG, header.ServerFilter1, header.ServerFilter2);
+			header.CommaNumbersMode, header.FullAccuracyMode, _trueMonth, _date.TrueDay, _date.Year, _clock, header.User, ctx, header.ServerFilter1, header.ServerFilter2);
 		lines.AddRange(runResult.Lines);
 		result.TrailingFragment = runResult.Trailing;
 	}
