@@ -20,7 +20,7 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 	private readonly Dictionary<(string name, bool document), IReadOnlyList<CmdNode>> _progOwnPrograms = new();
 
 	/// <summary>
-	/// Файл канала текущей реплики, устанавливается диспетчером.
+	/// Файл канала текущего запроса, устанавливается диспетчером.
 	/// </summary>
 	public string CurrentBoxChannel { get; set; } = "";
 
