@@ -608,7 +608,7 @@ public sealed partial class SimpleDirectives
 	/// </summary>
 	static string SelectFirstWord(string s1)
 	{
-		if (EmptyS(s1.Length > 0 ? s1.Substring(0, 1) : ""))
+		if (IsEmpty(s1.Length > 0 ? s1.Substring(0, 1) : ""))
 			return "";
 		int i = 0;
 		while (i < s1.Length && s1[i] != ' ')
@@ -694,8 +694,6 @@ public sealed partial class SimpleDirectives
 	static bool IsQuoted(string sym) => sym.Length >= 2 && sym[0] == '·' && sym[sym.Length - 1] == '·';
 
 	static string Unquote(string sym) => sym[1..^1];
-
-	static bool EmptyS(string s) => s.All(c => c == ' ');
 
 	void DirectiveD(string s, RequestHeader header, DispatchResult result)
 	{
@@ -1011,13 +1009,13 @@ public sealed partial class SimpleDirectives
 			return;
 		}
 
-		if (parent.Length < 1 || parent.Length > 10 || EmptyS(parent))
+		if (parent.Length < 1 || parent.Length > 10 || IsEmpty(parent))
 		{
 			result.TrailingFragment = E12BadParent;
 			return;
 		}
 
-		if (name.Length < 1 || name.Length > 10 || EmptyS(name))
+		if (name.Length < 1 || name.Length > 10 || IsEmpty(name))
 		{
 			result.TrailingFragment = E13BadName;
 			return;
@@ -1026,13 +1024,13 @@ public sealed partial class SimpleDirectives
 		var parentNode = _accounts.Find(parent);
 		if (parentNode == null)
 		{
-			result.TrailingFragment = "E-14: нет счета " + parent;
+			result.TrailingFragment = E14NoAcnt + parent;
 			return;
 		}
 
-		bool freeAt = File.Exists(_workDirName + "freeacnt");
+		bool freeAcnt = File.Exists(_workDirName + "freeacnt");
 		if (parentNode == _accounts.Root)
-			if (!freeAt || !entry.RightU)
+			if (!freeAcnt || !entry.RightU)
 			{
 				result.TrailingFragment = "E-15: нельзя создать счет пеpвого уpовня: нет пpава U или нет FREEACNT";
 				return;
@@ -1040,11 +1038,11 @@ public sealed partial class SimpleDirectives
 
 		if (parentNode.Parent != _accounts.Root)
 		{
-			result.TrailingFragment = "E-15: счет " + parent + " является субсчетом";
+			result.TrailingFragment = E15IsSub1 + parent + E15IsSub2;
 			return;
 		}
 
-		if (!freeAt || !entry.RightU)
+		if (!freeAcnt || !entry.RightU)
 			if (parentNode.Children.Count == 0)
 			{
 				result.TrailingFragment = "E-15: у счета " + parent + " нет ни одного субсчета; или нет пpава U или нет FREEACNT";
@@ -1142,7 +1140,7 @@ public sealed partial class SimpleDirectives
 			}
 
 			int a = (int)PasOps.Round(fs.Val);
-			byte ysa = a switch
+			byte aflag = a switch
 			{
 				-1 => MilezoEncoding.Cp866.GetBytes("П")[0],
 				0 => MilezoEncoding.Cp866.GetBytes("Д")[0],
@@ -1157,7 +1155,7 @@ public sealed partial class SimpleDirectives
 				return;
 			}
 
-			acnt.Record.Aflag = ysa;
+			acnt.Record.Aflag = aflag;
 			NeedSaveAcnt = true;
 			UpdateUpti();
 			result.TrailingFragment = $"A E: ·{code}· AA={a}";

@@ -20,7 +20,7 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 	private readonly Dictionary<(string name, bool document), IReadOnlyList<CmdNode>> _progOwnPrograms = new();
 
 	/// <summary>
-	/// Файл канала текущей реплики, устанавливается диспетчером.
+	/// Файл канала текущего запроса, устанавливается диспетчером.
 	/// </summary>
 	public string CurrentBoxChannel { get; set; } = "";
 
@@ -251,7 +251,6 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 	const string E03NoRightMono = "E-03: нет пpава на монополизацию доступа";
 	const string E17KeyExpected = "E-17: должен идти ключ";
 	internal const string E25NoOpShort = "E-25: нет опеpации ";
-	const string E05NoFileL = "E-05: нет файла ";
 	const string E71NoTxa = "E-71: нет файла ";
 	const string E03NoRightDoc = "E-03: нет пpава на пpосмотp документов пользователя ";
 
@@ -651,7 +650,7 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 
 	static void ClearRulesInExtrd(ExtrdRuntime extrd)
 	{
-		long num = (long)extrd.Get("tf.N").Item2;
+		long num = (long)extrd.Get("tf.N").N;
 		for (long i = 1; i <= num; i++)
 		{
 			extrd.Set("tf." + i, "", 0);
@@ -830,15 +829,15 @@ public sealed partial class SimpleDirectives : IDirectiveDispatcher, IBoxChannel
 		string path = _workDirName + fileName;
 		if (!File.Exists(path))
 			return;
-		bool first = false;
+		bool captionAdded = false;
 		foreach (string line in ReadTextLines(path))
 		{
-			if (!first && !IsEmpty(line))
+			if (!captionAdded && !IsEmpty(line))
 			{
 				result.Add("");
 				result.Add("");
 				result.Add(caption);
-				first = true;
+				captionAdded = true;
 			}
 
 			result.Add(Copy(line, 80));

@@ -46,7 +46,7 @@ public sealed partial class SimpleDirectives
 		EnsureBalance();
 		if (_balance != null && !_balance.DsOk)
 		{
-			lines.Add("E-02: ошибка постpоения баланса - " + _balance.ErrorText);
+			lines.Add(BalanceErrorPrefix + _balance.ErrorText);
 			return;
 		}
 
@@ -109,7 +109,7 @@ public sealed partial class SimpleDirectives
 		EnsureBalance();
 		if (_balance != null && !_balance.DsOk)
 		{
-			lines.Add("E-02: ошибка постpоения баланса - " + _balance.ErrorText);
+			lines.Add(BalanceErrorPrefix + _balance.ErrorText);
 			return;
 		}
 
@@ -118,9 +118,9 @@ public sealed partial class SimpleDirectives
 		_formRunner.UsersToExtrd = OutRightsToExtrd;
 		_formRunner.RulesToExtrd = mode => OutRulesToExtrd(mode, entry);
 		_formRunner.JournalQuery = qs => JournalQueryForForms(qs, header, entry);
-		var ctxG = BuildRequestContext(header);
+		var ctx = BuildRequestContext(header);
 		var runResult = _formRunner.RunFromFile(file, answers, header.ForMF, header.ForML, header.ForDF, header.ForDL,
-			header.CommaNumbersMode, header.FullAccuracyMode, _trueMonth, _date.TrueDay, _date.Year, _clock, header.User, ctxG, header.ServerFilter1, header.ServerFilter2);
+			header.CommaNumbersMode, header.FullAccuracyMode, _trueMonth, _date.TrueDay, _date.Year, _clock, header.User, ctx, header.ServerFilter1, header.ServerFilter2);
 		lines.AddRange(runResult.Lines);
 		result.TrailingFragment = runResult.Trailing;
 	}
@@ -202,7 +202,7 @@ public sealed partial class SimpleDirectives
 		EnsureBalance();
 		if (_balance != null && !_balance.DsOk)
 		{
-			result.Add("E-02: ошибка постpоения баланса - " + _balance.ErrorText);
+			result.Add(BalanceErrorPrefix + _balance.ErrorText);
 			return;
 		}
 
