@@ -82,16 +82,16 @@ public sealed class RequestHeader
         // RawLine is set before any check, so even a line without separators keeps its text.
         var h = new RequestHeader { RawLine = Decode(line, 0, line.Length) };
 
-        int semi = IndexOfSeparator(line, 0);
-        if (semi < 0)
+        int separator = IndexOfSeparator(line, 0);
+        if (separator < 0)
         {
             return h;
         }
 
         // Only the user is case-folded; the password keeps its case for an exact comparison.
-        h.User = Truncate(UpCaseAscii(Decode(line, 0, semi)), UserPswdLimit);
+        h.User = Truncate(UpCaseAscii(Decode(line, 0, separator)), UserPswdLimit);
 
-        int pos = semi + 1;
+        int pos = separator + 1;
         // Any field that is missing leaves the later fields at their defaults, including Directive
         // "x" and ReqAreaI 1.
         if (pos >= line.Length)
@@ -99,29 +99,29 @@ public sealed class RequestHeader
             return h;
         }
 
-        semi = IndexOfSeparator(line, pos);
-        if (semi < 0)
+        separator = IndexOfSeparator(line, pos);
+        if (separator < 0)
         {
             return h;
         }
 
-        h.Pswd = Truncate(Decode(line, pos, semi), UserPswdLimit);
+        h.Pswd = Truncate(Decode(line, pos, separator), UserPswdLimit);
 
-        pos = semi + 1;
+        pos = separator + 1;
         if (pos >= line.Length)
         {
             return h;
         }
 
-        semi = IndexOfSeparator(line, pos);
-        if (semi < 0)
+        separator = IndexOfSeparator(line, pos);
+        if (separator < 0)
         {
             return h;
         }
 
-        h.Desire = Decode(line, pos, semi);
+        h.Desire = Decode(line, pos, separator);
 
-        pos = semi + 1;
+        pos = separator + 1;
         if (pos >= line.Length)
         {
             return h;
