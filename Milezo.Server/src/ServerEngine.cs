@@ -350,8 +350,8 @@ internal static class ServerEngine
             if (opt.Once) { processor.ProcessBox(opt.BoxDir); break; }
             // The 1 s timeout keeps the tick moving while idle, so a stalled tick in the status
             // file means the loop is stuck. Timers are processed only after a box was handled.
-            int? idx = processor!.ProcessNextBox(timeout: TimeSpan.FromMilliseconds(1000));
-            if (idx == null)
+            int? done = processor!.ProcessNextBox(timeout: TimeSpan.FromMilliseconds(1000));
+            if (done == null)
             {
                 // без запросов: пересчёт итогов, затем проверка простоя (--idle-exit-min)
                 processor.RunExclusive(directives.RebuildIfDirty);
