@@ -1,7 +1,8 @@
 namespace Milezo.Core.Box;
 
 /// <summary>
-/// The current box channel, which callers can change, and a fixed mono channel.
+/// The current box channel, which callers can change, and the channel that holds the monopoly
+/// (M ON), if any.
 /// </summary>
 public interface IBoxChannelContext {
     string CurrentBoxChannel { get; set; }
