@@ -3,9 +3,7 @@ using Milezo.Core.Diag;
 namespace Milezo.Core.Box;
 
 /// <summary>
-/// Заглушка до переноса <c>Interpret</c>: любой
-/// запрос на выполнение вычислительной части получает E-04 — ровно как в
-/// PASCAL при непереносимом вычислительном ядре.
+/// Заглушка диспетчера: любой запрос получает E-04.
 /// </summary>
 public sealed class StubDirectiveDispatcher : IDirectiveDispatcher
 {
