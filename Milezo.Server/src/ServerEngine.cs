@@ -24,7 +24,7 @@ internal static class ServerEngine
     /// Called once, from the mem-trim step in the status callback.
     /// </summary>
     [System.Runtime.InteropServices.DllImport("psapi.dll", EntryPoint = "EmptyWorkingSet")]
-    private static extern bool EmptyWorkingSet(IntPtr hProcess);  // вытряхнуть страницы процесса из РАМ
+    private static extern bool EmptyWorkingSet(IntPtr hProcess);  // убрать страницы процесса из рабочего набора
     // Раз в этот интервал сервер рапортует о состоянии в файл статуса (`StatusFile` в Core),
     // формат — одна строка «ключ=значение» на строку.
     private const long StatusPeriodMs = 10_000;
