@@ -1,5 +1,3 @@
-using Milezo.Core.Diag;
-
 namespace Milezo.Core.Box;
 
 /// <summary>
