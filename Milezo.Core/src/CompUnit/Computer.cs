@@ -804,10 +804,10 @@ public sealed class Computer
 	}
 
 	// ── PrintVar ───────────────────────────────────────────────────────
-	private void PrintVar(CmdNode p, Action<string, CmdNode> computerErr)
+	private void PrintVar(CmdNode cc, Action<string, CmdNode> computerErr)
 	{
-		char c1 = p.C1, c2 = p.C2;
-		int n = p.NFun, m = p.M;
+		char c1 = cc.C1, c2 = cc.C2;
+		int n = cc.NFun, m = cc.M;
 		switch (c1)
 		{
 			case ' ' when c2 == ' ':  // [pr 20] — вывод остатка длинной строки
@@ -839,7 +839,7 @@ public sealed class Computer
 		if (SuperValue.Is(r) && s == "")
 		{
 			WriteLineOut();
-			computerErr.Invoke(VarHasNoValue1 + c1 + (c2 == '?' ? ' ' : c2) + VarHasNoValue2, p);
+			computerErr.Invoke(VarHasNoValue1 + c1 + (c2 == '?' ? ' ' : c2) + VarHasNoValue2, cc);
 		}
 		else if (SuperValue.Is(r))
 		{
