@@ -849,10 +849,9 @@ public sealed class Computer
 				{
 					int k = n;
 					while (k > 0 && s[k - 1] != ' ') k--;
-					string rest = s[k..];
 					WriteOut(s[..k]);
 					WriteOut(new string(' ', n - k));
-					LongRest = rest;
+					LongRest = s[k..];
 				}
 				else { WriteOut(s[..n]); LongRest = s[n..]; }
 			}
