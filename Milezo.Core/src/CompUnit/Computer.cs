@@ -1952,15 +1952,15 @@ public sealed class Computer
 				}
 			case 39:  // форматирование числа
 			{
-				double a = stack[top].R;
-				if (SuperValue.Is(a) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
+				double decimals = stack[top].R;
+				if (SuperValue.Is(decimals) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
 				top--;
-				double d = stack[top].R;
-				if (SuperValue.Is(d) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
+				double width = stack[top].R;
+				if (SuperValue.Is(width) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
 				top--;
-				double b = stack[top].R;
-				if (SuperValue.Is(b) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
-				stack[top] = new StackElem(SuperValue.V, FstFormat.Fst(b, (int)PasOps.Round(d), (int)PasOps.Round(a), FullAccuracyMode, CommaNumbersMode));
+				double value = stack[top].R;
+				if (SuperValue.Is(value) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
+				stack[top] = new StackElem(SuperValue.V, FstFormat.Fst(value, (int)PasOps.Round(width), (int)PasOps.Round(decimals), FullAccuracyMode, CommaNumbersMode));
 				return true;
 			}
 			case 79:  // имя пользователя
