@@ -1885,26 +1885,26 @@ public sealed class Computer
 					AccountNode? node = stack[top].Acc;
 					if (node == null) { computerErr.Invoke(NonNumeric, cc); return true; }
 					string nodeName = node.Name1;
-					int f = _mcInt;
-					int d = _dcInt;
+					int month = _mcInt;
+					int day = _dcInt;
 					if (!Accounting.ReadOnly)
 					{
 						if (nodeName != "%") { computerErr.Invoke(SetPlusOnlyPercentInForms, cc); return true; }
-						f = d = 0;
+						month = day = 0;
 					}
 					else if (nodeName == "%") { computerErr.Invoke(SetPlusNoPercentInCoefficients, cc); return true; }
 					string pm = ExtraStore.RepSpa(pref) + " " + nodeName;
 					if (fn == 61)
 					{
-						Accounting.Extra.SetValue(pm, paramName, paramNum, f, d);
+						Accounting.Extra.SetValue(pm, paramName, paramNum, month, day);
 					}
 					else
 					{
-						bool found = Accounting.Extra.TryGetValue(pm, f, d, out double oldValue, out string oldText);
+						bool found = Accounting.Extra.TryGetValue(pm, month, day, out double oldValue, out string oldText);
 						bool oldString = found && SuperValue.Is(oldValue);
 						bool addingString = SuperValue.Is(paramNum);
-						if (oldString && addingString) Accounting.Extra.SetValue(pm, oldText + paramName, SuperValue.V, f, d);
-						else if (!oldString && !addingString) Accounting.Extra.SetValue(pm, "", paramNum + (found ? oldValue : 0), f, d);
+						if (oldString && addingString) Accounting.Extra.SetValue(pm, oldText + paramName, SuperValue.V, month, day);
+						else if (!oldString && !addingString) Accounting.Extra.SetValue(pm, "", paramNum + (found ? oldValue : 0), month, day);
 						else { computerErr.Invoke(PlusIncompatible, cc); return true; }
 					}
 					stack[top] = new StackElem(0, "");
@@ -1913,7 +1913,7 @@ public sealed class Computer
 			case 62:  // чтение значения, заданного SET
 				{
 					if (Accounting == null) return false;
-					int f, d;
+					int month, day;
 					int p = 0;
 					double p1v = 0, p2v = 0;
 					while (stack[top].Acc == null && !SuperValue.Is(stack[top].R) && !stack[top].IsVarRef && p < 2)
@@ -1924,18 +1924,18 @@ public sealed class Computer
 					}
 					if (p == 0)
 					{
-						if (Accounting.ReadOnly) { f = _mcInt; d = _dcInt; }
-						else { f = 12; d = 31; }
+						if (Accounting.ReadOnly) { month = _mcInt; day = _dcInt; }
+						else { month = 12; day = 31; }
 					}
 					else if (p == 1)
 					{
-						f = (int)p1v;
-						d = 31;
+						month = (int)p1v;
+						day = 31;
 					}
 					else
 					{
-						f = (int)p2v;
-						d = (int)p1v;
+						month = (int)p2v;
+						day = (int)p1v;
 					}
 					if (!SuperValue.Is(stack[top].R))
 					{ computerErr.Invoke(" Непpавильные паpаметpы функции SET", cc); return true; }
@@ -1944,7 +1944,7 @@ public sealed class Computer
 					AccountNode? node = stack[top].Acc;
 					if (node == null) { computerErr.Invoke(NonNumeric, cc); return true; }
 					string pm = ExtraStore.RepSpa(pref) + " " + node.Name1;
-					if (Accounting.Extra.TryGetValue(pm, f, d, out double rr, out string ss))
+					if (Accounting.Extra.TryGetValue(pm, month, day, out double rr, out string ss))
 						stack[top] = new StackElem(rr, ss);
 					else
 						stack[top] = new StackElem(0, "");
