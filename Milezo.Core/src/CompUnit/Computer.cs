@@ -2025,7 +2025,7 @@ public sealed class Computer
 					return true;
 				}
 			case 29:  // комментарий текущего документа
-				stack[++top] = new StackElem(SuperValue.V, Accounting?.CurrentDoc is {} lv ? Journal.UnikeyStamp.SelectCommentFromComment(lv.Comment) : "*** [CO] ***");
+				stack[++top] = new StackElem(SuperValue.V, Accounting?.CurrentDoc is {} doc ? Journal.UnikeyStamp.SelectCommentFromComment(doc.Comment) : "*** [CO] ***");
 				return true;
 			case 105:  // UnicFile — уникальное имя файла
 				stack[++top] = new StackElem(SuperValue.V, UnicFile());
