@@ -16,8 +16,8 @@ namespace Milezo.Core.CompUnit;
 public sealed class ServerProfiler : IDisposable
 {
     private static Thread? _samplingThread;
-    private static readonly object SamplersLock = new();
-    private static readonly List<WeakReference<ServerProfiler>> Samplers = new();
+    private static readonly object ProfilersLock = new();
+    private static readonly List<WeakReference<ServerProfiler>> Profilers = new();
     private CmdNode? _current;
     private string? _currentProgram;
     private int _userAreaActive;
@@ -43,9 +43,9 @@ public sealed class ServerProfiler : IDisposable
         // EndUserArea still count on it.
         Enabled = !File.Exists(workDirName + "NOPROFIL");
         if (!Enabled) return;
-        lock (SamplersLock)
+        lock (ProfilersLock)
         {
-            Samplers.Add(new WeakReference<ServerProfiler>(this));
+            Profilers.Add(new WeakReference<ServerProfiler>(this));
             // The thread starts once and never stops. Being a background thread, it does not keep
             // the process alive.
             if (_samplingThread == null)
@@ -252,14 +252,14 @@ public sealed class ServerProfiler : IDisposable
             carry -= ms * TimeSpan.TicksPerMillisecond;
             if (ms > 0)
             {
-                lock (SamplersLock)
+                lock (ProfilersLock)
                 {
                     // Walking backwards keeps RemoveAt from skipping entries.
-                    for (int i = Samplers.Count - 1; i >= 0; i--)
+                    for (int i = Profilers.Count - 1; i >= 0; i--)
                     {
-                        if (!Samplers[i].TryGetTarget(out var profiler)
+                        if (!Profilers[i].TryGetTarget(out var profiler)
                             || Volatile.Read(ref profiler._stopping) != 0)
-                            Samplers.RemoveAt(i);
+                            Profilers.RemoveAt(i);
                         else
                             profiler.Charge(ms);
                     }
