@@ -74,8 +74,8 @@ public sealed class Computer
 	private StackElem[] _stack = Array.Empty<StackElem>();
 	private int _top = 0;
 	private bool _exPrecaution = false;
-	private System.IO.Stream? _redirStream = null;
-	private System.IO.Stream? _documentStream = null;
+	private Stream? _redirStream = null;
+	private Stream? _documentStream = null;
 	private bool _savedComma, _savedFullAcc;
 	public List<string>? Trace;
 	// ── Кэш меток ──
@@ -122,8 +122,8 @@ public sealed class Computer
 		_lines.Add(_line.ToString());
 		_line.Clear();
 	}
-	public void SetDocumentOutput(System.IO.Stream stream) => _documentStream = stream;
-	private static void WriteTextTranslated(System.IO.Stream stream, byte[] bytes)
+	public void SetDocumentOutput(Stream stream) => _documentStream = stream;
+	private static void WriteTextTranslated(Stream stream, byte[] bytes)
 	{
 		int segStart = 0;
 		for (int i = 0; i < bytes.Length; i++)
@@ -1436,7 +1436,7 @@ public sealed class Computer
 	// ── WithOutSpaces ──────────────────────────────────────────────────────
 	internal static string WithOutSpaces(string s)
 	{
-		var res = new System.Text.StringBuilder();
+		var res = new StringBuilder();
 		int i;
 		for (i = 0; i < s.Length && s[i] != '@'; i++)
 		{
