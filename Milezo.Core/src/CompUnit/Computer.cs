@@ -74,8 +74,8 @@ public sealed class Computer
 	private StackElem[] _stack = Array.Empty<StackElem>();
 	private int _top = 0;
 	private bool _exPrecaution = false;
-	private System.IO.Stream? _redirStream = null;
-	private System.IO.Stream? _documentStream = null;
+	private Stream? _redirStream = null;
+	private Stream? _documentStream = null;
 	private bool _savedComma, _savedFullAcc;
 	public List<string>? Trace;
 	// ── Кэш меток ──
@@ -122,8 +122,8 @@ public sealed class Computer
 		_lines.Add(_line.ToString());
 		_line.Clear();
 	}
-	public void SetDocumentOutput(System.IO.Stream stream) => _documentStream = stream;
-	private static void WriteTextTranslated(System.IO.Stream stream, byte[] bytes)
+	public void SetDocumentOutput(Stream stream) => _documentStream = stream;
+	private static void WriteTextTranslated(Stream stream, byte[] bytes)
 	{
 		int segStart = 0;
 		for (int i = 0; i < bytes.Length; i++)
@@ -804,10 +804,10 @@ public sealed class Computer
 	}
 
 	// ── PrintVar ───────────────────────────────────────────────────────
-	private void PrintVar(CmdNode p, Action<string, CmdNode> computerErr)
+	private void PrintVar(CmdNode cc, Action<string, CmdNode> computerErr)
 	{
-		char c1 = p.C1, c2 = p.C2;
-		int n = p.NFun, m = p.M;
+		char c1 = cc.C1, c2 = cc.C2;
+		int n = cc.NFun, m = cc.M;
 		switch (c1)
 		{
 			case ' ' when c2 == ' ':  // [pr 20] — вывод остатка длинной строки
@@ -839,7 +839,7 @@ public sealed class Computer
 		if (SuperValue.Is(r) && s == "")
 		{
 			WriteLineOut();
-			computerErr.Invoke(VarHasNoValue1 + c1 + (c2 == '?' ? ' ' : c2) + VarHasNoValue2, p);
+			computerErr.Invoke(VarHasNoValue1 + c1 + (c2 == '?' ? ' ' : c2) + VarHasNoValue2, cc);
 		}
 		else if (SuperValue.Is(r))
 		{
@@ -849,10 +849,9 @@ public sealed class Computer
 				{
 					int k = n;
 					while (k > 0 && s[k - 1] != ' ') k--;
-					string rest = s[k..];
 					WriteOut(s[..k]);
 					WriteOut(new string(' ', n - k));
-					LongRest = rest;
+					LongRest = s[k..];
 				}
 				else { WriteOut(s[..n]); LongRest = s[n..]; }
 			}
@@ -1437,7 +1436,7 @@ public sealed class Computer
 	// ── WithOutSpaces ──────────────────────────────────────────────────────
 	internal static string WithOutSpaces(string s)
 	{
-		var res = new System.Text.StringBuilder();
+		var res = new StringBuilder();
 		int i;
 		for (i = 0; i < s.Length && s[i] != '@'; i++)
 		{
@@ -1886,26 +1885,26 @@ public sealed class Computer
 					AccountNode? node = stack[top].Acc;
 					if (node == null) { computerErr.Invoke(NonNumeric, cc); return true; }
 					string nodeName = node.Name1;
-					int f = _mcInt;
-					int d = _dcInt;
+					int month = _mcInt;
+					int day = _dcInt;
 					if (!Accounting.ReadOnly)
 					{
 						if (nodeName != "%") { computerErr.Invoke(SetPlusOnlyPercentInForms, cc); return true; }
-						f = d = 0;
+						month = day = 0;
 					}
 					else if (nodeName == "%") { computerErr.Invoke(SetPlusNoPercentInCoefficients, cc); return true; }
 					string pm = ExtraStore.RepSpa(pref) + " " + nodeName;
 					if (fn == 61)
 					{
-						Accounting.Extra.SetValue(pm, paramName, paramNum, f, d);
+						Accounting.Extra.SetValue(pm, paramName, paramNum, month, day);
 					}
 					else
 					{
-						bool found = Accounting.Extra.TryGetValue(pm, f, d, out double oldValue, out string oldText);
+						bool found = Accounting.Extra.TryGetValue(pm, month, day, out double oldValue, out string oldText);
 						bool oldString = found && SuperValue.Is(oldValue);
 						bool addingString = SuperValue.Is(paramNum);
-						if (oldString && addingString) Accounting.Extra.SetValue(pm, oldText + paramName, SuperValue.V, f, d);
-						else if (!oldString && !addingString) Accounting.Extra.SetValue(pm, "", paramNum + (found ? oldValue : 0), f, d);
+						if (oldString && addingString) Accounting.Extra.SetValue(pm, oldText + paramName, SuperValue.V, month, day);
+						else if (!oldString && !addingString) Accounting.Extra.SetValue(pm, "", paramNum + (found ? oldValue : 0), month, day);
 						else { computerErr.Invoke(PlusIncompatible, cc); return true; }
 					}
 					stack[top] = new StackElem(0, "");
@@ -1914,7 +1913,7 @@ public sealed class Computer
 			case 62:  // чтение значения, заданного SET
 				{
 					if (Accounting == null) return false;
-					int f, d;
+					int month, day;
 					int p = 0;
 					double p1v = 0, p2v = 0;
 					while (stack[top].Acc == null && !SuperValue.Is(stack[top].R) && !stack[top].IsVarRef && p < 2)
@@ -1925,18 +1924,18 @@ public sealed class Computer
 					}
 					if (p == 0)
 					{
-						if (Accounting.ReadOnly) { f = _mcInt; d = _dcInt; }
-						else { f = 12; d = 31; }
+						if (Accounting.ReadOnly) { month = _mcInt; day = _dcInt; }
+						else { month = 12; day = 31; }
 					}
 					else if (p == 1)
 					{
-						f = (int)p1v;
-						d = 31;
+						month = (int)p1v;
+						day = 31;
 					}
 					else
 					{
-						f = (int)p2v;
-						d = (int)p1v;
+						month = (int)p2v;
+						day = (int)p1v;
 					}
 					if (!SuperValue.Is(stack[top].R))
 					{ computerErr.Invoke(" Непpавильные паpаметpы функции SET", cc); return true; }
@@ -1945,7 +1944,7 @@ public sealed class Computer
 					AccountNode? node = stack[top].Acc;
 					if (node == null) { computerErr.Invoke(NonNumeric, cc); return true; }
 					string pm = ExtraStore.RepSpa(pref) + " " + node.Name1;
-					if (Accounting.Extra.TryGetValue(pm, f, d, out double rr, out string ss))
+					if (Accounting.Extra.TryGetValue(pm, month, day, out double rr, out string ss))
 						stack[top] = new StackElem(rr, ss);
 					else
 						stack[top] = new StackElem(0, "");
@@ -1953,15 +1952,15 @@ public sealed class Computer
 				}
 			case 39:  // форматирование числа
 			{
-				double a = stack[top].R;
-				if (SuperValue.Is(a) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
+				double decimals = stack[top].R;
+				if (SuperValue.Is(decimals) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
 				top--;
-				double d = stack[top].R;
-				if (SuperValue.Is(d) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
+				double width = stack[top].R;
+				if (SuperValue.Is(width) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
 				top--;
-				double b = stack[top].R;
-				if (SuperValue.Is(b) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
-				stack[top] = new StackElem(SuperValue.V, FstFormat.Fst(b, (int)PasOps.Round(d), (int)PasOps.Round(a), FullAccuracyMode, CommaNumbersMode));
+				double value = stack[top].R;
+				if (SuperValue.Is(value) || stack[top].Acc != null) { computerErr.Invoke(NonNumeric, cc); return true; }
+				stack[top] = new StackElem(SuperValue.V, FstFormat.Fst(value, (int)PasOps.Round(width), (int)PasOps.Round(decimals), FullAccuracyMode, CommaNumbersMode));
 				return true;
 			}
 			case 79:  // имя пользователя
@@ -2026,7 +2025,7 @@ public sealed class Computer
 					return true;
 				}
 			case 29:  // комментарий текущего документа
-				stack[++top] = new StackElem(SuperValue.V, Accounting?.CurrentDoc is {} lv ? Journal.UnikeyStamp.SelectCommentFromComment(lv.Comment) : "*** [CO] ***");
+				stack[++top] = new StackElem(SuperValue.V, Accounting?.CurrentDoc is {} doc ? Journal.UnikeyStamp.SelectCommentFromComment(doc.Comment) : "*** [CO] ***");
 				return true;
 			case 105:  // UnicFile — уникальное имя файла
 				stack[++top] = new StackElem(SuperValue.V, UnicFile());
