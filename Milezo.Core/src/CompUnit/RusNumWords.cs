@@ -54,8 +54,8 @@ public static class RusNumWords
             {
                 // Only the first character is raised; RupCompare.RupUpper does the case mapping
                 // for it.
-                char f = RupCompare.RupUpper(s[0]);
-                s = f + s[1..];
+                char first = RupCompare.RupUpper(s[0]);
+                s = first + s[1..];
             }
         }
         else
@@ -84,25 +84,25 @@ public static class RusNumWords
             // Thousands are spelled in the female gender; the noun form follows the last digit
             // unless the last two digits are 11 to 14, e.g. 21000 gives "тысяча" but 11000 gives
             // "тысяч".
-            long mk = r / 1000;
-            long mk2 = mk % 10;
-            string rec = "тысяч ";
-            if (mk2 == 1) rec = "тысяча ";
-            else if (mk2 is >= 2 and <= 4) rec = "тысячи ";
-            long mk3 = mk % 100;
-            if (mk3 >= 11 && mk3 <= 14) rec = "тысяч ";
-            return StrNumS(mk, true) + rec + StrNumS(r % 1000, female);
+            long thousands = r / 1000;
+            long lastDigit = thousands % 10;
+            string noun = "тысяч ";
+            if (lastDigit == 1) noun = "тысяча ";
+            else if (lastDigit is >= 2 and <= 4) noun = "тысячи ";
+            long lastTwoDigits = thousands % 100;
+            if (lastTwoDigits >= 11 && lastTwoDigits <= 14) noun = "тысяч ";
+            return StrNumS(thousands, true) + noun + StrNumS(r % 1000, female);
         }
         if (r <= 999999999)
         {
-            long mil = r / 1000000;
-            long mil2 = mil % 10;
-            string rec = "миллионов ";
-            if (mil2 == 1) rec = "миллион ";
-            else if (mil2 is >= 2 and <= 4) rec = "миллиона ";
-            long mil3 = mil % 100;
-            if (mil3 >= 11 && mil3 <= 14) rec = "миллионов ";
-            return StrNumS(mil, false) + rec + StrNumS(r % 1000000, female);
+            long millions = r / 1000000;
+            long lastDigit = millions % 10;
+            string noun = "миллионов ";
+            if (lastDigit == 1) noun = "миллион ";
+            else if (lastDigit is >= 2 and <= 4) noun = "миллиона ";
+            long lastTwoDigits = millions % 100;
+            if (lastTwoDigits >= 11 && lastTwoDigits <= 14) noun = "миллионов ";
+            return StrNumS(millions, false) + noun + StrNumS(r % 1000000, female);
         }
         // Above 999999999 only one billion is spelled; larger values give the marker string.
         if (r <= 1999999999)
