@@ -491,15 +491,15 @@ public sealed class FormCompiler : ExprCompiler
         _vCh1 = ch1; _vCh2 = ch2;
         var seg = _prog.GetRange(start, _prog.Count - start);
         CmdNode? rep = null;
-        if (MatchOptPub(seg, "vr+s") && SameVar(seg[0].C1, seg[0].C2, seg[3].C1, seg[3].C2))
+        if (MatchOpt(seg, "vr+s") && SameVar(seg[0].C1, seg[0].C2, seg[3].C1, seg[3].C2))
             rep = new CmdNode { Cmd = '\u0082', Varia1C1 = seg[0].C1, Varia1C2 = seg[0].C2, Double1 = seg[1].Rdb };
-        else if (MatchOptPub(seg, "vr-s") && SameVar(seg[0].C1, seg[0].C2, seg[3].C1, seg[3].C2))
+        else if (MatchOpt(seg, "vr-s") && SameVar(seg[0].C1, seg[0].C2, seg[3].C1, seg[3].C2))
             rep = new CmdNode { Cmd = '\u0083', Varia1C1 = seg[0].C1, Varia1C2 = seg[0].C2, Double1 = seg[1].Rdb };
-        else if (MatchOptPub(seg, "vs"))
+        else if (MatchOpt(seg, "vs"))
             rep = new CmdNode { Cmd = '\u0084', Varia1C1 = seg[0].C1, Varia1C2 = seg[0].C2, Varia2C1 = seg[1].C1, Varia2C2 = seg[1].C2 };
-        else if (MatchOptPub(seg, "rs"))
+        else if (MatchOpt(seg, "rs"))
             rep = new CmdNode { Cmd = '\u0085', Varia1C1 = seg[1].C1, Varia1C2 = seg[1].C2, Double1 = seg[0].Rdb };
-        else if (MatchOptPub(seg, "Ls"))
+        else if (MatchOpt(seg, "Ls"))
             rep = new CmdNode { Cmd = '\u0089', Varia1C1 = seg[1].C1, Varia1C2 = seg[1].C2, String1 = seg[0].Ps };
         if (rep != null)
         {
@@ -511,7 +511,7 @@ public sealed class FormCompiler : ExprCompiler
 
     private static bool SameVar(char c1, char c2, char d1, char d2) => c1 == d1 && c2 == d2;
 
-    private static bool MatchOptPub(List<CmdNode> seg, string pattern)
+    private static bool MatchOpt(List<CmdNode> seg, string pattern)
     {
         if (seg.Count != pattern.Length) return false;
         for (int i = 0; i < pattern.Length; i++) if (seg[i].Cmd != pattern[i]) return false;

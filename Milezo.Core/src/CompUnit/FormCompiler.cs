@@ -653,31 +653,31 @@ public sealed class FormCompiler : ExprCompiler
         // A pattern string lists the Cmd chars of the segment in order. "vr+s" with the same
         // variable read and stored is "v = v + const" and folds into a single node. The other
         // patterns cover v=v-const, copy v=w, v=const and v=literal.
-        if (MatchOptPub(seg, "vr+s") && SameVar(seg[0].C1, seg[0].C2, seg[3].C1, seg[3].C2))
+        if (MatchOpt(seg, "vr+s") && SameVar(seg[0].C1, seg[0].C2, seg[3].C1, seg[3].C2))
             single = new CmdNode
             {
                 Cmd = (char)130, Varia1C1 = seg[0].C1, Varia1C2 = seg[0].C2,
                 Double1 = seg[1].Rdb
             };
-        else if (MatchOptPub(seg, "vr-s") && SameVar(seg[0].C1, seg[0].C2, seg[3].C1, seg[3].C2))
+        else if (MatchOpt(seg, "vr-s") && SameVar(seg[0].C1, seg[0].C2, seg[3].C1, seg[3].C2))
             single = new CmdNode
             {
                 Cmd = (char)131, Varia1C1 = seg[0].C1, Varia1C2 = seg[0].C2,
                 Double1 = seg[1].Rdb
             };
-        else if (MatchOptPub(seg, "vs"))
+        else if (MatchOpt(seg, "vs"))
             single = new CmdNode
             {
                 Cmd = (char)132,
                 Varia1C1 = seg[0].C1, Varia1C2 = seg[0].C2,
                 Varia2C1 = seg[1].C1, Varia2C2 = seg[1].C2
             };
-        else if (MatchOptPub(seg, "rs"))
+        else if (MatchOpt(seg, "rs"))
             single = new CmdNode
             {
                 Cmd = (char)133, Varia1C1 = seg[1].C1, Varia1C2 = seg[1].C2, Double1 = seg[0].Rdb
             };
-        else if (MatchOptPub(seg, "Ls"))
+        else if (MatchOpt(seg, "Ls"))
             single = new CmdNode
             {
                 Cmd = (char)137, Varia1C1 = seg[1].C1, Varia1C2 = seg[1].C2, String1 = seg[0].Ps
@@ -696,7 +696,7 @@ public sealed class FormCompiler : ExprCompiler
     private static bool SameVar(char c1, char c2, char d1, char d2)
         => c1 == d1 && c2 == d2;
 
-    private static bool MatchOptPub(List<CmdNode> seg, string pattern)
+    private static bool MatchOpt(List<CmdNode> seg, string pattern)
     {
         if (seg.Count != pattern.Length) return false;
         for (int i = 0; i < pattern.Length; i++)
