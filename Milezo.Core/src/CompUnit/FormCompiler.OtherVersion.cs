@@ -911,8 +911,8 @@ public sealed class FormCompiler : ExprCompiler
         DoPrintVar(varia1c1, varia1c2, width + frac, frac, i + 1);   // Fpos=srclength+1
     }
 
-    private void DoPrintVar(char c1, char c2, int n, int m, int srcPos) => _prog.Add(new CmdNode
-    { Cmd = 'P', C1 = c1, C2 = c2, NFun = n, M = m, SrcLine = _lineNum, SrcPos = srcPos });
+    private void DoPrintVar(char c1, char c2, int width, int frac, int srcPos) => _prog.Add(new CmdNode
+    { Cmd = 'P', C1 = c1, C2 = c2, NFun = width, M = frac, SrcLine = _lineNum, SrcPos = srcPos });
 
     private bool IsItRedirection(ref string s, out char fc1, out char fc2, out bool fileAppend)
     {

@@ -1213,11 +1213,11 @@ public sealed class FormCompiler : ExprCompiler
     /// Nodes are added directly instead of through Append. SrcPos is the column after the field,
     /// and SrcFile stays at its default.
     /// </summary>
-    private void DoPrintVar(char c1, char c2, int n, int m, int srcPos)
+    private void DoPrintVar(char c1, char c2, int width, int frac, int srcPos)
     {
         _prog.Add(new CmdNode
         {
-            Cmd = 'P', C1 = c1, C2 = c2, NFun = n, M = m,
+            Cmd = 'P', C1 = c1, C2 = c2, NFun = width, M = frac,
             SrcLine = _lineNum, SrcPos = srcPos
         });
     }
