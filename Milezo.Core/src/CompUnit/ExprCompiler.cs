@@ -517,7 +517,7 @@ public class ExprCompiler
         var folderCh = _ch;
         var c2 = MilezoAscii.UpCase(_ch);
         var code = new string(new[] { c1, c2 });
-        var ch0 = code;
+        var funCode = code;
 
         // "[:name]" or "[:name arg,...]" refers to a folder; each argument is followed by an 'm'
         // command carrying its 1-based index, then 'c' with the name and 'D'.
@@ -598,8 +598,8 @@ public class ExprCompiler
         // the two-argument TA function.
         if (code == "TA" && MilezoAscii.UpCase(_chn) == 'B')
         {
-            if (!MatchCode(ref code, "TABLE", ref ch0)) return;
-            ch0 = "115";
+            if (!MatchCode(ref code, "TABLE", ref funCode)) return;
+            funCode = "115";
             NextCh();
             var tableArgPos = _prog.Count;
             var n = 0;
@@ -633,7 +633,7 @@ public class ExprCompiler
             }
             NextCh();
             // The 'f' command carries the argument count in M, since [table] is variadic.
-            _prog.Add(new CmdNode { Cmd = 'f', C1 = ch0[0], C2 = ch0[1], NFun = NFunByName[ch0], M = n, SrcLine = _lineNum, SrcPos = _pos });
+            _prog.Add(new CmdNode { Cmd = 'f', C1 = funCode[0], C2 = funCode[1], NFun = NFunByName[funCode], M = n, SrcLine = _lineNum, SrcPos = _pos });
             return;
         }
 
@@ -644,7 +644,7 @@ public class ExprCompiler
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "WN":
@@ -662,7 +662,7 @@ public class ExprCompiler
                 {
                     PushPseudo("");
                 }
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "DT": case "HZ":
@@ -680,7 +680,7 @@ public class ExprCompiler
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "IS": case "IR": case "SN": case "CP":
@@ -704,7 +704,7 @@ public class ExprCompiler
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 // свертка [cp v,N,D] в одну команду
                 if (code == "CP" && Error == null && _prog.Count >= 4)
                 {
@@ -731,7 +731,7 @@ public class ExprCompiler
                 NextCh();
                 GetAcc(true);
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "IY":
@@ -739,7 +739,7 @@ public class ExprCompiler
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             // IM breaks out of the switch to the generic variadic form below, which pushes the
@@ -759,7 +759,7 @@ public class ExprCompiler
                     Expression();
                     if (Error != null) return;
                 }
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "OK": case "OD":
@@ -781,7 +781,7 @@ public class ExprCompiler
                     Expression();
                     if (Error != null) return;
                 }
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "OP":
@@ -811,7 +811,7 @@ public class ExprCompiler
                     Expression();
                     if (Error != null) return;
                 }
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "MP": case "AP":
@@ -827,7 +827,7 @@ public class ExprCompiler
                 NextCh();
                 GetAcc(true);
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "AK": case "AD": case "MK": case "MD":
@@ -835,7 +835,7 @@ public class ExprCompiler
                 NextCh();
                 GetAcc(true);
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "BP": case "EP":
@@ -855,7 +855,7 @@ public class ExprCompiler
                     Expression();
                     if (Error != null) return;
                 }
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "SA":
@@ -871,45 +871,45 @@ public class ExprCompiler
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "TY":
             {
-                if (!MatchCode(ref code, "TYPE", ref ch0)) return;
-                ch0 = "64";
+                if (!MatchCode(ref code, "TYPE", ref funCode)) return;
+                funCode = "64";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "WI":
             {
-                if (!MatchCode(ref code, "WIN", ref ch0)) return;
-                ch0 = "113";
+                if (!MatchCode(ref code, "WIN", ref funCode)) return;
+                funCode = "113";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             case "DO":
             {
-                if (!MatchCode(ref code, "DOS", ref ch0)) return;
-                ch0 = "114";
+                if (!MatchCode(ref code, "DOS", ref funCode)) return;
+                funCode = "114";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             }
             // DependUser is set before the name is checked, so a misspelled [us...] still marks
             // the dependency while failing.
             case "US":
                 DependUser = true;
-                if (!MatchCode(ref code, "USER", ref ch0)) return;
-                ch0 = "79";
+                if (!MatchCode(ref code, "USER", ref funCode)) return;
+                funCode = "79";
                 NextCh();
                 if (_ch != ']')
                 {
@@ -917,45 +917,45 @@ public class ExprCompiler
                     return;
                 }
                 NextCh();
-                PushFun(ch0);
+                PushFun(funCode);
                 return;
             case "CT":
                 // Same order here: DependCT is set even if MatchCode then fails.
                 DependCT = true;
-                if (!MatchCode(ref code, "CT", ref ch0)) return;
-                ch0 = "82";
+                if (!MatchCode(ref code, "CT", ref funCode)) return;
+                funCode = "82";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             case "UF":
-                if (!MatchCode(ref code, "UF", ref ch0)) return;
-                ch0 = "98";
+                if (!MatchCode(ref code, "UF", ref funCode)) return;
+                funCode = "98";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             case "JF":
-                if (!MatchCode(ref code, "JF", ref ch0)) return;
-                ch0 = "96";
+                if (!MatchCode(ref code, "JF", ref funCode)) return;
+                funCode = "96";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             case "TF":
-                if (!MatchCode(ref code, "TF", ref ch0)) return;
-                ch0 = "TF";
+                if (!MatchCode(ref code, "TF", ref funCode)) return;
+                funCode = "TF";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             case "UN":
-                if (!MatchCode(ref code, "UNICFILE", ref ch0)) return;
-                ch0 = "UN";
+                if (!MatchCode(ref code, "UNICFILE", ref funCode)) return;
+                funCode = "UN";
                 NextCh();
                 if (_ch != ']')
                 {
@@ -963,7 +963,7 @@ public class ExprCompiler
                     return;
                 }
                 NextCh();
-                PushFun(ch0);
+                PushFun(funCode);
                 return;
             case "TM": case "CO": case "RE": case "F1": case "F2": case "HA":
             {
@@ -974,12 +974,12 @@ public class ExprCompiler
                     return;
                 }
                 NextCh();
-                PushFun(ch0);
+                PushFun(funCode);
                 return;
             }
             case "SU":
-                if (!MatchCode(ref code, "SUCCESS", ref ch0)) return;
-                ch0 = "65";
+                if (!MatchCode(ref code, "SUCCESS", ref funCode)) return;
+                funCode = "65";
                 NextCh();
                 if (_ch != ']')
                 {
@@ -987,15 +987,15 @@ public class ExprCompiler
                     return;
                 }
                 NextCh();
-                PushFun(ch0);
+                PushFun(funCode);
                 return;
             case "FA":
-                if (!MatchCode(ref code, "FACT_", ref ch0)) return;
+                if (!MatchCode(ref code, "FACT_", ref funCode)) return;
                 GetCh();
                 // After "FACT_", the next letter chooses the code: M gives 67, D gives 68, Y gives
                 // 66.
-                ch0 = MilezoAscii.UpCase(_ch) switch { 'M' => "67", 'D' => "68", 'Y' => "66", _ => "" };
-                if (ch0 == "")
+                funCode = MilezoAscii.UpCase(_ch) switch { 'M' => "67", 'D' => "68", 'Y' => "66", _ => "" };
+                if (funCode == "")
                 {
                     CompilerError(UnknownFunction);
                     return;
@@ -1007,11 +1007,11 @@ public class ExprCompiler
                     return;
                 }
                 NextCh();
-                PushFun(ch0);
+                PushFun(funCode);
                 return;
             case "FO":
-                if (!MatchCode(ref code, "FOUND", ref ch0)) return;
-                ch0 = "81";
+                if (!MatchCode(ref code, "FOUND", ref funCode)) return;
+                funCode = "81";
                 NextCh();
                 if (_ch != ']')
                 {
@@ -1019,11 +1019,11 @@ public class ExprCompiler
                     return;
                 }
                 NextCh();
-                PushFun(ch0);
+                PushFun(funCode);
                 return;
             case "PL":
             {
-                if (!MatchCode(ref code, "PLUS", ref ch0)) return;
+                if (!MatchCode(ref code, "PLUS", ref funCode)) return;
                 NextCh();
                 GetAcc(true);
                 if (Error != null) return;
@@ -1231,54 +1231,54 @@ public class ExprCompiler
                     _prog.Add(new CmdNode { Cmd = 'r', Rdb = 3.0, SrcLine = _lineNum, SrcPos = _pos });
                 }
                 NextCh();
-                PushFun(ch0);
+                PushFun(funCode);
                 return;
             }
             case "AB":
-                if (!MatchCode(ref code, "ABS", ref ch0)) return;
+                if (!MatchCode(ref code, "ABS", ref funCode)) return;
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             case "SQ":
-                if (!MatchCode(ref code, "SQRT", ref ch0)) return;
+                if (!MatchCode(ref code, "SQRT", ref funCode)) return;
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             case "AN":
-                if (!MatchCode(ref code, "ANTIDA", ref ch0)) return;
-                ch0 = "85";
+                if (!MatchCode(ref code, "ANTIDA", ref funCode)) return;
+                funCode = "85";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             case "LE":
-                if (!MatchCode(ref code, "LENGTH", ref ch0)) return;
-                ch0 = "84";
+                if (!MatchCode(ref code, "LENGTH", ref funCode)) return;
+                funCode = "84";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             case "IN":
-                if (!MatchCode(ref code, "INTSN", ref ch0)) return;
-                ch0 = "83";
+                if (!MatchCode(ref code, "INTSN", ref funCode)) return;
+                funCode = "83";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             case "DI":
-                if (!MatchCode(ref code, "DIR", ref ch0)) return;
-                ch0 = "93";
+                if (!MatchCode(ref code, "DIR", ref funCode)) return;
+                funCode = "93";
                 NextCh();
                 Expression();
                 if (Error != null) return;
-                MF(ref ch0);
+                MF(ref funCode);
                 return;
             case "ST":
             {
@@ -1286,30 +1286,30 @@ public class ExprCompiler
                 code += MilezoAscii.UpCase(_ch);
                 if (code == "STR")
                 {
-                    if (!MatchCode(ref code, "STRIP", ref ch0)) return;
-                    ch0 = "91";
+                    if (!MatchCode(ref code, "STRIP", ref funCode)) return;
+                    funCode = "91";
                     NextCh();
                     Expression();
                     if (Error != null) return;
-                    MF(ref ch0);
+                    MF(ref funCode);
                     return;
                 }
                 if (code == "STA")
                 {
-                    if (!MatchCode(ref code, "STAMP", ref ch0)) return;
-                    ch0 = "90";
+                    if (!MatchCode(ref code, "STAMP", ref funCode)) return;
+                    funCode = "90";
                     NextCh();
                     Expression();
                     if (Error != null) return;
-                    MF(ref ch0);
+                    MF(ref funCode);
                     return;
                 }
                 CompilerError(UnknownFunction);
                 return;
             }
             case "VE":
-                if (!MatchCode(ref code, "VER", ref ch0)) return;
-                ch0 = "92";
+                if (!MatchCode(ref code, "VER", ref funCode)) return;
+                funCode = "92";
                 NextCh();
                 if (_ch != ']')
                 {
@@ -1317,7 +1317,7 @@ public class ExprCompiler
                     return;
                 }
                 NextCh();
-                PushFun(ch0);
+                PushFun(funCode);
                 return;
             default:
                 // Codes known to NFunByName but without a case here get a distinct message from
@@ -1440,7 +1440,7 @@ public class ExprCompiler
         return Accounts?.Find(s) != null;
     }
 
-    private void MF(ref string ch0)
+    private void MF(ref string funCode)
     {
         if (Error != null) return;
         if (_ch != ']')
@@ -1449,10 +1449,10 @@ public class ExprCompiler
             return;
         }
         NextCh();
-        PushFun(ch0);
+        PushFun(funCode);
     }
 
-    private bool MatchCode(ref string fc, string full, ref string ch0)
+    private bool MatchCode(ref string fc, string full, ref string funCode)
     {
         // Reads further letters until fc has the length of full; each must match the prefix, so
         // "[abz" fails at z. Characters are read with GetCh, so blanks are not skipped.
