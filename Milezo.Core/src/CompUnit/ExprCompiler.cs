@@ -1386,39 +1386,39 @@ public class ExprCompiler
         }
     }
 
-    private void PushAcnt(string a)
+    private void PushAcnt(string acc)
     {
         // Account forms: "#" is 0xB4, "$D/$K/$P" are 0xB6, "@x" is 0xB7, "*x" is 0xB5 and anything
         // else is a plain 'a'.
-        if (a == "#")
+        if (acc == "#")
         {
             _prog.Add(new CmdNode { Cmd = (char)0xB4, SrcLine = _lineNum, SrcPos = _pos });
             return;
         }
-        if (a.Length > 0 && a[0] == '$')
+        if (acc.Length > 0 && acc[0] == '$')
         {
-            if (a == "$D" || a == "$K" || a == "$P")
-                _prog.Add(new CmdNode { Cmd = (char)0xB6, Ls = a, SrcLine = _lineNum, SrcPos = _pos });
+            if (acc == "$D" || acc == "$K" || acc == "$P")
+                _prog.Add(new CmdNode { Cmd = (char)0xB6, Ls = acc, SrcLine = _lineNum, SrcPos = _pos });
             else
-                CompilerError("Нет такого счета: \"" + a + "\"");
+                CompilerError("Нет такого счета: \"" + acc + "\"");
             return;
         }
-        if (a.Length > 0 && a[0] == '@')
+        if (acc.Length > 0 && acc[0] == '@')
         {
-            _prog.Add(new CmdNode { Cmd = (char)0xB7, Ls = a, SrcLine = _lineNum, SrcPos = _pos });
+            _prog.Add(new CmdNode { Cmd = (char)0xB7, Ls = acc, SrcLine = _lineNum, SrcPos = _pos });
             return;
         }
-        if (a.Length > 0 && a[0] == '*')
+        if (acc.Length > 0 && acc[0] == '*')
         {
-            _prog.Add(new CmdNode { Cmd = (char)0xB5, Ls = a, SrcLine = _lineNum, SrcPos = _pos });
+            _prog.Add(new CmdNode { Cmd = (char)0xB5, Ls = acc, SrcLine = _lineNum, SrcPos = _pos });
             return;
         }
-        _prog.Add(new CmdNode { Cmd = 'a', Ls = a, SrcLine = _lineNum, SrcPos = _pos });
+        _prog.Add(new CmdNode { Cmd = 'a', Ls = acc, SrcLine = _lineNum, SrcPos = _pos });
     }
 
-    private void PushPseudo(string a)
+    private void PushPseudo(string acc)
     {
-        _prog.Add(new CmdNode { Cmd = (char)0xB9, Ls = a, SrcLine = _lineNum, SrcPos = _pos });
+        _prog.Add(new CmdNode { Cmd = (char)0xB9, Ls = acc, SrcLine = _lineNum, SrcPos = _pos });
     }
 
     private bool ExistAcntNonStrict(string s)
