@@ -40,18 +40,18 @@ internal static class ProfilerImage
         }
 
         writer.Write(snapshot.ProgramTicks.Count);
-        foreach (var ((name, counterBegin), ticks) in snapshot.ProgramTicks)
+        foreach (var ((name, isConstant), ticks) in snapshot.ProgramTicks)
         {
             ImageIo.WriteString(writer, name);
-            writer.Write(counterBegin);
+            writer.Write(isConstant);
             WriteArray(writer, ticks);
         }
 
         writer.Write(snapshot.ProgramCoefficientTicks.Count);
-        foreach (var ((name, near), ticks) in snapshot.ProgramCoefficientTicks)
+        foreach (var ((name, isConstant), ticks) in snapshot.ProgramCoefficientTicks)
         {
             ImageIo.WriteString(writer, name);
-            writer.Write(near);
+            writer.Write(isConstant);
             WriteArray(writer, ticks);
         }
 
@@ -90,16 +90,16 @@ internal static class ProfilerImage
         for (int i = 0; i < ticksCount; ++i)
         {
             string name = ImageIo.ReadString(reader);
-            bool counterBegin = reader.ReadBoolean();
-            snapshot.ProgramTicks[(name, counterBegin)] = ReadArray(reader);
+            bool isConstant = reader.ReadBoolean();
+            snapshot.ProgramTicks[(name, isConstant)] = ReadArray(reader);
         }
 
         int coefficientCount = ImageIo.ReadCount(reader, 9);
         for (int i = 0; i < coefficientCount; ++i)
         {
             string name = ImageIo.ReadString(reader);
-            bool near = reader.ReadBoolean();
-            snapshot.ProgramCoefficientTicks[(name, near)] = ReadArray(reader);
+            bool isConstant = reader.ReadBoolean();
+            snapshot.ProgramCoefficientTicks[(name, isConstant)] = ReadArray(reader);
         }
 
         snapshot.LibraryCoefficientTicks = ReadArray(reader);
