@@ -196,7 +196,7 @@ internal static class BaseImage
         var extra = Section("extra", () => ExtraImage.Read(reader));
         // Group records are collected by the compiled CAS tree restore
         var groupInfos = new List<(int visitPosition, CasGroupInfo info)>();
-        var ownPrograms = new Dictionary<(string Name, bool Virtual), IReadOnlyList<CmdNode>>();
+        var ownPrograms = new Dictionary<(string Name, bool Document), IReadOnlyList<CmdNode>>();
         // Cross must be restored before the compiled tree, which takes the restored matrix and
         // resolves the saved chain positions against it.
         var cross = Section("cross", () => CrossImage.Read(reader, accounts));
@@ -336,7 +336,7 @@ internal static class BaseImage
         /// Defaults to an empty dictionary, so a Data built without own programs can still be
         /// written by Save.
         /// </summary>
-        public IReadOnlyDictionary<(string Name, bool Virtual), IReadOnlyList<CmdNode>> ProgOwnPrograms { get; init; } = new Dictionary<(string Name, bool Virtual), IReadOnlyList<CmdNode>>();
+        public IReadOnlyDictionary<(string Name, bool Document), IReadOnlyList<CmdNode>> ProgOwnPrograms { get; init; } = new Dictionary<(string Name, bool Document), IReadOnlyList<CmdNode>>();
         public int CurrentMonth { get; init; }
         /// <summary>
         /// Set only by Load; ApplyToTrees needs a loaded Data, since GroupInfos stays null

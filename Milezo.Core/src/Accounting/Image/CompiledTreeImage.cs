@@ -19,7 +19,7 @@ internal static class CompiledTreeImage
         CasTree casTree,
         CasTreeCompiler compiled,
         IReadOnlyDictionary<CrossEntry, int> crossPositions,
-        IReadOnlyDictionary<(string FileName, bool Dollar), IReadOnlyList<CmdNode>> ownPrograms) {
+        IReadOnlyDictionary<(string FileName, bool Document), IReadOnlyList<CmdNode>> ownPrograms) {
         // Only registers strings; the table must hold every string before WriteTo, because Ref
         // calls made after it would add entries that never reach the stream.
         void CollectCmdStrings(ImageStringTable strings, IReadOnlyList<CmdNode> cmds) {
@@ -51,7 +51,7 @@ internal static class CompiledTreeImage
         // The pool order fixed here is the index stored in each group record; poolIndex maps a key
         // back to that position.
         var poolList = ownPrograms.ToList();
-        var poolIndex = new Dictionary<(string FileName, bool Dollar), int>(poolList.Count);
+        var poolIndex = new Dictionary<(string FileName, bool Document), int>(poolList.Count);
         for (var index = 0; index < poolList.Count; index++) {
             poolIndex.Add(poolList[index].Key, index);
         }
@@ -83,10 +83,10 @@ internal static class CompiledTreeImage
         strings.WriteTo(writer);
         writer.Write(poolList.Count);
         foreach (var entry in poolList) {
-            var (fileName, dollar) = entry.Key;
+            var (fileName, document) = entry.Key;
             var program = entry.Value;
             writer.Write(strings.Ref(fileName));
-            writer.Write(dollar);
+            writer.Write(document);
             writer.Write(program.Count);
             foreach (var command in program) {
                 WriteCmd(writer, strings, command);
@@ -230,7 +230,7 @@ internal static class CompiledTreeImage
         FactsStore facts,
         CrossMatrix cross,
         List<(int PreorderIndex, CasGroupInfo Info)> groupInfos,
-        Dictionary<(string FileName, bool Dollar), IReadOnlyList<CmdNode>>? ownPrograms = null) {
+        Dictionary<(string FileName, bool Document), IReadOnlyList<CmdNode>>? ownPrograms = null) {
         var count = reader.ReadInt32();
         var names = new List<string>(count);
         for (var index = 0; index < count; index++) {
@@ -240,21 +240,21 @@ internal static class CompiledTreeImage
         var strings = ImageStringTable.ReadFrom(reader);
 
         var poolCount = reader.ReadInt32();
-        var programs = new (string FileName, bool Dollar, IReadOnlyList<CmdNode> Program)[poolCount];
+        var programs = new (string FileName, bool Document, IReadOnlyList<CmdNode> Program)[poolCount];
         for (var index = 0; index < poolCount; index++) {
             var fileName = strings[reader.ReadInt32()];
-            var dollar = reader.ReadBoolean();
-            programs[index] = (fileName, dollar, ReadCmds(reader, strings));
+            var document = reader.ReadBoolean();
+            programs[index] = (fileName, document, ReadCmds(reader, strings));
             if (ownPrograms != null) {
-                ownPrograms[(fileName, dollar)] = programs[index].Program;
+                ownPrograms[(fileName, document)] = programs[index].Program;
             }
         }
 
         FormProgram? firstProgram = null;
         FormProgram? libraryProgram = null;
-        // The first program is compiled only when some pooled program has Dollar set, and the
+        // The first program is compiled only when some pooled program has Document set, and the
         // library program only when the pool is non-empty. Linking below assumes these conditions.
-        if (programs.Any(static pool => pool.Dollar)) {
+        if (programs.Any(static pool => pool.Document)) {
             firstProgram = FormRunner.CompileFirstProgram(workDirName, accounts, facts);
         }
 
@@ -293,7 +293,7 @@ internal static class CompiledTreeImage
             // Pooled programs are relinked on load; inline programs are read back without linking.
             if (poolReference >= 0) {
                 var pool = programs[poolReference];
-                info.Prog = pool.Dollar
+                info.Prog = pool.Document
                     ? FormRunner.LinkWithFirst(pool.Program, firstProgram, libraryProgram)
                     : FormRunner.LinkWithLibrary(pool.Program, libraryProgram);
             } else if (poolReference == -2) {
@@ -327,13 +327,12 @@ internal static class CompiledTreeImage
 
     /// <summary>Program number for a group: the index in the pool, -1 (without a program) or -2 (inline).</summary>
     internal static int ResolvePool(CasGroupInfo info,
-        IReadOnlyDictionary<(string FileName, bool Dollar), int> poolIndex) {
+        IReadOnlyDictionary<(string FileName, bool Document), int> poolIndex) {
         if (info.Prog == null) {
             return -1;
         }
 
-        // The pool key is formed from ODollar and ODocument, in the positions named FileName and
-        // Dollar.
+        // The pool key is formed from ODollar and ODocument.
         return poolIndex.TryGetValue((info.ODollar, info.ODocument), out var index) ? index : -2;
     }
 
