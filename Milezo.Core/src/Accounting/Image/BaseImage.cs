@@ -195,7 +195,7 @@ internal static class BaseImage
         var facts = Section("facts", () => FactsImage.ReadFrom(reader));
         var extra = Section("extra", () => ExtraImage.Read(reader));
         // Group records are collected by the compiled CAS tree restore
-        var groupInfos = new List<(int visitPosition, CasGroupInfo info)>();
+        var groupInfos = new List<(int PreorderIndex, CasGroupInfo Info)>();
         var ownPrograms = new Dictionary<(string Name, bool Document), IReadOnlyList<CmdNode>>();
         // Cross must be restored before the compiled tree, which takes the restored matrix and
         // resolves the saved chain positions against it.
@@ -342,7 +342,7 @@ internal static class BaseImage
         /// Set only by Load; ApplyToTrees needs a loaded Data, since GroupInfos stays null
         /// otherwise.
         /// </summary>
-        public List<(int Position, CasGroupInfo Info)> GroupInfos { get; init; }
+        public List<(int PreorderIndex, CasGroupInfo Info)> GroupInfos { get; init; }
     }
 
     readonly struct FileStamp(string name, long size, long mtimeUtcTicks)
