@@ -185,9 +185,9 @@ internal static class BaseImage
         var watch = Stopwatch.StartNew();
         T Section<T>(string name, Func<T> read)
         {
-            var t = watch.ElapsedMilliseconds;
+            var started = watch.ElapsedMilliseconds;
             var result = read();
-            trace?.Invoke($"{name}: {watch.ElapsedMilliseconds - t} мс");
+            trace?.Invoke($"{name}: {watch.ElapsedMilliseconds - started} мс");
             return result;
         }
 
