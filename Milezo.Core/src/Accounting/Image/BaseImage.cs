@@ -42,7 +42,7 @@ internal static class BaseImage
     // Base files that are always stamped, present or not.
     static readonly string[] FixedNames = ["ACNT.A3P", "CAS.RUL", "FACTS.B", "EXTRA.B", "EXTRD.DAT", "PROTO.RPT", "FIRST.RPT", "LIBRARY.RPT", "M_PLUS", "fastged", "free-at"];
 
-    // Line-format database archives (*.F3P, *.RPT) and the programs Library (*.lib);
+    // The monthly journal files (*.F3P), the forms (*.RPT) and the form libraries (*.lib);
     // every file matching these patterns is stamped as well.
     static readonly string[] GlobPatterns = ["*.F3P", "*.RPT", "*.lib"];
 
