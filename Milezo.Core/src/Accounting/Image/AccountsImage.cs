@@ -2,9 +2,8 @@ using Milezo.Core.Trees;
 
 namespace Milezo.Core.Accounting.Image;
 
-// Account records at the image layer: preorder (ancestor-before-successor) account records,
-// overlaid into a structurally identical twin. The image carries only syntax records —
-// patterns belong to the program text.
+// Account records at the image layer: preorder (ancestor-before-descendant) account records,
+// overlaid onto a tree of the same shape.
 internal static class AccountsImage
 {
     public static void Write(BinaryWriter writer, AccountTree accounts)

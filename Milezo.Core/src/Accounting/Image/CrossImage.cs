@@ -2,7 +2,7 @@ using Milezo.Core.Trees;
 
 namespace Milezo.Core.Accounting.Image;
 
-/// <summary>Writing and reading the cross-code table image.</summary>
+/// <summary>Writing and reading the cross matrix image.</summary>
 internal static class CrossImage {
     /// <summary>
     /// Layout: string table, entry count, then per entry its fields, 13 body values (0..12) and one

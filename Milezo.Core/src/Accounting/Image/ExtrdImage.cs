@@ -3,7 +3,7 @@ using Milezo.Core.Forms;
 namespace Milezo.Core.Accounting.Image;
 
 /// <summary>
-/// Serialized external database index image.
+/// Serialized index image of the EXTRD.DAT value file.
 /// </summary>
 internal static class ExtrdImage {
     /// <summary>
