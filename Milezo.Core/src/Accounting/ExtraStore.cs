@@ -5,8 +5,8 @@ using Milezo.Core.CompUnit;
 using Milezo.Core.Indexes;
 
 /// <summary>
-/// In-memory variables A0/A1/A2 (EXTRA.B / EXTRA.E) — the values set by <c>$R</c>/<c>$P</c>/<c>$F</c>
-/// that the addressa engine reads back as a fallback for account references.
+/// In-memory values of the form language's SET and PLUS (EXTRA.B / EXTRA.E), kept per key, month
+/// and day and read back by SET.
 /// </summary>
 public sealed class ExtraStore {
     private readonly Dictionary<string, YearEntry> _byKey = new(StringComparer.Ordinal);
@@ -31,7 +31,7 @@ public sealed class ExtraStore {
     }
 
 
-    /// <summary>Replaces spaces with underscores so that registry keys and CPL variable names are detectable.</summary>
+    /// <summary>Replaces spaces with underscores, so a key's prefix holds no space before its account name.</summary>
     public static string RepSpa(string s) => s.Replace(' ', '_');
 
     /// <summary>Switches an entry from its single year value (month 0) to the per-month buckets 0..12.</summary>
@@ -187,8 +187,6 @@ public sealed class ExtraStore {
 
     /// <summary>
     /// Every stored value as (key, month, day, signature, number) — month 0 is the year value.
-    /// The main registry dump moves these keys to the trie sinks, so the no-CPL registry view
-    /// prints them alongside the other registry values.
     /// </summary>
     public IEnumerable<(string Key, int Month, int Day, string Sig, double Num)> DumpAll() {
         foreach (var (key, vy) in _byKey) {
@@ -213,8 +211,7 @@ public sealed class ExtraStore {
     /// <summary>
     /// Adds a key to the <c>ExtraE_trie</c> trie exactly as <c>Tree_add</c> does: each byte searches
     /// its sibling list; a NEW node is prepended at the head of that list, so siblings end up newest
-    /// first — the order <c>ExtraE_writeMem</c> later walks the trie in (while the month-shadow
-    /// traversal, by contrast, walks siblings in append-tail order).
+    /// first — the order <c>ExtraE_writeMem</c> later walks the trie in.
     /// </summary>
     private static void TrieAdd(ref TrieNode? trie, string key) {
         var keyBytes = MilezoEncoding.Cp866.GetBytes(key);
@@ -266,7 +263,7 @@ public sealed class ExtraStore {
     public void SaveExtraE(string workDirName, bool newIndexMode) {
         var keys = new List<string>();
         if (newIndexMode) {
-            // ExtraE_writeMem: straightforward alphabetical (CPL Var) order.
+            // ExtraE_writeMem: straightforward alphabetical order.
             keys.AddRange(_byKey.Keys.Where(k => !IsProKey(k)));
             keys.Sort(CompareCp866);
         } else {
