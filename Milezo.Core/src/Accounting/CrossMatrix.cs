@@ -74,7 +74,7 @@ public sealed class CrossMatrix(AccountTree accounts) {
 
     /// <summary>
     /// Add a debit–credit pair (or merge with an existing one). With <paramref name="ret"/> also seed
-    /// the intercompany links via the upper-level parent accounts (the Pascal <c>AddCross_</c>).
+    /// the links to the pairs of the upper-level parent accounts (the Pascal <c>AddCross_</c>).
     /// </summary>
     public CrossEntry? AddCross(string d, string c, int m, double s, bool ret) {
         // Links are collected before the pair itself is added, so the parent-level pairs enter the

@@ -120,7 +120,7 @@ public sealed class ExtrdRuntime {
     private FileStream Stream => _stream ??= new FileStream(_path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read | FileShare.Write | FileShare.Delete);
 
     /// <summary>
-    /// Reads a whole registry file through a sharing read — <c>File.ReadAllBytes</c> shares for reading
+    /// Reads a whole file through a sharing read — <c>File.ReadAllBytes</c> shares for reading
     /// only, so re-reading the variable file would throw once a writer holds it open.
     /// </summary>
     private static byte[] ReadAllShared(string path) {
