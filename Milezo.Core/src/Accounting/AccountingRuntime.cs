@@ -4,7 +4,7 @@ using Milezo.Core.Trees;
 namespace Milezo.Core.Accounting;
 
 /// <summary>
-/// Изменяемое состояние вычислительного ядра: деревья, хранилища и сегодняшние
+/// Изменяемое состояние вычислительного ядра: деревья, хранилища и текущие
 /// целочисленные указатели GENERAL.PAS.
 /// </summary>
 public sealed class AccountingRuntime
@@ -18,19 +18,19 @@ public sealed class AccountingRuntime
     /// <summary>Перекрёстная матрица.</summary>
     public required CrossMatrix Cross { get; init; }
 
-    /// <summary>Таблица ссылок ALFA и хранилище 24 числовых параметров.</summary>
+    /// <summary>Хранилище значений SET и PLUS (EXTRA.B / EXTRA.E).</summary>
     public required ExtraStore Extra { get; init; }
 
-    /// <summary>Хранилище построенных фактов и признака блокировки.</summary>
+    /// <summary>Хранилище построенных фактов.</summary>
     public required FactsStore Facts { get; init; }
 
-    /// <summary>Необязательная продолжаемая сводная таблица.</summary>
+    /// <summary>Необязательное файловое хранилище значений EXTRD.DAT.</summary>
     public ExtrdRuntime? Extrd { get; init; }
 
     /// <summary>Текущий месяц.</summary>
     public int CurrentMonth { get; set; }
 
-    /// <summary>Флаги восстановления предсуммирования.</summary>
+    /// <summary>Флаги двенадцати месяцев: сохраняются ли их факты.</summary>
     public bool[] StoreFactsFlags { get; set; }
 
     /// <summary>Текущая проводка/документ; живёт внутри команд вычисления.</summary>
@@ -43,11 +43,11 @@ public sealed class AccountingRuntime
     /// <summary>Тихая регистрация VMR001 <c>DeposeAlfa</c>: существующий ключ не перезаписывается.</summary>
     public void DeposeAlfa(string fth, string chd) => Alfa.TryAdd(fth, chd);
 
-    /// <summary>Слотные строки различения между режимами однотипных ^F-формул.</summary>
+    /// <summary>Дебет группы: счёт, на который ссылается $D в её программе.</summary>
     public string DollarDebet = "";
-    /// <summary>Кредитная строка различения режимов.</summary>
+    /// <summary>Кредит группы: счёт для $K.</summary>
     public string DollarCredit = "";
-    /// <summary>Параметрическая строка 24-й формы.</summary>
+    /// <summary>Параметр группы: счёт для $P.</summary>
     public string DollarParameter = "";
 
     /// <summary>Справочник ссылок ALFA.</summary>
