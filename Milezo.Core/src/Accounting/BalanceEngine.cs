@@ -6,7 +6,6 @@ using Milezo.Core.Journal;
 using Milezo.Core.Records;
 using Milezo.Core.Trees;
 using System.IO;
-using Computer = Milezo.Core.CompUnit.Computer;
 using static Milezo.Core.Box.TxaDirectories;
 
 /* BalanceEngine — the accounting apply engine: Rebuild walks the journal
