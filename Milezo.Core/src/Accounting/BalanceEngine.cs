@@ -392,7 +392,7 @@ public sealed class BalanceEngine
         if (!found) ErrorText = "Ошибка: Нет описаний пpоводок для этой опеpации";
     }
 
-    /* run a group's program with the Balance register in read-only mode */
+    /* run a group's program with the runtime in read-only mode */
     private ComputerResult RunProvProgram(CasNode group, DocRecord doc)
     {
         var gi = group.GroupInfo!;
@@ -427,8 +427,7 @@ public sealed class BalanceEngine
             if (ErrorText != null) return;
         }
         /* group-value atoms: the program value, or CONSTVALUE*Doc.Sum,
-           replaces the operation sum; Dollar control stores A@ and the
-           per-operation Dollar-register posting overrides */
+           replaces the operation sum; for Dollar groups the program's A@ does */
         double s = doc.Sum;
         if (gi.Prog != null)
         {
