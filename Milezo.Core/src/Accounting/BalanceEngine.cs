@@ -569,20 +569,20 @@ public sealed class BalanceEngine
         using (outFile)
         {
             if (g.Prog == null) return;               /* no program: the .TXA stays empty */
-            var t = NewProvComputer();
+            var computer = NewProvComputer();
             /* document options byte → number format and accuracy */
             byte fn = doc.DFN;
             // In the DFN options byte, 255 turns on both comma-decimal numbers and full accuracy.
-            t.CommaNumbersMode = fn is 254 or 255;             /* #254/#255: comma-decimal numbers */
-            t.FullAccuracyMode = fn is 253 or 255;             /* #253/#255: calculate with full accuracy */
-            t.SetDocumentOutput(outFile);
+            computer.CommaNumbersMode = fn is 254 or 255;      /* #254/#255: comma-decimal numbers */
+            computer.FullAccuracyMode = fn is 253 or 255;      /* #253/#255: calculate with full accuracy */
+            computer.SetDocumentOutput(outFile);
             var wasReadOnly = Runtime.ReadOnly;
             // The document program runs writable, unlike the group programs, and the previous
             // read-only state is restored afterwards.
             Runtime.ReadOnly = false;
-            var res = t.Run(g.Prog);
+            var res = computer.Run(g.Prog);
             Runtime.ReadOnly = wasReadOnly;
-            t.SetDocumentOutput(null);
+            computer.SetDocumentOutput(null);
             if (res.Error != null)
             {
                 // A program error is appended to the .TXA after a blank line rather than set as
