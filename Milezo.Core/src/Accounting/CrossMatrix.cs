@@ -150,7 +150,7 @@ public sealed class CrossMatrix(AccountTree accounts) {
     /// <summary>Reset the whole matrix (global Pascal <c>ClearCross</c>).</summary>
     public void Clear() { _byKey.Clear(); _chain.Clear(); }
 
-    /// <summary>Opaque deep copy of the whole chain, used by the TRUE RETURN txn snapshot.</summary>
+    /// <summary>Opaque copy of the chain and its entries' values, used by the TRUE RETURN txn snapshot.</summary>
     public CrossSnapshot Snapshot() {
         // Entry references are kept and not cloned: Restore relies on the first entries of the
         // chain still being these same objects.
