@@ -79,7 +79,7 @@ public sealed class BalanceEngine
                 // as zero before a rebuild from January; bit 0 and bits 13..15 keep their values.
                 r.ZeroD = (ushort)(r.ZeroD | 0x1FFE);
                 r.ZeroC = (ushort)(r.ZeroC | 0x1FFE);
-                for (int x = 1; x <= 9; x++) r.SetZeroP(x, (ushort)(r.GetZeroP(x) | 0x1FFE));
+                for (int x = 1; x <= AcntRestRecord.ParamLimit; x++) r.SetZeroP(x, (ushort)(r.GetZeroP(x) | 0x1FFE));
                 r.M_OD = 0; r.M_OK = 0;
                 r.MC = 1;
             }
@@ -163,7 +163,7 @@ public sealed class BalanceEngine
             r.L_OD = r.M_OD;
             r.L_OK = r.M_OK;
             var res = r.GetRest();
-            for (int p = 1; p <= 9; p++)
+            for (int p = 1; p <= AcntRestRecord.ParamLimit; p++)
                 res.SetParamLV(p, AccountMath.MyIn(_trueMonth, r.GetZeroP(p)) ? 0 : res.GetParamV(p, _trueMonth));
             r.SetRest(res);
         }
@@ -178,7 +178,7 @@ public sealed class BalanceEngine
         // bit of a month only when it moves a nonzero turnover into the rest vector.
         r.ZeroD = (ushort)(r.ZeroD | (1 << m));
         r.ZeroC = (ushort)(r.ZeroC | (1 << m));
-        for (int p = 1; p <= 9; p++) r.SetZeroP(p, (ushort)(r.GetZeroP(p) | (1 << m)));
+        for (int p = 1; p <= AcntRestRecord.ParamLimit; p++) r.SetZeroP(p, (ushort)(r.GetZeroP(p) | (1 << m)));
         // A record whose MC is already m keeps its M_OD/M_OK, so this runs once per account per
         // month. On its first call for month 3 after month 2, the month-2 turnover goes into rest
         // slot 2 and the counters restart at zero.
