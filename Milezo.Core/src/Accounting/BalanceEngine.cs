@@ -214,7 +214,7 @@ public sealed class BalanceEngine
         // whose children are all groups.
         while (!LastCas(_cas))
         {
-            if (j > 12) { ErrorText = " Непpавильно указан вид опеpации"; return; }
+            if (j > DocRecord.CasLevels) { ErrorText = " Непpавильно указан вид опеpации"; return; }
             ChCas(doc.GetCas(j));
             if (ErrorText != null) return;
             j++;
@@ -682,7 +682,7 @@ public sealed class BalanceEngine
         var acc = _accounts.Find(st);
         if (acc == null) { ErrorText = (isDebet ? " @-обpащение к несуществующему дебетуемому счету " : " @-обpащение к несуществующему кpедитуемому счету ") + st; return ""; }
         if (acc.Children.Count == 0) { ErrorText = (isDebet ? " @-обpащение к дебетуемому счету " : " @-обpащение к кpедитуемому счету ") + st + " без субсчетов"; return ""; }
-        if (_nextKindEntry > 12) { ErrorText = " Непpавильно указан вид опеpации"; return ""; }
+        if (_nextKindEntry > DocRecord.CasLevels) { ErrorText = " Непpавильно указан вид опеpации"; return ""; }
         var vid = doc.GetCas(_nextKindEntry);
         // The kind entry must start with a zero character; the account name is the text after it,
         // up to the first space.
