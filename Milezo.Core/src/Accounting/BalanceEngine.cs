@@ -6,7 +6,6 @@ using Milezo.Core.Journal;
 using Milezo.Core.Records;
 using Milezo.Core.Trees;
 using System.IO;
-using Computer = Milezo.Core.CompUnit.Computer;
 using static Milezo.Core.Box.TxaDirectories;
 
 /* BalanceEngine — the accounting apply engine: Rebuild walks the journal
@@ -80,7 +79,7 @@ public sealed class BalanceEngine
                 // as zero before a rebuild from January; bit 0 and bits 13..15 keep their values.
                 r.ZeroD = (ushort)(r.ZeroD | 0x1FFE);
                 r.ZeroC = (ushort)(r.ZeroC | 0x1FFE);
-                for (int x = 1; x <= 9; x++) r.SetZeroP(x, (ushort)(r.GetZeroP(x) | 0x1FFE));
+                for (int x = 1; x <= AcntRestRecord.ParamLimit; x++) r.SetZeroP(x, (ushort)(r.GetZeroP(x) | 0x1FFE));
                 r.M_OD = 0; r.M_OK = 0;
                 r.MC = 1;
             }
@@ -164,7 +163,7 @@ public sealed class BalanceEngine
             r.L_OD = r.M_OD;
             r.L_OK = r.M_OK;
             var res = r.GetRest();
-            for (int p = 1; p <= 9; p++)
+            for (int p = 1; p <= AcntRestRecord.ParamLimit; p++)
                 res.SetParamLV(p, AccountMath.MyIn(_trueMonth, r.GetZeroP(p)) ? 0 : res.GetParamV(p, _trueMonth));
             r.SetRest(res);
         }
@@ -179,7 +178,7 @@ public sealed class BalanceEngine
         // bit of a month only when it moves a nonzero turnover into the rest vector.
         r.ZeroD = (ushort)(r.ZeroD | (1 << m));
         r.ZeroC = (ushort)(r.ZeroC | (1 << m));
-        for (int p = 1; p <= 9; p++) r.SetZeroP(p, (ushort)(r.GetZeroP(p) | (1 << m)));
+        for (int p = 1; p <= AcntRestRecord.ParamLimit; p++) r.SetZeroP(p, (ushort)(r.GetZeroP(p) | (1 << m)));
         // A record whose MC is already m keeps its M_OD/M_OK, so this runs once per account per
         // month. On its first call for month 3 after month 2, the month-2 turnover goes into rest
         // slot 2 and the counters restart at zero.
@@ -215,7 +214,7 @@ public sealed class BalanceEngine
         // whose children are all groups.
         while (!LastCas(_cas))
         {
-            if (j > 12) { ErrorText = " Непpавильно указан вид опеpации"; return; }
+            if (j > DocRecord.CasLevels) { ErrorText = " Непpавильно указан вид опеpации"; return; }
             ChCas(doc.GetCas(j));
             if (ErrorText != null) return;
             j++;
@@ -393,7 +392,7 @@ public sealed class BalanceEngine
         if (!found) ErrorText = "Ошибка: Нет описаний пpоводок для этой опеpации";
     }
 
-    /* run a group's program with the Balance register in read-only mode */
+    /* run a group's program with the runtime in read-only mode */
     private ComputerResult RunProvProgram(CasNode group, DocRecord doc)
     {
         var gi = group.GroupInfo!;
@@ -428,8 +427,7 @@ public sealed class BalanceEngine
             if (ErrorText != null) return;
         }
         /* group-value atoms: the program value, or CONSTVALUE*Doc.Sum,
-           replaces the operation sum; Dollar control stores A@ and the
-           per-operation Dollar-register posting overrides */
+           replaces the operation sum; for Dollar groups the program's A@ does */
         double s = doc.Sum;
         if (gi.Prog != null)
         {
@@ -571,20 +569,20 @@ public sealed class BalanceEngine
         using (outFile)
         {
             if (g.Prog == null) return;               /* no program: the .TXA stays empty */
-            var t = NewProvComputer();
+            var computer = NewProvComputer();
             /* document options byte → number format and accuracy */
             byte fn = doc.DFN;
             // In the DFN options byte, 255 turns on both comma-decimal numbers and full accuracy.
-            t.CommaNumbersMode = fn is 254 or 255;             /* #254/#255: comma-decimal numbers */
-            t.FullAccuracyMode = fn is 253 or 255;             /* #253/#255: calculate with full accuracy */
-            t.SetDocumentOutput(outFile);
+            computer.CommaNumbersMode = fn is 254 or 255;      /* #254/#255: comma-decimal numbers */
+            computer.FullAccuracyMode = fn is 253 or 255;      /* #253/#255: calculate with full accuracy */
+            computer.SetDocumentOutput(outFile);
             var wasReadOnly = Runtime.ReadOnly;
             // The document program runs writable, unlike the group programs, and the previous
             // read-only state is restored afterwards.
             Runtime.ReadOnly = false;
-            var res = t.Run(g.Prog);
+            var res = computer.Run(g.Prog);
             Runtime.ReadOnly = wasReadOnly;
-            t.SetDocumentOutput(null);
+            computer.SetDocumentOutput(null);
             if (res.Error != null)
             {
                 // A program error is appended to the .TXA after a blank line rather than set as
@@ -684,7 +682,7 @@ public sealed class BalanceEngine
         var acc = _accounts.Find(st);
         if (acc == null) { ErrorText = (isDebet ? " @-обpащение к несуществующему дебетуемому счету " : " @-обpащение к несуществующему кpедитуемому счету ") + st; return ""; }
         if (acc.Children.Count == 0) { ErrorText = (isDebet ? " @-обpащение к дебетуемому счету " : " @-обpащение к кpедитуемому счету ") + st + " без субсчетов"; return ""; }
-        if (_nextKindEntry > 12) { ErrorText = " Непpавильно указан вид опеpации"; return ""; }
+        if (_nextKindEntry > DocRecord.CasLevels) { ErrorText = " Непpавильно указан вид опеpации"; return ""; }
         var vid = doc.GetCas(_nextKindEntry);
         // The kind entry must start with a zero character; the account name is the text after it,
         // up to the first space.

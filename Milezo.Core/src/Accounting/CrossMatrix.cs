@@ -74,7 +74,7 @@ public sealed class CrossMatrix(AccountTree accounts) {
 
     /// <summary>
     /// Add a debit–credit pair (or merge with an existing one). With <paramref name="ret"/> also seed
-    /// the intercompany links via the upper-level parent accounts (the Pascal <c>AddCross_</c>).
+    /// the links to the pairs of the upper-level parent accounts (the Pascal <c>AddCross_</c>).
     /// </summary>
     public CrossEntry? AddCross(string d, string c, int m, double s, bool ret) {
         // Links are collected before the pair itself is added, so the parent-level pairs enter the
@@ -150,7 +150,7 @@ public sealed class CrossMatrix(AccountTree accounts) {
     /// <summary>Reset the whole matrix (global Pascal <c>ClearCross</c>).</summary>
     public void Clear() { _byKey.Clear(); _chain.Clear(); }
 
-    /// <summary>Opaque deep copy of the whole chain, used by the TRUE RETURN txn snapshot.</summary>
+    /// <summary>Opaque copy of the chain and its entries' values, used by the TRUE RETURN txn snapshot.</summary>
     public CrossSnapshot Snapshot() {
         // Entry references are kept and not cloned: Restore relies on the first entries of the
         // chain still being these same objects.

@@ -42,7 +42,7 @@ internal static class BaseImage
     // Base files that are always stamped, present or not.
     static readonly string[] FixedNames = ["ACNT.A3P", "CAS.RUL", "FACTS.B", "EXTRA.B", "EXTRD.DAT", "PROTO.RPT", "FIRST.RPT", "LIBRARY.RPT", "M_PLUS", "fastged", "free-at"];
 
-    // Line-format database archives (*.F3P, *.RPT) and the programs Library (*.lib);
+    // The monthly journal files (*.F3P), the forms (*.RPT) and the form libraries (*.lib);
     // every file matching these patterns is stamped as well.
     static readonly string[] GlobPatterns = ["*.F3P", "*.RPT", "*.lib"];
 
@@ -185,9 +185,9 @@ internal static class BaseImage
         var watch = Stopwatch.StartNew();
         T Section<T>(string name, Func<T> read)
         {
-            var t = watch.ElapsedMilliseconds;
+            var started = watch.ElapsedMilliseconds;
             var result = read();
-            trace?.Invoke($"{name}: {watch.ElapsedMilliseconds - t} мс");
+            trace?.Invoke($"{name}: {watch.ElapsedMilliseconds - started} мс");
             return result;
         }
 
@@ -195,8 +195,8 @@ internal static class BaseImage
         var facts = Section("facts", () => FactsImage.ReadFrom(reader));
         var extra = Section("extra", () => ExtraImage.Read(reader));
         // Group records are collected by the compiled CAS tree restore
-        var groupInfos = new List<(int visitPosition, CasGroupInfo info)>();
-        var ownPrograms = new Dictionary<(string Name, bool Virtual), IReadOnlyList<CmdNode>>();
+        var groupInfos = new List<(int PreorderIndex, CasGroupInfo Info)>();
+        var ownPrograms = new Dictionary<(string Name, bool Document), IReadOnlyList<CmdNode>>();
         // Cross must be restored before the compiled tree, which takes the restored matrix and
         // resolves the saved chain positions against it.
         var cross = Section("cross", () => CrossImage.Read(reader, accounts));
@@ -336,13 +336,13 @@ internal static class BaseImage
         /// Defaults to an empty dictionary, so a Data built without own programs can still be
         /// written by Save.
         /// </summary>
-        public IReadOnlyDictionary<(string Name, bool Virtual), IReadOnlyList<CmdNode>> ProgOwnPrograms { get; init; } = new Dictionary<(string Name, bool Virtual), IReadOnlyList<CmdNode>>();
+        public IReadOnlyDictionary<(string Name, bool Document), IReadOnlyList<CmdNode>> ProgOwnPrograms { get; init; } = new Dictionary<(string Name, bool Document), IReadOnlyList<CmdNode>>();
         public int CurrentMonth { get; init; }
         /// <summary>
         /// Set only by Load; ApplyToTrees needs a loaded Data, since GroupInfos stays null
         /// otherwise.
         /// </summary>
-        public List<(int Position, CasGroupInfo Info)> GroupInfos { get; init; }
+        public List<(int PreorderIndex, CasGroupInfo Info)> GroupInfos { get; init; }
     }
 
     readonly struct FileStamp(string name, long size, long mtimeUtcTicks)
