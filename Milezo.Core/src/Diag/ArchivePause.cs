@@ -3,18 +3,16 @@ using System.Globalization;
 namespace Milezo.Core.Diag;
 
 /// <summary>
-/// Стоп-флаг архивации (точный эквивалент FIBER20 `_ARCPAUSE_.MILEZO`): персистентная пауза
-/// регламентных работ сервера (индексатор dbindex, создающий демон rtkernel) на срок до
-/// метки initput (warekeeper.cpp: pfile_ArcPause, daemon.cpp: Idle_Time_2 → RTKERNEL.IO).
-/// Отсутствующий/просроченный флаг — пауза прекращается. Новый сервер видит флаг при
-/// запуске и поздней регистрации работающего коллектора — ровно как старые коллекторы.
+/// Флаг архивной паузы `_ARCPAUSE_.MILEZO`: пока он есть, сервер не обслуживает запросы,
+/// самое позднее до срока, записанного во флаге.
+/// Отсутствующий/просроченный флаг — пауза прекращается.
 /// Формат файла: `until=<ISO 8601 UTC>`.
 /// </summary>
 public static class ArchivePause
 {
     public const string FileName = "_ARCPAUSE_.MILEZO";
     public const string StateName = "archive_pause";
-    private const string UntilKey = "until=";        // initput.cpp val_ArcPause_name
+    private const string UntilKey = "until=";
 
     /// <summary>Есть ли действующая пауза на момент <paramref name="utcNow"/>.</summary>
     public static bool IsRequested(string dataDir, DateTime utcNow, out bool expired)
@@ -30,7 +28,7 @@ public static class ArchivePause
         // The until time is exclusive, so the pause ends exactly at that instant.
         if (until is DateTime limit && utcNow < limit) return true;
         // A file with no parseable until= line counts as expired, the same as a passed date.
-        expired = true; // срок вышел или формат не распознан — ровно «до обнаружения метки»
+        expired = true; // срок вышел или формат не распознан
         return false;
     }
 
@@ -52,8 +50,8 @@ public static class ArchivePause
 
     public static void Request(string dataDir, DateTime untilUtc)
     {
-        // Атомарная запись: ридеры FIBER20 (сервер и «Текущая информация») опрашивают флаг
-        // из других процессов; частично записанный файл распознается как бессрочная пауза.
+        // Атомарная запись: сервер опрашивает флаг из другого процесса; частично записанный
+        // файл без строки until= считался бы просроченным.
         string path = Path.Combine(dataDir, FileName);
         string temp = path + ".TMP";
         // The time is written truncated to whole seconds with a "Z" suffix, for example
