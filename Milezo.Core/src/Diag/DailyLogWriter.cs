@@ -2,8 +2,8 @@ using System.Text;
 
 namespace Milezo.Core.Diag;
 
-/// <summary>Журнал FIBER20 (Log_For_System): &lt;prefix&gt;-&lt;YYYY-MM-DD&gt;.log × LogServer/LogBackup,
-/// смена файла полночь→00:00, write-through (как Files_per).</summary>
+/// <summary>Ежедневный журнал: файлы &lt;prefix&gt;-&lt;YYYY-MM-DD&gt;.log,
+/// смена файла в полночь, каждая запись сразу сбрасывается в файл.</summary>
 public sealed class DailyLogWriter : TextWriter
 {
     private readonly string _directory;
@@ -26,7 +26,7 @@ public sealed class DailyLogWriter : TextWriter
     }
 
     // Тестовый шов: открытие файла журнала подменяется (включая бросающую реализацию для
-    // проверки отказа FileShare.Read), сбои провоцируются инжекцией — без ACL и сторожей.
+    // проверки отказа FileShare.Read), так сбои вызываются без настройки ACL.
     internal DailyLogWriter(string directory, string prefix, Func<DateOnly>? today,
         Action<string>? fallback, Func<string, Stream> openFile, Encoding? encoding = null)
     {
@@ -64,8 +64,7 @@ public sealed class DailyLogWriter : TextWriter
         _currentDate = today;
         try
         {
-            // Вход в устаревший файл при работающем сервере: ему без разницы, что файл старый;
-            // предыдущий ежедневный файл FIBER20 по семантике write-once, текущий — write-through.
+            // Файл дня открывается на дозапись; AutoFlush сбрасывает каждую запись в файл.
             _writer = new StreamWriter(_openFile(CurrentFilePath),
                 _encoding, bufferSize: -1) { AutoFlush = true };
             // A successful reopen re-arms failure reporting, so the next outage is reported once
@@ -122,10 +121,9 @@ public sealed class DailyLogWriter : TextWriter
 
     private void WriteCore(char value)
     {
-        // Проверка даты на границе строки, не на каждом символе: смена файла ровно «строка
-        // целиком в старом или целиком в новом», END_REPORT не разрезается полночью.
-        // Файл открывается и при отказе записи (диск/ACL→сбой открытия), иначе Write(null)
-        // падал бы NRE под локом и валил потрактный поток — как при исчерпании FD.
+        // Проверка даты на границе строки, не на каждом символе: строка целиком в старом
+        // или целиком в новом файле.
+        // Файл открывается заново и после отказа записи или открытия (_writer == null).
         if (_writer is null || _lineStart) EnsureWriter();
         try { _writer?.Write(value); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -139,8 +137,8 @@ public sealed class DailyLogWriter : TextWriter
         if (value is null) return;
         lock (_gate)
         {
-            // Строка целиком в одном файле: если строка началась в старом дне (writer==null —
-            // переоткрытие закрыло его), продолжение достается новому файлу.
+            // Строка целиком в одном файле; но если writer==null (сбой записи или открытия),
+            // файл открывается заново, и продолжение строки достается файлу текущего дня.
             if (_writer is null || _lineStart) EnsureWriter();
             try { _writer?.Write(value); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
