@@ -15,11 +15,11 @@ public sealed class ServerDateContext
         TrueDay = trueDay;
     }
 
-    /// <summary>Het boekjaar voluit, dus vier cijfers.</summary>
+    /// <summary>The book year in full, four digits.</summary>
     public int Year { get; }
-    /// <summary>De werkelijke maand waarin we nu al zitten.</summary>
+    /// <summary>The true month, the one we are now in.</summary>
     public int TrueMonth { get; }
-    /// <summary>De werkelijke dag waarin we nu al zitten.</summary>
+    /// <summary>The true day, the one we are now in.</summary>
     public int TrueDay { get; }
 
     /// <summary>
