@@ -3,12 +3,12 @@ using System.Buffers.Binary;
 namespace Milezo.Core.Records;
 
 /// <summary>
-/// Запись корреспондента SAVEJ.DAT — 1565 байт.
+/// Запись счёта в ACNT.A3P — 1565 байт.
 /// Layout только через явные offset-константы; никакого <c>[StructLayout]</c>-маршалинга.
 /// </summary>
 public sealed class AcntRecord
 {
-    /// <summary>Полный размер записи SAVEJ.DAT в байтах — <c>1565</c>.</summary>
+    /// <summary>Полный размер записи счёта в байтах — <c>1565</c>.</summary>
     public const int Size = 1565;
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace Milezo.Core.Records;
 
 /// <summary>
-/// Rest-блок записи корреспондента SAVEJ.DAT — 1468 байт (<c>DAcntRestR</c>),
+/// Rest-блок записи счёта (ACNT.A3P) — 1468 байт (<c>DAcntRestR</c>),
 /// смешанные символьные и числовые данные: символьная часть <c>[0..131]</c>, числовая <c>[132..1467]</c>.
 /// </summary>
 public sealed class AcntRestRecord

@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace Milezo.Core.Records;
 
 /// <summary>
-/// Запись файла статей OLDCAS.DAT — 321 байт.
+/// Запись дерева видов операций CAS.RUL — 321 байт.
 /// </summary>
 public sealed class OldCasRecord
 {
