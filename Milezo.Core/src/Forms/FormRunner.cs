@@ -8,14 +8,13 @@ using System.Globalization;
 namespace Milezo.Core.Forms;
 
 /// <summary>
-/// Shared form-execution plumbing for sub-boxes that run client forms without the whole
-/// server host: query (subquery.cs) and other sub-boxes. Owns the FIRST.RPT/LIBRARY.RPT
-/// prelude programs, the per-form program cache, and runs a parsed program through the
+/// Shared form-execution plumbing for the directives that run client forms. Owns the
+/// FIRST.RPT/LIBRARY.RPT prelude programs, the per-form program cache, and runs a parsed program through the
 /// Computer with the right query answers/context.
 /// </summary>
 public sealed class FormRunner
 {
-    // Russian literals as escapes (sources are ASCII-only).
+    // Russian literals as escapes.
     private const string FormNotLoaded1 = "\u0424\u043ep\u043c\u0430 ";
     /// <summary>
     /// The message is split in two so the form's display name can be placed between the halves.
@@ -148,7 +147,6 @@ public sealed class FormRunner
                 || !requestContext.TryGetValue("$$TISIG", out string? tisig)
                 || string.IsNullOrWhiteSpace(tisig),
         };
-        // Form running — dated effective-month resolution, live-month facts.
         int savedMonth = 0;
         if (Accounting is not null)
         {
@@ -248,11 +246,11 @@ public sealed class FormRunner
         return _library;
     }
 
-    /// <summary>Compile FIRST.RPT prelude; null when absent or broken.</summary>
+    /// <summary>Compile FIRST.RPT prelude; null when absent.</summary>
     public static FormProgram? CompileFirstProgram(string workDirName, AccountTree accounts, FactsStore? factsProto = null)
     {
         string path = workDirName + "FIRST.RPT";
-        if (!File.Exists(path)) return null;      // absent → no prelude (sb20 Compile_First).
+        if (!File.Exists(path)) return null;      // absent → no prelude.
         // FIRST is a function the query entry calls per request: RETURN returns from it, not the whole chain.
         FormProgram program = FormCompiler.CompileFile(path, accounts, true, 9000, factsProto);
         if (program.Error is not null) return program;
@@ -299,7 +297,7 @@ public sealed class FormRunner
         return result;
     }
 
-    /// <summary>Concatenate a form program with LIBRARY.RPT behind it (reports, sb20).</summary>
+    /// <summary>Concatenate a form program with LIBRARY.RPT behind it.</summary>
     public static List<CmdNode> LinkWithLibrary(IReadOnlyList<CmdNode> prog, FormProgram? library)
     {
         List<CmdNode> result = new List<CmdNode>();
@@ -311,7 +309,7 @@ public sealed class FormRunner
         return result;
     }
 
-    /// <summary>Compile LIBRARY.RPT into the prelude segment; null when absent/broken (sb20 compile_library).</summary>
+    /// <summary>Compile LIBRARY.RPT into the segment linked behind a program; null when absent.</summary>
     public static FormProgram? CompileLibraryProgram(string workDirName, AccountTree accounts, FactsStore? factsProto = null)
     {
         string path = workDirName + "LIBRARY.RPT";
