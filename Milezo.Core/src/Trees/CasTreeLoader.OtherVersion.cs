@@ -5,7 +5,7 @@ namespace Milezo.Core.Trees;
 
 /// <summary>
 /// Загрузка milezo.cas в CasTree. Чистый аналог LoadTree из FILE_cas.cpp: запись 321 байт,
-/// магия 31415926 в BalloonL определяет наличие балунда (хелпа) в BalloonS; список слотов –
+/// магия 31415926 в BalloonL определяет наличие баллона (хелпа) в BalloonS; список слотов –
 /// MaxL=15; число прочитанных записей должно совпасть с размером файла (иначе ошибка формата).
 /// </summary>
 public static class CasTreeLoader

@@ -13,7 +13,7 @@ public sealed class RulesOutliner
 {
     private const char Indent = '\x11';             // #17 — уровень отступа
     private const char Section = '\x10';            // #16 — разделитель секций строки-проводки
-    private const char Dot = '·';                   // #183 — маркер в баллуне и после значения PRAGMA
+    private const char Dot = '·';                   // #183 — маркер в баллоне и после значения PRAGMA
     private const string PragmaSep = " ·";          // перед значением PRAGMA
     private const int CasRulPathLimit = 20;         // последний индекс пути
     private const int AlfaListLimit = 20;           // начальная вместимость списка алфа

@@ -22,7 +22,7 @@ public sealed class RulesOutliner
     private readonly bool _all;
     private int _level;
     private readonly List<string> _lines = new();
-    private readonly List<string?> _balloons = new(); // балунд строки rst/extrd (AllFiles::added[...])
+    private readonly List<string?> _balloons = new(); // баллон строки rst/extrd (AllFiles::added[...])
     private readonly string[] _path = new string[CasRulPathLimit + 1];
     private readonly List<string> _alfaList = new(AlfaListLimit);
 
@@ -42,7 +42,7 @@ public sealed class RulesOutliner
         return outliner._lines;
     }
 
-    /// <summary>AllFiles::ExtractExtrd (FILE_cas.cpp): строки extrd в её порядке с балундами
+    /// <summary>AllFiles::ExtractExtrd (FILE_cas.cpp): строки extrd в её порядке с баллонами
     /// строк rst/extrd; all=true – печать всего дерева без фильтра.</summary>
     public static List<(string Line, string? Balloon)> OutRulesToExtrd(
         CasTree tree, IReadOnlyList<BranchRight> branches, bool all)
@@ -64,7 +64,7 @@ public sealed class RulesOutliner
         _balloons.Add(balloon);
     }
 
-    /// <summary>SelectRstFromBalloon (AllFiles.cpp): часть балунда от точки «·» до конца
+    /// <summary>SelectRstFromBalloon (AllFiles.cpp): часть баллона от точки «·» до конца
     /// первой строки.</summary>
     public static string SelectRstFromBalloon(string s)
     {
