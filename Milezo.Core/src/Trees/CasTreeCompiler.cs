@@ -282,16 +282,16 @@ public sealed class CasTreeCompiler
         // Without quotes the string is returned as is. An unclosed quote blanks everything to the
         // end.
         if (s.IndexOf('\'') < 0) return s;
-        var sb = new char[s.Length];
+        var chars = new char[s.Length];
         bool openQ = false;
         for (int i = 0; i < s.Length; i++)
         {
             if (s[i] == '\'') openQ = !openQ;
             // Replacing with spaces keeps the length, so positions in the stripped text match the
             // original.
-            sb[i] = openQ || s[i] == '\'' ? ' ' : s[i];
+            chars[i] = openQ || s[i] == '\'' ? ' ' : s[i];
         }
-        return new string(sb);
+        return new string(chars);
     }
 
     /// <summary>
@@ -347,8 +347,8 @@ public sealed class CasTreeCompiler
 
     private static string UpCaseAscii(string s)
     {
-        var sb = new char[s.Length];
-        for (int i = 0; i < s.Length; i++) sb[i] = UpCase(s[i]);
-        return new string(sb);
+        var chars = new char[s.Length];
+        for (int i = 0; i < s.Length; i++) chars[i] = UpCase(s[i]);
+        return new string(chars);
     }
 }
