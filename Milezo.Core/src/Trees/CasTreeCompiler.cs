@@ -212,7 +212,7 @@ public sealed class CasTreeCompiler
             string key = (info.ODocument ? "RW " : "RO ") + info.ODollar;
             if (!_opindCache.TryGetValue(key, out var u))
             {
-                string fileName = Forms.FormBody.RptExt(info.ODollar);
+                string fileName = FormBody.RptExt(info.ODollar);
                 string path = _workDirName + fileName;
                 if (!File.Exists(path)) { Error(NoFile + fileName); return; }
                 // Different keys can resolve to the same path, so the file scan result is cached
