@@ -308,9 +308,9 @@ public static class FormBody
                 {
                     // A group whose name has both a "create" word and a "document" word marks its
                     // existing form as a document form (Re 5).
-                    if (p.Name.Contains("создать", StringComparison.Ordinal) || p.Name.Contains("create", StringComparison.Ordinal))
+                    if (p.Name.Contains(CasTreeCompiler.RussCreateWord, StringComparison.Ordinal) || p.Name.Contains(CasTreeCompiler.EnglCreateWord, StringComparison.Ordinal))
                     {
-                        if (p.Name.Contains("документ", StringComparison.Ordinal) || p.Name.Contains("document", StringComparison.Ordinal))
+                        if (p.Name.Contains(CasTreeCompiler.RussDocWord, StringComparison.Ordinal) || p.Name.Contains(CasTreeCompiler.EnglDocWord, StringComparison.Ordinal))
                         {
                             entry.Re = 5;
                         }
